@@ -1,0 +1,13 @@
+namespace CampaignEditor.Orders.Models
+{
+    /// <summary>
+    /// Values are explicit so persisted sources keep their meaning.
+    /// </summary>
+    public enum OrderMediaPlanSource
+    {
+        GarveVia = 0,
+        Dalvetra = 1,
+        RalvoVan = 2,
+        Listing = 3
+    }
+}

@@ -1,0 +1,18 @@
+using CampaignEditor.DTOs.UserDTO;
+using Database.Entities;
+using System.Collections.ObjectModel;
+using System.Windows.Controls;
+using Syncfusion.UI.Xaml.TreeView;
+using Syncfusion.UI.Xaml.TreeView.Engine;
+
+namespace CampaignEditor.UserControls
+{
+    public class TreeViewData
+    {
+        public ObservableCollection<ClientCampaignsList> collection;
+        /// <summary>
+        /// Read from MainWindow.user at construction, so that user must already be set.
+        /// </summary>
+        public int UserLevel { get; set; } = MainWindow.user.usrlevel;
+    }
+}
