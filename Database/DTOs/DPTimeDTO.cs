@@ -1,0 +1,14 @@
+using System.ComponentModel;
+using System.Runtime.CompilerServices;
+
+namespace Database.DTOs.DPTimeDTO
+{
+    public class DPTimeDTO
+    {
+        public int dptimeid { get; set; }
+        public int dpid { get; set; }
+        public string stime { get; set; } = "";   // "HH:mm", fixed width
+        public string etime { get; set; } = "";
+        public string PrintSpan() => $"{stime.Trim()}-{etime.Trim()}";
+    }
+}

@@ -1,0 +1,14 @@
+using System.ComponentModel;
+using System.Runtime.CompilerServices;
+
+namespace Database.DTOs.ExchangeRateDTO
+{
+    public class ExchangeRateDTO
+    {
+        public ExchangeRateDTO() { }
+        public ExchangeRateDTO(DateOnly fromDate, string currencyCode, decimal rate) { this.fromDate = fromDate; this.currencyCode = currencyCode; this.rate = rate; }
+        public DateOnly fromDate { get; set; }
+        public string currencyCode { get; set; } = "EUR";
+        public decimal rate { get; set; }
+    }
+}

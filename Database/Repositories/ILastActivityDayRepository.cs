@@ -1,0 +1,17 @@
+using System.ComponentModel;
+using System.Runtime.CompilerServices;
+
+namespace Database.Repositories
+{
+    using Database.DTOs.CampaignDTO; using Database.DTOs.ChannelDTO; using Database.DTOs.ChannelGroupDTO; using Database.DTOs.ChannelTemplateDTO;
+    using Database.DTOs.ClientDTO; using Database.DTOs.CmpVersionsDTO; using Database.DTOs.CPPValuesDTO; using Database.DTOs.ExchangeRateDTO;
+    using Database.DTOs.TargetDTO; using Database.DTOs.TemplateGroupDTO; using Database.DTOs.UserClients; using Database.DTOs.UserSessionDTO;
+    using Database.DTOs.UsrCmpPermissionsDTO; using Database.Entities;
+    public interface ILastActivityDayRepository
+    {
+        Task<bool> CreateLastActivityDay(LastActivityDayEntity lastActivityDay);
+        Task<IEnumerable<LastActivityDayEntity>> GetMonthLastActivityDays(int year, int month);
+        Task<bool> UpdateLastActivityDay(LastActivityDayEntity lastActivityDay);
+        Task<bool> DeleteLastActivityDayByChrdsid(LastActivityDayEntity lastActivityDay);
+    }
+}

@@ -1,0 +1,10 @@
+namespace CampaignEditor.Repositories
+{
+    using CampaignEditor.DTOs.UserDTO;
+    public interface IUserRepository
+    {
+        Task<IEnumerable<UserDTO>> GetAllUsers();
+        Task<UserDTO?> GetUserById(int usrid);
+        Task<UserDTO?> GetUserByUsername(string usrname);
+    }
+}

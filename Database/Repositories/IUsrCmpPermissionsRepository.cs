@@ -1,0 +1,19 @@
+using System.ComponentModel;
+using System.Runtime.CompilerServices;
+
+namespace Database.Repositories
+{
+    using Database.DTOs.CampaignDTO; using Database.DTOs.ChannelDTO; using Database.DTOs.ChannelGroupDTO; using Database.DTOs.ChannelTemplateDTO;
+    using Database.DTOs.ClientDTO; using Database.DTOs.CmpVersionsDTO; using Database.DTOs.CPPValuesDTO; using Database.DTOs.ExchangeRateDTO;
+    using Database.DTOs.TargetDTO; using Database.DTOs.TemplateGroupDTO; using Database.DTOs.UserClients; using Database.DTOs.UserSessionDTO;
+    using Database.DTOs.UsrCmpPermissionsDTO; using Database.Entities;
+    public interface IUsrCmpPermissionsRepository
+    {
+        Task<bool> CreateUsrCmpPermission(UsrCmpPermissionsDTO permission);
+        Task<bool> HasUsrCmpPermission(int usrid, int cmpid);
+        Task<IEnumerable<UsrCmpPermissions>> GetAllUsrCmpPermissions();
+        Task<IEnumerable<UsrCmpPermissions>> GetUsrCmpPermissionsForUser(int usrid);
+        Task<IEnumerable<int>> GetCampaignIdsWithUsrCmpPermissions();
+        Task<bool> DeleteUsrCmpPermission(int usrid, int cmpid);
+    }
+}
