@@ -6,5 +6,6 @@ namespace CampaignEditor.Repositories
         Task<IEnumerable<UserDTO>> GetAllUsers();
         Task<UserDTO?> GetUserById(int usrid);
         Task<UserDTO?> GetUserByUsername(string usrname);
+        Task<bool> UpdateUserPassword(int usrid, string usrpass);
     }
 }
