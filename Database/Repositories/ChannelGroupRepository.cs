@@ -9,6 +9,12 @@ namespace Database.Repositories
         private readonly NpgsqlDataSource _dataSource;
         public ChannelGroupRepository(NpgsqlDataSource dataSource) { _dataSource = dataSource; }
 
+        public async Task<IEnumerable<ChannelGroupDTO>> GetAllChannelGroups()
+        {
+            await using var connection = _dataSource.CreateConnection();
+            return await connection.QueryAsync<ChannelGroupDTO>("SELECT * FROM channelgroup");
+        }
+
         public async Task<bool> UpdateChannelGroup(UpdateChannelGroupDTO channelGroupDTO)
         {
             await using var connection = _dataSource.CreateConnection();
