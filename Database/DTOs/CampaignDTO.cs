@@ -17,7 +17,6 @@ namespace Database.DTOs.CampaignDTO
     }
     public class UpdateCampaignDTO : CampaignDTO
     {
-        public UpdateCampaignDTO() { }
         public UpdateCampaignDTO(CampaignDTO c)
         {
             cmpid = c.cmpid; clid = c.clid; cmpname = c.cmpname; cmpsdate = c.cmpsdate; cmpedate = c.cmpedate;

@@ -1,4 +1,4 @@
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 
-namespace Database.DTOs.PricelistDTO { public class PricelistDTO { public int plid { get; set; } public string plname { get; set; } = ""; } }
+namespace Database.DTOs.PricelistDTO { public class PricelistDTO { public int plid { get; set; } } }

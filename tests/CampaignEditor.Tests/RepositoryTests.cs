@@ -239,7 +239,7 @@ namespace CampaignEditor.Tests
             Assert.Single(await campaigns.GetCampaignsByClientId(stored.clid));
 
             Assert.Null(await campaigns.GetCampaignById(-1));
-            Assert.False(await campaigns.UpdateCampaign(new UpdateCampaignDTO { cmpid = -1, cmpname = "x", cmpsdate = "", cmpedate = "" }));
+            Assert.False(await campaigns.UpdateCampaign(new UpdateCampaignDTO(new CampaignDTO { cmpid = -1 })));
             Assert.Null(await new ChannelRepository(Db).GetChannelByChrdsid(-1));
             Assert.Null(await new ChannelTemplateController(new ChannelTemplateRepository(Db)).GetChannelTemplateById(-1));
         }
