@@ -1,0 +1,8 @@
+namespace Database.Repositories
+{
+    using Database.Entities;
+    public interface IMediaPlanRealizedRepository
+    {
+        Task<IEnumerable<MediaPlanRealized>> GetAllMediaPlansRealizedByCmpid(int cmpid);
+    }
+}

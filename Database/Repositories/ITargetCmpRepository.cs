@@ -1,0 +1,8 @@
+namespace Database.Repositories
+{
+    using Database.DTOs.TargetDTO;
+    public interface ITargetCmpRepository
+    {
+        Task<IEnumerable<TargetDTO>> GetTargetsOfCampaign(int cmpid);
+    }
+}
