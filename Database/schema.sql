@@ -6,3 +6,11 @@ CREATE TABLE users (
     usrpass text NOT NULL,
     usrlevel integer NOT NULL DEFAULT 2
 );
+
+-- The campaign's targets, primary first (priority 1, 2, 3): they give Amrp1, Amrp2 and Amrp3 their meaning.
+CREATE TABLE targetcmp (
+    cmpid integer NOT NULL REFERENCES campaign(cmpid) ON DELETE CASCADE,
+    targid integer NOT NULL REFERENCES target(targid),
+    priority integer NOT NULL,
+    PRIMARY KEY (cmpid, targid)
+);
