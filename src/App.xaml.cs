@@ -1,3 +1,4 @@
+using CampaignEditor.Orders;
 using CampaignEditor.StartupHelpers;
 using CampaignEditor.Workspace;
 using Microsoft.Extensions.DependencyInjection;
@@ -67,6 +68,7 @@ namespace CampaignEditor
             services.AddFormFactory<ExchangeRates>();
             services.AddFormFactory<ChannelOrderTemplates>();
             services.AddFormFactory<ChannelOrderTemplateChannelsWindow>();
+            services.AddSingleton<OrderTemplateStorageService>();
             return services;
         }
     }

@@ -62,6 +62,8 @@ namespace CampaignEditor
 
             var templateNames = allTemplates
                 .Select(template => template.name?.Trim() ?? string.Empty)
+                // Every template of the catalog gets a group, so its first file can be entered.
+                .Concat(OrderTemplateCatalog.Definitions.Select(definition => definition.Key))
                 .Where(name => !string.IsNullOrWhiteSpace(name))
                 .Distinct(StringComparer.OrdinalIgnoreCase)
                 .OrderBy(name => name, StringComparer.OrdinalIgnoreCase)

@@ -62,9 +62,8 @@ namespace CampaignEditor
 
             foreach (var lad in lastActivityDays)
             {
-                // A saved record whose channel is not in the active list throws
-                // KeyNotFoundException here.
-                lad.chname = _allChannels[lad.chrdsid];
+                // A saved record whose channel is no longer active shows its channel id.
+                lad.chname = _allChannels.GetValueOrDefault(lad.chrdsid, lad.chrdsid.ToString());
             }
 
 

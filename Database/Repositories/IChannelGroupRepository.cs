@@ -9,6 +9,7 @@ namespace Database.Repositories
     using Database.DTOs.UsrCmpPermissionsDTO; using Database.Entities;
     public interface IChannelGroupRepository
     {
+        Task<IEnumerable<ChannelGroupDTO>> GetAllChannelGroups();
         Task<bool> UpdateChannelGroup(UpdateChannelGroupDTO channelGroupDTO);
     }
 }

@@ -160,8 +160,8 @@ namespace CampaignEditor.UserControls
         }
 
         /// <summary>
-        /// Input is trimmed and lowercased, so " MONTH " matches "month". An unknown type such as
-        /// "week" falls back to the first combo item.
+        /// Input is trimmed and lowercased, so " MONTH " matches "month". An unknown type falls back
+        /// to the first combo item.
         /// </summary>
         private void SelectTemplateType(string templateType)
         {

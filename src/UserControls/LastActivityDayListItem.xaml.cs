@@ -1,4 +1,3 @@
-using CampaignEditor.CustomAttributes;
 using CampaignEditor.Helpers;
 using Database.Entities;
 using System;
@@ -93,10 +92,30 @@ public partial class LastActivityDayListItem : UserControl
         return (added, deleted, updated);
     }
 
-    private void btnDelete_Click(object sender, RoutedEventArgs e)
+    private void Item_Loaded(object sender, RoutedEventArgs e)
     {
-        Button button = (Button)sender;
-        LastActivityDayEntity entity = (LastActivityDayEntity)button.DataContext;
+        // Loaded runs again each time the row is shown, so the handlers are removed before they
+        // are added.
+        LastActivityDayItem item = (LastActivityDayItem)((Grid)sender).Children[0];
+        LastActivityDayEntity entity = (LastActivityDayEntity)item.DataContext;
+        item.tbChannel.Text = entity.chname;
+        item.SetDate(entity.date.Year, entity.date.Month, entity.date.Day);
+        item.UpdatedDate -= Item_UpdatedDate;
+        item.UpdatedDate += Item_UpdatedDate;
+        item.DeletedItem -= btnDelete_Click;
+        item.DeletedItem += btnDelete_Click;
+    }
+
+    private void Item_UpdatedDate(object? sender, CheckDateEventArgs e)
+    {
+        LastActivityDayEntity entity = (LastActivityDayEntity)((LastActivityDayItem)sender!).DataContext;
+        entity.date = e.date.ToDateTime(TimeOnly.MinValue);
+    }
+
+    private void btnDelete_Click(object? sender, EventArgs e)
+    {
+        LastActivityDayItem item = (LastActivityDayItem)sender!;
+        LastActivityDayEntity entity = (LastActivityDayEntity)item.DataContext;
         RemoveEntity(entity);
     }
 
