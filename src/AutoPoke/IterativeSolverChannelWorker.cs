@@ -59,12 +59,12 @@ namespace CampaignEditor.AutoPoke
                     Dictionary<SpotDTO, decimal> spotProbabilities = this.spotProbabilities[date];
                     IterativeSolverDayPartsWorker worker = new IterativeSolverDayPartsWorker(date, PokeTermsByDays[i], pokeConfiguration, dayParts, spotProbabilities);
                     DayPartDTO? bestDayPart = worker.bestCandidate;
-                    dayPartWorkersFirst[bestDayPart].Push(worker);
+                    // A day with no term in any selected day part has nothing to give.
+                    if (bestDayPart is not null)
+                        dayPartWorkersFirst[bestDayPart].Push(worker);
                 }
             }
-            // This counts every day group, including empty ones that were never pushed, so the
-            // first round can run before all stacks are empty.
-            numOfRemainingWorkers = PokeTermsByDays.Count();
+            numOfRemainingWorkers = dayPartWorkersFirst.SelectMany(kv => kv.Value).Count();
         }
         public PokeEntity? TakeNext()
         {
@@ -81,17 +81,20 @@ namespace CampaignEditor.AutoPoke
             }
             else
             {
-                // get another dayPart which has non-empty stack
-                var something = dpStackWorkers.Where(w => w.Value.Count() > 0).First();
+                // get another dayPart which has non-empty stack; an empty stack set means no day is left
+                var something = dpStackWorkers.FirstOrDefault(w => w.Value.Count() > 0);
+                if (something.Value == null)
+                    return null;
+                dayPart = something.Key;
                 worker = something.Value.Pop();
             }
 
             SpotDTO spot = GetNextSpot(worker, dayPart);
             var entity = worker.TakeNext(dayPart, spot);
-            // On a null entity the popped worker is not pushed back, so that day drops out of
-            // later rounds.
+            // On a null entity the popped worker is not pushed back, so that day drops out and the
+            // next day is asked.
             if (entity == null)
-                return null;
+                return TakeNext();
 
             UpdateCounters(dayPart, entity);
 

@@ -145,26 +145,24 @@ namespace CampaignEditor.AutoPoke
             GRP += entity.grp;
             Budget += entity.price;
 
-            // spotStats already includes this entity, so adding entity.grp or entity.price again
-            // below counts it twice. The resulting share is added to the running value rather than
-            // replacing it.
+            // The totals above and spotStats already include this entity.
             spotStats[spot] += entity;
             if (pokeConfiguration.SpotCoefsGoals == PokeConfiguration.CoefsGoals.GRP)
             {
                 decimal currentDayPartSpotIns = 
-                    ((spotStats[spot].Grp + entity.grp) / (GRP + entity.grp));
-                currentSpotProbabilities[spot] += currentDayPartSpotIns;
+                    (spotStats[spot].Grp / GRP);
+                currentSpotProbabilities[spot] = currentDayPartSpotIns;
             }
             else if (pokeConfiguration.SpotCoefsGoals == PokeConfiguration.CoefsGoals.INS)
             {
-                decimal currentDayPartSpotIns = (decimal)(spotStats[spot].Ins + 1) / (Insertations + 1);
-                currentSpotProbabilities[spot] += currentDayPartSpotIns;
+                decimal currentDayPartSpotIns = (decimal)spotStats[spot].Ins / Insertations;
+                currentSpotProbabilities[spot] = currentDayPartSpotIns;
             }
             else if (pokeConfiguration.SpotCoefsGoals == PokeConfiguration.CoefsGoals.BUD)
             {
                 decimal currentDayPartSpotIns =
-                    ((spotStats[spot].Bud + entity.price) / (Budget + entity.price));
-                currentSpotProbabilities[spot] += currentDayPartSpotIns;
+                    (spotStats[spot].Bud / Budget);
+                currentSpotProbabilities[spot] = currentDayPartSpotIns;
             }
         }
 
