@@ -67,6 +67,22 @@ namespace CampaignEditor
             services.AddFormFactory<ExchangeRates>();
             services.AddFormFactory<ChannelOrderTemplates>();
             services.AddFormFactory<ChannelOrderTemplateChannelsWindow>();
+
+            // orders
+            services.AddTransient<CampaignEditor.Orders.Services.MediaHouseOrderExtractionService>();
+            services.AddTransient<CampaignEditor.Orders.Services.Rts1OrderGenerator>();
+            services.AddTransient<CampaignEditor.Orders.Services.Rts2OrderGenerator>();
+            services.AddTransient<CampaignEditor.Orders.Services.PrvaParticularChannelOrderGenerator>();
+            services.AddTransient<CampaignEditor.Orders.Services.PinkParticularChannelOrderGenerator>();
+            services.AddTransient<CampaignEditor.Orders.Services.PinkOrderGenerator>();
+            services.AddTransient<CampaignEditor.Orders.Services.HappyOrderGenerator>();
+            services.AddTransient<CampaignEditor.Orders.Services.SuperstarOrderGenerator>();
+            services.AddTransient<CampaignEditor.Orders.Services.KurirTvOrderGenerator>();
+            services.AddTransient<CampaignEditor.Orders.Services.DisneyOrderGenerator>();
+            services.AddTransient<CampaignEditor.Orders.Services.CasOrderGenerator>();
+            services.AddTransient<CampaignEditor.Orders.Services.UnaTvOrderGenerator>();
+            services.AddTransient<CampaignEditor.Orders.OrderTemplateStorageService>();
+            services.AddTransient<CampaignEditor.Orders.Services.OrderBatchGenerationService>();
             return services;
         }
     }

@@ -393,8 +393,6 @@ namespace CampaignEditor
 
             await using var memStream = new MemoryStream();
 
-            ExcelPackage.LicenseContext = LicenseContext.NonCommercial;
-
             using var package = new ExcelPackage(memStream);
             var cmpInfoWs = package.Workbook.Worksheets.Add("Campaign Info");
 

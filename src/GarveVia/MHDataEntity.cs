@@ -1,6 +1,5 @@
 using Database.DTOs.ChannelGroupDTO;
 using Database.DTOs.DayPartDTO;
-using Database.DTOs.MediaHouseDTO;
 using Database.DTOs.SpotDTO;
 using Database.DTOs.TargetDTO;
 using System;

@@ -1,7 +1,4 @@
-using CampaignEditor.Utilities;
-using Database.DAOs.Interfaces;
 using Database.DTOs.ChannelGroupDTO;
-using Database.DTOs.ProductDTO;
 using Database.DTOs.TargetDTO;
 using OfficeOpenXml;
 using static OfficeOpenXml.ExcelAddress;
@@ -175,11 +172,11 @@ public class PrintChannelGroupsTable
             string colLetter = ExcelCellAddress.GetColumnLetter((colOff + 2 * c));
             // Agency fee is Net times the rate in cell C14 of a sheet named Summary, so the
             // workbook must contain that sheet. With Net 1000 and a rate of 0.1, the fee is 100.
-            worksheet.Cells[tmpRowOff + 2, colOff + 2*c].Formula = $"=+{colLetter}{tmpRowOff}*Summary!$C$14";
+            worksheet.Cells[tmpRowOff + 2, colOff + 2*c].Formula = $"{colLetter}{tmpRowOff}*Summary!$C$14";
             // With Fee is Net plus the fee row. In the example above this gives 1100.
-            worksheet.Cells[tmpRowOff + 3, colOff + 2*c].Formula = $"=+{colLetter}{tmpRowOff}+{colLetter}{rowOff + 2}";
+            worksheet.Cells[tmpRowOff + 3, colOff + 2*c].Formula = $"{colLetter}{tmpRowOff}+{colLetter}{rowOff + 2}";
             // Total with VAT multiplies by 1.2. In the example above this gives 1320.
-            worksheet.Cells[tmpRowOff + 4, colOff + 2*c].Formula = $"=+{colLetter}{tmpRowOff + 3}*1.2";
+            worksheet.Cells[tmpRowOff + 4, colOff + 2*c].Formula = $"{colLetter}{tmpRowOff + 3}*1.2";
             worksheet.Cells[tmpRowOff + 5, colOff + 2*c].Value = sentences.Sum(e => e.Grp1);
             worksheet.Cells[tmpRowOff + 7, colOff + 2*c].Value = sentences.Sum(e => e.EqGRP1);
             // CPP is Net divided by EqGRPs in the same column. Excel shows #DIV/0! when EqGRPs is

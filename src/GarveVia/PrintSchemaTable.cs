@@ -1,10 +1,8 @@
-using Database.Repository;
 using OfficeOpenXml;
 using OfficeOpenXml.Style;
 
 using Database.DTOs.ChannelDTO;
 using Database.DTOs.CampaignDTO;
-using Database.DTOs.SchemaDTO;
 using Database.DTOs.TargetDTO;
 using Database.Entities;
 
@@ -77,7 +75,7 @@ namespace CampaignEditor.GarveVia
             // column.
             wrapTextCol.Add(wrapTextCol.Last() + 1);
 
-            worksheet.Cells[rowOff, colOff, rowOff, colOff + headers.Count() - 1].FillList(headers, x => x.Direction = OfficeOpenXml.eFillDirection.Column);
+            worksheet.Cells[rowOff, colOff].LoadFromArrays(new[] { headers.ToArray<object>() });
             foreach (var col in wrapTextCol)
                 worksheet.Cells[rowOff, colOff + col].Style.WrapText = true;
 
@@ -117,11 +115,8 @@ namespace CampaignEditor.GarveVia
             }
 
             rowOff++;
-            worksheet.Cells[rowOff, colOff, rowOff, colOff + datesList.Count() - 1].FillList(datesList, x =>
-            {
-                x.Direction     = OfficeOpenXml.eFillDirection.Column;
-                x.NumberFormat  = "d";
-            });
+            worksheet.Cells[rowOff, colOff].LoadFromArrays(new[] { datesList.Cast<object>().ToArray() });
+            worksheet.Cells[rowOff, colOff, rowOff, colOff + datesList.Count() - 1].Style.Numberformat.Format = "d";
 
             // Narrow fixed width so a day number fits each calendar column.
             for (int i = colOff; i <= colOff + datesList.Count() - 1; i++)

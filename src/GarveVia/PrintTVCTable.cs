@@ -74,11 +74,9 @@ namespace CampaignEditor.GarveVia
                 // and airings sit at even offsets, shares at odd ones.
                 for (int j = 0; j < 4; j++)
                 {
-                    // The column letter comes from colOff + j, which equals the value column only
-                    // for j = 0; the share formula divides the cell at that column by the same
-                    // column's data sum, with the row bounds anchored by $ so every row uses the
-                    // same total.
-                    string colLetter = ExcelCellAddress.GetColumnLetter(colOff + j);
+                    // The share formula divides the value cell by its column's data sum, with the
+                    // row bounds anchored by $ so every row uses the same total.
+                    string colLetter = ExcelCellAddress.GetColumnLetter(colOff + 2 * j);
 
                     // With no spots the loop never runs; with a column summing to zero the share
                     // cell shows a division error.

@@ -3,7 +3,6 @@ using CampaignEditor.Helpers;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Windows.Interop;
 
 namespace CampaignEditor.GarveVia
 {

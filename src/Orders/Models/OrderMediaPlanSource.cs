@@ -6,6 +6,7 @@ namespace CampaignEditor.Orders.Models
     public enum OrderMediaPlanSource
     {
         GarveVia = 0,
+        MediaHouse = GarveVia,
         Dalvetra = 1,
         RalvoVan = 2,
         Listing = 3

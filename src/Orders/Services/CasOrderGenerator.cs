@@ -37,9 +37,6 @@ namespace CampaignEditor.Orders.Services
                 "CAS",
                 source);
 
-            // EPPlus requires a license context to be set before an ExcelPackage is created; this
-            // sets it process-wide.
-            ExcelPackage.LicenseContext = LicenseContext.Commercial;
             using (ExcelPackage package = new ExcelPackage(new FileInfo(templateFilePath)))
             {
                 ExcelWorksheet introWorksheet = package.Workbook.Worksheets["INTRO"];

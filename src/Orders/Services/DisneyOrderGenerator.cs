@@ -43,7 +43,6 @@ namespace CampaignEditor.Orders.Services
 
             var extractedInfo = _extractionService.ExtractOrderInfo(inputFilePath, "DISNEY", source);
 
-            ExcelPackage.LicenseContext = LicenseContext.NonCommercial;
             using var package = new ExcelPackage(new FileInfo(templateFilePath));
             var worksheet = package.Workbook.Worksheets.FirstOrDefault();
             if (worksheet == null)

@@ -36,7 +36,6 @@ namespace CampaignEditor.Orders.Services
 
             var extractionInfo = _extractionService.ExtractOrderInfo(inputFilePath, "KURIR_TV", source);
 
-            ExcelPackage.LicenseContext = LicenseContext.Commercial;
             using var package = new ExcelPackage(new FileInfo(templateFilePath));
             var worksheet = package.Workbook.Worksheets.FirstOrDefault();
             if (worksheet is null)
@@ -454,7 +453,7 @@ namespace CampaignEditor.Orders.Services
             }
 
             // Any theme-coloured fill counts as blocked, whatever the theme colour is.
-            if (fill.BackgroundColor.Theme.HasValue || fill.PatternColor.Theme.HasValue)
+            if (!string.IsNullOrEmpty(fill.BackgroundColor.Theme) || !string.IsNullOrEmpty(fill.PatternColor.Theme))
             {
                 return true;
             }

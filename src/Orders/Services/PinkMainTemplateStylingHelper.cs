@@ -171,7 +171,7 @@ internal static class PinkMainTemplateStylingHelper
             {
                 // Runs are appended in list order, so segment order is the order shown in the
                 // cell.
-                var richText = cell.RichText.Add(segment.Text, isLast: false);
+                var richText = cell.RichText.Add(segment.Text);
                 // Bold is set on every run, so plain segments are explicitly not bold even if the
                 // cell style is.
                 richText.Bold = segment.Bold;

@@ -28,7 +28,6 @@ public class PinkParticularChannelOrderGenerator
         }
 
         var orderInfo = _extractionService.ExtractOrderInfo(inputFilePath, channelKey, source);
-        ExcelPackage.LicenseContext = LicenseContext.Commercial;
 
         using var package = new ExcelPackage(new FileInfo(templateFilePath));
         var worksheet = package.Workbook.Worksheets.FirstOrDefault();

@@ -26,7 +26,6 @@ public class PrvaParticularChannelOrderGenerator
         }
 
         var orderInfo = _extractionService.ExtractOrderInfo(inputFilePath, channelKey, source);
-        ExcelPackage.LicenseContext = LicenseContext.Commercial;
 
         using var package = new ExcelPackage(new FileInfo(templateFilePath));
         if (package.Workbook.Worksheets.Count == 0)

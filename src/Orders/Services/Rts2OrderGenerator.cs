@@ -13,8 +13,6 @@ namespace CampaignEditor.Orders.Services {
                 throw new System.IO.FileNotFoundException("Template file was not found.", templateFilePath);
             }
             CampaignEditor.Orders.Models.OrderExtractionInfo orderInfo = _extractionService.ExtractOrderInfo(inputFilePath, "RTS_2", source);
-            // EPPlus needs a license context set before a package is opened.
-            OfficeOpenXml.ExcelPackage.LicenseContext = new System.Nullable<OfficeOpenXml.LicenseContext>((OfficeOpenXml.LicenseContext)0);
             using OfficeOpenXml.ExcelPackage excelPackage = new OfficeOpenXml.ExcelPackage(new System.IO.FileInfo(templateFilePath));
             OfficeOpenXml.ExcelWorksheet worksheet = System.Linq.Enumerable.FirstOrDefault<OfficeOpenXml.ExcelWorksheet>((System.Collections.Generic.IEnumerable<OfficeOpenXml.ExcelWorksheet>)excelPackage.Workbook.Worksheets);
             if ((object)worksheet == null) {

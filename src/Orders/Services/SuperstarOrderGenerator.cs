@@ -58,8 +58,6 @@ namespace CampaignEditor.Orders.Services
 
             var orderInfo = _extractionService.ExtractOrderInfo(inputFilePath, "SUPERSTAR", source);
 
-            // EPPlus requires a license context to be set before a package is opened.
-            ExcelPackage.LicenseContext = LicenseContext.Commercial;
             using var package = new ExcelPackage(new FileInfo(templateFilePath));
             var worksheet = package.Workbook.Worksheets.FirstOrDefault();
             if (worksheet == null)
@@ -208,10 +206,12 @@ namespace CampaignEditor.Orders.Services
         private static void DeleteOtherMonthSections(ExcelWorksheet worksheet, IEnumerable<MonthSection> sections, MonthSection selectedSection)
         {
             // Deleting from the bottom up keeps the StartRow of each section still to be deleted
-            // valid.
+            // valid. Rows go one at a time: EPPlus 4.5.3.3 shifts sparse columns wrongly when a
+            // block of several rows is deleted.
             foreach (var section in sections.Where(section => !string.Equals(section.MonthName, selectedSection.MonthName, StringComparison.OrdinalIgnoreCase)).OrderByDescending(section => section.StartRow))
             {
-                worksheet.DeleteRow(section.StartRow, section.EndRow - section.StartRow + 1);
+                for (var row = section.StartRow; row <= section.EndRow; row++)
+                    worksheet.DeleteRow(section.StartRow);
             }
         }
 

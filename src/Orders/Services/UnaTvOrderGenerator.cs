@@ -41,8 +41,6 @@ public class UnaTvOrderGenerator
 
         OrderExtractionInfo orderData = _extractionService.ExtractOrderInfo(inputFilePath, "UNA_TV", source);
 
-        // The EPPlus license context must be set before the package is opened, or EPPlus throws.
-        ExcelPackage.LicenseContext = LicenseContext.Commercial;
         using ExcelPackage package = new(new FileInfo(templateFilePath));
         ExcelWorksheet? worksheet = FindTargetWorksheet(package, selectedMonthStart);
         if (worksheet == null)

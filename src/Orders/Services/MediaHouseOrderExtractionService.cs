@@ -15,7 +15,7 @@ namespace CampaignEditor.Orders.Services
     /// produces holds daysBetween + 1 entries, one per calendar day from start to end inclusive.
     /// For example, 01.03 to 07.03 gives daysBetween 6 and seven entries.
     /// </summary>
-    public class GarveViaOrderExtractionService
+    public class MediaHouseOrderExtractionService
     {
         /// <summary>
         /// Single-channel entry point. The channel key is passed through unchanged, so the switches
@@ -75,11 +75,6 @@ namespace CampaignEditor.Orders.Services
             {
                 throw new FileNotFoundException("Input file was not found.", inputFilePath);
             }
-
-            // EPPlus refuses to open a package until a license context is set. The setting is
-            // static and process-wide, so each entry point assigns it before its first
-            // ExcelPackage.
-            ExcelPackage.LicenseContext = LicenseContext.Commercial;
 
             using var package = new ExcelPackage(new FileInfo(inputFilePath));
             var campaignInfoSheet = package.Workbook.Worksheets["Campaign Info"];
@@ -173,8 +168,6 @@ namespace CampaignEditor.Orders.Services
             {
                 throw new FileNotFoundException("Input file was not found.", inputFilePath);
             }
-
-            ExcelPackage.LicenseContext = LicenseContext.Commercial;
 
             using var package = new ExcelPackage(new FileInfo(inputFilePath));
             var worksheet = package.Workbook.Worksheets["MPL"];
@@ -327,8 +320,6 @@ namespace CampaignEditor.Orders.Services
                 throw new FileNotFoundException("Input file was not found.", inputFilePath);
             }
 
-            ExcelPackage.LicenseContext = LicenseContext.Commercial;
-
             using var package = new ExcelPackage(new FileInfo(inputFilePath));
             // The worksheet indexer returns null for an unknown name, and this line has no null
             // check. If the first sheet name cannot be resolved, the search below cannot run.
@@ -464,8 +455,6 @@ namespace CampaignEditor.Orders.Services
                 .Where(channelKey => !string.IsNullOrWhiteSpace(channelKey))
                 .Distinct(StringComparer.OrdinalIgnoreCase)
                 .ToList();
-
-            ExcelPackage.LicenseContext = LicenseContext.Commercial;
 
             using var package = new ExcelPackage(new FileInfo(inputFilePath));
             var tvSheet = package.Workbook.Worksheets["TV"] ?? throw new InvalidOperationException("The selected Atlantic workbook does not contain the 'TV' worksheet.");
