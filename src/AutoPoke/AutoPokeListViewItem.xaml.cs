@@ -1,4 +1,3 @@
-using CampaignEditor.CampaignEditorWPF;
 using System;
 using System.Collections.Generic;
 using System.Linq;
