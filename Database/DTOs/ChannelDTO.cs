@@ -11,5 +11,6 @@ namespace Database.DTOs.ChannelDTO
         public string chname { get; set; } = "";
         public bool active { get; set; }
         public int chrdsid { get; set; }
+        public override string ToString() => chname.Trim(); // AutoPoke's check lists show channels by name
     }
 }

@@ -12,6 +12,7 @@ namespace Database.DTOs.SpotDTO
         public string spotname { get; set; } = "";
         public int spotlength { get; set; }
         public bool ignore { get; set; }
+        public override string ToString() => $"{spotcode.Trim()}: {spotname.Trim()}"; // AutoPoke's check lists show spots by code and name
         public string SpotName => spotname; // alias only if SpotsWeeklyGrid.xaml.cs:192 is not corrected
     }
 }
