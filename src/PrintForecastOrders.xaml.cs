@@ -643,7 +643,7 @@ namespace CampaignEditor
             }
 
             return visibleTuples
-                .Where(tuple => supportedChannelIds.Contains(tuple.Chid))
+                .Where(tuple => supportedChannelIds.Contains(tuple.MediaPlan.chid))
                 .SelectMany(tuple => tuple.Terms)
                 .Any(term => ContainsMultipleSpotCodes(term?.Spotcode));
         }

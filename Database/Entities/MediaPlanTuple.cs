@@ -9,6 +9,5 @@ namespace Database.Entities
         public MediaPlanTuple(MediaPlan mediaPlan, MediaPlanTerm?[] terms) { MediaPlan = mediaPlan; Terms = terms; }
         public MediaPlan MediaPlan { get; set; }
         public MediaPlanTerm?[] Terms { get; set; }
-        public int Chid => MediaPlan.chid; // alias used by PrintForecastOrders.xaml.cs:648
     }
 }
