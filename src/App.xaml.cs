@@ -1,4 +1,3 @@
-using CampaignEditor.Orders;
 using CampaignEditor.StartupHelpers;
 using CampaignEditor.Workspace;
 using Microsoft.Extensions.DependencyInjection;
