@@ -63,6 +63,9 @@ namespace CampaignEditor
                 services.AddTransient(window);
             }
 
+            // The workspace deletes clients through this service; it is no window.
+            services.AddTransient<CampaignEditor.Main_Dialogs.UsersAndClients>();
+
             services.AddFormFactory<GroupChannels>();
             services.AddFormFactory<LastActivityDay>();
             services.AddFormFactory<ExchangeRates>();

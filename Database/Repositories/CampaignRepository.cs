@@ -28,5 +28,13 @@ namespace Database.Repositories
                 "UPDATE campaign SET clid = @clid, cmpname = @cmpname, cmpsdate = @cmpsdate, cmpedate = @cmpedate, " +
                 "tv = @tv, active = @active, cancelled = @cancelled WHERE cmpid = @cmpid", campaignDTO) > 0;
         }
+
+        public async Task<int> CreateCampaign(CampaignDTO campaignDTO)
+        {
+            await using var connection = _dataSource.CreateConnection();
+            return await connection.ExecuteScalarAsync<int>(
+                "INSERT INTO campaign (clid, cmpname, cmpsdate, cmpedate, tv, active, cancelled) " +
+                "VALUES (@clid, @cmpname, @cmpsdate, @cmpedate, @tv, @active, @cancelled) RETURNING cmpid", campaignDTO);
+        }
     }
 }

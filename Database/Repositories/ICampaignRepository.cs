@@ -12,5 +12,6 @@ namespace Database.Repositories
         Task<CampaignDTO?> GetCampaignById(int cmpid);
         Task<IEnumerable<CampaignDTO>> GetCampaignsByClientId(int clid);
         Task<bool> UpdateCampaign(UpdateCampaignDTO campaignDTO);
+        Task<int> CreateCampaign(CampaignDTO campaignDTO);
     }
 }

@@ -11,5 +11,8 @@ namespace Database.Repositories
     {
         Task<IEnumerable<ClientDTO>> GetAllClients();
         Task<IEnumerable<ClientDTO>> GetAllClientsFromList(IEnumerable<int> clids);
+        Task<int> CreateClient(string clname);
+        Task<bool> UpdateClient(ClientDTO client);
+        Task<bool> DeleteClientById(int clid);
     }
 }

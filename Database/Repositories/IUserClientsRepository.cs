@@ -11,5 +11,7 @@ namespace Database.Repositories
     {
         Task<IEnumerable<UserClientsDTO>> GetAllUserClientsByUserId(int usrid);
         Task<IEnumerable<UserClientsDTO>> GetAllUserClientsByClientId(int cliid);
+        Task<bool> CreateUserClients(UserClientsDTO userClients);
+        Task<bool> DeleteUserClients(int cliid, int usrid);
     }
 }

@@ -2,14 +2,13 @@ using CampaignEditor.DTOs.UserDTO;
 using Database.Entities;
 using System.Collections.ObjectModel;
 using System.Windows.Controls;
-using Syncfusion.UI.Xaml.TreeView;
-using Syncfusion.UI.Xaml.TreeView.Engine;
+using CampaignEditor.Workspace;
 
 namespace CampaignEditor.UserControls
 {
     public class TreeViewData
     {
-        public ObservableCollection<ClientCampaignsList> collection;
+        public ObservableCollection<WorkspaceClient> collection;
         /// <summary>
         /// Read from MainWindow.user at construction, so that user must already be set.
         /// </summary>

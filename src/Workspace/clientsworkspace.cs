@@ -563,6 +563,12 @@ namespace CampaignEditor.Workspace
                     password.Initialize(MainWindow.user);
                     ShowDialog(password);
                     return;
+                case "SpecialPermissions":
+                    RequireAdministrator(true);
+                    var permissions = Create<SpecialPermissions>();
+                    await permissions.Initialize();
+                    ShowDialog(permissions);
+                    return;
             }
             if (client == null) throw new InvalidOperationException("Select a client.");
             if (action == "ClientUsers")

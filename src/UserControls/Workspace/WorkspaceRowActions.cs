@@ -121,7 +121,10 @@ public static class WorkspaceRowActions
             // Shown only for negative user levels; otherwise the button is omitted rather than
             // disabled.
             if (MainWindow.user.usrlevel < 0)
+            {
                 Add("Allow special permissions", "CampaignPermissions", "AbacusVioletButtonStyle");
+                Add("All special permissions", "SpecialPermissions", "AbacusVioletButtonStyle");
+            }
             Add(campaign.Campaign.cancelled ? "Restore campaign" : "Cancel campaign", campaign.Campaign.cancelled ? "RestoreCampaign" : "CancelCampaign", "AbacusYellowButtonStyle", manage, "Cancelled campaigns remain stored and are hidden unless Show cancelled is enabled.");
             Add("Delete campaign", "DeleteCampaign", "AbacusRedButtonStyle", manage && campaign.CanDeleteByDate, "Only campaigns starting after today can be deleted.");
         }
