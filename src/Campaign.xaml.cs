@@ -2,6 +2,7 @@ using CampaignEditor.Controllers;
 using CampaignEditor.Helpers;
 using CampaignEditor.UserControls;
 using CampaignEditor.UserControls.ForecastGrids;
+using CampaignEditor.Workspace;
 using Database.DTOs.CampaignDTO;
 using Database.DTOs.ChannelDTO;
 using Database.DTOs.ChannelGroupDTO;
@@ -248,6 +249,8 @@ namespace CampaignEditor
                 await _mediaPlanRepository.UpdateMediaPlan(tuple.MediaPlan);
                 _changedTuples.Remove(tuple);
             }
+            if (ClientsWorkspace.Current != null)
+                await ClientsWorkspace.Current.RefreshCampaignAsync(CurrentCampaign);
         }
 
         // Saves when the user says so; false when the user cancels.
