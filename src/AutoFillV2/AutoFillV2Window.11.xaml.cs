@@ -192,7 +192,7 @@ namespace CampaignEditor.AutoFillV2
                         Index = index,
                         Count = intervalAssignmentCounts.GetValueOrDefault(interval),
                         Capacity = intervalCapacityByKey.GetValueOrDefault(interval),
-                        Ratio = AutoFillV2Window.bua(intervalAssignmentCounts.GetValueOrDefault(interval), intervalCapacityByKey.GetValueOrDefault(interval))
+                        Ratio = AutoFillV2Window.Occupancy(intervalAssignmentCounts.GetValueOrDefault(interval), intervalCapacityByKey.GetValueOrDefault(interval))
                     })
                     .OrderBy(item => item.Ratio)
                     .ThenBy(item => item.Count)
@@ -215,7 +215,7 @@ namespace CampaignEditor.AutoFillV2
                         Index = index,
                         Count = dateAssignmentCounts.GetValueOrDefault(date),
                         Capacity = dateCapacityByDate.GetValueOrDefault(date),
-                        Ratio = AutoFillV2Window.bua(dateAssignmentCounts.GetValueOrDefault(date), dateCapacityByDate.GetValueOrDefault(date))
+                        Ratio = AutoFillV2Window.Occupancy(dateAssignmentCounts.GetValueOrDefault(date), dateCapacityByDate.GetValueOrDefault(date))
                     })
                     .OrderBy(item => item.Ratio)
                     .ThenBy(item => item.Count)
@@ -264,7 +264,7 @@ namespace CampaignEditor.AutoFillV2
                         group => group.Key,
                         group => group.Select(candidate => candidate.ScopedTerm.Date).Distinct().Max(date => GetDayDeficit(date)));
 
-                return AutoFillV2Window.bug(deficits.Keys, intervalBaseOrder, intervalKey => deficits[intervalKey]);
+                return AutoFillV2Window.OrderPrimaryOptions(deficits.Keys, intervalBaseOrder, intervalKey => deficits[intervalKey]);
             }
 
             internal decimal GetIntervalDeficit(string intervalKey)
@@ -274,7 +274,7 @@ namespace CampaignEditor.AutoFillV2
                     return decimal.MinValue;
                 }
 
-                return intervalRow.TargetPercentage - AutoFillV2Window.btz(statsByMetric[intervalMetric].IntervalValues, intervalKey);
+                return intervalRow.TargetPercentage - AutoFillV2Window.PercentOf(statsByMetric[intervalMetric].IntervalValues, intervalKey);
             }
 
             internal decimal GetChannelDeficit(string groupKey, string channelKey)
@@ -298,7 +298,7 @@ namespace CampaignEditor.AutoFillV2
                     return decimal.MinValue;
                 }
 
-                return dayPartRow.Percentage - AutoFillV2Window.btz(statsByMetric[dayPartMetric].DayPartValues, dayPartKey);
+                return dayPartRow.Percentage - AutoFillV2Window.PercentOf(statsByMetric[dayPartMetric].DayPartValues, dayPartKey);
             }
 
             internal decimal GetChannelDayPartDeficit(string channelKey, string dayPartKey)
@@ -368,34 +368,34 @@ namespace CampaignEditor.AutoFillV2
                     channelSelectionCounts[scopedTerm.ChannelKey] = channelSelectionCounts.GetValueOrDefault(scopedTerm.ChannelKey) + 1;
 
                     string intervalKey = AutoFillV2Window.GetIntervalKey(scopedTerm.Date, nsw._intervalMode);
-                    string dateKey = AutoFillV2Window.bub(scopedTerm.Date);
+                    string dateKey = AutoFillV2Window.DayKey(scopedTerm.Date);
 
-                    groupSelectionCountsByInterval[AutoFillV2Window.MakeMatrixKey(intervalKey, scopedTerm.GroupKey)] = AutoFillV2Window.buc(groupSelectionCountsByInterval, intervalKey, scopedTerm.GroupKey) + 1;
-                    channelSelectionCountsByInterval[AutoFillV2Window.MakeMatrixKey(intervalKey, scopedTerm.ChannelKey)] = AutoFillV2Window.buc(channelSelectionCountsByInterval, intervalKey, scopedTerm.ChannelKey) + 1;
-                    groupSelectionCountsByDate[AutoFillV2Window.MakeMatrixKey(dateKey, scopedTerm.GroupKey)] = AutoFillV2Window.buc(groupSelectionCountsByDate, dateKey, scopedTerm.GroupKey) + 1;
-                    channelSelectionCountsByDate[AutoFillV2Window.MakeMatrixKey(dateKey, scopedTerm.ChannelKey)] = AutoFillV2Window.buc(channelSelectionCountsByDate, dateKey, scopedTerm.ChannelKey) + 1;
+                    groupSelectionCountsByInterval[AutoFillV2Window.MakeMatrixKey(intervalKey, scopedTerm.GroupKey)] = AutoFillV2Window.GetUsageCount(groupSelectionCountsByInterval, intervalKey, scopedTerm.GroupKey) + 1;
+                    channelSelectionCountsByInterval[AutoFillV2Window.MakeMatrixKey(intervalKey, scopedTerm.ChannelKey)] = AutoFillV2Window.GetUsageCount(channelSelectionCountsByInterval, intervalKey, scopedTerm.ChannelKey) + 1;
+                    groupSelectionCountsByDate[AutoFillV2Window.MakeMatrixKey(dateKey, scopedTerm.GroupKey)] = AutoFillV2Window.GetUsageCount(groupSelectionCountsByDate, dateKey, scopedTerm.GroupKey) + 1;
+                    channelSelectionCountsByDate[AutoFillV2Window.MakeMatrixKey(dateKey, scopedTerm.ChannelKey)] = AutoFillV2Window.GetUsageCount(channelSelectionCountsByDate, dateKey, scopedTerm.ChannelKey) + 1;
                     dayPartSelectionCounts[scopedTerm.DayPartKey] = dayPartSelectionCounts.GetValueOrDefault(scopedTerm.DayPartKey) + 1;
 
                     string channelIntervalKey = AutoFillV2Window.MakeMatrixKey(intervalKey, scopedTerm.ChannelKey);
                     string channelDateKey = AutoFillV2Window.MakeMatrixKey(dateKey, scopedTerm.ChannelKey);
 
-                    dayPartSelectionCountsByChannelInterval[AutoFillV2Window.MakeMatrixKey(channelIntervalKey, scopedTerm.DayPartKey)] = AutoFillV2Window.buc(dayPartSelectionCountsByChannelInterval, channelIntervalKey, scopedTerm.DayPartKey) + 1;
-                    dayPartSelectionCountsByChannelDate[AutoFillV2Window.MakeMatrixKey(channelDateKey, scopedTerm.DayPartKey)] = AutoFillV2Window.buc(dayPartSelectionCountsByChannelDate, channelDateKey, scopedTerm.DayPartKey) + 1;
-                    dayPartSelectionCountsByInterval[AutoFillV2Window.MakeMatrixKey(intervalKey, scopedTerm.DayPartKey)] = AutoFillV2Window.buc(dayPartSelectionCountsByInterval, intervalKey, scopedTerm.DayPartKey) + 1;
-                    dayPartSelectionCountsByDate[AutoFillV2Window.MakeMatrixKey(dateKey, scopedTerm.DayPartKey)] = AutoFillV2Window.buc(dayPartSelectionCountsByDate, dateKey, scopedTerm.DayPartKey) + 1;
+                    dayPartSelectionCountsByChannelInterval[AutoFillV2Window.MakeMatrixKey(channelIntervalKey, scopedTerm.DayPartKey)] = AutoFillV2Window.GetUsageCount(dayPartSelectionCountsByChannelInterval, channelIntervalKey, scopedTerm.DayPartKey) + 1;
+                    dayPartSelectionCountsByChannelDate[AutoFillV2Window.MakeMatrixKey(channelDateKey, scopedTerm.DayPartKey)] = AutoFillV2Window.GetUsageCount(dayPartSelectionCountsByChannelDate, channelDateKey, scopedTerm.DayPartKey) + 1;
+                    dayPartSelectionCountsByInterval[AutoFillV2Window.MakeMatrixKey(intervalKey, scopedTerm.DayPartKey)] = AutoFillV2Window.GetUsageCount(dayPartSelectionCountsByInterval, intervalKey, scopedTerm.DayPartKey) + 1;
+                    dayPartSelectionCountsByDate[AutoFillV2Window.MakeMatrixKey(dateKey, scopedTerm.DayPartKey)] = AutoFillV2Window.GetUsageCount(dayPartSelectionCountsByDate, dateKey, scopedTerm.DayPartKey) + 1;
 
                     string spotKey = assignment.Spotcode.ToString();
                     spotSelectionCounts[spotKey] = spotSelectionCounts.GetValueOrDefault(spotKey) + 1;
-                    spotSelectionCountsByChannelInterval[AutoFillV2Window.MakeMatrixKey(channelIntervalKey, spotKey)] = AutoFillV2Window.buc(spotSelectionCountsByChannelInterval, channelIntervalKey, spotKey) + 1;
-                    spotSelectionCountsByChannelDate[AutoFillV2Window.MakeMatrixKey(channelDateKey, spotKey)] = AutoFillV2Window.buc(spotSelectionCountsByChannelDate, channelDateKey, spotKey) + 1;
+                    spotSelectionCountsByChannelInterval[AutoFillV2Window.MakeMatrixKey(channelIntervalKey, spotKey)] = AutoFillV2Window.GetUsageCount(spotSelectionCountsByChannelInterval, channelIntervalKey, spotKey) + 1;
+                    spotSelectionCountsByChannelDate[AutoFillV2Window.MakeMatrixKey(channelDateKey, spotKey)] = AutoFillV2Window.GetUsageCount(spotSelectionCountsByChannelDate, channelDateKey, spotKey) + 1;
 
                     string channelIntervalDayPartKey = AutoFillV2Window.MakeMatrixKey(channelIntervalKey, scopedTerm.DayPartKey);
                     string channelDateDayPartKey = AutoFillV2Window.MakeMatrixKey(channelDateKey, scopedTerm.DayPartKey);
 
-                    spotSelectionCountsByChannelIntervalDayPart[AutoFillV2Window.MakeMatrixKey(channelIntervalDayPartKey, spotKey)] = AutoFillV2Window.buc(spotSelectionCountsByChannelIntervalDayPart, channelIntervalDayPartKey, spotKey) + 1;
-                    spotSelectionCountsByChannelDateDayPart[AutoFillV2Window.MakeMatrixKey(channelDateDayPartKey, spotKey)] = AutoFillV2Window.buc(spotSelectionCountsByChannelDateDayPart, channelDateDayPartKey, spotKey) + 1;
-                    spotSelectionCountsByInterval[AutoFillV2Window.MakeMatrixKey(intervalKey, spotKey)] = AutoFillV2Window.buc(spotSelectionCountsByInterval, intervalKey, spotKey) + 1;
-                    spotSelectionCountsByDate[AutoFillV2Window.MakeMatrixKey(dateKey, spotKey)] = AutoFillV2Window.buc(spotSelectionCountsByDate, dateKey, spotKey) + 1;
+                    spotSelectionCountsByChannelIntervalDayPart[AutoFillV2Window.MakeMatrixKey(channelIntervalDayPartKey, spotKey)] = AutoFillV2Window.GetUsageCount(spotSelectionCountsByChannelIntervalDayPart, channelIntervalDayPartKey, spotKey) + 1;
+                    spotSelectionCountsByChannelDateDayPart[AutoFillV2Window.MakeMatrixKey(channelDateDayPartKey, spotKey)] = AutoFillV2Window.GetUsageCount(spotSelectionCountsByChannelDateDayPart, channelDateDayPartKey, spotKey) + 1;
+                    spotSelectionCountsByInterval[AutoFillV2Window.MakeMatrixKey(intervalKey, spotKey)] = AutoFillV2Window.GetUsageCount(spotSelectionCountsByInterval, intervalKey, spotKey) + 1;
+                    spotSelectionCountsByDate[AutoFillV2Window.MakeMatrixKey(dateKey, spotKey)] = AutoFillV2Window.GetUsageCount(spotSelectionCountsByDate, dateKey, spotKey) + 1;
 
                     int mediaPlanId = scopedTerm.Tuple.MediaPlan.xmpid;
                     // The factor compounds with each pick. With a factor of 2, a program picked
@@ -477,6 +477,78 @@ namespace CampaignEditor.AutoFillV2
         private sealed partial class TermCapture
         {
             public AutoFillV2ScopedTerm term;
+
+            internal AutoFillV2Candidate CreateCandidate(KeyValuePair<char, AutoFillV2MetricBag> kvp)
+            {
+                return new AutoFillV2Candidate { ScopedTerm = term, Spotcode = kvp.Key, Metrics = kvp.Value };
+            }
+        }
+
+        /// <summary>
+        /// The state of one BuildProposalIterative run. The dictionaries and lists are that
+        /// method's own objects, so a pick applied here is seen by its walk at once.
+        /// </summary>
+        private sealed partial class FillSession
+        {
+            internal AutoFillV2Window nsw;
+            internal bool overwriteExisting;
+            internal List<AutoFillV2Candidate> allCandidates;
+            internal Dictionary<AutoFillV2MetricType, AutoFillV2Stats> statsByMetric;
+            internal AutoFillV2MetricType groupMetric, channelMetric, dayPartMetric, channelDayPartMetric, intervalMetric, dayMetric;
+            internal Dictionary<string, AutoFillV2PercentRow> groupRowsByKey, channelRowsByKey, dayRowsByKey, dayPartRowsByKey;
+            internal Dictionary<string, AutoFillV2MatrixRow> channelDayPartRowsByChannel, intervalRowsByKey;
+            internal List<AutoFillV2Assignment> proposedAssignments;
+            internal HashSet<int> usedTermIds;
+            internal Dictionary<AutoFillV2Candidate, bool> hardZeroCache;
+            internal Dictionary<AutoFillV2Candidate, List<AutoFillV2Assignment>> candidateBundleCache;
+            internal Dictionary<string, int> lowConfidenceAssignmentsPerWeek;
+            internal bool lowConfidenceWeeklyCapRelaxed, maximumPercentageCapsRelaxed, ignorePricePerSecond;
+            internal Dictionary<int, decimal> programDispersity;
+            internal List<string> intervalBaseOrder;
+            internal Dictionary<string, List<DateOnly>> datesByInterval;
+            internal Dictionary<string, int> intervalAssignmentCounts, intervalCapacityByKey;
+            internal Dictionary<DateOnly, int> dateAssignmentCounts, dateCapacityByDate;
+            internal Dictionary<string, int> groupSelectionCounts, channelSelectionCounts, groupSelectionCountsByInterval,
+                channelSelectionCountsByInterval, groupSelectionCountsByDate, channelSelectionCountsByDate, dayPartSelectionCounts,
+                dayPartSelectionCountsByChannelInterval, dayPartSelectionCountsByChannelDate, dayPartSelectionCountsByInterval,
+                dayPartSelectionCountsByDate, spotSelectionCounts, spotSelectionCountsByChannelInterval, spotSelectionCountsByChannelDate,
+                spotSelectionCountsByChannelIntervalDayPart, spotSelectionCountsByChannelDateDayPart, spotSelectionCountsByInterval,
+                spotSelectionCountsByDate;
+
+            /// <summary>
+            /// The assignments a candidate places: its own term and the linked channels' terms.
+            /// Built once per candidate, since the scoped terms do not change during a run.
+            /// </summary>
+            internal List<AutoFillV2Assignment> nua(AutoFillV2Candidate candidate)
+            {
+                if (!candidateBundleCache.TryGetValue(candidate, out List<AutoFillV2Assignment> bundle))
+                {
+                    bundle = nsw.BuildLinkedAssignmentBundle(candidate.ScopedTerm, candidate.Spotcode, overwriteExisting);
+                    candidateBundleCache[candidate] = bundle;
+                }
+
+                return bundle;
+            }
+
+            internal decimal nuc(AutoFillV2Candidate candidate, AutoFillV2MetricType metric)
+            {
+                return nua(candidate).Sum(assignment => assignment.Metrics.GetValue(metric));
+            }
+
+            internal decimal nud()
+            {
+                return statsByMetric[nsw._metricType].TotalValue;
+            }
+
+            /// <summary>
+            /// True while a group or channel row marked Minimum is still short of its target; only
+            /// then can lifting a cap help.
+            /// </summary>
+            internal bool nug()
+            {
+                return nsw._groupRows.Any(row => row.Direction == AutoFillV2ConstraintDirection.Minimum && GetGroupDeficit(row.Key) > 0.0001m)
+                    || nsw._channelRows.Any(row => row.Direction == AutoFillV2ConstraintDirection.Minimum && GetChannelDeficit(row.GroupKey ?? string.Empty, row.Key) > 0.0001m);
+            }
         }
     }
 }

@@ -1,14 +1,4 @@
 using System.Windows;
-using System.Windows.Controls;
-using CampaignEditor.Database;
-using CampaignEditor.Database.Tables;
-using Database.StoredProcedures;
-using CampaignEditor.Data.Crud;
-using CampaignEditor.GarveVia;
-using CampaignEditor.GarveVia.ViewModels;
-using CampaignEditor.StartupHelpers;
-using CampaignEditor.Tab.ViewModels.Tables;
-using Microsoft.Extensions.DependencyInjection;
 
 namespace CampaignEditor.AutoFillV2
 {

@@ -8,7 +8,6 @@ using System.Windows.Data;
 using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Threading;
-using Database.Data;
 
 namespace CampaignEditor.AutoFillV2
 {
@@ -262,11 +261,11 @@ namespace CampaignEditor.AutoFillV2
 
             grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             AddSummaryCell(grid, rowIndex, 0, 1, "Total");
-            AddCell(grid, rowIndex, 1, CreateReadOnlyTextBlock(FormatNumber(rows.Sum(row => row.Percentage)), isHighlighted: false, isStrong: true), TextAlignment.Right);
+            AddCell(grid, rowIndex, 1, CreateReadOnlyTextBlock(FormatNumber(rows.Sum(row => row.Percentage)), highlight: false, bold: true), TextAlignment.Right);
             // valueGetter is called again for each row in every footer sum. It must be side-effect
             // free and return the same figures it gave the cells above.
-            AddCell(grid, rowIndex, 2, CreateReadOnlyTextBlock(FormatNumber(rows.Sum(row => valueGetter(row).Current)), isHighlighted: false, isStrong: true), TextAlignment.Right);
-            AddCell(grid, rowIndex, 3, CreateReadOnlyTextBlock(FormatNumber(rows.Sum(row => valueGetter(row).Proposed)), isHighlighted: false, isStrong: true), TextAlignment.Right);
+            AddCell(grid, rowIndex, 2, CreateReadOnlyTextBlock(FormatNumber(rows.Sum(row => valueGetter(row).Current)), highlight: false, bold: true), TextAlignment.Right);
+            AddCell(grid, rowIndex, 3, CreateReadOnlyTextBlock(FormatNumber(rows.Sum(row => valueGetter(row).Proposed)), highlight: false, bold: true), TextAlignment.Right);
             return grid;
         }
 
@@ -431,7 +430,7 @@ namespace CampaignEditor.AutoFillV2
                     {
                         // This is a fixed label, not a computed sum: each row total is measured
                         // against its own 100.
-                        AddCell(grid, rowIndex, colIndex + columns.Count, CreateReadOnlyTextBlock("100.00", isStrong: true), TextAlignment.Right);
+                        AddCell(grid, rowIndex, colIndex + columns.Count, CreateReadOnlyTextBlock("100.00", bold: true), TextAlignment.Right);
                     }
                 }
                 else

@@ -1,15 +1,11 @@
-using CampaignEditor.ViewModels;
-using CampaignEditor.Features.Campaigns;
-using Database;
-using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using NpgsqlTypes;
 
 namespace CampaignEditor.AutoFillV2;
 

@@ -5,8 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
-using Database.Models;
-using Syncfusion.UI.Xaml.Grid;
 
 namespace CampaignEditor.AutoFillV2
 {
@@ -691,7 +689,7 @@ namespace CampaignEditor.AutoFillV2
 
             void UpdateSummary()
             {
-                block.Text = FormatNumeric(getValue());
+                block.Text = FormatNumber(getValue());
                 block.Foreground = shouldHighlight is not null && shouldHighlight()
                     ? Brushes.Red
                     : Brushes.Black;

@@ -1,27 +1,4 @@
-using Database.DataAccess.RepositoryClasses.Tables.PRG.AudioreqPRG;
-using Database.DataAccess.RepositoryClasses.Tables.PRG.MediaPlanPRG;
-using Database.DataAccess.RepositoryClasses.Tables.PRG.MediaPlanPRG.MediaPlanAllocationPRG;
-using Database.DataAccess.RepositoryClasses.Tables.PRG.MediaPlanPRG.MediaPlanTermPRG;
-using Database.DataAccess.RepositoryClasses.Tables.PRG.MediaPlanPRG.MediaPlanTuplePRG.CommercialPRG;
-using Database.DataAccess.RepositoryClasses.Tables.PRG.MediaPlanPRG.MediaPlanTuplePRG.SpotPRG;
-using Database.DataAccess.RepositoryClasses.Tables.PRG.MediaPlanPRG.MediaPlanTuplePRG.StationPRG;
-using Database.DataAccess.RepositoryClasses.Tables.PRG.MediaPlanPRG.SchedulePRG;
-using Database.DataAccess.RepositoryClasses.Tables.PRG.RequiredSpotPRG;
-using Database.DataAccess.RepositoryClasses.Tables.PRG.SpotinstPRG;
-using Database.DTOs.AllocationDTO;
-using Database.DTOs.AMRDTO;
-using Database.DTOs.ConceptDTO.ConceptAudioMaterialSequence;
-using Database.DTOs.ExportedSpotDTO;
-using Database.DTOs.MediaPlanDTO;
-using Database.DTOs.MediaPlanDTO.MediaPlanTupleDTO.CommercialDTO;
-using Database.DTOs.MediaPlanDTO.MediaPlanTupleDTO.SpotDTO;
-using Database.DTOs.MediaPlanDTO.MediaPlanTupleDTO.StationDTO;
-using Database.DTOs.MediaPlanTermDTO;
-using Database.DTOs.RequiredSpotDTO;
-using Database.DTOs.ScheduleDTO;
-using Database.DTOs.SpotinstDTO;
 using Database.Entities;
-using NpgsqlTypes;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -29,19 +6,6 @@ using System.Globalization;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using AllocationDTOs = Database.DTOs.AllocationDTO;
-using AMRDTOs = Database.DTOs.AMRDTO;
-using CommercialDTOs = Database.DTOs.MediaPlanDTO.MediaPlanTupleDTO.CommercialDTO;
-using ConceptDTOs = Database.DTOs.ConceptDTO.ConceptAudioMaterialSequence;
-using ExportedDTOs = Database.DTOs.ExportedSpotDTO;
-using LinqExpression = System.Linq.Expressions.Expression;
-using MediaPlanDTOs = Database.DTOs.MediaPlanDTO;
-using MediaPlanTermDTOs = Database.DTOs.MediaPlanTermDTO;
-using RequiredSpotDTOs = Database.DTOs.RequiredSpotDTO;
-using ScheduleDTOs = Database.DTOs.ScheduleDTO;
-using SpotDTOs = Database.DTOs.MediaPlanDTO.MediaPlanTupleDTO.SpotDTO;
-using SpotinstDTOs = Database.DTOs.SpotinstDTO;
-using StationDTOs = Database.DTOs.MediaPlanDTO.MediaPlanTupleDTO.StationDTO;
 
 namespace CampaignEditor.AutoFillV2
 {
@@ -78,6 +42,16 @@ namespace CampaignEditor.AutoFillV2
             var dayMetric = GetTableMetric(7);
             // Terms without any candidate are dropped, so they count toward neither the capacity
             // maps nor the orders.
+            // Only editable terms take a candidate, and without overwrite only those holding no
+            // spot yet (the same rule as the available places in the scope line).
+            List<AutoFillV2Candidate> BuildCandidatesForScopedTerm(AutoFillV2ScopedTerm term, bool overwrite)
+            {
+                if (!term.IsEditable || (!overwrite && !string.IsNullOrWhiteSpace(term.ExistingSpotcodes)))
+                    return new List<AutoFillV2Candidate>();
+                var capture = new TermCapture { term = term };
+                return term.SpotMetrics.Select(capture.CreateCandidate).ToList();
+            }
+
             var scopedGroups = _scopedTerms
                 .Select(term => (Term: term, Candidates: BuildCandidatesForScopedTerm(term, overwriteExisting)))
                 .Where(group => group.Candidates.Count > 0)
@@ -86,9 +60,10 @@ namespace CampaignEditor.AutoFillV2
             var channelDateTargets = BuildChannelDateTargets(allCandidates, baseAssignments);
 
             progress?.Report(("Building initial solution", "Creating the first feasible Autofill proposal."));
-            // Every metric starts from the same current stats. The map is only replaced if
-            // refinement completes.
-            var statsByMetric = Enum.GetValues(typeof(AutoFillV2MetricType)).Cast<AutoFillV2MetricType>().ToDictionary(metric => metric, metric => currentStats);
+            // Each metric starts from its own stats of the base assignments, so a pick is counted
+            // once per metric and the caller's current stats stay untouched. The map is only
+            // replaced if refinement completes.
+            var statsByMetric = Enum.GetValues(typeof(AutoFillV2MetricType)).Cast<AutoFillV2MetricType>().ToDictionary(metric => metric, metric => CalculateStats(baseAssignments, _intervalMode, metric));
             var proposedAssignments = new List<AutoFillV2Assignment>(baseAssignments);
             var usedTermIds = baseAssignments.Select(assignment => assignment.ScopedTerm.Term.Xmptermid).ToHashSet();
             var ignorePricePerSecond = IsUniformDispersionMode();
@@ -217,6 +192,173 @@ namespace CampaignEditor.AutoFillV2
             var candidateBundleCache = new Dictionary<AutoFillV2Candidate, List<AutoFillV2Assignment>>();
             var hardZeroCache = new Dictionary<AutoFillV2Candidate, bool>();
             var allocationKeyCache = new Dictionary<AutoFillV2Candidate, string>();
+            var session = new FillSession
+            {
+                nsw = this,
+                overwriteExisting = overwriteExisting,
+                allCandidates = allCandidates,
+                statsByMetric = statsByMetric,
+                groupMetric = groupMetric,
+                channelMetric = channelMetric,
+                dayPartMetric = dayPartMetric,
+                channelDayPartMetric = channelDayPartMetric,
+                intervalMetric = intervalMetric,
+                dayMetric = dayMetric,
+                groupRowsByKey = groupRowsByKey,
+                channelRowsByKey = channelRowsByKey,
+                dayRowsByKey = dateRowsByKey,
+                dayPartRowsByKey = dayPartRowsByKey,
+                channelDayPartRowsByChannel = channelDayPartRowsByChannel,
+                intervalRowsByKey = intervalRowsByKey,
+                proposedAssignments = proposedAssignments,
+                usedTermIds = usedTermIds,
+                hardZeroCache = hardZeroCache,
+                candidateBundleCache = candidateBundleCache,
+                lowConfidenceAssignmentsPerWeek = lowConfidenceAssignmentsPerWeek,
+                ignorePricePerSecond = ignorePricePerSecond,
+                programDispersity = programDispersity,
+                intervalBaseOrder = intervalBaseOrder,
+                datesByInterval = datesByInterval,
+                intervalAssignmentCounts = intervalAssignmentCounts,
+                intervalCapacityByKey = intervalCapacityByKey,
+                dateAssignmentCounts = dateAssignmentCounts,
+                dateCapacityByDate = dateCapacityByDate,
+                groupSelectionCounts = scopedGroupSelectionCounts,
+                channelSelectionCounts = scopedChannelSelectionCounts,
+                groupSelectionCountsByInterval = scopedGroupSelectionCountsByInterval,
+                channelSelectionCountsByInterval = scopedChannelSelectionCountsByInterval,
+                groupSelectionCountsByDate = scopedGroupSelectionCountsByDate,
+                channelSelectionCountsByDate = scopedChannelSelectionCountsByDate,
+                dayPartSelectionCounts = scopedDayPartSelectionCounts,
+                dayPartSelectionCountsByChannelInterval = scopedDayPartSelectionCountsByChannelInterval,
+                dayPartSelectionCountsByChannelDate = scopedDayPartSelectionCountsByChannelDate,
+                dayPartSelectionCountsByInterval = scopedDayPartSelectionCountsByInterval,
+                dayPartSelectionCountsByDate = scopedDayPartSelectionCountsByDate,
+                spotSelectionCounts = scopedSpotSelectionCounts,
+                spotSelectionCountsByChannelInterval = scopedSpotSelectionCountsByChannelInterval,
+                spotSelectionCountsByChannelDate = scopedSpotSelectionCountsByChannelDate,
+                spotSelectionCountsByChannelIntervalDayPart = scopedSpotSelectionCountsByChannelIntervalDayPart,
+                spotSelectionCountsByChannelDateDayPart = scopedSpotSelectionCountsByChannelDateDayPart,
+                spotSelectionCountsByInterval = scopedSpotSelectionCountsByInterval,
+                spotSelectionCountsByDate = scopedSpotSelectionCountsByDate
+            };
+            foreach (var candidate in allCandidates)
+            {
+                hardZeroCache[candidate] = ViolatesHardZeroRule(candidate.ScopedTerm, candidate.Spotcode);
+            }
+
+            // Counts of this run's own placements; the base spots may sit on terms that take no
+            // candidate, so they do not count against the capacity of free terms.
+            var baseIntervalCounts = new Dictionary<string, int>(intervalAssignmentCounts);
+            var baseDateCounts = new Dictionary<DateOnly, int>(dateAssignmentCounts);
+            // In uniform mode each channel's least used program sets the floor; rebuilt after
+            // every pick.
+            Dictionary<string, decimal> minimumDispersityByChannel = null;
+
+            string MakeDateDispersionKey(DateOnly date) => DayKey(date);
+            List<AutoFillV2Assignment> BuildAssignmentsForCandidate(AutoFillV2Candidate candidate) => session.nua(candidate);
+            decimal GetProposedMetricValue() => session.nud();
+            bool ReachesTarget() => GetProposedMetricValue() >= _desiredValue;
+
+            // Lifts a cap once it alone keeps a Minimum group or channel row from being filled.
+            void RefreshAllocationTargets() => session.RelaxCapsIfBlocked();
+
+            // A term whose air date has come since the window was opened can no longer be filled.
+            bool IsInsufficientRemainingTime(AutoFillV2Candidate candidate) =>
+                candidate.ScopedTerm.Date <= DateOnly.FromDateTime(DateTime.Today);
+
+            // Uniform dispersion gives every program of a channel its turn: a program waits while
+            // another program of its channel with a free, allowed term has been picked less.
+            bool IsBelowMinimumDispersity(AutoFillV2Candidate candidate)
+            {
+                if (!ignorePricePerSecond) return false;
+                minimumDispersityByChannel ??= allCandidates
+                    .Where(item => !usedTermIds.Contains(item.ScopedTerm.Term.Xmptermid) && !hardZeroCache[item])
+                    .GroupBy(item => item.ScopedTerm.ChannelKey)
+                    .ToDictionary(group => group.Key, group => group.Min(item => programDispersity.GetValueOrDefault(item.ScopedTerm.Tuple.MediaPlan.xmpid, 1m)));
+                return programDispersity.GetValueOrDefault(candidate.ScopedTerm.Tuple.MediaPlan.xmpid, 1m)
+                    > minimumDispersityByChannel.GetValueOrDefault(candidate.ScopedTerm.ChannelKey, decimal.MaxValue);
+            }
+
+            bool WouldExceedMediaPlanCapacity(AutoFillV2Candidate candidate)
+            {
+                var intervalKey = GetIntervalKey(candidate.ScopedTerm.Date, _intervalMode);
+                var date = candidate.ScopedTerm.Date;
+                return Occupancy(intervalAssignmentCounts.GetValueOrDefault(intervalKey) - baseIntervalCounts.GetValueOrDefault(intervalKey) + 1, intervalCapacityByKey.GetValueOrDefault(intervalKey)) > 1m
+                    || Occupancy(dateAssignmentCounts.GetValueOrDefault(date) - baseDateCounts.GetValueOrDefault(date) + 1, dateCapacityByDate.GetValueOrDefault(date)) > 1m;
+            }
+
+            // A cap is lifted when the caller asks for it or once the session has relaxed it. The
+            // window sets no average-cost or effective-media goal, so no reason is ever recorded.
+            bool ViolatesHardConstraints(
+                AutoFillV2Candidate candidate,
+                bool ignoreLowConfidenceWeeklyCap = false,
+                bool ignoreMaximumPercentageCaps = false,
+                bool recordLowConfidenceWeeklyReason = false,
+                bool recordMaximumPercentageReason = false) =>
+                !session.CanAssign(
+                    candidate,
+                    !(ignoreLowConfidenceWeeklyCap || session.lowConfidenceWeeklyCapRelaxed),
+                    !(ignoreMaximumPercentageCaps || session.maximumPercentageCapsRelaxed));
+
+            bool HasMinAvgCost() => false;
+            bool HasMaxAvgCost() => false;
+            bool HasMinAvgEffmedia() => false;
+
+            // True when a free term is held back by the one-per-week cap on low-confidence AMR
+            // programs; low tells that the cap is already lifted, and then nothing can exceed it.
+            bool WouldExceedLowAmrWeeklyCap(bool low) => !low && allCandidates.Any(candidate =>
+                !usedTermIds.Contains(candidate.ScopedTerm.Term.Xmptermid)
+                && !WouldFitWeekCapacityForLowConfidenceAmr(candidate, proposedAssignments));
+
+            List<string> BuildDayPercentageOrder(List<AutoFillV2Candidate> candidates) => session.GetIntervalsByDayDeficit(candidates);
+            List<string> BuildDeficitWeightedOrder(List<AutoFillV2Candidate> candidates) => session.GetOrderedIntervals(candidates);
+            List<DateOnly> BuildDateUsageOrder(string intervalKey, List<AutoFillV2Candidate> candidates) => session.GetOrderedDates(intervalKey, candidates);
+            decimal GetIntervalAllocationCost(string intervalKey) => session.GetIntervalDeficit(intervalKey);
+            decimal GetDayAllocationCost(DateOnly date) => session.GetDayDeficit(date);
+            decimal GetGroupAllocationCost(string groupKey) => session.GetGroupDeficit(groupKey);
+            decimal GetDayPartAllocationCost(string dayPartKey) => session.GetDayPartDeficit(dayPartKey);
+            decimal GetChannelDayPartCost(string channelKey, string dayPartKey) => session.GetChannelDayPartDeficit(channelKey, dayPartKey);
+            decimal GetSpotcodeAllocationCost(string intervalKey, string spotKey) => session.GetIntervalSpotDeficit(intervalKey, spotKey[0]);
+
+            // A group ranks by the largest deficit among its channels.
+            decimal GetChannelAllocationCost(string groupKey) => channelRowsByGroup
+                .GetValueOrDefault(groupKey, new List<AutoFillV2PercentRow>())
+                .Select(row => session.GetChannelDeficit(groupKey, row.Key))
+                .DefaultIfEmpty(decimal.MinValue)
+                .Max();
+
+            decimal GetChannelAssignmentUsageCost(string channelKey) => session.GetChannelDeficit(
+                channelRowsByKey.TryGetValue(channelKey, out var channelRow) ? channelRow.GroupKey ?? string.Empty : string.Empty,
+                channelKey);
+
+            // Cost per unit of the metric; a candidate that brings nothing of it sorts last.
+            decimal GetMetricAssignmentCost(AutoFillV2MetricType metric, AutoFillV2Candidate candidate)
+            {
+                var value = session.nuc(candidate, metric);
+                return value > 0m ? session.GetAverageAssignmentCost(candidate) * session.nua(candidate).Count / value : decimal.MaxValue;
+            }
+
+            decimal GetDispersionCost(AutoFillV2Candidate candidate) => session.GetCandidateCost(candidate);
+
+            // Candidates that move the enabled targets the same way share one slot.
+            string CreateProposalSlot(AutoFillV2Candidate candidate)
+            {
+                if (!allocationKeyCache.TryGetValue(candidate, out var key))
+                {
+                    key = GetAllocationKey(session.nua(candidate));
+                    allocationKeyCache[candidate] = key;
+                }
+
+                return key;
+            }
+
+            void AddAssignmentFromCandidate(AutoFillV2Candidate candidate)
+            {
+                session.ApplyCandidate(candidate);
+                minimumDispersityByChannel = null;
+            }
+
             // Orders options so that those still short of their percentage target (deficit above
             // zero) come first, largest shortfall first. The rest follow, least used on this date,
             // then in this interval, then overall. Options at or over target are then ordered by
@@ -363,7 +505,7 @@ namespace CampaignEditor.AutoFillV2
                             : ignorePriceApplied
                                 ? BuildDeficitWeightedOrder(remainingCandidates)
                             : RotateListIterative(intervalBaseOrder.Where(intervalKey => remainingCandidates.Any(candidate => GetIntervalKey(candidate.ScopedTerm.Date, _intervalMode) == intervalKey)).ToList(), intervalCursor)
-                        : BuildDeficitOrder(remainingCandidates.Select(candidate => GetIntervalKey(candidate.ScopedTerm.Date, _intervalMode)), intervalBaseOrder, GetIntervalAllocationCost);
+                        : OrderPrimaryOptions(remainingCandidates.Select(candidate => GetIntervalKey(candidate.ScopedTerm.Date, _intervalMode)), intervalBaseOrder, GetIntervalAllocationCost);
                     AutoFillV2Candidate chosen = null;
                     string chosenIntervalKey = null;
                     DateOnly chosenDate = default;
@@ -380,7 +522,7 @@ namespace CampaignEditor.AutoFillV2
                         // kept in calendar order.
                         var availableDates = datesByInterval.GetValueOrDefault(intervalKey, new List<DateOnly>()).Where(date => intervalCandidates.Any(candidate => candidate.ScopedTerm.Date == date)).ToList();
                         var dateOrder = _useDayPercentages
-                            ? BuildDeficitOrder(availableDates, datesByInterval.GetValueOrDefault(intervalKey, new List<DateOnly>()), GetDayAllocationCost)
+                            ? OrderPrimaryOptions(availableDates, datesByInterval.GetValueOrDefault(intervalKey, new List<DateOnly>()), GetDayAllocationCost)
                             : ignorePriceApplied
                                 ? BuildDateUsageOrder(intervalKey, intervalCandidates)
                             : RotateListIterative(availableDates, intervalDateCursorByKey.GetValueOrDefault(intervalKey));
@@ -422,7 +564,7 @@ namespace CampaignEditor.AutoFillV2
                                     {
                                         var spotcodes = DistinctPreserveOrder(channelCandidates.Select(candidate => candidate.Spotcode.ToString()));
                                         var orderedSpotcodes = !_useIntervalSpotPercentages
-                                            ? BuildDeficitWeightedUsageOrder(
+                                            ? OrderSecondaryOptionsWithRotation(
                                                 spotcodes,
                                                 spotKeys,
                                                 scopedSpotSelectionCountsByChannelDate,
@@ -432,7 +574,7 @@ namespace CampaignEditor.AutoFillV2
                                                 scopedSpotSelectionCounts,
                                                 spotCursorByInterval.GetValueOrDefault(intervalKey),
                                                 null)
-                                            : BuildSpecificRequirementOrder(
+                                            : OrderSecondaryOptions(
                                                 spotcodes,
                                                 spotKeys,
                                                 option => GetSpotcodeAllocationCost(intervalKey, option),
@@ -447,12 +589,12 @@ namespace CampaignEditor.AutoFillV2
                                         {
                                             var spotcode = spotKey[0];
                                             var spotCandidate = channelCandidates.Where(candidate => candidate.Spotcode == spotcode).ToList();
-                                            // Cheapest candidate by the channel metric wins. A
-                                            // missing price per second sorts last, and term index
-                                            // keeps the choice stable.
+                                            // Cheapest candidate by the channel metric wins, then
+                                            // the lower price per second, and term index keeps the
+                                            // choice stable.
                                             var orderedSpotCandidates = spotCandidate
                                                 .OrderBy(candidate => GetMetricAssignmentCost(channelMetric, candidate))
-                                                .ThenBy(candidate => candidate.Term.PricePerSecond ?? decimal.MaxValue)
+                                                .ThenBy(candidate => candidate.ScopedTerm.PricePerSecond)
                                                 .ThenBy(candidate => candidate.ScopedTerm.TermIndex)
                                                 .ToList();
                                             if (orderedSpotCandidates.Count == 0) continue;
@@ -475,7 +617,7 @@ namespace CampaignEditor.AutoFillV2
 
                                     var dayPartKeys = DistinctPreserveOrder(channelCandidates.Select(candidate => candidate.ScopedTerm.DayPartKey));
                                     var orderedDayParts = useChannelDayPartPercentages
-                                        ? BuildSpecificRequirementOrder(
+                                        ? OrderSecondaryOptions(
                                             dayPartKeys,
                                             dayPartOrder,
                                             option => GetChannelDayPartCost(channelKey, option),
@@ -485,7 +627,7 @@ namespace CampaignEditor.AutoFillV2
                                             intervalChannelKey,
                                             scopedDayPartSelectionCounts,
                                             _useDayPartPercentages ? new Func<string, decimal>(GetDayPartAllocationCost) : null)
-                                        : BuildSpecificRequirementOrder(
+                                        : OrderSecondaryOptions(
                                             dayPartKeys,
                                             dayPartOrder,
                                             GetDayPartAllocationCost,
@@ -509,7 +651,7 @@ namespace CampaignEditor.AutoFillV2
                                         var spotOrderForCell = DistinctPreserveOrder(dayPartCandidates.Select(candidate => candidate.Spotcode.ToString()));
 
                                         var orderedScopedSpots = !_useIntervalSpotPercentages
-                                            ? BuildDeficitWeightedUsageOrder(
+                                            ? OrderSecondaryOptionsWithRotation(
                                                 spotOrderForCell,
                                                 spotKeys,
                                                 scopedSpotSelectionCountsByChannelDateDayPart,
@@ -519,7 +661,7 @@ namespace CampaignEditor.AutoFillV2
                                                 scopedSpotSelectionCounts,
                                                 spotCursorByInterval.GetValueOrDefault(intervalKey),
                                                 null)
-                                            : BuildSpecificRequirementOrder(
+                                            : OrderSecondaryOptions(
                                                 spotOrderForCell,
                                                 spotKeys,
                                                 option => GetSpotcodeAllocationCost(intervalKey, option),
@@ -536,7 +678,7 @@ namespace CampaignEditor.AutoFillV2
                                             var spotCandidate = dayPartCandidates.Where(candidate => candidate.Spotcode == spotcode).ToList();
                                             var orderedSpotCandidates = spotCandidate
                                                 .OrderBy(candidate => GetMetricAssignmentCost(channelMetric, candidate))
-                                                .ThenBy(candidate => candidate.Term.PricePerSecond ?? decimal.MaxValue)
+                                                .ThenBy(candidate => candidate.ScopedTerm.PricePerSecond)
                                                 .ThenBy(candidate => candidate.ScopedTerm.TermIndex)
                                                 .ToList();
                                             if (orderedSpotCandidates.Count == 0) continue;
@@ -577,6 +719,23 @@ namespace CampaignEditor.AutoFillV2
                     {
                         var preferred = chosen;
                         var costs = remainingCandidates.ToDictionary(candidate => candidate, GetDispersionCost);
+                        var lowestDispersionCost = costs.Values.Min();
+                        var dispersionCostRange = costs.Values.Max() - lowestDispersionCost;
+                        var qualityCosts = new Dictionary<AutoFillV2Candidate, decimal>();
+                        int CreateProposalInsertionPreference(AutoFillV2Candidate candidate) => ReferenceEquals(candidate, preferred) ? 0 : 1;
+                        // The distribution score of the stats with this candidate added, plus its
+                        // dispersion cost scaled to 0..1 between the cheapest and dearest option.
+                        decimal GetQualityAwareDispersionCost(AutoFillV2Candidate candidate)
+                        {
+                            if (!qualityCosts.TryGetValue(candidate, out var cost))
+                            {
+                                cost = ScoreCandidateDistribution(statsByMetric, session.nua(candidate), channelDateTargets)
+                                    + (dispersionCostRange > 0m ? (costs[candidate] - lowestDispersionCost) / dispersionCostRange : 0m);
+                                qualityCosts[candidate] = cost;
+                            }
+
+                            return cost;
+                        }
                         var tiedCandidates = remainingCandidates
                             .GroupBy(CreateProposalSlot)
                             .Select(group => group

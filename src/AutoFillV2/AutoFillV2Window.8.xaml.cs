@@ -3,11 +3,10 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Windows;
-using System.Windows.Markup;
 
 namespace CampaignEditor.AutoFillV2
 {
-    public partial class AutoFillV2Window : Window, IComponentConnector
+    public partial class AutoFillV2Window : Window
     {
         private (List<AutoFillV2Assignment> Assignments, Dictionary<AutoFillV2MetricType, AutoFillV2Stats> StatsByMetric) RefineIterativeAssignments(
             List<AutoFillV2Assignment> seedAssignments,
@@ -101,6 +100,36 @@ namespace CampaignEditor.AutoFillV2
             Dictionary<string, decimal> intervalRankAveragesForHeuristics = new();
             decimal globalRankAverageForHeuristics = default;
 
+            // The refinement state; its checks and repairs read and change this method's plan.
+            var session = new RefinementSession
+            {
+                Owner = this,
+                allCandidates = allCandidates,
+                currentAssignments = currentAssignments,
+                lockedTermIdSet = lockedTermIdSet,
+                refinementStopwatch = refinementStopwatch,
+                refinementBudget = refinementBudget,
+                execution = execution,
+                ignorePricePerSecond = ignorePricePerSecond,
+                goalMetric = goalMetric,
+                programRankMap = programRankMap,
+                editableDatesByChannel = editableDatesByChannel,
+                dayTargets = dayTargets,
+                channelDayPartTargets = channelDayPartTargets,
+                intervalSpotTargets = intervalSpotTargets,
+                channelDayCountsForHeuristics = channelDayCountsForHeuristics,
+                channelDayAveragesForHeuristics = channelDayAveragesForHeuristics,
+                intervalRankAveragesForHeuristics = intervalRankAveragesForHeuristics,
+                globalRankAverageForHeuristics = globalRankAverageForHeuristics
+            };
+            Dictionary<AutoFillV2MetricType, AutoFillV2Stats> GetStatsByMetric(List<AutoFillV2Assignment> assignments) => session.BuildStatsByMetric(assignments);
+            RefinementSession ComputeIterativeScore(List<AutoFillV2Assignment> assignments, Dictionary<AutoFillV2MetricType, AutoFillV2Stats> statsByMetric) => session.Score(assignments, statsByMetric);
+            void Report(IProgress<(string Title, string Detail)>? reporter, string detail) => session.Report(reporter, detail);
+            int GetWeekdayIndexCsharp(DateOnly date) => (int)date.DayOfWeek;
+            void BeginWorkingSearchForest() => session.BeginWorkingSearchForest();
+            bool TryRepairChannelDayBucket(string channelKey, string groupKey, IReadOnlyCollection<DateOnly> bucketDates) => session.TryRepairChannelDayBucket(channelKey, groupKey, bucketDates);
+            bool TryRepairChannelGroupBucket(IReadOnlyCollection<string> channelKeys, IReadOnlyCollection<DateOnly> bucketDates, string? groupKey) => session.RefinePairSwapWithinBudget(channelKeys, bucketDates, groupKey);
+
             var currentStatsByMetric = GetStatsByMetric(currentAssignments);
             var currentScore = ComputeIterativeScore(currentAssignments, currentStatsByMetric);
 
@@ -127,7 +156,7 @@ namespace CampaignEditor.AutoFillV2
                 .Select(term => term.Date)
                 .Distinct()
                 .OrderBy(date => date)
-                .GroupBy(date => $"{GetWeekdayIndexCsharp(date)}|{(IsWeekendCSharp(date) ? "WE" : "WD")}")
+                .GroupBy(date => $"{GetWeekdayIndexCsharp(date)}|{(IsWeekend(date) ? "WE" : "WD")}")
                 .Select(group => group.OrderBy(date => date).ToList())
                 .Where(bucket => bucket.Count > 1)
                 .ToList();

@@ -76,7 +76,7 @@ public partial class AutoFillV2Window : Window
         // Average is taken in decimal so uneven totals keep their fraction, e.g. counts 3, 1, 2
         // give an average of 2, not a truncated integer.
         var average = counts.Average(count => (decimal)count);
-        return counts.Sum(count => BalanceDeviationCost(count, average, 1m));
+        return counts.Sum(count => AverageSquaredAdjustedDailyGap(count, average, 1m));
     }
 
     internal static decimal GroupDateBalanceCost(IReadOnlyCollection<AutoFillV2Assignment> assignments, string groupKey, IReadOnlyCollection<DateOnly> bucketDates)
@@ -90,7 +90,7 @@ public partial class AutoFillV2Window : Window
         }
 
         var average = counts.Average(count => (decimal)count);
-        return counts.Sum(count => BalanceDeviationCost(count, average, 1m));
+        return counts.Sum(count => AverageSquaredAdjustedDailyGap(count, average, 1m));
     }
 
     /// <summary>
@@ -115,6 +115,6 @@ public partial class AutoFillV2Window : Window
         }
 
         var average = counts.Average(count => (decimal)count);
-        return counts.Sum(count => BalanceDeviationCost(count, average, 1m));
+        return counts.Sum(count => AverageSquaredAdjustedDailyGap(count, average, 1m));
     }
 }

@@ -52,7 +52,7 @@ public partial class AutoFillV2Window
             }
 
             // Rows built from current data are normalized as read-only.
-            NormalizeMatrixRow(matrixRow, isReadOnly: true);
+            NormalizeMatrixRow(matrixRow, proportional: true, totalTarget: 100m);
             _channelDayPartRows.Add(matrixRow);
         }
     }
@@ -117,7 +117,7 @@ public partial class AutoFillV2Window
                 });
             }
 
-            NormalizeMatrixRow(row, isReadOnly: true);
+            NormalizeMatrixRow(row, proportional: true, totalTarget: 100m);
             _intervalSpotRows.Add(row);
         }
 
@@ -222,12 +222,12 @@ public partial class AutoFillV2Window
             OnEqualizeGroups,
             OnProportionalizeGroups,
             out _groupsValidationBlock,
-            bookmarkId: 2);
+            tableNumber: 2);
         cpRightTable2.Content = BuildMirrorPercentCard(
             "Compare Channel Groups Percentages",
             _groupRows,
             CreateGroupMirrorGetter(),
-            bookmarkId: 2);
+            tableNumber: 2);
 
         cpLeftTable3.Content = BuildEditorChannelCard();
         cpRightTable3.Content = BuildMirrorChannelCard();
@@ -240,12 +240,12 @@ public partial class AutoFillV2Window
             OnEqualizeDayParts,
             OnProportionalizeDayParts,
             out _dayPartsValidationBlock,
-            bookmarkId: 4);
+            tableNumber: 4);
         cpRightTable4.Content = BuildMirrorPercentCard(
             "Compare Day Part Percentages",
             _dayPartRows,
             CreateDayPartMirrorGetter(),
-            bookmarkId: 4);
+            tableNumber: 4);
 
         cpLeftTable5.Content = BuildEditorMatrixCard();
         cpRightTable5.Content = BuildMirrorMatrixCard();
@@ -261,12 +261,12 @@ public partial class AutoFillV2Window
             OnEqualizeDays,
             OnProportionalizeDays,
             out _daysValidationBlock,
-            bookmarkId: 7);
+            tableNumber: 7);
         cpRightTable7.Content = BuildMirrorPercentCard(
             "Compare Percentage Per Days",
             CreateWeekdayComparisonRows(),
             CreateDayMirrorGetter(),
-            bookmarkId: 7);
+            tableNumber: 7);
 
         // This must run last, after every card has registered its validation block.
         UpdateAllValidationTexts();
@@ -611,6 +611,6 @@ public partial class AutoFillV2Window
                 SetTableEdited(3, true);
                 RefreshUi();
             },
-            defaultBackgroundTableNumber: 3);
+            metricTableNumber: 3);
     }
 }

@@ -7,17 +7,10 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using CampaignEditor.AutoFillV2.Services;
-using CampaignEditor.Helpers;
-using CampaignEditor.ViewModels;
-using CampaignEditor.Views;
-using Database;
 using Database.DTOs.ChannelDTO;
 using Database.DTOs.DayPartDTO;
 using Database.DTOs.SpotDTO;
 using Database.Entities;
-using Database.Services;
-using Syncfusion.UI.Xaml.Grid;
 
 namespace CampaignEditor.AutoFillV2;
 

@@ -14,7 +14,6 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using CampaignEditor.DTOs.UserDTO;
 
 namespace CampaignEditor.AutoFillV2;
 
