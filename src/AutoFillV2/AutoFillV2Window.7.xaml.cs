@@ -273,7 +273,7 @@ namespace CampaignEditor.AutoFillV2
             {
                 if (!ignorePricePerSecond) return false;
                 minimumDispersityByChannel ??= allCandidates
-                    .Where(item => !usedTermIds.Contains(item.ScopedTerm.Term.Xmptermid) && !hardZeroCache[item])
+                    .Where(item => !ViolatesHardConstraints(item))
                     .GroupBy(item => item.ScopedTerm.ChannelKey)
                     .ToDictionary(group => group.Key, group => group.Min(item => programDispersity.GetValueOrDefault(item.ScopedTerm.Tuple.MediaPlan.xmpid, 1m)));
                 return programDispersity.GetValueOrDefault(candidate.ScopedTerm.Tuple.MediaPlan.xmpid, 1m)
@@ -815,7 +815,8 @@ namespace CampaignEditor.AutoFillV2
             {
                 Operations = operations,
                 TargetTupleIds = _selectedTuples.Select(tuple => tuple.MediaPlan.xmpid).ToHashSet(),
-                ScopedTermIds = _scopedTerms.Select(term => term.Term.Xmptermid).ToHashSet(),
+                // Only editable terms: past spots stay, so overwrite must neither clear nor discount them.
+                ScopedTermIds = _scopedTerms.Where(term => term.IsEditable).Select(term => term.Term.Xmptermid).ToHashSet(),
                 Stats = statsByMetric[_metricType],
                 MetricType = _metricType,
                 IntervalMode = _intervalMode,

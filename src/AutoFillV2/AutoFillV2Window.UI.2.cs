@@ -321,6 +321,12 @@ namespace CampaignEditor.AutoFillV2
             internal List<AutoFillV2Candidate> GetRefinementReplacementOptions(string channelKey, DateOnly targetDate, AutoFillV2Assignment removal, HashSet<int> currentBlockIds, bool relaxLowConfidenceWeeklyCap)
             {
                 execution?.Checkpoint();
+                // Once the time budget is spent no option is offered, so the search loops run out.
+                if (refinementStopwatch.Elapsed >= refinementBudget)
+                {
+                    return new List<AutoFillV2Candidate>();
+                }
+
                 return allCandidates
                     .Where(candidate => candidate.ScopedTerm.ChannelKey == channelKey
                         && candidate.ScopedTerm.Date == targetDate
