@@ -34,7 +34,7 @@ namespace CampaignEditor
         /// <summary>
         /// Writes an accepted proposal into the plans: with overwrite the editable (future) terms of
         /// its scope lose their spots first, then each operation adds its spot code to its term. The
-        /// terms and the recalculated plans are saved at once.
+        /// terms are saved at once and their plans recalculated.
         /// </summary>
         private async Task ApplyAutoFill(AutoFillV2Proposal proposal)
         {
@@ -64,12 +64,8 @@ namespace CampaignEditor
 
             foreach (var term in changedTerms)
                 await _mediaPlanTermRepository.UpdateMediaPlanTerm(term);
-            foreach (var tuple in tuples.Where(tuple => tuple.Terms.Any(term => term != null && changedTerms.Contains(term))))
-            {
-                MpConverter.ComputeExtraProperties(tuple, ForecastData.Spots);
-                await _mediaPlanRepository.UpdateMediaPlan(tuple.MediaPlan);
-            }
-            MediaPlanGrid.Refresh();
+            // The plans' airings and budget follow their terms; the plans are saved with the window.
+            TermsChanged(changedTerms);
         }
     }
 }
