@@ -155,7 +155,8 @@ public partial class AutoFillV2Window : Window
     private static string GetDayKey(DateOnly date) => date.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
 
     /// <summary>
-    /// Week keys use TimeFormat.GetWeekOfYear paired with the calendar year of the date.
+    /// Week keys pair the ISO week of TimeFormat.GetWeekOfYear with its ISO year, so the days of a
+    /// week that crosses New Year share one key.
     /// </summary>
     private static string GetIntervalKey(DateOnly date, AutoFillV2IntervalMode intervalMode)
     {
@@ -163,7 +164,7 @@ public partial class AutoFillV2Window : Window
         {
             AutoFillV2IntervalMode.Month => $"{date.Year:D4}-{date.Month:D2}",
             AutoFillV2IntervalMode.Day => date.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture),
-            _ => $"{date.Year:D4}-W{TimeFormat.GetWeekOfYear(date):D2}"
+            _ => $"{System.Globalization.ISOWeek.GetYear(date.ToDateTime(TimeOnly.MinValue)):D4}-W{TimeFormat.GetWeekOfYear(date):D2}"
         };
     }
 

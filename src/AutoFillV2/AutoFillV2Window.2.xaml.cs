@@ -341,12 +341,13 @@ namespace CampaignEditor.AutoFillV2
         }
 
         /// <summary>
-        /// Example: plan 42 in ISO-style week 7 of 2024 gives "42:2024-W07". Weeks from different
-        /// years stay apart because the year is part of the key.
+        /// Example: plan 42 in ISO week 7 of 2024 gives "42:2024-W07". Weeks from different years
+        /// stay apart because the ISO year is part of the key, and a week that crosses New Year
+        /// keeps one key.
         /// </summary>
         private static string GetProgramWeekKey(AutoFillV2ScopedTerm scopedTerm)
         {
-            return $"{scopedTerm.Tuple.MediaPlan.xmpid}:{scopedTerm.Date.Year:D4}-W{TimeFormat.GetWeekOfYear(scopedTerm.Date):D2}";
+            return $"{scopedTerm.Tuple.MediaPlan.xmpid}:{ISOWeek.GetYear(scopedTerm.Date.ToDateTime(TimeOnly.MinValue)):D4}-W{TimeFormat.GetWeekOfYear(scopedTerm.Date):D2}";
         }
 
         private List<AutoFillV2Assignment> BuildCurrentAssignments()

@@ -296,6 +296,8 @@ public partial class AutoFillV2Window : Window
                     if (metricCombo.SelectedItem is AutoFillV2MetricType metric)
                     {
                         _tableMetrics[metricTableNumber.Value] = metric;
+                        // The table is now scored on another metric, so a shown proposal is stale.
+                        MarkProposalDirty();
                         // A metric change rebuilds the table's rows only if the user has not
                         // edited that table yet, so manual percentages are kept. The new metric is
                         // still stored in either case.

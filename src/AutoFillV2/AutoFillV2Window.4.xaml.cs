@@ -45,6 +45,8 @@ namespace CampaignEditor.AutoFillV2
             {
                 var rounded = (int)Math.Round(slider.Value);
                 label.Text = $"Strictness {rounded}/10";
+                // A new strictness makes a shown proposal stale.
+                MarkProposalDirty();
                 onChanged(rounded);
             };
             // The full UI rebuild is deferred until the drag or keyboard edit ends, so the slider

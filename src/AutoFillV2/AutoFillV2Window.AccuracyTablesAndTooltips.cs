@@ -180,7 +180,7 @@ public partial class AutoFillV2Window
             (_useDayPartPercentages ? GetPercentTolerancePenalty(GetPercentages(dayPartStats.DayPartValues), _dayPartRows, _dayPartStrictness) : 0m) +
             (_useChannelPercentages ? GetChannelTolerancePenalty(channelStats, _channelStrictness) : 0m) +
             (_useChannelDayPartPercentages ? GetChannelDayPartTolerancePenalty(channelDayPartStats, _channelDayPartStrictness) : 0m) +
-            (_useIntervalSpotPercentages ? GetMatrixTolerancePenalty(GetPercentages(intervalSpotStats.IntervalSpotValues), _intervalSpotRows, _intervalSpotStrictness, true) : 0m);
+            (_useIntervalSpotPercentages ? GetMatrixTolerancePenalty(GetIntervalSpotPercentages(intervalSpotStats), _intervalSpotRows, _intervalSpotStrictness, true) : 0m);
 
         return goalScore + besideScore + retailerScore + penaltyScore;
     }
@@ -266,6 +266,18 @@ public partial class AutoFillV2Window
         }
 
         return penalty;
+    }
+
+    /// <summary>
+    /// Interval-by-spot cell targets are shares within their own interval, so each actual value is
+    /// measured against its interval's total (as the Compare table does), not the grand total.
+    /// </summary>
+    private static Dictionary<string, decimal> GetIntervalSpotPercentages(AutoFillV2Stats stats)
+    {
+        return stats.IntervalSpotValues.ToDictionary(kv => kv.Key, kv =>
+            stats.IntervalValues.GetValueOrDefault(kv.Key[..kv.Key.LastIndexOf('|')]) is var intervalTotal && intervalTotal > 0m
+                ? kv.Value / intervalTotal * 100m
+                : 0m);
     }
 
     private decimal GetMatrixTolerancePenalty(

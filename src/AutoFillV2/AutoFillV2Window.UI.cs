@@ -295,6 +295,9 @@ public partial class AutoFillV2Window
         {
             if (metricCombo.SelectedItem is AutoFillV2MetricType selectedMetric)
             {
+                // A new goal metric makes a shown proposal stale; it is dropped before the stats
+                // are rebuilt.
+                MarkProposalDirty();
                 ApplyGoalMetricChange(selectedMetric);
                 // Changing the metric alters every current and proposed figure, so the whole UI is
                 // rebuilt.
@@ -305,12 +308,16 @@ public partial class AutoFillV2Window
 
         var valueBox = CreateNumericTextBox(_desiredValue, 90d, true);
         // The desired value is kept as a whole number on every keystroke. For example, 12.5 is
-        // stored as 13.
-        valueBox.TextChanged += (_, _) => _desiredValue = decimal.Round(ParseDecimal(valueBox.Text, _desiredValue), 0, MidpointRounding.AwayFromZero);
+        // stored as 13. A new goal makes a shown proposal stale.
+        valueBox.TextChanged += (_, _) =>
+        {
+            _desiredValue = decimal.Round(ParseDecimal(valueBox.Text, _desiredValue), 0, MidpointRounding.AwayFromZero);
+            MarkProposalDirty();
+        };
         valueBox.LostFocus += (_, _) => FinalizeNumericEdit(valueBox, FormatWholeNumber(_desiredValue));
         AddCell(grid, 1, 1, valueBox, TextAlignment.Right);
 
-        AddCell(grid, 1, 2, CreateDirectionComboBox(_goalDirection, direction => _goalDirection = direction), TextAlignment.Center);
+        AddCell(grid, 1, 2, CreateDirectionComboBox(_goalDirection, direction => { _goalDirection = direction; MarkProposalDirty(); }), TextAlignment.Center);
         stack.Children.Add(grid);
         stack.Children.Add(CreateDispersionRow());
         stack.Children.Add(CreateAdvancedRow("goal-advanced", BuildGoalAdvancedPanel()));
@@ -396,6 +403,8 @@ public partial class AutoFillV2Window
             }
 
             _dispersionLevel = newValue;
+            // A new dispersion makes a shown proposal stale.
+            MarkProposalDirty();
             slider.Value = _dispersionLevel;
             valueText.Text = GetDispersionDisplayText(_dispersionLevel);
         };

@@ -129,11 +129,13 @@ public partial class AutoFillV2Window : Window
 
     /// <summary>
     /// Marking table 7 edited regenerates the per-date rows from the weekday percentages. This
-    /// keeps the date targets in step with the weekday table.
+    /// keeps the date targets in step with the weekday table. Every table edit makes a shown
+    /// proposal stale, so Accept is blocked until Calculate runs again.
     /// </summary>
     private void SetTableEdited(int tableNumber, bool isEdited = true)
     {
         _tableEditedStates[tableNumber] = isEdited;
+        MarkProposalDirty();
         if (tableNumber == 7)
         {
             RebuildDateTargetsFromWeekdays();
