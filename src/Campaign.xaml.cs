@@ -8,6 +8,7 @@ using Database.DTOs.ChannelGroupDTO;
 using Database.DTOs.CmpVersionsDTO;
 using Database.DTOs.UserSessionDTO;
 using Database.Entities;
+using CampaignEditor.Repositories;
 using Database.Repositories;
 using System.ComponentModel;
 using System.Windows;
@@ -28,6 +29,7 @@ namespace CampaignEditor
         private readonly IMediaPlanRepository _mediaPlanRepository;
         private readonly IMediaPlanTermRepository _mediaPlanTermRepository;
         private readonly IMediaPlanRealizedRepository _mediaPlanRealizedRepository;
+        private readonly IUserRepository _userRepository;
         private readonly HashSet<MediaPlanTerm> _changedTerms = new HashSet<MediaPlanTerm>();
         private readonly HashSet<MediaPlanTuple> _changedTuples = new HashSet<MediaPlanTuple>();
         private List<CmpVersionsDTO> _versions = new List<CmpVersionsDTO>();
@@ -57,11 +59,12 @@ namespace CampaignEditor
             ISpotRepository spotRepository, IDayPartRepository dayPartRepository, IDPTimeRepository dpTimeRepository,
             ITargetCmpRepository targetCmpRepository, IGoalsRepository goalsRepository, IChannelRepository channelRepository,
             ICmpChnConfidenceRepository cmpChnConfidenceRepository, IMediaPlanRealizedRepository mediaPlanRealizedRepository,
-            ICmpVersionsRepository cmpVersionsRepository, IUserSessionRepository userSessionRepository)
+            ICmpVersionsRepository cmpVersionsRepository, IUserSessionRepository userSessionRepository, IUserRepository userRepository)
         {
             _mediaPlanRepository = mediaPlanRepository;
             _mediaPlanTermRepository = mediaPlanTermRepository;
             _mediaPlanRealizedRepository = mediaPlanRealizedRepository;
+            _userRepository = userRepository;
             _cmpVersionsController = new CmpVersionsController(cmpVersionsRepository);
             _userSessionController = new UserSessionController(userSessionRepository);
             Forecast = new CampaignForecast(mediaPlanRepository, mediaPlanTermRepository, spotRepository, dayPartRepository,
@@ -102,10 +105,18 @@ namespace CampaignEditor
 
         private async Task StartSession()
         {
-            _session = new UserSessionDTO(MainWindow.user.usrid, CurrentCampaign.cmpid);
+            _session = new UserSessionDTO { usrid = MainWindow.user.usrid, cmpid = CurrentCampaign.cmpid };
+            // A session left by a program that ended without closing the window is replaced.
+            await _userSessionController.DeleteUserSession(_session);
             await _userSessionController.CreateUserSession(_session);
-            var others = (await _userSessionController.GetUsersInSessionForCampaign(CurrentCampaign.cmpid))
-                .Where(user => user != MainWindow.user.usrid.ToString() && user != MainWindow.user.usrname).ToList();
+            var others = new List<string>();
+            foreach (var usrid in await _userSessionController.GetUsersInSessionForCampaign(CurrentCampaign.cmpid))
+            {
+                if (usrid == MainWindow.user.usrid.ToString())
+                    continue;
+                var user = int.TryParse(usrid, out var id) ? await _userRepository.GetUserById(id) : null;
+                others.Add(user?.usrname.Trim() ?? usrid);
+            }
             if (others.Count > 0)
             {
                 tbStatus.Text = "Also open by: " + string.Join(", ", others);

@@ -171,19 +171,10 @@ namespace CampaignEditor
         }
 
         /// <summary>
-        /// New campaign dates are refused while spots stand on days outside them; otherwise the
-        /// plans are shown over the new days.
+        /// The campaign's dates changed: the plans are shown over the new days.
         /// </summary>
         public async Task<OperationResult> CampaignDatesChanged(DateOnly newStartDate, DateOnly newEndDate)
         {
-            var outside = MediaPlanTuples.SelectMany(tuple => tuple.Terms)
-                .Where(term => term != null && MediaPlanConverter.GetTermSpotcodes(term).Any())
-                .FirstOrDefault(term => term!.Date < newStartDate || term.Date > newEndDate);
-            if (outside != null)
-                return OperationResult.Fail($"Spots stand on {outside.Date:dd.MM.yyyy}, outside the new dates.");
-
-            ForecastData.Campaign.cmpsdate = newStartDate.ToString("yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture);
-            ForecastData.Campaign.cmpedate = newEndDate.ToString("yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture);
             await ShowVersion(Version);
             return OperationResult.Ok();
         }

@@ -15,13 +15,13 @@ namespace Database.Repositories
         public async Task<IEnumerable<DPTimeDTO>> GetAllDPTimesByDPId(int dpid)
         {
             await using var command = _dataSource.CreateCommand(
-                "SELECT dptimeid, dpid, stime, etime FROM dptime WHERE dpid = @dpid ORDER BY stime");
+                "SELECT dpid, stime, etime FROM dptime WHERE dpid = @dpid ORDER BY stime");
             command.Parameters.AddWithValue("dpid", dpid);
 
             var times = new List<DPTimeDTO>();
             await using var reader = await command.ExecuteReaderAsync();
             while (await reader.ReadAsync())
-                times.Add(new DPTimeDTO { dptimeid = reader.GetInt32(0), dpid = reader.GetInt32(1), stime = reader.GetString(2), etime = reader.GetString(3) });
+                times.Add(new DPTimeDTO { dpid = reader.GetInt32(0), stime = reader.GetString(1), etime = reader.GetString(2) });
             return times;
         }
     }
