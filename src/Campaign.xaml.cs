@@ -105,7 +105,7 @@ namespace CampaignEditor
 
         private async Task StartSession()
         {
-            _session = new UserSessionDTO { usrid = MainWindow.user.usrid, cmpid = CurrentCampaign.cmpid };
+            _session = new UserSessionDTO(MainWindow.user.usrid, CurrentCampaign.cmpid);
             // A session left by a program that ended without closing the window is replaced.
             await _userSessionController.DeleteUserSession(_session);
             await _userSessionController.CreateUserSession(_session);

@@ -1,3 +1,4 @@
+using Dapper;
 using Npgsql;
 
 namespace Database.Repositories
@@ -6,21 +7,12 @@ namespace Database.Repositories
     public class GoalsRepository : IGoalsRepository
     {
         private readonly NpgsqlDataSource _dataSource;
-
-        public GoalsRepository(NpgsqlDataSource dataSource)
-        {
-            _dataSource = dataSource;
-        }
+        public GoalsRepository(NpgsqlDataSource dataSource) { _dataSource = dataSource; }
 
         public async Task<GoalsDTO?> GetGoalsByCmpid(int cmpid)
         {
-            await using var command = _dataSource.CreateCommand("SELECT cmpid, grp, ins, budget FROM goals WHERE cmpid = @cmpid");
-            command.Parameters.AddWithValue("cmpid", cmpid);
-
-            await using var reader = await command.ExecuteReaderAsync();
-            if (!await reader.ReadAsync())
-                return null;
-            return new GoalsDTO { cmpid = reader.GetInt32(0), grp = reader.GetDecimal(1), ins = reader.GetInt32(2), budget = reader.GetDecimal(3) };
+            await using var connection = _dataSource.CreateConnection();
+            return await connection.QuerySingleOrDefaultAsync<GoalsDTO>("SELECT * FROM goals WHERE cmpid = @cmpid", new { cmpid });
         }
     }
 }
