@@ -58,7 +58,7 @@ namespace CampaignEditor
         public Campaign(IMediaPlanRepository mediaPlanRepository, IMediaPlanTermRepository mediaPlanTermRepository,
             ISpotRepository spotRepository, IDayPartRepository dayPartRepository, IDPTimeRepository dpTimeRepository,
             ITargetCmpRepository targetCmpRepository, IGoalsRepository goalsRepository, IChannelRepository channelRepository,
-            ICmpChnConfidenceRepository cmpChnConfidenceRepository, IMediaPlanRealizedRepository mediaPlanRealizedRepository,
+            IChannelGroupChannelRepository channelGroupChannelRepository, ICmpChnConfidenceRepository cmpChnConfidenceRepository, IMediaPlanRealizedRepository mediaPlanRealizedRepository,
             ICmpVersionsRepository cmpVersionsRepository, IUserSessionRepository userSessionRepository, IUserRepository userRepository)
         {
             _mediaPlanRepository = mediaPlanRepository;
@@ -68,7 +68,7 @@ namespace CampaignEditor
             _cmpVersionsController = new CmpVersionsController(cmpVersionsRepository);
             _userSessionController = new UserSessionController(userSessionRepository);
             Forecast = new CampaignForecast(mediaPlanRepository, mediaPlanTermRepository, spotRepository, dayPartRepository,
-                dpTimeRepository, targetCmpRepository, goalsRepository, channelRepository, cmpChnConfidenceRepository);
+                dpTimeRepository, targetCmpRepository, goalsRepository, channelRepository, channelGroupChannelRepository, cmpChnConfidenceRepository);
             InitializeComponent();
         }
 

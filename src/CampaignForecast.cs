@@ -27,6 +27,7 @@ namespace CampaignEditor
         private readonly ITargetCmpRepository _targetCmpRepository;
         private readonly IGoalsRepository _goalsRepository;
         private readonly IChannelRepository _channelRepository;
+        private readonly IChannelGroupChannelRepository _channelGroupChannelRepository;
         private readonly CmpChnController _cmpChnController;
         private ContentPresenter? _presenter;
         private bool _isReadOnly;
@@ -40,7 +41,7 @@ namespace CampaignEditor
         public CampaignForecast(IMediaPlanRepository mediaPlanRepository, IMediaPlanTermRepository mediaPlanTermRepository,
             ISpotRepository spotRepository, IDayPartRepository dayPartRepository, IDPTimeRepository dpTimeRepository,
             ITargetCmpRepository targetCmpRepository, IGoalsRepository goalsRepository, IChannelRepository channelRepository,
-            ICmpChnConfidenceRepository cmpChnConfidenceRepository)
+            IChannelGroupChannelRepository channelGroupChannelRepository, ICmpChnConfidenceRepository cmpChnConfidenceRepository)
         {
             _mediaPlanRepository = mediaPlanRepository;
             _mediaPlanTermRepository = mediaPlanTermRepository;
@@ -50,6 +51,7 @@ namespace CampaignEditor
             _targetCmpRepository = targetCmpRepository;
             _goalsRepository = goalsRepository;
             _channelRepository = channelRepository;
+            _channelGroupChannelRepository = channelGroupChannelRepository;
             _cmpChnController = new CmpChnController(cmpChnConfidenceRepository);
         }
 
@@ -59,6 +61,7 @@ namespace CampaignEditor
             ForecastData.Campaign = campaign;
             ForecastData.Spots = (await _spotRepository.GetSpotsByCmpid(campaign.cmpid)).ToList();
             ForecastData.ChidChannelDict = (await _channelRepository.GetAllChannels()).ToDictionary(channel => channel.chid);
+            ForecastData.ChidGlobalCHGroupDict = await _channelGroupChannelRepository.GetChannelGroupsByChid();
             ForecastData.ChidZeroMajorityDict = (await _cmpChnController.GetAllCmpChnConfidences(campaign.cmpid))
                 .ToDictionary(confidence => confidence.chid, confidence => confidence.confidence);
             await GoalsChanged();
@@ -199,6 +202,7 @@ namespace CampaignEditor
         public async Task ChannelsChanged(IEnumerable<int> chidsToDelete, IEnumerable<int> chidsToAdd, IEnumerable<int> chidsToUpdate)
         {
             ForecastData.ChidChannelDict = (await _channelRepository.GetAllChannels()).ToDictionary(channel => channel.chid);
+            ForecastData.ChidGlobalCHGroupDict = await _channelGroupChannelRepository.GetChannelGroupsByChid();
             await ShowVersion(Version);
         }
     }

@@ -81,6 +81,14 @@ namespace CampaignEditor.Tests
             var goals = await new GoalsRepository(Db).GetGoalsByCmpid(cmpid);
             Assert.Equal((150.5m, 40, 9000m), (goals!.grp, goals.ins, goals.budget));
             Assert.Equal(new[] { "All 4+", "W 25-54" }, (await new TargetCmpRepository(Db).GetTargetsOfCampaign(cmpid)).Select(t => t.targname));
+
+            int chgrid = await Scalar("INSERT INTO channelgroup (chgrname, isnational) VALUES ('National', true) RETURNING chgrid");
+            int ch1 = await Scalar("INSERT INTO channel (chname, chrdsid) VALUES ('One', @r) RETURNING chid", new { r = Random.Shared.Next(1_000_000, int.MaxValue) });
+            int ch2 = await Scalar("INSERT INTO channel (chname, chrdsid) VALUES ('Two', @r) RETURNING chid", new { r = Random.Shared.Next(1_000_000, int.MaxValue) });
+            await Scalar("INSERT INTO channelgroupchannel (chgrid, chid) VALUES (@chgrid, @ch1), (@chgrid, @ch2) RETURNING 0", new { chgrid, ch1, ch2 });
+            var groups = await new ChannelGroupChannelRepository(Db).GetChannelGroupsByChid();
+            Assert.Same(groups[ch1], groups[ch2]);
+            Assert.True(groups[ch1].IsNational);
         }
 
         [Fact]
