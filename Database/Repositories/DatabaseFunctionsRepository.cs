@@ -10,7 +10,7 @@ namespace Database.Repositories
     public class DatabaseFunctionsRepository : IDatabaseFunctionsRepository
     {
         // The campaign's set-up rows, copied by a duplicate.
-        private static readonly string[] SetupTables = { "spot", "goals", "cmpbrand", "cmpchnconfidence" };
+        private static readonly string[] SetupTables = { "spot", "goals", "cmpbrand", "cmpchnconfidence", "targetcmp" };
         private readonly NpgsqlDataSource _dataSource;
         public DatabaseFunctionsRepository(NpgsqlDataSource dataSource) { _dataSource = dataSource; }
 
