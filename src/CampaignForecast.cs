@@ -79,7 +79,7 @@ namespace CampaignEditor
             MediaPlanTuples.ReplaceRange(await LoadTuples(version));
             var chids = MediaPlanTuples.Select(tuple => tuple.MediaPlan.chid).ToHashSet();
             ForecastData.Channels = ForecastData.ChidChannelDict.Values.Where(channel => chids.Contains(channel.chid)).ToList();
-            MediaPlanGrid.Initialize(ForecastData, MpConverter, MediaPlanTuples, _isReadOnly);
+            MediaPlanGrid.Initialize(ForecastData, MediaPlanTuples, _isReadOnly);
         }
 
         /// <summary>

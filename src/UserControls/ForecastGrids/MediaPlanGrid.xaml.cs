@@ -34,7 +34,6 @@ namespace CampaignEditor.UserControls.ForecastGrids
         };
 
         private MediaPlanForecastData _forecastData = new MediaPlanForecastData();
-        private MediaPlanConverter _mpConverter = new MediaPlanConverter();
         private DateOnly _startDate;
         private bool _isReadOnly;
 
@@ -45,7 +44,8 @@ namespace CampaignEditor.UserControls.ForecastGrids
         public IEnumerable<MediaPlanTuple>? ComparedTuples { get; set; }
 
         /// <summary>
-        /// Raised after the spot codes of a term were changed in the grid and its plan recalculated.
+        /// Raised after the spot codes of a term were changed in the grid; the handler recalculates
+        /// the term's plan.
         /// </summary>
         public event EventHandler<Helpers.UpdatedTermEventArgs>? TermChanged;
 
@@ -54,10 +54,9 @@ namespace CampaignEditor.UserControls.ForecastGrids
             InitializeComponent();
         }
 
-        public void Initialize(MediaPlanForecastData forecastData, MediaPlanConverter mpConverter, IEnumerable<MediaPlanTuple> tuples, bool isReadOnly)
+        public void Initialize(MediaPlanForecastData forecastData, IEnumerable<MediaPlanTuple> tuples, bool isReadOnly)
         {
             _forecastData = forecastData;
-            _mpConverter = mpConverter;
             _isReadOnly = isReadOnly;
             _startDate = TimeFormat.YMDStringToDateOnly(forecastData.Campaign.cmpsdate);
             var endDate = TimeFormat.YMDStringToDateOnly(forecastData.Campaign.cmpedate);
@@ -104,14 +103,22 @@ namespace CampaignEditor.UserControls.ForecastGrids
                 .OfType<MediaPlanTerm>()
                 .ToList();
 
+        /// <summary>
+        /// Shows changed values and the current channel filter, once a running edit has ended.
+        /// </summary>
         public void Refresh()
         {
-            dgMediaPlans.Items.Refresh();
+            Dispatcher.BeginInvoke(() =>
+            {
+                dgMediaPlans.CommitEdit(DataGridEditingUnit.Row, true);
+                dgMediaPlans.Items.Refresh();
+            });
         }
 
+        // Negative for the program columns.
         private int GetDayIndex(DataGridColumn column)
         {
-            return column.DisplayIndex >= 0 ? dgMediaPlans.Columns.IndexOf(column) - _columns.Length : -1;
+            return dgMediaPlans.Columns.IndexOf(column) - _columns.Length;
         }
 
         private string GetChannelName(int chid)
@@ -148,9 +155,7 @@ namespace CampaignEditor.UserControls.ForecastGrids
                 return;
 
             term.Spotcode = newCodes.Length == 0 ? null : newCodes;
-            _mpConverter.ComputeExtraProperties(tuple, _forecastData.Spots);
             TermChanged?.Invoke(this, new Helpers.UpdatedTermEventArgs(term));
-            Dispatcher.BeginInvoke(Refresh);
         }
 
         /// <summary>
