@@ -1,4 +1,3 @@
-using Database.Entities;
 using System;
 using System.Collections;
 using System.Collections.Generic;

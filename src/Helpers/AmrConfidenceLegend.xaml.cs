@@ -1,4 +1,3 @@
-using CampaignEditor.Helpers;
 using System.Collections.ObjectModel;
 using System.Windows;
 using System.Windows.Media;

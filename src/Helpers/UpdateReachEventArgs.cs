@@ -1,4 +1,3 @@
-using Database.DTOs.BuyerDTO;
 using Database.DTOs.ReachDTO;
 using System;
 using System.Collections.Generic;

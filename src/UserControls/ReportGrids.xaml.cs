@@ -11,14 +11,11 @@ namespace CampaignEditor.UserControls
     using Database.DTOs.CampaignDTO;
     using Database.DTOs.ChannelDTO;
     using Database.DTOs.DayPartDTO;
-    using Database.DTOs.MetricDTO;
-    using Database.DTOs.TargetDTO;
     using Database.Entities;
     using Database.DTOs.SpotDTO;
     using CampaignEditor.UserControls.ForecastGrids;
     using CampaignEditor.UserControls.ForecastGrids.VeltaLix;
     using OfficeOpenXml;
-    using Database.DTOs.DPTimeDTO;
 
     /// <summary>
     /// Interaction logic for ReportGrids.xaml

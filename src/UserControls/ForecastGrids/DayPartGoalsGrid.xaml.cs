@@ -43,17 +43,17 @@ namespace CampaignEditor.UserControls.ForecastGrids
         }
         private void TransformData(Dictionary<ChannelDTO, Dictionary<DateOnly, Dictionary<SpotDTO, Dictionary<DayPartDTO, SpotGoals>>>> data)
         {
+            // The sums of all channels together; the Total entry (chid -1) would count them twice.
+            _dictionary = new Dictionary<DayPartDTO, SpotGoals>();
             foreach (KeyValuePair<ChannelDTO, Dictionary<DateOnly, Dictionary<SpotDTO, Dictionary<DayPartDTO, SpotGoals>>>> dataFragment in data)
             {
                 ChannelDTO currentChannel = dataFragment.Key; var currentDay = dataFragment.Value;
                 var currentId = currentChannel.chid;
+                if (currentId == -1) continue;
                 // The goals are cumulative, so only the day after endDate is read, as it holds the
                 // totals. The indexer throws KeyNotFoundException if a channel has no entry for
                 // that day.
                 var picked_day = currentDay[DateOnly.FromDateTime(this.endDate.AddDays(1))];
-                // This is rebuilt for every channel, so after the loop it holds the sums from the
-                // last channel enumerated.
-                _dictionary = new Dictionary<DayPartDTO, SpotGoals>();
                 foreach (KeyValuePair<SpotDTO, Dictionary<DayPartDTO, SpotGoals>> secret_pair in picked_day)
                 {
                     foreach (KeyValuePair<DayPartDTO, SpotGoals> daypart_pair in secret_pair.Value)

@@ -1,12 +1,6 @@
-using CampaignEditor.GlobalContants;
 using CampaignEditor.Helpers;
-using CampaignEditor.UserControls.ForecastGrids.CustomDataGridObjects;
-using CampaignEditor.Windows;
-using CampaignEditor.Windows.DisplayedErrorsHandling;
-using Database.DTOs.CampaignDTO.CampaignForecast;
 using Database.DTOs.ChannelDTO;
 using Database.DTOs.SpotDTO;
-using Database.DTOs.TrainingDTO;
 using Database.Entities;
 using System;
 using System.Collections.Generic;
@@ -15,12 +9,9 @@ using System.Data;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 using System.Windows.Data;
-using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
-using System.Windows.Media.Media3D;
 using System.Xml.Linq;
 
 namespace CampaignEditor.UserControls.ForecastGrids
@@ -291,7 +282,7 @@ namespace CampaignEditor.UserControls.ForecastGrids
     /// <summary>
     /// Needed for binding an entire row.
     /// </summary>
-    public class SpotGoalsRowEntity : INotifyPropoertyChanged
+    public class SpotGoalsRowEntity : INotifyPropertyChanged
     {
         public SpotDTO Spot { get; set; }
 

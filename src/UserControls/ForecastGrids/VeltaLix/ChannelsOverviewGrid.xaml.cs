@@ -9,6 +9,7 @@ using System.Windows.Input;
 using OfficeOpenXml;
 using CampaignEditor.Helpers;
 using OfficeOpenXml.Style;
+using Border = System.Windows.Controls.Border;
 
 namespace CampaignEditor.UserControls.ForecastGrids.VeltaLix
 {
@@ -282,11 +283,12 @@ namespace CampaignEditor.UserControls.ForecastGrids.VeltaLix
 
             _selectedChannels = selectedChannels;
             // This re-sorts with the same keys used in ConstructGrid, because the loop below pairs
-            // spChannels.Children[i] with _channels[i] by position.
-            _channels = _channels.OrderByDescending(c => _chGroupsDict.ContainsKey(c.chid) && _chGroupsDict[c.chid].isNational)
+            // spChannels.Children[i] with _channels[i] by position. The "Total" entry stays last,
+            // as there.
+            _channels = _channels.Where(c => c != dummyChannel).OrderByDescending(c => _chGroupsDict.ContainsKey(c.chid) && _chGroupsDict[c.chid].isNational)
                 .ThenByDescending(c => _chGroupsDict.ContainsKey(c.chid) ? _chGroupsDict[c.chid].priority : -1)
                 .ThenBy(c => _chGroupsDict.ContainsKey(c.chid) ? _chGroupsDict[c.chid].chgrname : c.chname)
-                .ToList();
+                .Append(dummyChannel).ToList();
 
             List<int> indexToRemove = new List<int>();
             List<int> indexToMake_Visible = new List<int>();
@@ -494,9 +496,9 @@ namespace CampaignEditor.UserControls.ForecastGrids.VeltaLix
                 _values.ReplaceRange(_list);
                 return;
             }
-            // Entries with chid 1 are dropped, and only selected channels are kept. Contains on
-            // the list uses ChannelDTO equality, not chid.
-            data = data.Where(kv => kv.Key.chid != 1 && _selectedChannels.Contains(kv.Key)).ToDictionary(kv => kv.Key, kv => kv.Value);
+            // The Total entry (chid -1) is dropped, and only selected channels are kept. Contains
+            // on the list uses ChannelDTO equality, not chid.
+            data = data.Where(kv => kv.Key.chid != -1 && _selectedChannels.Contains(kv.Key)).ToDictionary(kv => kv.Key, kv => kv.Value);
             if (data.Count == 0) {
                 _values.Clear();
                 return;

@@ -9,7 +9,6 @@ using Database.DTOs.ChannelDTO;
 using Database.DTOs.DayPartDTO;
 using Database.DTOs.SpotDTO;
 using Database.Entities;
-using CampaignEditor.DataHelperClasses.Forecast;
 using CampaignEditor.Helpers;
 using OfficeOpenXml;
 using Color = System.Drawing.Color;

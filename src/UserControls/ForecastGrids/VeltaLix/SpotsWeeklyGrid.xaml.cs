@@ -5,13 +5,13 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using CampaignEditor.Helpers;
-using CampaignEditor.Tables;
 using Database.DTOs.ChannelDTO;
 using Database.DTOs.SpotDTO;
 using Database.DTOs.TargetDTO;
 using Database.Entities;
 using OfficeOpenXml;
 using OfficeOpenXml.Style;
+using Border = System.Windows.Controls.Border;
 using Color = System.Drawing.Color;
 
 namespace CampaignEditor.UserControls.ForecastGrids.VeltaLix;
@@ -47,7 +47,7 @@ public partial class SpotsWeeklyGrid : UserControl
     public SpotsWeeklyGrid()
     {
         InitializeComponent();
-        ReportGridStyleHelper.ApplyStandardDataGridStyle(dgGrid, secondTime: false);
+        ReportGridStyleHelper.ApplyStandardDataGridStyle(dgGrid, compactMode: false);
     }
 
     public void ConstructGrid(
@@ -189,7 +189,7 @@ public partial class SpotsWeeklyGrid : UserControl
     {
         foreach (var item in _spots)
         {
-            var cell = CreateHeaderCell(item.SpotName.Trim());
+            var cell = CreateHeaderCell(item.spotname.Trim());
             MakeRowHeaderSelectable(cell, ugHeaderSpots.Children.Count);
             ugHeaderSpots.Children.Add(cell);
         }
