@@ -23,7 +23,6 @@ namespace CampaignEditor.UserControls.ForecastGrids
         private readonly ChannelDTO _totalChannel = new ChannelDTO(-1, "Total", true);
         private List<ChannelDTO> _selectedChannels = new List<ChannelDTO>();
 
-        private string _mode = "planned";
         private int _shownDpid = -2;
         private bool _clientDayParts = true;
 
@@ -47,6 +46,7 @@ namespace CampaignEditor.UserControls.ForecastGrids
 
         public Dictionary<ChannelDTO, Dictionary<DateOnly, Dictionary<SpotDTO, SpotGoals>>> Data { get; private set; } = new();
         public Dictionary<ChannelDTO, Dictionary<DateOnly, Dictionary<SpotDTO, Dictionary<DayPartDTO, SpotGoals>>>> DayPartData { get; private set; } = new();
+        public string Mode { get; private set; } = "planned";
         // True when the P values hold the planned figures the shown ones are measured against.
         public bool UseDelta { get; private set; }
         public List<ReachDTO> Reaches { get; private set; } = new List<ReachDTO>();
@@ -111,7 +111,7 @@ namespace CampaignEditor.UserControls.ForecastGrids
         /// </summary>
         public void ChangeDataForShowing(string mode)
         {
-            _mode = mode;
+            Mode = mode;
             TransformData();
         }
 
@@ -184,7 +184,7 @@ namespace CampaignEditor.UserControls.ForecastGrids
         {
             var startDate = StartDate;
             var totalsDate = EndDate.AddDays(1);
-            UseDelta = _mode == "realizedplanned" || _mode == "differenceapproved";
+            UseDelta = Mode == "realizedplanned" || Mode == "differenceapproved";
 
             var data = new Dictionary<ChannelDTO, Dictionary<DateOnly, Dictionary<SpotDTO, SpotGoals>>>();
             var dayPartData = new Dictionary<ChannelDTO, Dictionary<DateOnly, Dictionary<SpotDTO, Dictionary<DayPartDTO, SpotGoals>>>>();
@@ -235,7 +235,7 @@ namespace CampaignEditor.UserControls.ForecastGrids
             // Realizations exist only up to the separation date, so the plan is compared with
             // them only up to there.
             var plannedToDate = date <= SeparationDate ? planned : new SpotGoals();
-            switch (_mode)
+            switch (Mode)
             {
                 case "realized": return realized;
                 case "difference": return realized + Negate(plannedToDate);
