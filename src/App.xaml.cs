@@ -1,4 +1,3 @@
-using CampaignEditor.Orders;
 using CampaignEditor.StartupHelpers;
 using CampaignEditor.Workspace;
 using Microsoft.Extensions.DependencyInjection;
@@ -62,6 +61,9 @@ namespace CampaignEditor
             {
                 services.AddTransient(window);
             }
+
+            // The workspace deletes clients through this service; it is no window.
+            services.AddTransient<CampaignEditor.Main_Dialogs.UsersAndClients>();
 
             services.AddFormFactory<GroupChannels>();
             services.AddFormFactory<LastActivityDay>();
