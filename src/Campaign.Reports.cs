@@ -2,6 +2,7 @@ using CampaignEditor.Helpers;
 using CampaignEditor.UserControls;
 using CampaignEditor.UserControls.ForecastGrids;
 using Database.Entities;
+using Microsoft.Extensions.DependencyInjection;
 using OfficeOpenXml;
 using System.IO;
 using System.Windows;
@@ -11,7 +12,7 @@ namespace CampaignEditor
     /// <summary>
     /// The report grids of the forecast (the shown version) and of the validation (the latest sent
     /// version against the realizations), each filled by its own GridsDataManipulation for the
-    /// channels selected in the channel list; the validation's print and legends.
+    /// channels selected in the channel list; the validation's print, legends and misrealizations.
     /// </summary>
     public partial class Campaign
     {
@@ -122,6 +123,16 @@ namespace CampaignEditor
         private void miAmrConfidenceLegend_Click(object sender, RoutedEventArgs e)
         {
             new AmrConfidenceLegend { Owner = this }.Show();
+        }
+
+        private async void miMisrealizations_Click(object sender, RoutedEventArgs e)
+        {
+            var misrealizations = App.Services.GetRequiredService<Misrealizations>();
+            misrealizations.Owner = this;
+            // Wrong airings and warnings (statuses 5 and 6, see ValidationLegend).
+            await misrealizations.Initialize(Validation?.Realized.Where(realized => realized.status == 5 || realized.status == 6).ToList()
+                                             ?? new List<MediaPlanRealized>());
+            misrealizations.Show();
         }
     }
 }
