@@ -13,7 +13,6 @@ using CampaignEditor.Helpers;
 using CampaignEditor.Orders;
 using CampaignEditor.Orders.Services;
 using CampaignEditor.UserControls.ForecastGrids;
-using Database.DTOs;
 using Database.DTOs.CampaignDTO;
 using Database.DTOs.ChannelDTO;
 using OfficeOpenXml;

@@ -1,0 +1,66 @@
+using CampaignEditor.Orders;
+using CampaignEditor.Orders.Services;
+using Database.DTOs.ChannelDTO;
+using Database.DTOs.ChannelTemplateDTO;
+using Database.DTOs.TemplateGroupDTO;
+using Database.Repositories;
+using OfficeOpenXml;
+using Xunit;
+
+namespace CampaignEditor.Tests;
+
+/// <summary>
+/// OrderBatchGenerationService with templates stored in the database, linked to their channels.
+/// </summary>
+public sealed class OrderBatchGenerationTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("batch").FullName;
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    private static async Task<ChannelDTO> AddChannel(string name, byte[]? template, string type)
+    {
+        await using var command = TestDb.DataSource.CreateCommand(
+            "INSERT INTO channel (chname, chrdsid) VALUES (@name, (SELECT COALESCE(MAX(chrdsid), 0) + 1 FROM channel)) RETURNING chid");
+        command.Parameters.AddWithValue("name", name);
+        var channel = new ChannelDTO { chid = (int)(await command.ExecuteScalarAsync())!, chname = name };
+        if (template != null)
+        {
+            var templateId = await new ChannelTemplateRepository(TestDb.DataSource).CreateChannelTemplate(
+                new CreateChannelTemplateDTO(name, new DateOnly(2024, 1, 1), name + ".xlsx", template, type));
+            await new TemplateGroupRepository(TestDb.DataSource).CreateTemplateGroup(new CreateTemplateGroupDTO(templateId, channel.chid));
+        }
+
+        return channel;
+    }
+
+    [Fact]
+    public async Task Batch_writes_one_order_a_template_from_the_stored_templates()
+    {
+        var extraction = new MediaHouseOrderExtractionService();
+        var service = new OrderBatchGenerationService(new ChannelTemplateRepository(TestDb.DataSource),
+            new Rts1OrderGenerator(extraction), new Rts2OrderGenerator(extraction), new PrvaParticularChannelOrderGenerator(extraction),
+            new PinkParticularChannelOrderGenerator(extraction), new PinkOrderGenerator(extraction), new HappyOrderGenerator(extraction),
+            new SuperstarOrderGenerator(extraction), new KurirTvOrderGenerator(extraction), new DisneyOrderGenerator(extraction),
+            new CasOrderGenerator(extraction), new UnaTvOrderGenerator(extraction), new OrderTemplateStorageService());
+        var template = File.ReadAllBytes(OrderGeneratorTests.Book(_dir, "template", book => book.Worksheets.Add("Order")));
+        var plan = OrderGeneratorTests.Plan(_dir, ("RTS 1", "News", "19:30", "A"), ("PRVA", "Jutro", "07:10", "..B"));
+        var rts = await AddChannel("RTS 1", template, "month");
+        var prva = await AddChannel("PRVA", template, "week");
+
+        var selections = service.ResolveSelections(new[] { rts, prva }, new Dictionary<int, string>());
+        var files = await service.GenerateAsync(plan, _dir, selections, new DateTime(2025, 3, 1), new DateTime(2025, 3, 3), false);
+
+        Assert.Equal(new[] { "PRVA", "RTS 1" }, selections.Select(selection => selection.Definition.DisplayName));
+        Assert.Equal(new[] { "PRVA_week10_template.xlsx", "RTS 1_2025-03_template.xlsx" }, files.Select(Path.GetFileName));
+        using (var order = new ExcelPackage(new FileInfo(files[0])))
+            Assert.Equal("B", order.Workbook.Worksheets.First().Cells["E40"].Text);
+        using (var order = new ExcelPackage(new FileInfo(files[1])))
+            Assert.Equal(("News", "A"), (order.Workbook.Worksheets.First().Cells["B13"].Text, order.Workbook.Worksheets.First().Cells["F13"].Text));
+
+        var happy = await AddChannel("HAPPY", null, "month");
+        var error = await Assert.ThrowsAsync<InvalidOperationException>(() => service.GenerateAsync(plan, _dir,
+            service.ResolveSelections(new[] { rts, happy }, new Dictionary<int, string>()), new DateTime(2025, 3, 1), null, false));
+        Assert.Contains("HAPPY", error.Message);
+    }
+}
