@@ -10,6 +10,7 @@ using Xunit;
 namespace CampaignEditor.Tests;
 
 /// <summary>
+/// The order jobs that read the database: the Campaign Info sheet of the forecast print and
 /// OrderBatchGenerationService with templates stored in the database, linked to their channels.
 /// </summary>
 public sealed class OrderBatchGenerationTests : IDisposable
@@ -62,5 +63,28 @@ public sealed class OrderBatchGenerationTests : IDisposable
         var error = await Assert.ThrowsAsync<InvalidOperationException>(() => service.GenerateAsync(plan, _dir,
             service.ResolveSelections(new[] { rts, happy }, new Dictionary<int, string>()), new DateTime(2025, 3, 1), null, false));
         Assert.Contains("HAPPY", error.Message);
+    }
+
+    [Fact]
+    public async Task Campaign_info_sheet_is_read_back_by_the_listing_extraction()
+    {
+        await using var command = TestDb.DataSource.CreateCommand(
+            "WITH c AS (INSERT INTO client (clname) VALUES ('Info client ') RETURNING clid), " +
+            "p AS (INSERT INTO campaign (clid, cmpname, cmpsdate, cmpedate) SELECT clid, 'Info campaign', '20250301', '20250331' FROM c RETURNING cmpid), " +
+            "s AS (INSERT INTO spot (cmpid, spotcode, spotname, spotlength) SELECT cmpid, code, name, len FROM p, " +
+            "(VALUES ('B', 'Second', 30), ('A', 'First', 20)) v(code, name, len)) SELECT cmpid FROM p");
+        var cmpid = (int)(await command.ExecuteScalarAsync())!;
+        var path = OrderGeneratorTests.Book(_dir, "print", book =>
+        {
+            var info = book.Worksheets.Add("Campaign Info");
+            new PrintCampaignInfo(new CampaignRepository(TestDb.DataSource), new ClientRepository(TestDb.DataSource), new SpotRepository(TestDb.DataSource))
+                .PrintData(cmpid, new List<ChannelDTO> { new() { chname = "RTS 1" } }, info, 0, 0, false, new DateTime(2025, 3, 10), null).Wait();
+            book.Worksheets.Add("Program Schema").Cells["G1"].Value = "BUDGET";
+        });
+
+        var read = new MediaHouseOrderExtractionService().ExtractOrderInfo(path, "RTS_1", Orders.Models.OrderMediaPlanSource.Listing);
+
+        Assert.Equal(("Info client", "Info campaign", "10.03.2025", "31.03.2025"), (read.Client, read.Campaign, read.StartDate, read.EndDate));
+        Assert.Equal(new[] { ("A", "First", "20"), ("B", "Second", "30") }, read.Tvcs.Select(tvc => (tvc.Letter, tvc.MediaName, $"{tvc.Duration}")));
     }
 }
