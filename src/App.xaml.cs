@@ -86,6 +86,7 @@ namespace CampaignEditor
             services.AddTransient<CampaignEditor.Orders.Services.UnaTvOrderGenerator>();
             services.AddTransient<CampaignEditor.Orders.OrderTemplateStorageService>();
             services.AddTransient<CampaignEditor.Orders.Services.OrderBatchGenerationService>();
+            services.AddTransient<PrintCampaignInfo>();
             return services;
         }
     }

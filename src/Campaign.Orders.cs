@@ -1,0 +1,56 @@
+using CampaignEditor.Helpers;
+using CampaignEditor.Orders;
+using Database.DTOs.ChannelDTO;
+using Microsoft.Extensions.DependencyInjection;
+using System.Windows;
+
+namespace CampaignEditor
+{
+    /// <summary>
+    /// The orders joined to the campaign: the print with channel orders (PrintForecastOrders) and
+    /// the orders window on a plan file. Both only hide when closed, so each is kept for the
+    /// campaign and closed for good with it.
+    /// </summary>
+    public partial class Campaign
+    {
+        private PrintForecastOrders? _printForecastOrders;
+        private OrdersWindow? _ordersWindow;
+
+        private void miPrintForecastOrders_Click(object sender, RoutedEventArgs e)
+        {
+            if (_printForecastOrders == null)
+            {
+                var window = _printForecastOrders = App.Services.GetRequiredService<PrintForecastOrders>();
+                window.Owner = this;
+                Closed += (_, _) => { window.shouldClose = true; window.Close(); };
+            }
+
+            var print = _printForecastOrders;
+            print.mpGrid = MediaPlanGrid;
+            print.factoryListing = new Listing(ForecastData, MpConverter) { ComparedTuples = MediaPlanGrid.ComparedTuples };
+            print.factoryPrintCmpInfo = App.Services.GetRequiredService<PrintCampaignInfo>();
+            print._campaign = CurrentCampaign;
+            print.visibleTuples = VisibleTuples;
+            print._selectedChannels = new ObservableRangeCollection<ChannelDTO>(SelectedChannels);
+            print.SetDates(CurrentCampaign);
+            print.ConfigureOrderTemplateExportSelection(SelectedChannels,
+                SelectedChannels.ToDictionary(channel => channel.chid, channel => ForecastData.GetChannelGroup(channel).chgrname));
+            print.Show();
+            print.Activate();
+        }
+
+        private void miOrders_Click(object sender, RoutedEventArgs e)
+        {
+            if (_ordersWindow == null)
+            {
+                var window = _ordersWindow = App.Services.GetRequiredService<OrdersWindow>();
+                window.Owner = this;
+                Closed += (_, _) => { window.shouldClose = true; window.Close(); };
+            }
+
+            _ordersWindow.ConfigureStandaloneMode();
+            _ordersWindow.Show();
+            _ordersWindow.Activate();
+        }
+    }
+}
