@@ -22,8 +22,9 @@ public sealed class OrderBatchGenerationTests : IDisposable
     private static async Task<ChannelDTO> AddChannel(string name, byte[]? template, string type)
     {
         await using var command = TestDb.DataSource.CreateCommand(
-            "INSERT INTO channel (chname, chrdsid) VALUES (@name, (SELECT COALESCE(MAX(chrdsid), 0) + 1 FROM channel)) RETURNING chid");
+            "INSERT INTO channel (chname, chrdsid) VALUES (@name, @chrdsid) RETURNING chid");
         command.Parameters.AddWithValue("name", name);
+        command.Parameters.AddWithValue("chrdsid", Random.Shared.Next(1_000_000, int.MaxValue));
         var channel = new ChannelDTO { chid = (int)(await command.ExecuteScalarAsync())!, chname = name };
         if (template != null)
         {
