@@ -9,6 +9,7 @@ using Database.DTOs.ChannelGroupDTO;
 using Database.DTOs.CmpVersionsDTO;
 using Database.DTOs.UserSessionDTO;
 using Database.Entities;
+using CampaignEditor.Repositories;
 using Database.Repositories;
 using System.ComponentModel;
 using System.Windows;
@@ -29,6 +30,7 @@ namespace CampaignEditor
         private readonly IMediaPlanRepository _mediaPlanRepository;
         private readonly IMediaPlanTermRepository _mediaPlanTermRepository;
         private readonly IMediaPlanRealizedRepository _mediaPlanRealizedRepository;
+        private readonly IUserRepository _userRepository;
         private readonly HashSet<MediaPlanTerm> _changedTerms = new HashSet<MediaPlanTerm>();
         private readonly HashSet<MediaPlanTuple> _changedTuples = new HashSet<MediaPlanTuple>();
         private List<CmpVersionsDTO> _versions = new List<CmpVersionsDTO>();
@@ -57,16 +59,17 @@ namespace CampaignEditor
         public Campaign(IMediaPlanRepository mediaPlanRepository, IMediaPlanTermRepository mediaPlanTermRepository,
             ISpotRepository spotRepository, IDayPartRepository dayPartRepository, IDPTimeRepository dpTimeRepository,
             ITargetCmpRepository targetCmpRepository, IGoalsRepository goalsRepository, IChannelRepository channelRepository,
-            ICmpChnConfidenceRepository cmpChnConfidenceRepository, IMediaPlanRealizedRepository mediaPlanRealizedRepository,
-            ICmpVersionsRepository cmpVersionsRepository, IUserSessionRepository userSessionRepository)
+            IChannelGroupChannelRepository channelGroupChannelRepository, ICmpChnConfidenceRepository cmpChnConfidenceRepository, IMediaPlanRealizedRepository mediaPlanRealizedRepository,
+            ICmpVersionsRepository cmpVersionsRepository, IUserSessionRepository userSessionRepository, IUserRepository userRepository)
         {
             _mediaPlanRepository = mediaPlanRepository;
             _mediaPlanTermRepository = mediaPlanTermRepository;
             _mediaPlanRealizedRepository = mediaPlanRealizedRepository;
+            _userRepository = userRepository;
             _cmpVersionsController = new CmpVersionsController(cmpVersionsRepository);
             _userSessionController = new UserSessionController(userSessionRepository);
             Forecast = new CampaignForecast(mediaPlanRepository, mediaPlanTermRepository, spotRepository, dayPartRepository,
-                dpTimeRepository, targetCmpRepository, goalsRepository, channelRepository, cmpChnConfidenceRepository);
+                dpTimeRepository, targetCmpRepository, goalsRepository, channelRepository, channelGroupChannelRepository, cmpChnConfidenceRepository);
             InitializeComponent();
         }
 
@@ -104,9 +107,17 @@ namespace CampaignEditor
         private async Task StartSession()
         {
             _session = new UserSessionDTO(MainWindow.user.usrid, CurrentCampaign.cmpid);
+            // A session left by a program that ended without closing the window is replaced.
+            await _userSessionController.DeleteUserSession(_session);
             await _userSessionController.CreateUserSession(_session);
-            var others = (await _userSessionController.GetUsersInSessionForCampaign(CurrentCampaign.cmpid))
-                .Where(user => user != MainWindow.user.usrid.ToString() && user != MainWindow.user.usrname).ToList();
+            var others = new List<string>();
+            foreach (var usrid in await _userSessionController.GetUsersInSessionForCampaign(CurrentCampaign.cmpid))
+            {
+                if (usrid == MainWindow.user.usrid.ToString())
+                    continue;
+                var user = int.TryParse(usrid, out var id) ? await _userRepository.GetUserById(id) : null;
+                others.Add(user?.usrname.Trim() ?? usrid);
+            }
             if (others.Count > 0)
             {
                 tbStatus.Text = "Also open by: " + string.Join(", ", others);
