@@ -41,6 +41,7 @@ namespace CampaignEditor
         public bool IsReadOnly { get; private set; }
         public CampaignForecast Forecast { get; }
         public CampaignValidation? Validation { get; private set; }
+        public CampaignEventLinker EventLinker { get; } = new CampaignEventLinker();
         public MediaPlanForecastData ForecastData => Forecast.ForecastData;
         public ObservableRangeCollection<MediaPlanTuple> MediaPlanTuples => Forecast.MediaPlanTuples;
         public MediaPlanConverter MpConverter => Forecast.MpConverter;
@@ -90,17 +91,24 @@ namespace CampaignEditor
             MediaPlanGrid.TermChanged += (_, e) => TermsChanged(new[] { e.Term });
             CollectionViewSource.GetDefaultView(MediaPlanTuples).Filter = item => IsShown((MediaPlanTuple)item);
 
-            Validation = new CampaignValidation(_mediaPlanRealizedRepository, ForecastData, cpValidation);
-            Validation.SetContentPresenters();
-
+            // The selection handlers of the window come first: the others read SelectedChannels.
             lvChannelsItem.LvChannels.DisplayMemberPath = "chname";
             lvChannelsItem.LvGroups.DisplayMemberPath = "chgrname";
             lvChannelsItem.LvChannels.SelectionChanged += LvChannels_SelectionChanged;
             lvChannelsItem.LvGroups.SelectionChanged += LvGroups_SelectionChanged;
+
+            Validation = new CampaignValidation(_mediaPlanRealizedRepository, ForecastData, cpValidation);
+            EventLinker.AddForecast(Forecast);
+            // The validation reports' figures are registered before the validation, which then
+            // follows the channel selection through them.
+            EventLinker.AddGridsManipulation(InitializeReports(rgValidation));
+            EventLinker.AddValidation(Validation);
+            EventLinker.SetValidationPresenters();
+
             InitializeChannels();
 
             await LoadVersions();
-            await Validation.CheckRealized(true);
+            await EventLinker.ActivityChanged();
             await StartSession();
         }
 
@@ -144,7 +152,7 @@ namespace CampaignEditor
                 ? MediaPlanTuples
                 : new ObservableRangeCollection<MediaPlanTuple>(await Forecast.LoadTuples(sent.Value));
             MediaPlanGrid.ComparedTuples = sent == null ? null : LatestSentTuples;
-            await Validation!.AddPlanned(LatestSentTuples);
+            await EventLinker.UpdateLatestPlanned(LatestSentTuples);
         }
 
         private CmpVersionsDTO? ShownVersion => _versions.FirstOrDefault(v => v.version == Forecast.Version);
@@ -289,7 +297,7 @@ namespace CampaignEditor
             await Forecast.ShowVersion(Forecast.Version);
             InitializeChannels();
             await LoadVersions();
-            await Validation!.Refresh();
+            await EventLinker.RefreshValidation();
         }
         #endregion
 
