@@ -1,4 +1,5 @@
 using CampaignEditor.Shared;
+using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -53,7 +54,7 @@ namespace CampaignEditor
 			// Unparsable text still closes the window, with changed false and newValue kept.
 			if (changedText)
 			{
-				if (decimal.TryParse(tbRTG.Text.ToString(),out decimal value1))
+				if (decimal.TryParse(tbRTG.Text.ToString(), NumberStyles.Number, CultureInfo.InvariantCulture, out decimal value1))
 				{
 					if (chbRTG1.IsChecked == true) { attributesToTrim[0] = true; };
 					if (chbRTG2.IsChecked == true) { attributesToTrim[1] = true; };

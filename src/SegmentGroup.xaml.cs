@@ -134,6 +134,7 @@ namespace CampaignEditor
             if (NewTarget == null)
             {
                 var createTarget = new CreateTargetDTO(name, targown, targdesc, targdefi, targdefp, tvradio);
+                NewTarget = await _targetController.CreateTarget(createTarget);
             }
             //Update existing target
             else

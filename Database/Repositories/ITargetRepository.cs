@@ -9,8 +9,8 @@ namespace Database.Repositories
     using Database.DTOs.UsrCmpPermissionsDTO; using Database.Entities;
     public interface ITargetRepository
     {
-        Task<int> CreateTarget(CreateTargetDTO targetDTO);   // not called yet (SegmentGroup slip)
-        Task<TargetDTO?> GetTargetById(int targid);          // pairs with CreateTarget
+        Task<int> CreateTarget(CreateTargetDTO targetDTO);
+        Task<TargetDTO?> GetTargetById(int targid);
         Task<bool> UpdateTarget(UpdateTargetDTO targetDTO);
     }
 }

@@ -74,7 +74,7 @@ namespace CampaignEditor.Shared
             if (Text.Length <= 0)
                 return;
 
-            if (!decimal.TryParse(Text, out newValue))
+            if (!decimal.TryParse(Text, NumberStyles.Number, CultureInfo.InvariantCulture, out newValue))
             {
                 MessageBox.Show("Invalid input");
                 Text = oldValue == decimal.MinusOne ? string.Empty : oldValue.ToString("##0.0#######", CultureInfo.InvariantCulture);
@@ -82,7 +82,7 @@ namespace CampaignEditor.Shared
 
             if (newValue >= 10000)
             {
-                MessageBox.Show("Coefficient must be less than 1 000");
+                MessageBox.Show("Coefficient must be less than 10 000");
                 Text = oldValue == decimal.MinusOne ? string.Empty : oldValue.ToString("##0.0#######", CultureInfo.InvariantCulture);
             }
         }
@@ -90,7 +90,7 @@ namespace CampaignEditor.Shared
         public void FormatText()
         {
             decimal value;
-            if (decimal.TryParse(Text, out value))
+            if (decimal.TryParse(Text, NumberStyles.Number, CultureInfo.InvariantCulture, out value))
             {
                 // Keeps at least one decimal: 2 becomes "2.0", and 1.50 becomes "1.5".
                 Text = value.ToString("##0.0#######", CultureInfo.InvariantCulture);

@@ -60,9 +60,7 @@ namespace CampaignEditor.Shared
             }
             if (Text.Length <= 0)
                 return;
-            // Parses with the current culture, whereas FormatText output uses the invariant
-            // culture.
-            if (!decimal.TryParse(Text, out decimal n))
+            if (!decimal.TryParse(Text, NumberStyles.Number, CultureInfo.InvariantCulture, out decimal n))
             {
                 MessageBox.Show("Invalid input");
                 Text = oldValue == -1 ? string.Empty : oldValue.ToString("##0.0#######", CultureInfo.InvariantCulture);
@@ -71,14 +69,14 @@ namespace CampaignEditor.Shared
             // 10000 up.
             if (n >= 10000)
             {
-                MessageBox.Show("Coefficient must be less than 1 000");
+                MessageBox.Show("Price must be less than 10 000");
                 Text = oldValue == -1 ? string.Empty : oldValue.ToString("##0.0#######", CultureInfo.InvariantCulture);
             }
         }
 
         public void FormatText()
         {
-            if (decimal.TryParse(Text, out decimal decimalText))
+            if (decimal.TryParse(Text, NumberStyles.Number, CultureInfo.InvariantCulture, out decimal decimalText))
             {
                 Text = decimalText.ToString("##0.0#######", CultureInfo.InvariantCulture);
                 CaretIndex = Text.Length;

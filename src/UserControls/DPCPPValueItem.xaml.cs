@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Windows.Controls;
 using System.Windows.Input;
 
@@ -44,7 +45,7 @@ public partial class DPCPPValueItem
 	private string? CheckFields()
 	{
 		// empty data -> control will not be saved
-		if ((ttbFrom.IsEmpty() && ttbTo.IsEmpty() && tbDays.Text.Trim() == "") || !double.TryParse(tbCpp.Text, out double cpp))
+		if ((ttbFrom.IsEmpty() && ttbTo.IsEmpty() && tbDays.Text.Trim() == "") || !double.TryParse(tbCpp.Text, NumberStyles.Number, CultureInfo.InvariantCulture, out double cpp))
 			return "empty";
 
 		// invalid time values
@@ -56,7 +57,7 @@ public partial class DPCPPValueItem
 			return "Invalid values for Day Parts for CPP Values";
 
 		// text in TextBox not a valid double -> it should have been a valid double, cause allowing only numbers and ','
-		if (!double.TryParse(tbCpp.Text, out _))
+		if (!double.TryParse(tbCpp.Text, NumberStyles.Number, CultureInfo.InvariantCulture, out _))
 			return "Invalid value for DP CPP Value";
 
 		// text in TextBox not a valid integer

@@ -1,0 +1,105 @@
+using CampaignEditor.Controllers;
+using CampaignEditor.UserControls;
+using Database.DTOs.CPPValuesDTO;
+using Database.Repositories;
+using System.Globalization;
+using System.Windows;
+
+namespace CampaignEditor
+{
+    /// <summary>
+    /// The CPP values of one price list, one DPCPPValueItem row per day part (time range, CPP and
+    /// weekdays). Save replaces the price list's stored values with the filled rows.
+    /// </summary>
+    public partial class CPPValues : Window
+    {
+        private readonly CPPValuesController _cppValuesController;
+        private bool _tv = true;
+
+        public bool IsSaved { get; private set; }
+        public int Plid { get; private set; }
+
+        public CPPValues(ICPPValuesRepository cppValuesRepository)
+        {
+            _cppValuesController = new CPPValuesController(cppValuesRepository);
+            InitializeComponent();
+        }
+
+        // Times are checked against the TV or radio broadcast day.
+        public void Initialize(bool tv)
+        {
+            _tv = tv;
+        }
+
+        private async void btnLoad_Click(object sender, RoutedEventArgs e)
+        {
+            Plid = tbPlid.GetValue();
+            spValues.Children.Clear();
+            foreach (var cppValues in await _cppValuesController.GetAllCPPValuesByPlId(Plid))
+            {
+                var item = AddRow();
+                item.ttbFrom.SetInitialValue(cppValues.stime);
+                item.ttbTo.SetInitialValue(cppValues.etime);
+                item.tbCpp.Text = cppValues.cpp.ToString(CultureInfo.InvariantCulture);
+                item.tbCpp.FormatText();
+                item.tbDays.Text = cppValues.days.Trim();
+            }
+            btnSave.IsEnabled = true;
+        }
+
+        private DPCPPValueItem AddRow()
+        {
+            var item = new DPCPPValueItem();
+            item.ttbFrom.Tv = item.ttbTo.Tv = _tv;
+            spValues.Children.Add(item);
+            return item;
+        }
+
+        private void btnAdd_Click(object sender, RoutedEventArgs e)
+        {
+            AddRow();
+        }
+
+        private async void btnSave_Click(object sender, RoutedEventArgs e)
+        {
+            var rows = new List<CPPValuesDTO>();
+            foreach (var item in spValues.Children.OfType<DPCPPValueItem>())
+            {
+                var validity = item.CheckValidity();
+                if (validity == "empty")
+                    continue;
+                if (validity != "")
+                {
+                    MessageBox.Show($"{validity}\n{item}", "CPP values", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    return;
+                }
+                rows.Add(new CPPValuesDTO
+                {
+                    plid = Plid,
+                    stime = item.GetSTime(),
+                    etime = item.GetETime(),
+                    days = item.GetDays(),
+                    cpp = decimal.Parse(item.tbCpp.Text, NumberStyles.Number, CultureInfo.InvariantCulture)
+                });
+            }
+
+            try
+            {
+                await _cppValuesController.DeleteCPPValuesByPlid(Plid);
+                foreach (var row in rows)
+                    await _cppValuesController.CreateCPPValues(row);
+                IsSaved = true;
+                Close();
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show($"Error while saving CPP values\n{ex.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+        }
+
+        private void btnCancel_Click(object sender, RoutedEventArgs e)
+        {
+            Close();
+        }
+    }
+}
