@@ -189,7 +189,9 @@ CREATE TABLE mediaplan (
     price numeric NOT NULL DEFAULT 0,
     pricepersecond numeric NOT NULL DEFAULT 0,
     insertations integer NOT NULL DEFAULT 0,
-    amrconfidence integer NOT NULL DEFAULT 0
+    amrconfidence integer NOT NULL DEFAULT 0,
+    coefa numeric NOT NULL DEFAULT 1,
+    coefb numeric NOT NULL DEFAULT 1
 );
 
 CREATE TABLE mediaplanterm (

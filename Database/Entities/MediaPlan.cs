@@ -11,6 +11,8 @@ namespace Database.Entities
         public decimal Amrp1 { get; set; } public decimal Amrp2 { get; set; } public decimal Amrp3 { get; set; } public decimal Amrpsale { get; set; }
         public decimal Affinity { get; set; } public decimal Price { get; set; } public decimal PricePerSecond { get; set; }
         public int Insertations { get; set; } public int AmrConfidence { get; set; }
+        // The channel coefficients A and B (ChannelCoefEdit) multiply the plan's spot prices.
+        public decimal CoefA { get; set; } = 1; public decimal CoefB { get; set; } = 1;
         public DayPartDTO? DayPart { get; set; }
     }
 }

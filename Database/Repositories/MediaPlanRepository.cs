@@ -20,7 +20,7 @@ namespace Database.Repositories
         {
             await using var command = _dataSource.CreateCommand(
                 "SELECT xmpid, cmpid, version, chid, name, position, blocktime, amrp1, amrp2, amrp3, amrpsale, " +
-                "affinity, price, pricepersecond, insertations, amrconfidence " +
+                "affinity, price, pricepersecond, insertations, amrconfidence, coefa, coefb " +
                 "FROM mediaplan WHERE cmpid = @cmpid AND version = @version ORDER BY chid, blocktime, xmpid");
             command.Parameters.AddWithValue("cmpid", cmpid);
             command.Parameters.AddWithValue("version", version);
@@ -46,7 +46,9 @@ namespace Database.Repositories
                     Price = reader.GetDecimal(12),
                     PricePerSecond = reader.GetDecimal(13),
                     Insertations = reader.GetInt32(14),
-                    AmrConfidence = reader.GetInt32(15)
+                    AmrConfidence = reader.GetInt32(15),
+                    CoefA = reader.GetDecimal(16),
+                    CoefB = reader.GetDecimal(17)
                 });
             }
             return mediaPlans;
@@ -57,7 +59,8 @@ namespace Database.Repositories
             await using var command = _dataSource.CreateCommand(
                 "UPDATE mediaplan SET chid = @chid, name = @name, position = @position, blocktime = @blocktime, " +
                 "amrp1 = @amrp1, amrp2 = @amrp2, amrp3 = @amrp3, amrpsale = @amrpsale, affinity = @affinity, " +
-                "price = @price, pricepersecond = @pricepersecond, insertations = @insertations, amrconfidence = @amrconfidence " +
+                "price = @price, pricepersecond = @pricepersecond, insertations = @insertations, amrconfidence = @amrconfidence, " +
+                "coefa = @coefa, coefb = @coefb " +
                 "WHERE xmpid = @xmpid");
             command.Parameters.AddWithValue("xmpid", mediaPlan.xmpid);
             command.Parameters.AddWithValue("chid", mediaPlan.chid);
@@ -73,6 +76,8 @@ namespace Database.Repositories
             command.Parameters.AddWithValue("pricepersecond", mediaPlan.PricePerSecond);
             command.Parameters.AddWithValue("insertations", mediaPlan.Insertations);
             command.Parameters.AddWithValue("amrconfidence", mediaPlan.AmrConfidence);
+            command.Parameters.AddWithValue("coefa", mediaPlan.CoefA);
+            command.Parameters.AddWithValue("coefb", mediaPlan.CoefB);
             return await command.ExecuteNonQueryAsync() > 0;
         }
     }

@@ -6,13 +6,14 @@ namespace CampaignEditor
     /// <summary>
     /// Prices a media plan's spots. A plan's PricePerSecond is the cost of one second per rating
     /// point of the primary target (999 marks a plan that is not for sale), and Amrp1 is that
-    /// target's rating, so one airing costs Amrp1 × PricePerSecond × spot length.
+    /// target's rating, so one airing costs Amrp1 × PricePerSecond × spot length, times the
+    /// channel coefficients A and B.
     /// </summary>
     public class MediaPlanConverter
     {
         public decimal CalculateTermSpotPrice(MediaPlan mediaPlan, MediaPlanTerm term, SpotDTO spot)
         {
-            return mediaPlan.Amrp1 * mediaPlan.PricePerSecond * spot.spotlength;
+            return mediaPlan.Amrp1 * mediaPlan.PricePerSecond * spot.spotlength * mediaPlan.CoefA * mediaPlan.CoefB;
         }
 
         /// <summary>

@@ -29,6 +29,8 @@ namespace CampaignEditor.UserControls.ForecastGrids
             (10, "AMR sale", (g, t) => t.MediaPlan.Amrpsale, "MediaPlan.Amrpsale"),
             (11, "Affinity", (g, t) => t.MediaPlan.Affinity, "MediaPlan.Affinity"),
             (12, "CPSP", (g, t) => t.MediaPlan.PricePerSecond, "MediaPlan.PricePerSecond"),
+            (13, "Coef A", (g, t) => t.MediaPlan.CoefA, "MediaPlan.CoefA"),
+            (14, "Coef B", (g, t) => t.MediaPlan.CoefB, "MediaPlan.CoefB"),
             (41, "BUDGET", (g, t) => t.MediaPlan.Price, "MediaPlan.Price"),
             (42, "Airings", (g, t) => t.MediaPlan.Insertations, "MediaPlan.Insertations"),
         };
