@@ -163,7 +163,7 @@ namespace CampaignEditor
             DialogHelper.ShowDialog(segmentGroup, this);
             // An edited target is changed in place by Save only.
             if (segmentGroup.NewTarget == null
-                || Equals(before, target == null ? null : new { target.targname, target.targown, target.targdesc, target.targdefp }))
+                || target != null && Equals(before, new { target.targname, target.targown, target.targdesc, target.targdefp }))
                 return;
 
             if (target == null)
