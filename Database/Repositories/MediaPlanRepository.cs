@@ -26,12 +26,13 @@ namespace Database.Repositories
             return await connection.ExecuteAsync(
                 "UPDATE mediaplan SET chid = @chid, name = @Name, position = @Position, blocktime = @Blocktime, amrp1 = @Amrp1, " +
                 "amrp2 = @Amrp2, amrp3 = @Amrp3, amrpsale = @Amrpsale, affinity = @Affinity, price = @Price, " +
-                "pricepersecond = @PricePerSecond, insertations = @Insertations, amrconfidence = @AmrConfidence WHERE xmpid = @xmpid",
+                "pricepersecond = @PricePerSecond, insertations = @Insertations, amrconfidence = @AmrConfidence, coefa = @CoefA, coefb = @CoefB " +
+                "WHERE xmpid = @xmpid",
                 new
                 {
                     mediaPlan.xmpid, mediaPlan.chid, mediaPlan.Name, mediaPlan.Position, mediaPlan.Blocktime, mediaPlan.Amrp1, mediaPlan.Amrp2,
                     mediaPlan.Amrp3, mediaPlan.Amrpsale, mediaPlan.Affinity, mediaPlan.Price, mediaPlan.PricePerSecond,
-                    mediaPlan.Insertations, mediaPlan.AmrConfidence
+                    mediaPlan.Insertations, mediaPlan.AmrConfidence, mediaPlan.CoefA, mediaPlan.CoefB
                 }) > 0;
         }
     }
