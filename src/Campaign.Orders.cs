@@ -1,7 +1,11 @@
+using CampaignEditor.GarveVia;
 using CampaignEditor.Helpers;
 using CampaignEditor.Orders;
 using Database.DTOs.ChannelDTO;
+using Database.Repositories;
 using Microsoft.Extensions.DependencyInjection;
+using OfficeOpenXml;
+using System.IO;
 using System.Windows;
 
 namespace CampaignEditor
@@ -9,7 +13,8 @@ namespace CampaignEditor
     /// <summary>
     /// The orders joined to the campaign: the print with channel orders (PrintForecastOrders) and
     /// the orders window on a plan file. Both only hide when closed, so each is kept for the
-    /// campaign and closed for good with it.
+    /// campaign and closed for good with it. The media-house workbook is written from the plans of
+    /// the shown version.
     /// </summary>
     public partial class Campaign
     {
@@ -51,6 +56,18 @@ namespace CampaignEditor
             _ordersWindow.ConfigureStandaloneMode();
             _ordersWindow.Show();
             _ordersWindow.Activate();
+        }
+
+        private async void miMediaHouseWorkbook_Click(object sender, RoutedEventArgs e)
+        {
+            var saveDialog = new Microsoft.Win32.SaveFileDialog { Filter = "Excel (*.xlsx)|*.xlsx", FileName = CurrentCampaign.cmpname.Trim() + ".xlsx" };
+            if (DialogHelper.ShowDialog(saveDialog, this) != true)
+                return;
+
+            var client = (await App.Services.GetRequiredService<IClientRepository>().GetAllClientsFromList(new[] { CurrentCampaign.clid })).First();
+            using var package = new ExcelPackage();
+            new MediaHouseWorkbook(ForecastData, MpConverter).Write(package, client, MediaPlanTuples);
+            package.SaveAs(new FileInfo(saveDialog.FileName));
         }
     }
 }

@@ -77,8 +77,8 @@ namespace CampaignEditor.GarveVia
         }
 
         /// <summary>
-        /// The short form writes only client, brands and campaign, and returns 2 even though it
-        /// fills three rows.
+        /// The short form writes only client, brands and campaign, and returns the three rows it
+        /// fills.
         /// </summary>
         public static int PopulateWorksheetShorten(ExcelWorksheet worksheet, MHInfoTable tableInfo, int rowOff, int colOff)
         {
@@ -95,7 +95,7 @@ namespace CampaignEditor.GarveVia
             worksheet.Cells[rowOff + 2, colOff].Value = "Campaign";
             worksheet.Cells[rowOff + 2, colOff + 1].Value = tableInfo.Campaign.cmpname.Trim();
 
-            return 2;
+            return 3;
         }
     }
 }
