@@ -12,9 +12,6 @@ namespace Database.DTOs.ChannelGroupDTO
         public int Priority { get => _priority; set { if (_priority != value) { _priority = value; OnPropertyChanged(); } } }
         public event PropertyChangedEventHandler? PropertyChanged;
         protected void OnPropertyChanged([CallerMemberName] string? n = null) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(n));
-        // Aliases only if ChannelsOverviewGrid.xaml.cs:92-93,286-287,336-337 are not corrected:
-        public bool isNational => IsNational;
-        public int priority => Priority;
     }
     public class UpdateChannelGroupDTO
     {

@@ -1,6 +1,3 @@
-using System.ComponentModel;
-using System.Runtime.CompilerServices;
-
 namespace Database.DTOs.ClientDTO
 {
     public class ClientDTO { public int clid { get; set; } public string clname { get; set; } = ""; }

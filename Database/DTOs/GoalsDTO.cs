@@ -1,4 +1,1 @@
-using System.ComponentModel;
-using System.Runtime.CompilerServices;
-
 namespace Database.DTOs.GoalsDTO { public class GoalsDTO { public int cmpid { get; set; } public decimal grp { get; set; } public int ins { get; set; } public decimal budget { get; set; } } }

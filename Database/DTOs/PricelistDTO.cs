@@ -1,4 +1,1 @@
-using System.ComponentModel;
-using System.Runtime.CompilerServices;
-
 namespace Database.DTOs.PricelistDTO { public class PricelistDTO { public int plid { get; set; } } }

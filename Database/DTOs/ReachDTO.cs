@@ -1,6 +1,3 @@
-using System.ComponentModel;
-using System.Runtime.CompilerServices;
-
 namespace Database.DTOs.ReachDTO
 {
     // The campaign's reach of one target: the share of the target reached once or more (1+), twice or more (2+), ...

@@ -1,6 +1,3 @@
-using System.ComponentModel;
-using System.Runtime.CompilerServices;
-
 namespace Database.DTOs.SpotDTO
 {
     public class SpotDTO
@@ -13,6 +10,5 @@ namespace Database.DTOs.SpotDTO
         public int spotlength { get; set; }
         public bool ignore { get; set; }
         public override string ToString() => $"{spotcode.Trim()}: {spotname.Trim()}"; // AutoPoke's check lists show spots by code and name
-        public string SpotName => spotname; // alias only if SpotsWeeklyGrid.xaml.cs:192 is not corrected
     }
 }

@@ -1,6 +1,3 @@
-using System.ComponentModel;
-using System.Runtime.CompilerServices;
-
 namespace Database.DTOs.TemplateGroupDTO
 {
     public class TemplateGroupDTO { public int id { get; set; } public int templateid { get; set; } public int chid { get; set; } }

@@ -1,4 +1,1 @@
-using System.ComponentModel;
-using System.Runtime.CompilerServices;
-
 namespace Database.DTOs.UserClients { public class UserClientsDTO { public int usrid { get; set; } public int cliid { get; set; } public int usrlevel { get; set; } } }

@@ -1,9 +1,5 @@
-using System.ComponentModel;
-using System.Runtime.CompilerServices;
-
 namespace Database.Entities
 {
-    using Database.DTOs.DayPartDTO;
     public class LastActivityDayEntity
     {
         public int chrdsid { get; set; }

@@ -1,9 +1,5 @@
-using System.ComponentModel;
-using System.Runtime.CompilerServices;
-
 namespace Database.Entities
 {
-    using Database.DTOs.DayPartDTO;
     // chid holds the channel's chrdsid; status is the validation status (ValidationLegend 1-6).
     public class MediaPlanRealized
     {

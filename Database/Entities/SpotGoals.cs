@@ -3,7 +3,6 @@ using System.Runtime.CompilerServices;
 
 namespace Database.Entities
 {
-    using Database.DTOs.DayPartDTO;
     public class SpotGoals : INotifyPropertyChanged
     {
         private int _ins, _insP;

@@ -90,8 +90,8 @@ namespace CampaignEditor.UserControls.ForecastGrids.VeltaLix
             // re-sort with the same keys and index side headers by list position, so all three
             // orderings must stay identical.
             _channels = _channels
-                .OrderByDescending(c => _chGroupsDict.ContainsKey(c.chid) && _chGroupsDict[c.chid].isNational)
-                .ThenByDescending(c => _chGroupsDict.ContainsKey(c.chid) ? _chGroupsDict[c.chid].priority : -1)
+                .OrderByDescending(c => _chGroupsDict.ContainsKey(c.chid) && _chGroupsDict[c.chid].IsNational)
+                .ThenByDescending(c => _chGroupsDict.ContainsKey(c.chid) ? _chGroupsDict[c.chid].Priority : -1)
                 .ThenBy(c => _chGroupsDict.ContainsKey(c.chid) ? _chGroupsDict[c.chid].chgrname : c.chname)
                 .ToList();
             // The "Total" entry goes last so that its header is the final child of spChannels. The
@@ -285,8 +285,8 @@ namespace CampaignEditor.UserControls.ForecastGrids.VeltaLix
             // This re-sorts with the same keys used in ConstructGrid, because the loop below pairs
             // spChannels.Children[i] with _channels[i] by position. The "Total" entry stays last,
             // as there.
-            _channels = _channels.Where(c => c != dummyChannel).OrderByDescending(c => _chGroupsDict.ContainsKey(c.chid) && _chGroupsDict[c.chid].isNational)
-                .ThenByDescending(c => _chGroupsDict.ContainsKey(c.chid) ? _chGroupsDict[c.chid].priority : -1)
+            _channels = _channels.Where(c => c != dummyChannel).OrderByDescending(c => _chGroupsDict.ContainsKey(c.chid) && _chGroupsDict[c.chid].IsNational)
+                .ThenByDescending(c => _chGroupsDict.ContainsKey(c.chid) ? _chGroupsDict[c.chid].Priority : -1)
                 .ThenBy(c => _chGroupsDict.ContainsKey(c.chid) ? _chGroupsDict[c.chid].chgrname : c.chname)
                 .Append(dummyChannel).ToList();
 
@@ -335,8 +335,8 @@ namespace CampaignEditor.UserControls.ForecastGrids.VeltaLix
             groupInfoSet.Clear();
             // The selection is sorted the same way so that groupInfoSet is filled in display
             // order. The total-row offsets below and in TransformData depend on that order.
-            _selectedChannels = _selectedChannels.OrderByDescending(c => _chGroupsDict.ContainsKey(c.chid) && _chGroupsDict[c.chid].isNational)
-                .ThenByDescending(c => _chGroupsDict.ContainsKey(c.chid) ? _chGroupsDict[c.chid].priority : -1)
+            _selectedChannels = _selectedChannels.OrderByDescending(c => _chGroupsDict.ContainsKey(c.chid) && _chGroupsDict[c.chid].IsNational)
+                .ThenByDescending(c => _chGroupsDict.ContainsKey(c.chid) ? _chGroupsDict[c.chid].Priority : -1)
                 .ThenBy(c => _chGroupsDict.ContainsKey(c.chid) ? _chGroupsDict[c.chid].chgrname : c.chname)
                 .ToList();
             foreach (var ch in _selectedChannels)
