@@ -205,7 +205,17 @@ CREATE TABLE mediaplanterm (
 CREATE TABLE mediaplanrealized (
     id serial PRIMARY KEY,
     cmpid integer NOT NULL REFERENCES campaign(cmpid) ON DELETE CASCADE,
-    chid integer                               -- the channel's chrdsid
+    chid integer,                              -- the channel's chrdsid
+    date date NOT NULL,
+    name text,                                 -- the program
+    stime text,                                -- HH:mm
+    spotcode text,
+    status integer NOT NULL,                   -- ValidationLegend status
+    amrp1 numeric NOT NULL DEFAULT 0,
+    amrp2 numeric NOT NULL DEFAULT 0,
+    amrp3 numeric NOT NULL DEFAULT 0,
+    amrpsale numeric NOT NULL DEFAULT 0,
+    price numeric NOT NULL DEFAULT 0
 );
 
 -- The campaign's targets, primary first (priority 1, 2, 3): they give Amrp1, Amrp2 and Amrp3 their meaning.

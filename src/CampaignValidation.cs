@@ -1,10 +1,13 @@
+using CampaignEditor.Converters;
 using CampaignEditor.Helpers;
 using Database.DTOs.ChannelDTO;
 using Database.DTOs.ChannelGroupDTO;
 using Database.DTOs.PricelistDTO;
 using Database.Entities;
 using Database.Repositories;
+using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 
 namespace CampaignEditor
 {
@@ -21,6 +24,8 @@ namespace CampaignEditor
             public int Planned { get; init; }
             public int Realized { get; init; }
             public int Difference => Realized - Planned;
+            // The plan as ValueComparisonConverter takes it (text); not a column of its own.
+            public string PlannedText => Planned.ToString();
         }
 
         private readonly IMediaPlanRealizedRepository _mediaPlanRealizedRepository;
@@ -39,6 +44,17 @@ namespace CampaignEditor
             _mediaPlanRealizedRepository = mediaPlanRealizedRepository;
             _forecastData = forecastData;
             _presenter = presenter;
+            // Realized airings show green once they reach the plan, red below it.
+            _dgValidation.AutoGeneratingColumn += (sender, e) =>
+            {
+                e.Cancel = e.PropertyName == nameof(ValidationRow.PlannedText);
+                if (e.PropertyName == nameof(ValidationRow.Realized))
+                    ((DataGridTextColumn)e.Column).ElementStyle = new Style(typeof(TextBlock)) { Setters = { new Setter(TextBlock.ForegroundProperty, new MultiBinding
+                    {
+                        Converter = new ValueComparisonConverter(),
+                        Bindings = { new Binding(nameof(ValidationRow.Realized)), new Binding(nameof(ValidationRow.PlannedText)) }
+                    }) } };
+            };
         }
 
         public async Task AddPlanned(ObservableRangeCollection<MediaPlanTuple> allMpTuples)

@@ -243,5 +243,17 @@ namespace CampaignEditor.Tests
             Assert.Null(await new ChannelRepository(Db).GetChannelByChrdsid(-1));
             Assert.Null(await new ChannelTemplateController(new ChannelTemplateRepository(Db)).GetChannelTemplateById(-1));
         }
+
+        [Fact]
+        public async Task Realizations_of_a_campaign_come_with_the_members_the_reports_read()
+        {
+            int cmpid = await NewCampaign();
+            await Scalar("INSERT INTO mediaplanrealized (cmpid, chid, date, name, stime, spotcode, status, amrp1, amrpsale, price) " +
+                         "VALUES (@cmpid, 7, '2030-01-02', 'news', '19:30', 'A', 2, 1.5, 0.5, 300)", new { cmpid });
+
+            var realized = Assert.Single(await new MediaPlanRealizedRepository(Db).GetAllMediaPlansRealizedByCmpid(cmpid));
+            Assert.Equal((7, new DateOnly(2030, 1, 2), "news", "19:30", "A", 2), (realized.chid, realized.date, realized.name, realized.stime, realized.spotcode, realized.status));
+            Assert.Equal((1.5m, 0m, 0.5m, 300m), (realized.amrp1, realized.amrp2, realized.amrpsale, realized.price));
+        }
     }
 }

@@ -1,7 +1,9 @@
+using CampaignEditor.Converters;
 using Database.DTOs.SpotDTO;
 using Database.Entities;
 using OfficeOpenXml;
 using System.Globalization;
+using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 
@@ -13,15 +15,18 @@ namespace CampaignEditor.UserControls.ForecastGrids
     /// </summary>
     public partial class MediaPlanGrid : UserControl
     {
-        // Column positions as PrintForecastOrders prints them (0-6, 41 and 42); the day columns
-        // follow column 42.
-        private static readonly (int Index, string Header, Func<MediaPlanGrid, MediaPlanTuple, object?> Value, string Path)[] _columns =
+        // Column positions as PrintForecastOrders prints them (0-6, 41 and 42), so the "Program
+        // Schema" sheet has start time in E and block time in G as the order extraction reads
+        // them; the day columns follow column 42. The plan holds no end time: its column only
+        // keeps the printed positions and is empty (and hidden in the grid).
+        private static readonly (int Index, string Header, Func<MediaPlanGrid, MediaPlanTuple, object?> Value, string? Path)[] _columns =
         {
             (0, "Channel", (g, t) => g.GetChannelName(t.MediaPlan.chid), "MediaPlan.chid"),
             (1, "Program", (g, t) => t.MediaPlan.Name.Trim(), "MediaPlan.Name"),
-            (2, "Day part", (g, t) => t.MediaPlan.DayPart?.name.Trim() ?? "", "MediaPlan.DayPart.name"),
+            (2, "Day part", (g, t) => t.MediaPlan.DayPart?.name.Trim() ?? "", "MediaPlan.Blocktime"),
             (3, "Position", (g, t) => t.MediaPlan.Position.Trim(), "MediaPlan.Position"),
             (4, "Start time", (g, t) => t.MediaPlan.Blocktime?.Trim(), "MediaPlan.Blocktime"),
+            (5, "End time", (g, t) => null, null),
             (6, "Block time", (g, t) => t.MediaPlan.Blocktime?.Trim(), "MediaPlan.Blocktime"),
             (7, "AMR 1", (g, t) => t.MediaPlan.Amrp1, "MediaPlan.Amrp1"),
             (8, "AMR 2", (g, t) => t.MediaPlan.Amrp2, "MediaPlan.Amrp2"),
@@ -67,13 +72,18 @@ namespace CampaignEditor.UserControls.ForecastGrids
             dgMediaPlans.IsReadOnly = isReadOnly;
             foreach (var column in _columns)
             {
+                var heat = column.Index switch { >= 7 and <= 10 => "pRTG", 11 => "Affinity", 12 => "CPSP", 13 => "CoefA", 14 => "CoefB", _ => null };
                 dgMediaPlans.Columns.Add(new DataGridTextColumn
                 {
                     Header = column.Header,
                     IsReadOnly = true,
-                    Binding = new Binding(column.Path)
+                    Visibility = column.Path == null ? Visibility.Collapsed : Visibility.Visible,
+                    CellStyle = heat == null ? null : HeatStyle(column.Path!, heat),
+                    Binding = column.Path == null ? null : new Binding(column.Path)
                     {
-                        Converter = column.Index == 0 ? new ChannelNameConverter(this) : null,
+                        // The day part of the block time, from the client's day-part times.
+                        Converter = column.Index switch { 0 => new ChannelNameConverter(this), 2 => new BlockTimeToDayPartConverter(), _ => null },
+                        ConverterParameter = column.Index == 2 ? forecastData.DayPartsDict : null,
                         StringFormat = column.Index >= 7 && column.Index <= 41 ? "N2" : null
                     }
                 });
@@ -121,6 +131,15 @@ namespace CampaignEditor.UserControls.ForecastGrids
         private int GetDayIndex(DataGridColumn column)
         {
             return dgMediaPlans.Columns.IndexOf(column) - _columns.Length;
+        }
+
+        // Metric cells tinted by their value; a selected cell keeps the selection colour.
+        private static Style HeatStyle(string path, string mode)
+        {
+            var style = new Style(typeof(DataGridCell));
+            style.Setters.Add(new Setter(DataGridCell.BackgroundProperty, new Binding(path) { Converter = new MetricHeatBrushConverter(), ConverterParameter = mode }));
+            style.Triggers.Add(new Trigger { Property = DataGridCell.IsSelectedProperty, Value = true, Setters = { new Setter(DataGridCell.BackgroundProperty, SystemColors.HighlightBrush) } });
+            return style;
         }
 
         private string GetChannelName(int chid)
