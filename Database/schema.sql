@@ -215,3 +215,10 @@ CREATE TABLE targetcmp (
     priority integer NOT NULL,
     PRIMARY KEY (cmpid, targid)
 );
+
+-- The date ranges a price list holds (the CPP values window).
+CREATE TABLE pricelistperiod (
+    plid integer NOT NULL REFERENCES pricelist(plid) ON DELETE CASCADE,
+    fromdate date NOT NULL,
+    todate date NOT NULL
+);

@@ -9,7 +9,8 @@ namespace CampaignEditor
 {
     /// <summary>
     /// The CPP values of one price list, one DPCPPValueItem row per day part (time range, CPP and
-    /// weekdays). Save replaces the price list's stored values with the filled rows.
+    /// weekdays), and the price list's date ranges, one DateRangeItem row each. Save replaces the
+    /// price list's stored values and ranges with the filled rows.
     /// </summary>
     public partial class CPPValues : Window
     {
@@ -44,6 +45,21 @@ namespace CampaignEditor
                 item.tbCpp.FormatText();
                 item.tbDays.Text = cppValues.days.Trim();
             }
+
+            // A new range can't take a day of a stored one.
+            var periods = (await _cppValuesController.GetPricelistPeriodsByPlid(Plid)).ToList();
+            var disabledDates = periods.SelectMany(period => Enumerable.Range(0, (period.todate - period.fromdate).Days + 1)
+                .Select(day => period.fromdate.AddDays(day))).ToList();
+            var newRange = new DateRangeItem();
+            newRange.DisableDates(disabledDates);
+            lbDateRanges.Initialize(disabledDates, newRange);
+            for (int i = 0; i < periods.Count; i++)
+            {
+                var range = new DateRangeItem();
+                range.SetRange(periods[i].fromdate, periods[i].todate);
+                lbDateRanges.Items.Insert(i, range);
+            }
+            lbDateRanges.ResizeItems(lbDateRanges.Items);
             btnSave.IsEnabled = true;
         }
 
@@ -83,11 +99,27 @@ namespace CampaignEditor
                 });
             }
 
+            var ranges = new List<(DateTime fromdate, DateTime todate)>();
+            foreach (var range in lbDateRanges.GetItems().OfType<DateRangeItem>())
+            {
+                if (range.FromDate == null && range.ToDate == null)
+                    continue;
+                if (range.FromDate == null || range.ToDate == null || range.FromDate > range.ToDate)
+                {
+                    MessageBox.Show("Invalid date range of the price list", "CPP values", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    return;
+                }
+                ranges.Add((range.FromDate.Value, range.ToDate.Value));
+            }
+
             try
             {
                 await _cppValuesController.DeleteCPPValuesByPlid(Plid);
                 foreach (var row in rows)
                     await _cppValuesController.CreateCPPValues(row);
+                await _cppValuesController.DeletePricelistPeriodsByPlid(Plid);
+                foreach (var (fromdate, todate) in ranges)
+                    await _cppValuesController.CreatePricelistPeriod(Plid, fromdate, todate);
                 IsSaved = true;
                 Close();
             }

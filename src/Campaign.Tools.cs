@@ -183,9 +183,7 @@ namespace CampaignEditor
             if (!cppValues.IsSaved)
                 return;
 
-            var pricelist = new PricelistDTO { plid = cppValues.Plid };
-            await Forecast.PricelistChanged(pricelist, false);
-            await Validation!.PricelistChanged(pricelist, false);
+            await EventLinker.PricelistChanged(new PricelistDTO { plid = cppValues.Plid });
         }
 
         private void miCustomTable_Click(object sender, RoutedEventArgs e)

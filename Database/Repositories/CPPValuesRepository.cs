@@ -52,5 +52,26 @@ namespace Database.Repositories
             await using var connection = _dataSource.CreateConnection();
             return await connection.ExecuteAsync("DELETE FROM cppvalues WHERE plid = @plid", new { plid }) > 0;
         }
+
+        public async Task<IEnumerable<(DateTime fromdate, DateTime todate)>> GetPricelistPeriodsByPlid(int plid)
+        {
+            await using var connection = _dataSource.CreateConnection();
+            return await connection.QueryAsync<(DateTime, DateTime)>(
+                "SELECT fromdate, todate FROM pricelistperiod WHERE plid = @plid ORDER BY fromdate", new { plid });
+        }
+
+        public async Task<bool> CreatePricelistPeriod(int plid, DateTime fromdate, DateTime todate)
+        {
+            await using var connection = _dataSource.CreateConnection();
+            return await connection.ExecuteAsync(
+                "INSERT INTO pricelistperiod (plid, fromdate, todate) VALUES (@plid, @fromdate, @todate)",
+                new { plid, fromdate, todate }) > 0;
+        }
+
+        public async Task<bool> DeletePricelistPeriodsByPlid(int plid)
+        {
+            await using var connection = _dataSource.CreateConnection();
+            return await connection.ExecuteAsync("DELETE FROM pricelistperiod WHERE plid = @plid", new { plid }) > 0;
+        }
     }
 }

@@ -16,5 +16,8 @@ namespace Database.Repositories
         Task<bool> UpdateCPPValues(CPPValuesDTO cppValuesDTO);
         Task<bool> DeleteCPPValuesById(int id);
         Task<bool> DeleteCPPValuesByPlid(int plid);
+        Task<IEnumerable<(DateTime fromdate, DateTime todate)>> GetPricelistPeriodsByPlid(int plid);
+        Task<bool> CreatePricelistPeriod(int plid, DateTime fromdate, DateTime todate);
+        Task<bool> DeletePricelistPeriodsByPlid(int plid);
     }
 }

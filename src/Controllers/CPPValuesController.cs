@@ -56,5 +56,23 @@ namespace CampaignEditor.Controllers
         {
             return await _repository.DeleteCPPValuesByPlid(id);
         }
+
+        /// <summary>
+        /// The date ranges of a price list, by plid.
+        /// </summary>
+        public async Task<IEnumerable<(DateTime fromdate, DateTime todate)>> GetPricelistPeriodsByPlid(int plid)
+        {
+            return await _repository.GetPricelistPeriodsByPlid(plid);
+        }
+
+        public async Task<bool> CreatePricelistPeriod(int plid, DateTime fromdate, DateTime todate)
+        {
+            return await _repository.CreatePricelistPeriod(plid, fromdate, todate);
+        }
+
+        public async Task<bool> DeletePricelistPeriodsByPlid(int plid)
+        {
+            return await _repository.DeletePricelistPeriodsByPlid(plid);
+        }
     }
 }

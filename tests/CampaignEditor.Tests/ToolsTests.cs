@@ -92,6 +92,24 @@ namespace CampaignEditor.Tests
         }
 
         [Fact]
+        public async Task Saving_date_ranges_replaces_the_ranges_of_one_price_list_only()
+        {
+            var controller = new CPPValuesController(new CPPValuesRepository(Db));
+            int plid = await Scalar("INSERT INTO pricelist (plname) VALUES ('pl') RETURNING plid");
+            int other = await Scalar("INSERT INTO pricelist (plname) VALUES ('other') RETURNING plid");
+            await controller.CreatePricelistPeriod(plid, new DateTime(2030, 1, 1), new DateTime(2030, 1, 31));
+            await controller.CreatePricelistPeriod(other, new DateTime(2030, 1, 1), new DateTime(2030, 12, 31));
+
+            await controller.DeletePricelistPeriodsByPlid(plid);
+            await controller.CreatePricelistPeriod(plid, new DateTime(2030, 3, 1, 12, 0, 0), new DateTime(2030, 3, 31));
+            await controller.CreatePricelistPeriod(plid, new DateTime(2030, 2, 1), new DateTime(2030, 2, 28));
+
+            Assert.Equal(new[] { (new DateTime(2030, 2, 1), new DateTime(2030, 2, 28)), (new DateTime(2030, 3, 1), new DateTime(2030, 3, 31)) },
+                await controller.GetPricelistPeriodsByPlid(plid));
+            Assert.Single(await controller.GetPricelistPeriodsByPlid(other));
+        }
+
+        [Fact]
         public async Task Channel_coefficients_multiply_the_spot_price_and_are_saved_with_the_plan()
         {
             var plan = new MediaPlan { Amrp1 = 2m, PricePerSecond = 3m };
