@@ -13,8 +13,8 @@ namespace CampaignEditor
     /// <summary>
     /// The orders joined to the campaign: the print with channel orders (PrintForecastOrders) and
     /// the orders window on a plan file. Both only hide when closed, so each is kept for the
-    /// campaign and closed for good with it. The media-house workbook is written from the plans of
-    /// the shown version.
+    /// campaign and closed for good with it; the print gets the same orders window for its export
+    /// by channels. The media-house workbook is written from the plans of the shown version.
     /// </summary>
     public partial class Campaign
     {
@@ -37,6 +37,7 @@ namespace CampaignEditor
             print._campaign = CurrentCampaign;
             print.visibleTuples = VisibleTuples;
             print._selectedChannels = new ObservableRangeCollection<ChannelDTO>(SelectedChannels);
+            print.OrdersWindow = GetOrdersWindow();
             print.SetDates(CurrentCampaign);
             print.ConfigureOrderTemplateExportSelection(SelectedChannels,
                 SelectedChannels.ToDictionary(channel => channel.chid, channel => ForecastData.GetChannelGroup(channel).chgrname));
@@ -44,7 +45,7 @@ namespace CampaignEditor
             print.Activate();
         }
 
-        private void miOrders_Click(object sender, RoutedEventArgs e)
+        private OrdersWindow GetOrdersWindow()
         {
             if (_ordersWindow == null)
             {
@@ -53,9 +54,15 @@ namespace CampaignEditor
                 Closed += (_, _) => { window.shouldClose = true; window.Close(); };
             }
 
-            _ordersWindow.ConfigureStandaloneMode();
-            _ordersWindow.Show();
-            _ordersWindow.Activate();
+            return _ordersWindow;
+        }
+
+        private void miOrders_Click(object sender, RoutedEventArgs e)
+        {
+            var orders = GetOrdersWindow();
+            orders.ConfigureStandaloneMode();
+            orders.Show();
+            orders.Activate();
         }
 
         private async void miMediaHouseWorkbook_Click(object sender, RoutedEventArgs e)

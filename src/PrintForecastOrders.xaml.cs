@@ -285,10 +285,14 @@ namespace CampaignEditor
                     ? GetOrderFileNamesForExport()
                     : null;
 
+                // Without template export, the orders window handed by the opener follows with the
+                // export by channels on the saved workbook, when the channels have order templates.
+                var shouldExportByChannels = !shouldGenerateTemplates && OrdersWindow != null && _resolvedOrderSelections.Count > 0;
+
                 var workbookBytes = await BuildWorkbookBytes(startDate, endDate);
-                // The workbook opens automatically only when no templates follow; otherwise the
-                // templates folder is opened afterwards.
-                var savedExport = SaveGeneratedFileWithDialog(workbookBytes, openAfterSave: !shouldGenerateTemplates);
+                // The workbook opens automatically only when no orders follow; otherwise the
+                // templates folder or the orders window is opened afterwards.
+                var savedExport = SaveGeneratedFileWithDialog(workbookBytes, openAfterSave: !shouldGenerateTemplates && !shouldExportByChannels);
                 // A null result means the dialog was cancelled or saving failed, and in both cases
                 // the message, if any, has already been shown.
                 if (savedExport is null)
@@ -304,6 +308,21 @@ namespace CampaignEditor
                         FileName = templatesFolder,
                         UseShellExecute = true
                     });
+                }
+
+                if (shouldExportByChannels)
+                {
+                    OrdersWindow!.ConfigureGuidedExportByChannels(
+                        savedExport.FilePath,
+                        savedExport.FolderPath,
+                        OrdersSelectedChannelNames,
+                        OrdersSelectedChannelNames,
+                        OrdersSelectedGroupNames,
+                        OrdersSelectedGroupNames,
+                        TimeFormat.YMDStringToDateTime(_campaign.cmpsdate),
+                        TimeFormat.YMDStringToDateTime(_campaign.cmpedate));
+                    OrdersWindow.Show();
+                    OrdersWindow.Activate();
                 }
 
                 // Hidden rather than closed, because OnClosing keeps the window alive for reuse.
