@@ -2,7 +2,6 @@ namespace Database.DTOs.DPTimeDTO
 {
     public class DPTimeDTO
     {
-        public int dptimeid { get; set; }
         public int dpid { get; set; }
         public string stime { get; set; } = "";   // "HH:mm", fixed width
         public string etime { get; set; } = "";
