@@ -18,7 +18,7 @@ namespace CampaignEditor.UserControls.ForecastGrids
         // Column positions as PrintForecastOrders prints them (0-6, 41 and 42), so the "Program
         // Schema" sheet has start time in E and block time in G as the order extraction reads
         // them; the day columns follow column 42. The plan holds no end time: its column only
-        // keeps the printed positions and is empty (and hidden in the grid).
+        // keeps the printed positions and is empty; it and the days column are hidden in the grid.
         private static readonly (int Index, string Header, Func<MediaPlanGrid, MediaPlanTuple, object?> Value, string? Path)[] _columns =
         {
             (0, "Channel", (g, t) => g.GetChannelName(t.MediaPlan.chid), "MediaPlan.chid"),
@@ -36,8 +36,11 @@ namespace CampaignEditor.UserControls.ForecastGrids
             (12, "CPSP", (g, t) => t.MediaPlan.PricePerSecond, "MediaPlan.PricePerSecond"),
             (13, "Coef A", (g, t) => t.MediaPlan.CoefA, "MediaPlan.CoefA"),
             (14, "Coef B", (g, t) => t.MediaPlan.CoefB, "MediaPlan.CoefB"),
+            (15, "Airings", (g, t) => t.MediaPlan.Insertations, "MediaPlan.Insertations"),
             (41, "BUDGET", (g, t) => t.MediaPlan.Price, "MediaPlan.Price"),
-            (42, "Airings", (g, t) => t.MediaPlan.Insertations, "MediaPlan.Insertations"),
+            // The extraction reads the column after BUDGET as the program's weekdays: the days
+            // (1 Monday to 7 Sunday) on which the plan has terms.
+            (42, "Days", (g, t) => string.Concat(t.Terms.OfType<MediaPlanTerm>().Select(term => (int)term.Date.DayOfWeek == 0 ? 7 : (int)term.Date.DayOfWeek).Distinct().Order()), null),
         };
 
         private MediaPlanForecastData _forecastData = new MediaPlanForecastData();
