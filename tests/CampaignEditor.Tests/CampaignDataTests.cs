@@ -4,6 +4,8 @@ using Database.DTOs.UserSessionDTO;
 using Database.Repositories;
 using Xunit;
 
+using static CampaignEditor.Tests.TestDb;
+
 namespace CampaignEditor.Tests
 {
     /// <summary>
@@ -13,18 +15,6 @@ namespace CampaignEditor.Tests
     public class CampaignDataTests
     {
         private static readonly Npgsql.NpgsqlDataSource Db = TestDb.DataSource;
-
-        private static async Task<int> Scalar(string sql, object? param = null)
-        {
-            await using var connection = Db.CreateConnection();
-            return await connection.ExecuteScalarAsync<int>(sql, param);
-        }
-
-        private static async Task<int> NewCampaign()
-        {
-            int clid = await Scalar("INSERT INTO client (clname) VALUES ('client') RETURNING clid");
-            return await Scalar("INSERT INTO campaign (clid, cmpname, cmpsdate, cmpedate) VALUES (@clid, 'cmp', '20300101', '20300110') RETURNING cmpid", new { clid });
-        }
 
         private static Task<int> NewPlan(int cmpid, int chid, int version, string name) => Scalar(
             "INSERT INTO mediaplan (cmpid, version, chid, name, blocktime, amrp1, pricepersecond) " +

@@ -6,6 +6,8 @@ using Database.DTOs.TemplateGroupDTO;
 using Database.Repositories;
 using Xunit;
 
+using static CampaignEditor.Tests.TestDb;
+
 namespace CampaignEditor.Tests
 {
     /// <summary>
@@ -15,16 +17,6 @@ namespace CampaignEditor.Tests
     public class GlobalsTests
     {
         private static readonly Npgsql.NpgsqlDataSource Db = TestDb.DataSource;
-
-        private static async Task<int> Scalar(string sql, object? param = null)
-        {
-            await using var connection = Db.CreateConnection();
-            return await connection.ExecuteScalarAsync<int>(sql, param);
-        }
-
-        private static Task<int> NewChannel(bool active = true) =>
-            Scalar("INSERT INTO channel (chname, chrdsid, active) VALUES ('channel', @chrdsid, @active) RETURNING chid",
-                new { chrdsid = Random.Shared.Next(1_000_000, int.MaxValue), active });
 
         [Fact]
         public async Task Channel_group_change_is_saved_and_listed()

@@ -10,6 +10,8 @@ using Database.Entities;
 using Database.Repositories;
 using Xunit;
 
+using static CampaignEditor.Tests.TestDb;
+
 namespace CampaignEditor.Tests
 {
     /// <summary>
@@ -23,24 +25,8 @@ namespace CampaignEditor.Tests
         private static string Unique(string prefix) => prefix + Guid.NewGuid().ToString("N")[..10];
         private static int UniqueInt() => Random.Shared.Next(1_000_000, int.MaxValue);
 
-        private static async Task<int> Scalar(string sql, object? param = null)
-        {
-            await using var connection = Db.CreateConnection();
-            return await connection.ExecuteScalarAsync<int>(sql, param);
-        }
-
         private static Task<int> NewUser(string name) =>
             Scalar("INSERT INTO users (usrname, usrpass) VALUES (@name, 'secret') RETURNING usrid", new { name });
-
-        private static async Task<int> NewCampaign(string sdate = "20300101", string edate = "20300110")
-        {
-            int clid = await Scalar("INSERT INTO client (clname) VALUES ('client') RETURNING clid");
-            return await Scalar("INSERT INTO campaign (clid, cmpname, cmpsdate, cmpedate) VALUES (@clid, @name, @sdate, @edate) RETURNING cmpid",
-                new { clid, name = Unique("cmp"), sdate, edate });
-        }
-
-        private static Task<int> NewChannel() =>
-            Scalar("INSERT INTO channel (chname, chrdsid) VALUES ('channel', @chrdsid) RETURNING chid", new { chrdsid = UniqueInt() });
 
         private static Task<int> NewMediaPlan(int cmpid, int version, int chid) =>
             Scalar("INSERT INTO mediaplan (cmpid, version, chid, name) VALUES (@cmpid, @version, @chid, 'program') RETURNING xmpid",

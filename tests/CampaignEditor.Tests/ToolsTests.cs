@@ -7,6 +7,8 @@ using Database.Entities;
 using Database.Repositories;
 using Xunit;
 
+using static CampaignEditor.Tests.TestDb;
+
 namespace CampaignEditor.Tests
 {
     /// <summary>
@@ -16,21 +18,6 @@ namespace CampaignEditor.Tests
     public class ToolsTests
     {
         private static readonly Npgsql.NpgsqlDataSource Db = TestDb.DataSource;
-
-        private static async Task<int> Scalar(string sql, object? param = null)
-        {
-            await using var connection = Db.CreateConnection();
-            return await connection.ExecuteScalarAsync<int>(sql, param);
-        }
-
-        private static async Task<int> NewCampaign()
-        {
-            int clid = await Scalar("INSERT INTO client (clname) VALUES ('client') RETURNING clid");
-            return await Scalar("INSERT INTO campaign (clid, cmpname, cmpsdate, cmpedate) VALUES (@clid, 'cmp', '20300101', '20300110') RETURNING cmpid", new { clid });
-        }
-
-        private static Task<int> NewChannel() =>
-            Scalar("INSERT INTO channel (chname, chrdsid) VALUES ('channel', @chrdsid) RETURNING chid", new { chrdsid = Random.Shared.Next(1_000_000, int.MaxValue) });
 
         [Fact]
         public async Task A_new_segment_group_is_saved_and_handed_back_and_an_update_rewrites_it()
