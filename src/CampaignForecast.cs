@@ -96,7 +96,7 @@ namespace CampaignEditor
             var tuples = new List<MediaPlanTuple>();
             foreach (var mediaPlan in await _mediaPlanRepository.GetAllMediaPlansByCmpid(cmpid, version))
             {
-                mediaPlan.DayPart = GetDayPart(mediaPlan.Blocktime);
+                mediaPlan.DayPart = ForecastData.GetDayPart(mediaPlan.Blocktime);
                 var terms = new MediaPlanTerm?[days];
                 foreach (var term in termsByXmpid[mediaPlan.xmpid])
                 {
@@ -107,15 +107,6 @@ namespace CampaignEditor
                 tuples.Add(new MediaPlanTuple(mediaPlan, terms));
             }
             return tuples;
-        }
-
-        // The first day part with a time range holding the block time (both ends included).
-        private DayPartDTO? GetDayPart(string? blocktime)
-        {
-            if (blocktime == null)
-                return null;
-            return ForecastData.DayPartsDict.FirstOrDefault(kv => kv.Value.Any(time =>
-                string.CompareOrdinal(time.stime, blocktime) <= 0 && string.CompareOrdinal(time.etime, blocktime) >= 0)).Key;
         }
 
         private async Task LoadDayParts()
@@ -143,7 +134,7 @@ namespace CampaignEditor
         public void DayPartsChanged()
         {
             foreach (var tuple in MediaPlanTuples)
-                tuple.MediaPlan.DayPart = GetDayPart(tuple.MediaPlan.Blocktime);
+                tuple.MediaPlan.DayPart = ForecastData.GetDayPart(tuple.MediaPlan.Blocktime);
             MediaPlanGrid.Refresh();
         }
 

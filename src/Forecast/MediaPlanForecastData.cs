@@ -41,6 +41,18 @@ namespace CampaignEditor
             return ChidGlobalCHGroupDict.TryGetValue(channel.chid, out var group) ? group : _noGroup;
         }
 
+        /// <summary>
+        /// The first day part with a time range holding the time ("HH:mm" text compared as in
+        /// BlockTimeToDayPartConverter, both ends included), or null.
+        /// </summary>
+        public DayPartDTO? GetDayPart(string? time)
+        {
+            if (string.IsNullOrWhiteSpace(time))
+                return null;
+            time = time.Trim();
+            return DayPartsDict.FirstOrDefault(kv => kv.Value.Any(t => string.Compare(t.stime, time) <= 0 && string.Compare(t.etime, time) >= 0)).Key;
+        }
+
         public int GetZeroMajorityPercent(int chid)
         {
             return ChidZeroMajorityDict.TryGetValue(chid, out var percent) ? percent : DefaultZeroMajorityPercent;

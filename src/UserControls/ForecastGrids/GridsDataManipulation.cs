@@ -277,20 +277,10 @@ namespace CampaignEditor.UserControls.ForecastGrids
             return _forecastData.Spots.FirstOrDefault(spot => spot.spotcode.Trim().Length > 0 && spot.spotcode.Trim()[0] == spotcode);
         }
 
-        // The first client day part whose time range holds the time ("HH:mm" text compared as in
-        // BlockTimeToDayPartConverter), else the empty day part.
+        // The client day part holding the time, else the empty day part.
         private DayPartDTO GetClientDayPart(string? time)
         {
-            if (!string.IsNullOrWhiteSpace(time))
-            {
-                foreach (var (dayPart, times) in _forecastData.DayPartsDict)
-                {
-                    if (times.Any(t => string.Compare(t.stime, time.Trim()) <= 0 && string.Compare(t.etime, time.Trim()) >= 0))
-                        return dayPart;
-                }
-            }
-
-            return _forecastData.EmptyDayPart;
+            return _forecastData.GetDayPart(time) ?? _forecastData.EmptyDayPart;
         }
 
         private static void Add(Dictionary<ChannelDTO, Dictionary<DateOnly, Dictionary<SpotDTO, Dictionary<DayPartDTO, SpotGoals>>>> goals,
