@@ -206,7 +206,11 @@ namespace CampaignEditor
 
             // On failure Save has already shown its own error.
             if (saved)
+            {
+                // The stored month becomes the list's new baseline, so a second save creates nothing twice.
+                await DateChanged();
                 MessageBox.Show("Changes saved successfully!", "Seccess", MessageBoxButton.OK);
+            }
         }
 
         private async Task<bool> Save()
