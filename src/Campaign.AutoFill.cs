@@ -34,7 +34,7 @@ namespace CampaignEditor
         /// <summary>
         /// Writes an accepted proposal into the plans: with overwrite the editable (future) terms of
         /// its scope lose their spots first, then each operation adds its spot code to its term. The
-        /// terms are saved at once and their plans recalculated.
+        /// terms are saved at once with their recalculated plans.
         /// </summary>
         private async Task ApplyAutoFill(AutoFillV2Proposal proposal)
         {
@@ -62,10 +62,7 @@ namespace CampaignEditor
                 changedTerms.Add(term);
             }
 
-            foreach (var term in changedTerms)
-                await _mediaPlanTermRepository.UpdateMediaPlanTerm(term);
-            // The plans' airings and budget follow their terms; the plans are saved with the window.
-            TermsChanged(changedTerms);
+            await ApplyToolChanges(Enumerable.Empty<MediaPlanTuple>(), changedTerms);
         }
     }
 }

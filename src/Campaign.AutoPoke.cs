@@ -6,8 +6,8 @@ namespace CampaignEditor
 {
     /// <summary>
     /// AutoPoke joined to the campaign: it works on the shown version's plans and the selected
-    /// channels, and the spot codes it finds are written into the terms, saved and priced into
-    /// their plans. It hides when closed, until this window closes.
+    /// channels, and the spot codes it finds are written into the terms, priced into their plans
+    /// and saved with them. It hides when closed, until this window closes.
     /// </summary>
     public partial class Campaign
     {
@@ -59,11 +59,9 @@ namespace CampaignEditor
                 var tuple = MediaPlanTuples.First(t => t.MediaPlan.xmpid == pokeTerm.xmpid);
                 var term = tuple.Terms.First(t => t != null && t.Xmptermid == pokeTerm.xmptermId)!;
                 term.Spotcode = (term.Spotcode ?? "") + string.Concat(pokeTerm.selectedSpotcodes);
-                await _mediaPlanTermRepository.UpdateMediaPlanTerm(term);
                 terms.Add(term);
             }
-            // The plans' airings and budget follow their terms; the plans are saved with the window.
-            TermsChanged(terms);
+            await ApplyToolChanges(Enumerable.Empty<MediaPlanTuple>(), terms);
         }
 
         private void Campaign_AutoPokeClosing(object? sender, CancelEventArgs e)
