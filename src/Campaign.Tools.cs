@@ -169,8 +169,7 @@ namespace CampaignEditor
             if (target == null)
                 _segmentTargets.Add(segmentGroup.NewTarget);
             tbStatus.Text = $"Target {segmentGroup.NewTarget.targname.Trim()} saved.";
-            await Forecast.TargetsChanged();
-            await Validation!.TargetsChanged();
+            await EventLinker.TargetsChanged();
         }
 
         private async void miCPPValues_Click(object sender, RoutedEventArgs e)
