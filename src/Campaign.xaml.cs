@@ -143,9 +143,9 @@ namespace CampaignEditor
             cbVersion.SelectedIndex = _versions.FindIndex(v => v.version == Forecast.Version);
             _showingVersion = false;
 
-            var approved = await _cmpVersionsController.GetLatestApprovedVersion(cmpid);
-            var sent = await _cmpVersionsController.GetLatestSentVersion(cmpid);
-            tbVersionInfo.Text = $"Latest: {await _cmpVersionsController.GetLatestVersion(cmpid)}   Approved: {approved?.ToString() ?? "-"}   Sent: {sent?.ToString() ?? "-"}";
+            var approved = _versions.LastOrDefault(v => v.isApproved)?.version;
+            var sent = _versions.LastOrDefault(v => v.isSent)?.version;
+            tbVersionInfo.Text = $"Latest: {_versions.LastOrDefault()?.version}   Approved: {approved?.ToString() ?? "-"}   Sent: {sent?.ToString() ?? "-"}";
 
             // Until a version is sent the shown plan is the one planned.
             LatestSentTuples = sent == null || sent == Forecast.Version
