@@ -55,7 +55,6 @@ namespace CampaignEditor
         public List<MediaPlanTuple> VisibleTuples => MediaPlanTuples.Where(IsShown).ToList();
         public IEnumerable<MediaPlanTuple> SelectedTuples => MediaPlanGrid.SelectedTuples;
         public IEnumerable<MediaPlanTerm> SelectedTerms => MediaPlanGrid.SelectedTerms;
-        public ListViewChannelsItem ChannelsList => lvChannelsItem;
 
         public Campaign(IMediaPlanRepository mediaPlanRepository, IMediaPlanTermRepository mediaPlanTermRepository,
             ISpotRepository spotRepository, IDayPartRepository dayPartRepository, IDPTimeRepository dpTimeRepository,
