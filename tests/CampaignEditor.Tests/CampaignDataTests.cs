@@ -1,5 +1,4 @@
 using CampaignEditor.Controllers;
-using Dapper;
 using Database.DTOs.UserSessionDTO;
 using Database.Repositories;
 using Xunit;
@@ -24,7 +23,7 @@ namespace CampaignEditor.Tests
         public async Task Plans_and_terms_of_a_version_are_read_and_a_changed_term_is_saved()
         {
             int cmpid = await NewCampaign();
-            int chid = await Scalar("INSERT INTO channel (chname, chrdsid) VALUES ('TV', @r) RETURNING chid", new { r = Random.Shared.Next(1_000_000, int.MaxValue) });
+            int chid = await NewChannel();
             int xmpid = await NewPlan(cmpid, chid, 1, "News");
             await NewPlan(cmpid, chid, 2, "News v2");
             await Scalar("INSERT INTO mediaplanterm (xmpid, date, spotcode) VALUES (@xmpid, '2030-01-02', 'A'), (@xmpid, '2030-01-01', NULL) RETURNING 0", new { xmpid });
@@ -73,8 +72,8 @@ namespace CampaignEditor.Tests
             Assert.Equal(new[] { "All 4+", "W 25-54" }, (await new TargetCmpRepository(Db).GetTargetsOfCampaign(cmpid)).Select(t => t.targname));
 
             int chgrid = await Scalar("INSERT INTO channelgroup (chgrname, isnational) VALUES ('National', true) RETURNING chgrid");
-            int ch1 = await Scalar("INSERT INTO channel (chname, chrdsid) VALUES ('One', @r) RETURNING chid", new { r = Random.Shared.Next(1_000_000, int.MaxValue) });
-            int ch2 = await Scalar("INSERT INTO channel (chname, chrdsid) VALUES ('Two', @r) RETURNING chid", new { r = Random.Shared.Next(1_000_000, int.MaxValue) });
+            int ch1 = await NewChannel();
+            int ch2 = await NewChannel();
             await Scalar("INSERT INTO channelgroupchannel (chgrid, chid) VALUES (@chgrid, @ch1), (@chgrid, @ch2) RETURNING 0", new { chgrid, ch1, ch2 });
             var groups = await new ChannelGroupChannelRepository(Db).GetChannelGroupsByChid();
             Assert.Same(groups[ch1], groups[ch2]);
@@ -102,8 +101,8 @@ namespace CampaignEditor.Tests
         public async Task A_session_shows_who_has_the_campaign_open_until_it_ends()
         {
             int cmpid = await NewCampaign();
-            int me = await Scalar("INSERT INTO users (usrname, usrpass) VALUES (@n, 'x') RETURNING usrid", new { n = "me" + Guid.NewGuid().ToString("N") });
-            int other = await Scalar("INSERT INTO users (usrname, usrpass) VALUES (@n, 'x') RETURNING usrid", new { n = "other" + Guid.NewGuid().ToString("N") });
+            int me = await NewUser("me" + Guid.NewGuid().ToString("N"));
+            int other = await NewUser("other" + Guid.NewGuid().ToString("N"));
             var controller = new UserSessionController(new UserSessionRepository(Db));
             var mine = new UserSessionDTO(me, cmpid);
 

@@ -1,5 +1,4 @@
 using CampaignEditor.Controllers;
-using Dapper;
 using Database.DTOs.ChannelGroupDTO;
 using Database.DTOs.ChannelTemplateDTO;
 using Database.DTOs.TemplateGroupDTO;

@@ -21,11 +21,9 @@ public sealed class OrderBatchGenerationTests : IDisposable
 
     private static async Task<ChannelDTO> AddChannel(string name, byte[]? template, string type)
     {
-        await using var command = TestDb.DataSource.CreateCommand(
-            "INSERT INTO channel (chname, chrdsid) VALUES (@name, @chrdsid) RETURNING chid");
-        command.Parameters.AddWithValue("name", name);
-        command.Parameters.AddWithValue("chrdsid", Random.Shared.Next(1_000_000, int.MaxValue));
-        var channel = new ChannelDTO { chid = (int)(await command.ExecuteScalarAsync())!, chname = name };
+        var chid = await TestDb.Scalar("INSERT INTO channel (chname, chrdsid) VALUES (@name, @chrdsid) RETURNING chid",
+            new { name, chrdsid = Random.Shared.Next(1_000_000, int.MaxValue) });
+        var channel = new ChannelDTO { chid = chid, chname = name };
         if (template != null)
         {
             var templateId = await new ChannelTemplateRepository(TestDb.DataSource).CreateChannelTemplate(
@@ -69,12 +67,11 @@ public sealed class OrderBatchGenerationTests : IDisposable
     [Fact]
     public async Task Campaign_info_sheet_is_read_back_by_the_listing_extraction()
     {
-        await using var command = TestDb.DataSource.CreateCommand(
+        var cmpid = await TestDb.Scalar(
             "WITH c AS (INSERT INTO client (clname) VALUES ('Info client ') RETURNING clid), " +
             "p AS (INSERT INTO campaign (clid, cmpname, cmpsdate, cmpedate) SELECT clid, 'Info campaign', '20250301', '20250331' FROM c RETURNING cmpid), " +
             "s AS (INSERT INTO spot (cmpid, spotcode, spotname, spotlength) SELECT cmpid, code, name, len FROM p, " +
             "(VALUES ('B', 'Second', 30), ('A', 'First', 20)) v(code, name, len)) SELECT cmpid FROM p");
-        var cmpid = (int)(await command.ExecuteScalarAsync())!;
         var path = OrderGeneratorTests.Book(_dir, "print", book =>
         {
             var info = book.Worksheets.Add("Campaign Info");

@@ -25,9 +25,6 @@ namespace CampaignEditor.Tests
         private static string Unique(string prefix) => prefix + Guid.NewGuid().ToString("N")[..10];
         private static int UniqueInt() => Random.Shared.Next(1_000_000, int.MaxValue);
 
-        private static Task<int> NewUser(string name) =>
-            Scalar("INSERT INTO users (usrname, usrpass) VALUES (@name, 'secret') RETURNING usrid", new { name });
-
         private static Task<int> NewMediaPlan(int cmpid, int version, int chid) =>
             Scalar("INSERT INTO mediaplan (cmpid, version, chid, name) VALUES (@cmpid, @version, @chid, 'program') RETURNING xmpid",
                 new { cmpid, version, chid });

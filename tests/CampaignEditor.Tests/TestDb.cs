@@ -28,6 +28,9 @@ namespace CampaignEditor.Tests
                 new { clid, name = "cmp" + Guid.NewGuid().ToString("N")[..10], sdate, edate });
         }
 
+        public static Task<int> NewUser(string name) =>
+            Scalar("INSERT INTO users (usrname, usrpass) VALUES (@name, 'secret') RETURNING usrid", new { name });
+
         public static Task<int> NewChannel(bool active = true) =>
             Scalar("INSERT INTO channel (chname, chrdsid, active) VALUES ('channel', @chrdsid, @active) RETURNING chid",
                 new { chrdsid = Random.Shared.Next(1_000_000, int.MaxValue), active });

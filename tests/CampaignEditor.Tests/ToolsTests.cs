@@ -1,5 +1,4 @@
 using CampaignEditor.Controllers;
-using Dapper;
 using Database.DTOs.CPPValuesDTO;
 using Database.DTOs.SpotDTO;
 using Database.DTOs.TargetDTO;

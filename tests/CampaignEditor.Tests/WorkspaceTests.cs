@@ -1,6 +1,5 @@
 using CampaignEditor.Controllers;
 using CampaignEditor.Main_Dialogs;
-using Dapper;
 using Database.DTOs.CampaignDTO;
 using Database.DTOs.UserClients;
 using Database.Repositories;
@@ -19,12 +18,7 @@ namespace CampaignEditor.Tests
         private readonly CampaignController _campaigns = new(new CampaignRepository(Db));
         private readonly UserClientsController _memberships = new(new UserClientsRepository(Db));
 
-        private static async Task<int> NewUser()
-        {
-            await using var connection = Db.CreateConnection();
-            return await connection.ExecuteScalarAsync<int>("INSERT INTO users (usrname, usrpass) VALUES (@name, 'secret') RETURNING usrid",
-                new { name = "u" + Guid.NewGuid().ToString("N")[..10] });
-        }
+        private static Task<int> NewUser() => TestDb.NewUser("u" + Guid.NewGuid().ToString("N")[..10]);
 
         private Task<CampaignDTO?> NewCampaign(int clid, string name) =>
             _campaigns.CreateCampaign(new CampaignDTO { clid = clid, cmpname = name, cmpsdate = "20300101", cmpedate = "20300131", tv = true });
