@@ -145,24 +145,28 @@ namespace CampaignEditor.AutoPoke
             GRP += entity.grp;
             Budget += entity.price;
 
-            // The totals above and spotStats already include this entity.
+            // The totals above and spotStats already include this entity. The totals grew for
+            // every spot, so each spot's share is taken anew, not only the one just added.
             spotStats[spot] += entity;
-            if (pokeConfiguration.SpotCoefsGoals == PokeConfiguration.CoefsGoals.GRP)
+            foreach (var s in spotStats.Keys)
             {
-                decimal currentDayPartSpotIns = 
-                    (spotStats[spot].Grp / GRP);
-                currentSpotProbabilities[spot] = currentDayPartSpotIns;
-            }
-            else if (pokeConfiguration.SpotCoefsGoals == PokeConfiguration.CoefsGoals.INS)
-            {
-                decimal currentDayPartSpotIns = (decimal)spotStats[spot].Ins / Insertations;
-                currentSpotProbabilities[spot] = currentDayPartSpotIns;
-            }
-            else if (pokeConfiguration.SpotCoefsGoals == PokeConfiguration.CoefsGoals.BUD)
-            {
-                decimal currentDayPartSpotIns =
-                    (spotStats[spot].Bud / Budget);
-                currentSpotProbabilities[spot] = currentDayPartSpotIns;
+                if (pokeConfiguration.SpotCoefsGoals == PokeConfiguration.CoefsGoals.GRP)
+                {
+                    decimal currentDayPartSpotIns =
+                        (spotStats[s].Grp / GRP);
+                    currentSpotProbabilities[s] = currentDayPartSpotIns;
+                }
+                else if (pokeConfiguration.SpotCoefsGoals == PokeConfiguration.CoefsGoals.INS)
+                {
+                    decimal currentDayPartSpotIns = (decimal)spotStats[s].Ins / Insertations;
+                    currentSpotProbabilities[s] = currentDayPartSpotIns;
+                }
+                else if (pokeConfiguration.SpotCoefsGoals == PokeConfiguration.CoefsGoals.BUD)
+                {
+                    decimal currentDayPartSpotIns =
+                        (spotStats[s].Bud / Budget);
+                    currentSpotProbabilities[s] = currentDayPartSpotIns;
+                }
             }
         }
 

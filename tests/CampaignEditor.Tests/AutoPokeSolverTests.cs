@@ -96,20 +96,21 @@ namespace CampaignEditor.Tests
             Assert.Null(worker.TakeNext());
         }
 
-        [Fact]
-        public void Spot_shares_count_each_take_once()
+        [Theory]
+        [InlineData("AAB")]
+        [InlineData("ABA")] // B's share drops when A is taken after it
+        public void Spot_shares_count_each_take_once(string takes)
         {
             var terms = Enumerable.Range(0, 4).Select(k => Term(0, 11, 300 + k, SpotA, SpotB)).ToList();
             var worker = new IterativeSolverDayPartsWorker(D0, terms, Configuration(false), new List<DayPartDTO> { Morning, Evening },
                 new Dictionary<SpotDTO, decimal> { [SpotA] = 0.5m, [SpotB] = 0.5m });
 
-            worker.TakeNext(Morning, SpotA);
-            worker.TakeNext(Morning, SpotA);
-            worker.TakeNext(Morning, SpotB);
+            foreach (var take in takes)
+                worker.TakeNext(Morning, take == 'A' ? SpotA : SpotB);
 
             // A holds 2 of 3 GRP and B 1 of 3; one more B brings B to exactly its half
             Assert.Equal(Tuple.Create(true, (SpotDTO?)SpotB), worker.HasStrongSpotPreference(Morning));
-            Assert.Equal(new[] { 'A', 'A', 'B' }, terms.Take(3).SelectMany(t => t.selectedSpotcodes));
+            Assert.Equal(takes.ToCharArray(), terms.Take(3).SelectMany(t => t.selectedSpotcodes));
         }
     }
 }
