@@ -185,8 +185,6 @@ namespace CampaignEditor.AutoFillV2
                 .Where(assignment => HasLowAmrConfidence(assignment.ScopedTerm))
                 .GroupBy(assignment => GetProgramWeekKey(assignment.ScopedTerm))
                 .ToDictionary(group => group.Key, group => group.Count());
-            var lowConfidenceWeeklyCapRelaxed = false;
-            var maximumPercentageCapsRelaxed = false;
             // These caches live for this call only, so results from a previous proposal are never
             // reused.
             var candidateBundleCache = new Dictionary<AutoFillV2Candidate, List<AutoFillV2Assignment>>();
@@ -448,10 +446,10 @@ namespace CampaignEditor.AutoFillV2
                     // First relaxation step. It runs only when nothing passes the strict filter,
                     // and only once per call, because the flag latches. It drops the
                     // low-confidence weekly cap. On this first attempt it also drops the
-                    // maximum-percentage caps, since they have not been relaxed yet. Later passes
-                    // filter strictly again, because this branch cannot run a second time.
+                    // maximum-percentage caps, since they have not been relaxed yet. The flag is the
+                    // session's, so the strict filter of later passes leaves the weekly cap lifted.
                     if (remainingCandidates.Count == 0
-                        && !lowConfidenceWeeklyCapRelaxed
+                        && !session.lowConfidenceWeeklyCapRelaxed
                         && WouldExceedLowAmrWeeklyCap(low: false))
                     {
                         var relaxedCandidates = allCandidates.Where(candidate =>
@@ -461,21 +459,21 @@ namespace CampaignEditor.AutoFillV2
                                 && !ViolatesHardConstraints(
                                     candidate,
                                     ignoreLowConfidenceWeeklyCap: true,
-                                    ignoreMaximumPercentageCaps: !maximumPercentageCapsRelaxed,
+                                    ignoreMaximumPercentageCaps: !session.maximumPercentageCapsRelaxed,
                                     recordLowConfidenceWeeklyReason: HasMinAvgCost() || HasMaxAvgCost(),
                                     recordMaximumPercentageReason: !HasMinAvgEffmedia() && !HasMinAvgCost()))
                             .ToList();
 
                         if (relaxedCandidates.Count > 0)
                         {
-                            lowConfidenceWeeklyCapRelaxed = true;
+                            session.lowConfidenceWeeklyCapRelaxed = true;
                             remainingCandidates = relaxedCandidates;
                         }
                     }
                     // Second relaxation step, also at most once per call. It drops only the
                     // maximum-percentage caps. It does nothing if the first step already set that
                     // flag, or if the first step found candidates.
-                    if (remainingCandidates.Count == 0 && !maximumPercentageCapsRelaxed && WouldExceedLowAmrWeeklyCap(low: false))
+                    if (remainingCandidates.Count == 0 && !session.maximumPercentageCapsRelaxed && WouldExceedLowAmrWeeklyCap(low: false))
                     {
                         var relaxedCandidates = allCandidates.Where(candidate =>
                                 !IsInsufficientRemainingTime(candidate)
@@ -489,7 +487,7 @@ namespace CampaignEditor.AutoFillV2
                             .ToList();
                         if (relaxedCandidates.Count > 0)
                         {
-                            maximumPercentageCapsRelaxed = true;
+                            session.maximumPercentageCapsRelaxed = true;
                             remainingCandidates = relaxedCandidates;
                         }
                     }
