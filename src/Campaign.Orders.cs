@@ -72,8 +72,9 @@ namespace CampaignEditor
                 return;
 
             var client = (await App.Services.GetRequiredService<IClientRepository>().GetAllClientsFromList(new[] { CurrentCampaign.clid })).First();
+            var brands = await App.Services.GetRequiredService<ICmpBrandRepository>().GetBrandsOfCampaign(CurrentCampaign.cmpid);
             using var package = new ExcelPackage();
-            new MediaHouseWorkbook(ForecastData, MpConverter).Write(package, client, MediaPlanTuples);
+            new MediaHouseWorkbook(ForecastData, MpConverter).Write(package, client, brands, MediaPlanTuples);
             package.SaveAs(new FileInfo(saveDialog.FileName));
         }
     }

@@ -38,6 +38,7 @@ namespace CampaignEditor
             {
                 reportGrids.AssignDataValues(gridsData.Data, gridsData.UseDelta);
                 reportGrids.AssignDayPartDataValues(gridsData.DayPartData, gridsData.UseDelta);
+                SetReportsDescription(reportGrids, gridsData);
             };
             gridsData.PlannedAdded += (_, _) => reportGrids.AddPlanned();
             gridsData.RealizationsAdded += (_, e) => reportGrids.AddRealizations(e.Date);
@@ -51,6 +52,19 @@ namespace CampaignEditor
             lvChannelsItem.LvGroups.SelectionChanged += (_, _) => ReportsChannelsChanged(reportGrids, gridsData);
             ReportsChannelsChanged(reportGrids, gridsData);
             return gridsData;
+        }
+
+        // The line above the grids: the shown data, the version it is planned in (for the
+        // validation the one it compares against) and the days the figures cover.
+        private void SetReportsDescription(ReportGrids reportGrids, GridsDataManipulation gridsData)
+        {
+            int version = reportGrids == rgValidation ? _versions.LastOrDefault(v => v.isSent)?.version ?? Forecast.Version : Forecast.Version;
+            var sDate = TimeFormat.YMDStringToDateOnly(CurrentCampaign.cmpsdate);
+            var eDate = TimeFormat.YMDStringToDateOnly(CurrentCampaign.cmpedate);
+            // Realized figures reach only up to the last imported day.
+            if (gridsData.Mode != "planned" && gridsData.Mode != "togo" && gridsData.SeparationDate >= sDate && gridsData.SeparationDate < eDate)
+                eDate = gridsData.SeparationDate;
+            reportGrids.SetDescriptionText(gridsData.Mode, version, sDate, eDate);
         }
 
         private void ReportsChannelsChanged(ReportGrids reportGrids, GridsDataManipulation gridsData)
@@ -98,13 +112,14 @@ namespace CampaignEditor
             var shownMode = gridsData.Mode;
             var printed = new List<(bool print, string mode)> { (_printValidation.PrintPlanned, "planned"), (_printValidation.PrintRealized, "realized") };
             // Planned and realized go to a file each (they share sheet names); reach alone gets one.
-            if (!printed.Any(p => p.print))
+            bool reachOnly = !printed.Any(p => p.print);
+            if (reachOnly)
                 printed.Add((true, shownMode));
             foreach (var (_, mode) in printed.Where(p => p.print))
             {
                 gridsData.ChangeDataForShowing(mode);
                 using var package = new ExcelPackage();
-                rgValidation.PopulateWorksheets(package, new[] { true, true, true, true, _printValidation.PrintDataReach }, false);
+                rgValidation.PopulateWorksheets(package, new[] { !reachOnly, !reachOnly, !reachOnly, !reachOnly, _printValidation.PrintDataReach }, false);
                 var path = Path.Combine(Path.GetDirectoryName(saveDialog.FileName)!, $"{Path.GetFileNameWithoutExtension(saveDialog.FileName)} {mode}.xlsx");
                 package.SaveAs(new FileInfo(path));
             }

@@ -170,6 +170,9 @@ namespace CampaignEditor
                 _segmentTargets.Add(segmentGroup.NewTarget);
             tbStatus.Text = $"Target {segmentGroup.NewTarget.targname.Trim()} saved.";
             await EventLinker.TargetsChanged();
+            // The Reach tab of each report grid filled so far; the others read the targets when first shown.
+            foreach (var reportGrids in _reports.Keys)
+                reportGrids.TargetsChanged();
         }
 
         private async void miCPPValues_Click(object sender, RoutedEventArgs e)

@@ -121,7 +121,8 @@ namespace CampaignEditor
                 Channel = channel.chname.Trim(),
                 Planned = _planned.Where(tuple => tuple.MediaPlan.chid == channel.chid)
                                   .Sum(tuple => tuple.Terms.Sum(term => MediaPlanConverter.GetTermSpotcodes(term).Count())),
-                Realized = Realized.Count(realized => realized.chid == channel.chrdsid)
+                // Statuses 0-4 only, as the reports count them (see ValidationLegend).
+                Realized = Realized.Count(realized => realized.chid == channel.chrdsid && realized.status >= 0 && realized.status <= 4)
             }).ToList();
         }
     }

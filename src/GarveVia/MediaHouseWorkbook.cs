@@ -89,7 +89,7 @@ namespace CampaignEditor.GarveVia
             return entities;
         }
 
-        public void Write(ExcelPackage package, ClientDTO client, IEnumerable<MediaPlanTuple> tuples)
+        public void Write(ExcelPackage package, ClientDTO client, IEnumerable<BrandDTO> brands, IEnumerable<MediaPlanTuple> tuples)
         {
             var planned = tuples.Where(tuple => tuple.MediaPlan.Insertations > 0).ToList();
             var data = GetData(planned);
@@ -97,8 +97,7 @@ namespace CampaignEditor.GarveVia
             var groups = data.Select(row => row.ChannelGroup).Distinct().OrderByDescending(g => g.IsNational).ThenByDescending(g => g.Priority).ToList();
             var dayParts = _forecastData.DayPartsDict.Keys.ToArray();
             var targets = _forecastData.Targets;
-            // No brand of a campaign is read anywhere in the program.
-            var info = new PrintMHInfoTable.MHInfoTable { Client = client, Brands = new List<BrandDTO>(), Campaign = _forecastData.Campaign, Targets = targets };
+            var info = new PrintMHInfoTable.MHInfoTable { Client = client, Brands = brands.ToList(), Campaign = _forecastData.Campaign, Targets = targets };
 
             var summary = package.Workbook.Worksheets.Add("Summary");
             PrintMHInfoTable.PopulateWorksheet(summary, info, 2, 2);

@@ -238,5 +238,18 @@ namespace CampaignEditor.Tests
             Assert.Equal((7, new DateOnly(2030, 1, 2), "news", "19:30", "A", 2), (realized.chid, realized.date, realized.name, realized.stime, realized.spotcode, realized.status));
             Assert.Equal((1.5m, 0m, 0.5m, 300m), (realized.amrp1, realized.amrp2, realized.amrpsale, realized.price));
         }
+
+        [Fact]
+        public async Task Brands_of_a_campaign_are_only_its_own()
+        {
+            int cmpid = await NewCampaign();
+            int other = await NewCampaign();
+            int soap = await Scalar("INSERT INTO brand (brand) VALUES ('Soap') RETURNING brbrand");
+            int milk = await Scalar("INSERT INTO brand (brand) VALUES ('Milk') RETURNING brbrand");
+            int tea = await Scalar("INSERT INTO brand (brand) VALUES ('Tea') RETURNING brbrand");
+            await Scalar("INSERT INTO cmpbrand (cmpid, brbrand) VALUES (@cmpid, @soap), (@cmpid, @milk), (@other, @tea) RETURNING 0", new { cmpid, other, soap, milk, tea });
+
+            Assert.Equal(new[] { "Milk", "Soap" }, (await new CmpBrandRepository(Db).GetBrandsOfCampaign(cmpid)).Select(b => b.brand));
+        }
     }
 }

@@ -1,0 +1,8 @@
+namespace Database.Repositories
+{
+    using Database.DTOs.BrandDTO;
+    public interface ICmpBrandRepository
+    {
+        Task<IEnumerable<BrandDTO>> GetBrandsOfCampaign(int cmpid);
+    }
+}
