@@ -58,7 +58,7 @@ namespace CampaignEditor
         // validation the one it compares against) and the days the figures cover.
         private void SetReportsDescription(ReportGrids reportGrids, GridsDataManipulation gridsData)
         {
-            int version = reportGrids == rgValidation ? _versions.LastOrDefault(v => v.isSent)?.version ?? Forecast.Version : Forecast.Version;
+            int version = reportGrids == rgValidation ? SentVersion ?? Forecast.Version : Forecast.Version;
             var sDate = TimeFormat.YMDStringToDateOnly(CurrentCampaign.cmpsdate);
             var eDate = TimeFormat.YMDStringToDateOnly(CurrentCampaign.cmpedate);
             // Realized figures reach only up to the last imported day.

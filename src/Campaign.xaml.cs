@@ -143,7 +143,7 @@ namespace CampaignEditor
             _showingVersion = false;
 
             var approved = _versions.LastOrDefault(v => v.isApproved)?.version;
-            var sent = _versions.LastOrDefault(v => v.isSent)?.version;
+            var sent = SentVersion;
             tbVersionInfo.Text = $"Latest: {_versions.LastOrDefault()?.version}   Approved: {approved?.ToString() ?? "-"}   Sent: {sent?.ToString() ?? "-"}";
 
             // Until a version is sent the shown plan is the one planned.
@@ -155,6 +155,7 @@ namespace CampaignEditor
         }
 
         private CmpVersionsDTO? ShownVersion => _versions.FirstOrDefault(v => v.version == Forecast.Version);
+        private int? SentVersion => _versions.LastOrDefault(v => v.isSent)?.version;
 
         private async void cbVersion_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {

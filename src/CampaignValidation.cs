@@ -1,5 +1,6 @@
 using CampaignEditor.Converters;
 using CampaignEditor.Helpers;
+using CampaignEditor.UserControls.ForecastGrids;
 using Database.DTOs.ChannelDTO;
 using Database.DTOs.ChannelGroupDTO;
 using Database.DTOs.PricelistDTO;
@@ -121,8 +122,7 @@ namespace CampaignEditor
                 Channel = channel.chname.Trim(),
                 Planned = _planned.Where(tuple => tuple.MediaPlan.chid == channel.chid)
                                   .Sum(tuple => tuple.Terms.Sum(term => MediaPlanConverter.GetTermSpotcodes(term).Count())),
-                // Statuses 0-4 only, as the reports count them (see ValidationLegend).
-                Realized = Realized.Count(realized => realized.chid == channel.chrdsid && realized.status >= 0 && realized.status <= 4)
+                Realized = Realized.Count(realized => realized.chid == channel.chrdsid && GridsDataManipulation.IsCounted(realized))
             }).ToList();
         }
     }

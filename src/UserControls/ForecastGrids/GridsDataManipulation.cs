@@ -127,6 +127,12 @@ namespace CampaignEditor.UserControls.ForecastGrids
         }
 
         /// <summary>
+        /// Unchecked airings (status 0) and statuses 1-4 count; 5, 6 and -1 count nothing (see
+        /// ValidationLegend).
+        /// </summary>
+        public static bool IsCounted(MediaPlanRealized realized) => realized.status >= 0 && realized.status <= 4;
+
+        /// <summary>
         /// Prices and rates every placed spot of the plans and every counted realization again.
         /// </summary>
         public void RecalculateGoals()
@@ -158,9 +164,8 @@ namespace CampaignEditor.UserControls.ForecastGrids
             _realized = new();
             foreach (var realized in _mpRealized)
             {
-                // Unchecked airings (status 0) and statuses 1-4 count their ratings, only 0-2 are
-                // paid; 5, 6 and -1 count nothing (see ValidationLegend).
-                if (realized.status < 0 || realized.status > 4)
+                // Only 0-2 are paid.
+                if (!IsCounted(realized))
                     continue;
 
                 var channel = _forecastData.Channels.FirstOrDefault(ch => ch.chrdsid == realized.chid);
