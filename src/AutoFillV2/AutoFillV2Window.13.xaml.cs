@@ -74,7 +74,7 @@ public partial class AutoFillV2Window : Window
                     }
 
                     var removableAssignments = currentAssignments
-                        .Where(item => item.ScheduleDate.ToMonday() == overfilled.Monday)
+                        .Where(item => item.Channel == channelKey && item.ScheduleDate.ToMonday() == overfilled.Monday)
                         .OrderByDescending(item => CalculateAssignmentSquaredLoss(item, currentAssignments, currentStatsByMetric))
                         .Take(6)
                         .ToList();
