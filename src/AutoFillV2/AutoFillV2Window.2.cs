@@ -96,13 +96,26 @@ public partial class AutoFillV2Window : Window
 
     /// <summary>
     /// Tries the current culture first, then the invariant culture, so both "1,5" and "1.5" can
-    /// parse depending on locale. NumberStyles.Any also accepts currency symbols and thousands
-    /// separators.
+    /// parse depending on locale. NumberStyles.Any also accepts currency symbols; thousands
+    /// separators are accepted only when neither culture parses the text without them.
     /// </summary>
     private static decimal ParseDecimal(string text, decimal fallback)
     {
-        if (decimal.TryParse(text, System.Globalization.NumberStyles.Any,
+        var noThousands = System.Globalization.NumberStyles.Any & ~System.Globalization.NumberStyles.AllowThousands;
+        if (decimal.TryParse(text, noThousands,
                 System.Globalization.CultureInfo.CurrentCulture, out var value))
+        {
+            return value;
+        }
+
+        if (decimal.TryParse(text, noThousands,
+                System.Globalization.CultureInfo.InvariantCulture, out value))
+        {
+            return value;
+        }
+
+        if (decimal.TryParse(text, System.Globalization.NumberStyles.Any,
+                System.Globalization.CultureInfo.CurrentCulture, out value))
         {
             return value;
         }
