@@ -71,10 +71,10 @@ namespace CampaignEditor.AutoFillV2
                             // Locked terms are never moved. The five removals with the highest
                             // removal penalty are tried first.
                             var primaryRemovables = currentAssignments.Where(assignment => assignment.ScopedTerm.ChannelKey == primary.ChannelKey && assignment.ScopedTerm.Date == overDate.Date && !lockedTermIdSet.Contains(assignment.ScopedTerm.Term.Xmptermid)).OrderByDescending(assignment => GetRemovalPenalty(assignment, currentAssignments, currentStatsByMetric)).Take(5).ToList();
-                            // A partner must also be heavy on the primary's busy day and light on
-                            // its quiet day by more than one, so its opposite move evens out its
+                            // A partner must be heavy on the primary's quiet day and light on
+                            // its busy day by more than one, so its opposite move evens out its
                             // own days instead of crowding them.
-                            var partners = overConcentrated.Where(other => other.ChannelKey != primary.ChannelKey).Select(other => new { Other = other, OtherOverCount = other.Counts.First(item => item.Date == overDate.Date).Count, OtherUnderCount = other.Counts.First(item => item.Date == underDate.Date).Count }).Where(static item => item.OtherOverCount - item.OtherUnderCount > 1).OrderByDescending(static item => item.OtherOverCount - item.OtherUnderCount).ThenByDescending(static item => item.Other.Penalty).Take(5).ToList();
+                            var partners = overConcentrated.Where(other => other.ChannelKey != primary.ChannelKey).Select(other => new { Other = other, OtherOverCount = other.Counts.First(item => item.Date == overDate.Date).Count, OtherUnderCount = other.Counts.First(item => item.Date == underDate.Date).Count }).Where(static item => item.OtherUnderCount - item.OtherOverCount > 1).OrderByDescending(static item => item.OtherUnderCount - item.OtherOverCount).ThenByDescending(static item => item.Other.Penalty).Take(5).ToList();
 
                             foreach (var partnerPair in partners)
                             {
