@@ -82,7 +82,7 @@ namespace CampaignEditor.AutoPoke
                 // The blackout covers from the campaign start up to the day before the first
                 // editable day. If the campaign ends earlier than that, it covers the whole
                 // campaign.
-                DateTime editableDateRangeMaxValue = editableDate < campaignEndDate ? editableDate.AddDays(-1) : campaignEndDate;
+                DateTime editableDateRangeMaxValue = editableDate <= campaignEndDate ? editableDate.AddDays(-1) : campaignEndDate;
                 dpDateStart.BlackoutDates.Add(new CalendarDateRange(campaignStartDate, editableDateRangeMaxValue));
                 dpDateEnd.BlackoutDates.Add(new CalendarDateRange(campaignStartDate, editableDateRangeMaxValue));
             }
