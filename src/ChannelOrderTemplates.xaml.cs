@@ -71,11 +71,10 @@ namespace CampaignEditor
 
             foreach (var templateName in templateNames)
             {
-                // The match uses the stored name without trimming. A template whose name has
-                // leading or trailing spaces lands in no group, even though its trimmed name
-                // created one.
+                // The match uses the trimmed stored name, so a template whose name has leading
+                // or trailing spaces lands in the group its trimmed name created.
                 var templatesForDefinition = allTemplates
-                    .Where(template => string.Equals(template.name, templateName, StringComparison.OrdinalIgnoreCase))
+                    .Where(template => string.Equals(template.name?.Trim(), templateName, StringComparison.OrdinalIgnoreCase))
                     .ToList();
 
                 var relatedTemplateIds = templatesForDefinition
