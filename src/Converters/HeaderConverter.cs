@@ -44,10 +44,12 @@ namespace CampaignEditor.Converters
         {
             int index = 0;
 
+            if (source == null) return -1;
+
             foreach (var item in source)
             {
                 // The first item equal to value wins, so equal duplicates share one number.
-                if (item.Equals(value)) return index;
+                if (Equals(item, value)) return index;
 
                 index++;
             }
