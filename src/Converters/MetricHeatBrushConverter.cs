@@ -141,6 +141,9 @@ public class MetricHeatBrushConverter : IValueConverter
             case decimal decimalValue:
                 result = decimalValue;
                 return true;
+            case double nonFinite when !double.IsFinite(nonFinite):
+                result = default;
+                return false;
             case double doubleValue:
                 result = (decimal)doubleValue;
                 return true;
