@@ -222,12 +222,12 @@ namespace CampaignEditor
                 }
             }
 
-            // Any initial key not rebuilt from the rows is deleted; this covers removed rows,
+            // Any initial EUR key not rebuilt from the rows is deleted; this covers removed rows,
             // blanked rows and rows whose date was moved, which delete the old date and create the
             // new one.
             foreach (var initialRow in _initialRates)
             {
-                if (!currentRates.ContainsKey(initialRow.Key))
+                if (initialRow.Key.CurrencyCode == "EUR" && !currentRates.ContainsKey(initialRow.Key))
                 {
                     await _exchangeRateController.DeleteExchangeRate(initialRow.Key.FromDate, initialRow.Key.CurrencyCode);
                 }
