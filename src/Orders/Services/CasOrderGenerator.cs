@@ -252,12 +252,13 @@ namespace CampaignEditor.Orders.Services
             int minute = int.Parse(parts[1], CultureInfo.InvariantCulture);
 
             DateTime original = new DateTime(2000, 1, 1).AddHours(hour).AddMinutes(minute);
-            // Minutes ending in 9 are first rounded up by one, so 20:29 becomes 20:30 and then
-            // 20:35, landing back on the 5-minute grid.
+            // Minutes ending in 9 are rounded up by one instead, so 20:29 becomes 20:30,
+            // landing back on the 5-minute grid.
+            int step = 5;
             if (original.Minute % 10 == 9)
-                original = original.AddMinutes(1);
+                step = 1;
 
-            DateTime result = original.AddMinutes(5);
+            DateTime result = original.AddMinutes(step);
             // The hour is measured from the base date rather than taken from the clock, so it can
             // go past 23. Example: 23:55 becomes 24:00, not 00:00.
             int normalizedHour = (int)Math.Floor((result - new DateTime(2000, 1, 1)).TotalHours);
