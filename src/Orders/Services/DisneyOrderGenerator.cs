@@ -250,14 +250,18 @@ namespace CampaignEditor.Orders.Services
         // shading. This lets orders span any campaign length while still looking like Disney's sample.
         private static void CopyDateColumnStyles(ExcelWorksheet worksheet, int totalDays, DateTime startDate)
         {
+            var sourceStyleIds = new int[22];
+            for (int row = 1; row <= 21; row++)
+                sourceStyleIds[row] = worksheet.Cells[row, FirstDateColumn].StyleID;
+
             for (int dayOffset = 0; dayOffset <= totalDays; dayOffset++)
             {
                 int column = FirstDateColumn + dayOffset;
                 var date = startDate.AddDays(dayOffset);
-                // Rows 1 through 21 copy column H's style, so column H is the source and is
-                // overwritten by itself first.
+                // Rows 1 through 21 copy column H's style as it was before any weekend shading,
+                // so column H is the source and is overwritten by itself first.
                 for (int row = 1; row <= 21; row++)
-                    worksheet.Cells[row, column].StyleID = worksheet.Cells[row, FirstDateColumn].StyleID;
+                    worksheet.Cells[row, column].StyleID = sourceStyleIds[row];
 
                 worksheet.Column(column).Width = EachYearDateColumnWidth;
                 worksheet.Cells[18, column].Value = GetMonthInSerbian(date.Month);
