@@ -415,6 +415,18 @@ namespace CampaignEditor.Orders.Services
                 case "PINK_HORROR":
                     tvOrderInfo.TvPrograms = GetDalvetraProgramsWithinChannel(dataWorksheet, daysBetween, "PINK HORROR", startDate, startColumn);
                     break;
+                case "PINK_ROMANCE":
+                    tvOrderInfo.TvPrograms = GetDalvetraProgramsWithinChannel(dataWorksheet, daysBetween, "PINK ROMANCE", startDate, startColumn);
+                    break;
+                case "NARODNA_TV":
+                    tvOrderInfo.TvPrograms = GetDalvetraProgramsWithinChannel(dataWorksheet, daysBetween, "NARODNA TV", startDate, startColumn);
+                    break;
+                case "PINK_2":
+                    tvOrderInfo.TvPrograms = GetDalvetraProgramsWithinChannel(dataWorksheet, daysBetween, "PINK 2", startDate, startColumn);
+                    break;
+                case "PINK_3":
+                    tvOrderInfo.TvPrograms = GetDalvetraProgramsWithinChannel(dataWorksheet, daysBetween, "PINK 3", startDate, startColumn);
+                    break;
                 // Remaining keys read the program table under "Program name" and label every row
                 // with the internal name, e.g. "RTS1".
                 default:
@@ -1947,9 +1959,9 @@ namespace CampaignEditor.Orders.Services
                 var programRow = programeHeaderRowCell.Start.Row;
                 while (programRow <= lastRow && !string.IsNullOrWhiteSpace(worksheet.Cells[programRow, 1].Text))
                 {
-                    // Within a group only rows whose column A reads exactly "Programme" are kept,
-                    // and other non-blank rows are passed over.
-                    if (!AreEqual(worksheet.Cells[programRow, 1].Text?.Trim(), "Programme"))
+                    // Within a group rows whose column A reads exactly "Programme" are label rows
+                    // and are passed over, and other non-blank rows are read as programs.
+                    if (AreEqual(worksheet.Cells[programRow, 1].Text?.Trim(), "Programme"))
                     {
                         programRow++;
                         continue;
