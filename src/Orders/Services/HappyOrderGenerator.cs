@@ -132,6 +132,12 @@ namespace CampaignEditor.Orders.Services
         private static int? FindCorrespondingRowToTimestamp(string timestamp, ExcelWorksheet worksheet)
         {
             var candidate = timestamp;
+            if (string.IsNullOrWhiteSpace(timestamp))
+                return null;
+
+            if (!timestamp.Contains(':'))
+                return FindRowInColumnWithValueAndMinRow(timestamp, TimeColumn, FirstTimeRow, worksheet);
+
             // The cap compares raw hour numbers, so searching from 23:55 stops once the key
             // reaches 26:00.
             int originalHour = GetHourComponent(timestamp);
