@@ -154,6 +154,10 @@ internal static class PinkMainStylingHelper
                 {
                     richText.Color = segment.Color.Value;
                 }
+                else
+                {
+                    richText.Color = Black;
+                }
             }
         }
     }
