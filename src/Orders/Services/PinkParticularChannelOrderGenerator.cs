@@ -288,9 +288,10 @@ public class PinkParticularChannelOrderGenerator
     {
         for (var row = startRow; row <= lastProgramRow; row++)
         {
-            // A row counts as a slot only if its time cell parses as a TimeSpan and its date cell
-            // is still empty.
-            var hasProgramTime = TimeSpan.TryParse(worksheet.Cells[row, TimeColumn].Text?.Trim() ?? string.Empty, CultureInfo.InvariantCulture, out _);
+            // A row counts as a slot only if its time cell parses as a TimeSpan or an "HH:mm" label
+            // with an hour of 24 or more, and its date cell is still empty.
+            var timeText = worksheet.Cells[row, TimeColumn].Text?.Trim() ?? string.Empty;
+            var hasProgramTime = TimeSpan.TryParse(timeText, CultureInfo.InvariantCulture, out _) || IsHourMinuteLabel(timeText);
             var existingCellValue = worksheet.Cells[row, dateColumn].Text;
             if (hasProgramTime && string.IsNullOrWhiteSpace(existingCellValue))
             {
@@ -299,6 +300,15 @@ public class PinkParticularChannelOrderGenerator
         }
 
         return null;
+    }
+
+    private static bool IsHourMinuteLabel(string text)
+    {
+        var parts = text.Split(':');
+        return parts.Length == 2
+            && int.TryParse(parts[0], NumberStyles.None, CultureInfo.InvariantCulture, out _)
+            && int.TryParse(parts[1], NumberStyles.None, CultureInfo.InvariantCulture, out var minute)
+            && minute < 60;
     }
 
     private static List<string> SplitSpotCodes(string value)
