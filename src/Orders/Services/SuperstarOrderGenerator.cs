@@ -354,7 +354,7 @@ namespace CampaignEditor.Orders.Services
 
         private static int GetCircularDifference(int firstMinutes, int secondMinutes)
         {
-            var difference = Math.Abs(firstMinutes - secondMinutes);
+            var difference = Math.Abs(firstMinutes - secondMinutes) % (24 * 60);
             // Differences wrap around midnight. For 23:50 against 00:10 the plain difference is
             // 1400 minutes, but the result is 20.
             return Math.Min(difference, (24 * 60) - difference);
