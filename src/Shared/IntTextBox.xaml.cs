@@ -46,8 +46,8 @@ namespace CampaignEditor.Shared
 
         public bool IsEmpty()
         {
-            // Returns true when Text has content, the opposite of what the name says.
-            return Text.Length > 0;
+            // Returns true when Text has no content.
+            return Text.Length == 0;
         }
 
         public int GetValue()
