@@ -152,7 +152,7 @@ namespace CampaignEditor.Shared
 
         public static bool operator >(TimeTextBox t1, TimeTextBox t2)
         {
-            // Comparing with a null box always returns false, for every operator, including !=.
+            // Comparing with a null box returns false for every operator except !=, which returns true.
             if (t1 is null || t2 is null)
                 return false;
 
@@ -189,7 +189,7 @@ namespace CampaignEditor.Shared
         public static bool operator !=(TimeTextBox t1, TimeTextBox t2)
         {
             if (t1 is null || t2 is null)
-                return false;
+                return true;
 
             return string.Compare(
                 TimeFormat.ReturnGoodTimeFormat(t1.Text),
