@@ -657,7 +657,8 @@ namespace CampaignEditor.Workspace
                 case "DeleteCampaign":
                     if (!Confirm($"Delete campaign \"{fresh.cmpname.Trim()}\"?")) return;
                     fresh = await _campaigns.GetCampaignById(fresh.cmpid);
-                    if (fresh == null) throw new InvalidOperationException("The campaign no longer exists.");
+                    if (fresh == null || fresh.clid != client.clid)
+                        throw new InvalidOperationException("The campaign changed or no longer exists. Refresh the list.");
                     var startDate = WorkspaceCampaign.ParseDate(fresh.cmpsdate);
                     var endDate = WorkspaceCampaign.ParseDate(fresh.cmpedate);
                     // Deletion needs both dates to parse, an end date on or after the start, and a
