@@ -107,6 +107,11 @@ namespace CampaignEditor.Orders.Services
                     foreach (OrderTvProgramInfo program in groupedProgram.Value)
                     {
                         string normalizedTimestamp = FormatEmissionStart(program.StartTime);
+                        // A time without ':' has no hour to search or fall back by, so the
+                        // program is skipped.
+                        if (!normalizedTimestamp.Contains(':'))
+                            continue;
+
                         int? currentRow = FindCorrespondingRow(normalizedTimestamp, worksheet, maxRow);
                         if (!currentRow.HasValue)
                             currentRow = GetHourComponent(normalizedTimestamp) <= 7 ? 33 : maxRow;
@@ -425,7 +430,7 @@ namespace CampaignEditor.Orders.Services
         /// <summary>
         /// Shows the emission time as "HH:mm" with hours before 06 shifted by 24, so 01:15 becomes
         /// 25:15 and night slots sort after the evening ones. Text without ':' is returned
-        /// unchanged, and GetHourComponent will then throw on it.
+        /// unchanged, and the program is then skipped.
         /// </summary>
         private static string FormatEmissionStart(object value)
         {

@@ -154,6 +154,16 @@ public class PinkParticularChannelOrderGenerator
     private static int? FindCorrespondingRowToTimestamp(string timestamp, ExcelWorksheet worksheet)
     {
         var currentTimeValue = timestamp;
+        if (string.IsNullOrWhiteSpace(timestamp))
+        {
+            return null;
+        }
+
+        if (!timestamp.Contains(':'))
+        {
+            return FindRowInColumnWithValueAndMinRow(timestamp, TimeColumn, FirstProgramRow, worksheet);
+        }
+
         var firstQueryHour = GetHourComponent(timestamp);
 
         do
