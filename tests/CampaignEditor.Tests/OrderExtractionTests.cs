@@ -89,16 +89,22 @@ public sealed class OrderExtractionTests : IDisposable
         var plan = Book(book =>
         {
             Row(book.Worksheets.Add("TV Overview"), 3, ("A", "Planned on"), ("B", "10.02.2025"));
-            var ws = book.Worksheets.Add("RTS1");
-            Row(ws, 2, ("B", "Client"));
-            Row(ws, 3, ("B", "Spring"));
-            Row(ws, 4, ("A", "Start Date:"), ("B", "01.03.2025"));
-            Row(ws, 5, ("A", "End Date:"), ("B", "02.03.2025"));
-            Row(ws, 8, ("D", "Spot Name"));
-            Row(ws, 9, ("D", "Spot A"), ("G", "A"), ("H", 20));
-            Row(ws, 17, ("O", "28.02.2025"), ("P", "01.03.2025"), ("Q", "02.03.2025"));
-            Row(ws, 19, ("A", "Program name"));
-            Row(ws, 21, ("A", "News"), ("C", "19:30"), ("D", "Prime"), ("E", "Mon"), ("F", "Break"), ("O", "X"), ("P", "A"), ("Q", "B"));
+            foreach (var (sheet, title, programRow) in new[] { ("RTS1", "Program name", 21), ("PINK CABLE", "PINK ROMANCE", 22), ("DISNEY CHANNELS", "Star Crime", 23) })
+            {
+                var ws = book.Worksheets.Add(sheet);
+                Row(ws, 2, ("B", "Client"));
+                Row(ws, 3, ("B", "Spring"));
+                Row(ws, 4, ("A", "Start Date:"), ("B", "01.03.2025"));
+                Row(ws, 5, ("A", "End Date:"), ("B", "02.03.2025"));
+                Row(ws, 8, ("D", "Spot Name"));
+                Row(ws, 9, ("D", "Spot A"), ("G", "A"), ("H", 20));
+                Row(ws, 17, ("O", "28.02.2025"), ("P", "01.03.2025"), ("Q", "02.03.2025"));
+                Row(ws, 19, ("A", title));
+                Row(ws, programRow, ("A", "News"), ("C", "19:30"), ("D", "Prime"), ("E", "Mon"), ("F", "Break"), ("O", "X"), ("P", "A"), ("Q", "B"));
+            }
+
+            // A DISNEY group is the station three rows above its "Programme" label row.
+            Row(book.Worksheets["DISNEY CHANNELS"], 22, ("A", "Programme"), ("C", "Time"), ("D", "Band"), ("E", "Day"), ("F", "Type"));
         });
 
         var info = _extraction.ExtractOrderInfo(plan, "RTS_1", OrderMediaPlanSource.Dalvetra);
@@ -108,6 +114,8 @@ public sealed class OrderExtractionTests : IDisposable
         var news = Assert.Single(info.TvPrograms);
         Assert.Equal(("RTS1", "News", "Mon"), (news.TvStation, news.TvShow, news.Weekday));
         Assert.Equal(new[] { "A", "B" }, news.ScheduledLetters);
+        Assert.Equal("News", _extraction.ExtractOrderInfo(plan, "PINK_ROMANCE", OrderMediaPlanSource.Dalvetra).TvPrograms.Single().TvShow);
+        Assert.Equal("News", _extraction.ExtractOrderInfo(plan, "DISNEY", OrderMediaPlanSource.Dalvetra).GroupedTvPrograms["Star Crime"].Single().TvShow);
     }
 
     [Fact]

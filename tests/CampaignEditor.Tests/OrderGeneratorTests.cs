@@ -175,7 +175,8 @@ public sealed class OrderGeneratorTests : IDisposable
     [Fact]
     public void Happy_order_moves_a_letter_off_a_taken_cell()
     {
-        var plan = Plan(("HAPPY", "S1", "20:00", "A"), ("HAPPY", "S2", "20:00", ".B"), ("HAPPY", "S3", "20:00", ".C"));
+        // A start time that is no time matches no row, and that program is left out.
+        var plan = Plan(("HAPPY", "S1", "20:00", "A"), ("HAPPY", "S2", "20:00", ".B"), ("HAPPY", "S3", "20:00", ".C"), ("HAPPY", "S4", "Live", "D"));
         var template = Template(ws =>
         {
             Times(ws, 2, 29, "20:00", "20:05", "20:10");
@@ -249,6 +250,7 @@ public sealed class OrderGeneratorTests : IDisposable
         Assert.Equal(("Client", "MAR", "01.03.2025", "31.03.2025"), (ws.Cells["C2"].Text, ws.Cells["C5"].Text, ws.Cells["C6"].Text, ws.Cells["C7"].Text));
         Assert.Equal(("A", "Spot A", "20"), (ws.Cells["C8"].Text, ws.Cells["D8"].Text, ws.Cells["G8"].Text));
         Assert.Equal(("Sa", "Mo"), (ws.Cells["H20"].Text, ws.Cells["J20"].Text));
+        Assert.Equal(ExcelFillStyle.None, ws.Cells["J2"].Style.Fill.PatternType);
         Assert.Equal(("Star Crime", "Movie", "21:00", "A"), (ws.Cells["B23"].Text, ws.Cells["B25"].Text, ws.Cells["D25"].Text, ws.Cells["H25"].Text));
         Assert.Equal(("24 Kitchen", "Cook", "B"), (ws.Cells["B28"].Text, ws.Cells["B30"].Text, ws.Cells["AL30"].Text));
         Assert.Equal("FIC", ws.Cells["A22"].Text);
@@ -257,13 +259,13 @@ public sealed class OrderGeneratorTests : IDisposable
     [Fact]
     public void Cas_order_fills_each_station_sheet_and_hides_the_others()
     {
-        var plan = Plan(("Nova S", "Serija", "21:00", ".A"));
+        var plan = Plan(("Nova S", "Serija", "21:00", ".A"), ("Nova S", "Film", "20:29", ".A"));
         var template = Book(_dir, "template", book =>
         {
             book.Worksheets.Add("INTRO");
             var sheet = book.Worksheets.Add("Nova S");
-            sheet.Cells["A33"].Value = "x"; sheet.Cells["A34"].Value = "y";
-            Times(sheet, 2, 33, "20:00", "21:00");
+            sheet.Cells["A33"].Value = "x"; sheet.Cells["A34"].Value = "y"; sheet.Cells["A35"].Value = "z"; sheet.Cells["A36"].Value = "w";
+            Times(sheet, 2, 33, "20:00", "21:00", "22:00", "20:30");
             book.Worksheets.Add("HGTV");
         });
 
@@ -272,7 +274,7 @@ public sealed class OrderGeneratorTests : IDisposable
         var intro = Output("INTRO");
         Assert.Equal(("Client", "Spot A", "20"), (intro.Cells["C2"].Text, intro.Cells["B26"].Text, intro.Cells["C26"].Text));
         Assert.Equal(("02.03.2025", "02.03.2025", "0"), (intro.Cells["C4"].Text, intro.Cells["C5"].Text, intro.Cells["C6"].Text));
-        Assert.Equal("A", Output("Nova S").Cells["F34"].Text);
+        Assert.Equal(("A", "A"), (Output("Nova S").Cells["F34"].Text, Output("Nova S").Cells["F36"].Text));
         Assert.Equal((eWorkSheetHidden.Visible, eWorkSheetHidden.Hidden), (Output("Nova S").Hidden, Output("HGTV").Hidden));
     }
 
