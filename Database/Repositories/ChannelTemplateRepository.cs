@@ -35,7 +35,7 @@ namespace Database.Repositories
         public async Task<IEnumerable<ChannelTemplateDTO>> GetChannelTemplatesByName(string name)
         {
             await using var connection = _dataSource.CreateConnection();
-            return await connection.QueryAsync<ChannelTemplateDTO>("SELECT * FROM channeltemplate WHERE lower(name) = lower(@name)", new { name });
+            return await connection.QueryAsync<ChannelTemplateDTO>("SELECT * FROM channeltemplate WHERE lower(trim(name)) = lower(@name)", new { name });
         }
 
         /// <summary>
@@ -45,7 +45,7 @@ namespace Database.Repositories
         {
             await using var connection = _dataSource.CreateConnection();
             return await connection.QueryFirstOrDefaultAsync<ChannelTemplateDTO>(
-                "SELECT * FROM channeltemplate WHERE lower(name) = lower(@name) AND templatetype = @templatetype " +
+                "SELECT * FROM channeltemplate WHERE lower(trim(name)) = lower(@name) AND templatetype = @templatetype " +
                 "AND templatedate <= @targetDate ORDER BY templatedate DESC, id DESC LIMIT 1", new { name, targetDate, templatetype });
         }
 
