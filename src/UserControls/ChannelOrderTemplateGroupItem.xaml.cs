@@ -1,265 +1,195 @@
-using CampaignEditor.Helpers;
 using CampaignEditor.Orders.Models;
 using Database.DTOs.ChannelTemplateDTO;
-using Microsoft.Win32;
-using System;
-using System.Collections.Generic;
-using System.Drawing.Text;
-using System.IO;
-using System.Linq;
-using System.Windows;
 using System.Windows.Controls;
 
 namespace CampaignEditor.UserControls
 {
     public partial class ChannelOrderTemplateGroupItem : UserControl
     {
-        /// <summary>
-        /// Entries in display order. Removing one here and from spEntries together keeps both lists
-        /// in step, and TryCollectRows only saves what is still in this list.
-        /// </summary>
-        private readonly List<ChannelOrderTemplateEntryItem> _entryItems = new List<ChannelOrderTemplateEntryItem>();
-        private List<int> _assignedChannelIds = new List<int>();
-        private string _assignedChannelNames = "None";
+        private string _templateName = string.Empty;
+        private readonly List<int> _assignedChannelIds = new();
+        private readonly List<string> _assignedChannelNames = new();
 
-        public string TemplateKey { get; private set; } = string.Empty;
-        public string TemplateDisplayName { get; private set; } = string.Empty;
-
-        /// <summary>
-        /// A sorted list of distinct IDs once SetAssignedChannels has run. Every saved row gets its
-        /// own copy of it as ChanIDs.
-        /// </summary>
-        public IReadOnlyList<int> AssignedChannelIds => _assignedChannelIds;
-        public event EventHandler? ChannelsRequested;
-        public event EventHandler<ChannelOrderTemplateEntryItem>? TemplateViewRequested;
-        public event EventHandler<ChannelOrderTemplateGroupItem>? RemoveRequested;
+        public event EventHandler ChannelsRequested;
+        public event EventHandler<ChannelOrderTemplateEntryItem> TemplateViewRequested;
 
         public ChannelOrderTemplateGroupItem()
         {
             InitializeComponent();
-            UpdateChanelsSummary();
         }
 
         /// <summary>
-        /// TemplateKey is trimmed and an empty string stands in for null. A key that is blank after
-        /// trimming makes TryCollectRows fail.
+        /// Key and display name are both the trimmed group name.
         /// </summary>
+        public string TemplateKey => _templateName;
+
+        public string TemplateDisplayName => _templateName;
+
+        public IReadOnlyList<int> AssignedChannelIds => _assignedChannelIds;
+
         public void Initialize(string templateName)
         {
-            TemplateKey = (templateName ?? string.Empty).Trim();
-            TemplateDisplayName = TemplateKey;
-            txtGroupName.Text = TemplateDisplayName;
+            _templateName = templateName?.Trim() ?? string.Empty;
+            tbGroupName.Text = _templateName;
+
+            lbTemplates.Initialize(new ChannelOrderTemplateEntryItem());
+            lbTemplates.BtnAddClicked += LbTemplates_BtnAddClicked;
+            // Hooks the entry the list adds on initialization, so its Delete and View buttons
+            // reach this group.
+            HookTemplateItem(lbTemplates.GetItems().OfType<ChannelOrderTemplateEntryItem>().LastOrDefault());
+            UpdateChannelSummary();
         }
 
         public void LoadTemplates(IEnumerable<ChannelTemplateDTO> templates)
         {
-            // Newest first, so the latest template file appears at the top of the group.
-            foreach (var template in templates.OrderByDescending(template => template.date))
+            // The last item is the plus item. It is set aside and re-added after the entries, so
+            // the list must already hold it; an empty list throws here.
+            var plusItem = lbTemplates.Items[lbTemplates.Items.Count - 1];
+            lbTemplates.Items.Clear();
+
+            // Sorted by date, with id breaking ties, so load order is stable.
+            foreach (var template in templates.OrderBy(template => template.templatedate).ThenBy(template => template.id))
             {
-                AddEntryToUi(template);
+                ChannelOrderTemplateEntryItem item = new();
+                item.Initialize(template);
+                HookTemplateItem(item);
+                lbTemplates.Items.Add(item);
             }
+
+            // With no templates, one blank row is added so the group always has an editable row.
+            if (lbTemplates.Items.Count == 0)
+            {
+                ChannelOrderTemplateEntryItem defaultItem = new();
+                defaultItem.Initialize();
+                HookTemplateItem(defaultItem);
+                lbTemplates.Items.Add(defaultItem);
+            }
+
+            lbTemplates.Items.Add(plusItem);
+            lbTemplates.ResizeItems(lbTemplates.Items);
         }
 
-        /// <summary>
-        /// IDs and names are cleaned separately and are not matched up by position. Names are
-        /// de-duplicated without regard to case, so "A" and "a" show once. If no non-blank name is
-        /// left, the summary shows "None" even when IDs are assigned.
-        /// </summary>
         public void SetAssignedChannels(IEnumerable<int> channelIds, IEnumerable<string> channelNames)
         {
-            _assignedChannelIds = channelIds
-                .Distinct()
-                .OrderBy(id => id)
-                .ToList();
+            _assignedChannelIds.Clear();
+            // Ids are deduplicated and sorted; names drop blanks and merge case-insensitively,
+            // e.g. "News" and "news" become one.
+            _assignedChannelIds.AddRange(channelIds.Distinct().OrderBy(id => id));
 
-            _assignedChannelNames = string.Join(", ",
-                channelNames.Where(name => !string.IsNullOrWhiteSpace(name)).Distinct(System.StringComparer.OrdinalIgnoreCase));
+            _assignedChannelNames.Clear();
+            _assignedChannelNames.AddRange(channelNames
+                .Where(name => !string.IsNullOrWhiteSpace(name))
+                .Distinct(StringComparer.OrdinalIgnoreCase)
+                .OrderBy(name => name, StringComparer.OrdinalIgnoreCase));
 
-            if (string.IsNullOrWhiteSpace(_assignedChannelNames))
-            {
-                _assignedChannelNames = "None";
-            }
-
-            UpdateChanelsSummary();
+            UpdateChannelSummary();
         }
 
-        /// <summary>
-        /// Returns false only when the group has no name. Entries with no usable file data are
-        /// skipped silently, so a group can save zero rows. SaveGroup then deletes every stored
-        /// template under that name.
-        /// </summary>
-        public bool TryCollectRows(out List<OrderTemplateEditorRowState> rows, out string errorMessage)
+        public bool TryCollectRows(out List<OrderTemplateEditorRowState> rows, out string validationMessage)
         {
             rows = new List<OrderTemplateEditorRowState>();
+            validationMessage = string.Empty;
 
-            if (string.IsNullOrWhiteSpace(TemplateKey))
+            // Empty rows are skipped, and the first row that fails validation stops collection
+            // with its message.
+            foreach (var item in lbTemplates.GetItems().OfType<ChannelOrderTemplateEntryItem>())
             {
-                errorMessage = "Every template group must have a name.";
+                if (!item.TryGetState(out var row, out var message))
+                    continue;
+
+                if (!string.IsNullOrWhiteSpace(message))
+                {
+                    validationMessage = $"{TemplateDisplayName}: {message}";
+                    return false;
+                }
+
+                rows.Add(row);
+            }
+
+            // Rows clash when date and type both match, e.g. two rows reported as "05.03.2024 /
+            // month".
+            var duplicates = rows.GroupBy(
+                row => new { row.TemplateDate, row.TemplateType },
+                row => row)
+                .Where(group => group.Count() > 1)
+                .Select(group => $"{group.Key.TemplateDate:dd.MM.yyyy} / {group.Key.TemplateType}")
+                .ToList();
+
+            if (duplicates.Count > 0)
+            {
+                validationMessage = $"{TemplateDisplayName}: duplicate template date/type combinations are not allowed.\n{string.Join(", ", duplicates)}";
                 return false;
             }
 
-            // ToList iterates over a copy of the entries.
-            foreach (var entryItem in _entryItems.ToList())
+            return true;
+        }
+
+        /// <summary>
+        /// The new entry is assumed to be the last one in the list.
+        /// </summary>
+        private void LbTemplates_BtnAddClicked(object sender, EventArgs e)
+        {
+            HookTemplateItem(lbTemplates.GetItems().OfType<ChannelOrderTemplateEntryItem>().LastOrDefault());
+        }
+
+        private void HookTemplateItem(ChannelOrderTemplateEntryItem item)
+        {
+            if (item == null)
+                return;
+
+            // Removing before adding keeps exactly one handler, even when an entry is hooked more
+            // than once.
+            item.DeleteClicked -= TemplateItem_DeleteClicked;
+            item.DeleteClicked += TemplateItem_DeleteClicked;
+            item.ViewClicked -= TemplateItem_ViewClicked;
+            item.ViewClicked += TemplateItem_ViewClicked;
+        }
+
+        private void TemplateItem_DeleteClicked(object sender, EventArgs e)
+        {
+            if (sender is not ChannelOrderTemplateEntryItem item)
+                return;
+
+            item.DeleteClicked -= TemplateItem_DeleteClicked;
+            lbTemplates.Items.Remove(item);
+
+            // One remaining item means only the plus item is left, so a blank row goes in front of
+            // it.
+            if (lbTemplates.Items.Count == 1)
             {
-                var fileData = entryItem.FileData;
-                // An entry holding only a path has its file read from disk here and the bytes
-                // stored back on the entry, so later views and saves reuse them.
-                if ((fileData == null || fileData.Length == 0)
-                    && entryItem.HasTemplateFile(out string? fileName))
-                {
-                    var file = new FileInfo(fileName!);
-                    if (file.Exists)
-                    {
-                        try
-                        {
-                            fileData = File.ReadAllBytes(file.FullName);
-                            entryItem.SetSelectedTemplateFile(file.FullName, fileData);
-                        }
-                        catch
-                        {
-                            fileData = null;
-                        }
-                    }
-                }
-
-                if (fileData == null || fileData.Length == 0)
-                {
-                    continue;
-                }
-
-                rows.Add(new OrderTemplateEditorRowState
-                {
-                    TemplateId = entryItem.DatabaseTemplateId,
-                    TemplateKey = TemplateKey,
-                    TemplateDate = ReadTemplateDate(),
-                    FileName = entryItem.FileName,
-                    FileData = fileData,
-                    TemplateType = 0,
-                    ChanIDs = _assignedChannelIds.ToList()
-                });
+                ChannelOrderTemplateEntryItem defaultItem = new();
+                defaultItem.Initialize();
+                HookTemplateItem(defaultItem);
+                lbTemplates.Items.Insert(0, defaultItem);
             }
 
-            errorMessage = string.Empty;
-            return true;
+            lbTemplates.ResizeItems(lbTemplates.Items);
+        }
+
+        private void TemplateItem_ViewClicked(object sender, EventArgs e)
+        {
+            if (sender is not ChannelOrderTemplateEntryItem item)
+                return;
+
+            TemplateViewRequested?.Invoke(this, item);
+        }
+
+        private void UpdateChannelSummary()
+        {
+            var count = _assignedChannelIds.Count;
+            // Singular for one; zero reads "0 channels assigned".
+            tbChannelSummary.Text = count == 1
+                ? "1 channel assigned"
+                : $"{count} channels assigned";
+
+            tbChannelSummary.ToolTip = _assignedChannelNames.Count == 0
+                ? "No channels assigned."
+                : string.Join(Environment.NewLine, _assignedChannelNames);
         }
 
         private void btnChannels_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             ChannelsRequested?.Invoke(this, EventArgs.Empty);
-        }
-
-        /// <summary>
-        /// The new entry has no database ID, so saving creates a new template for it. Its date is
-        /// today and its stored file name is the full local path.
-        /// </summary>
-        private void btnAddTemplateFile_Click(object sender, System.Windows.RoutedEventArgs e)
-        {
-            var dialog = new OpenFileDialog
-            {
-                CheckFileExists = true,
-                Filter = "All supported templates|*.xlsx;*.xls;*.xlsm|Excel workbooks|*.xlsx;*.xls;*.xlsm|All files|*.*",
-                Title = $"Select template file for '{TemplateDisplayName}'"
-            };
-
-            var dialogOwner = Window.GetWindow(this);
-            var result = DialogHelper.ShowDialog(dialog, dialogOwner);
-
-            if (result != true || string.IsNullOrWhiteSpace(dialog.FileName))
-            {
-                return;
-            }
-
-            var sourceFile = new FileInfo(dialog.FileName);
-            // Read errors here are not caught and propagate out of the click handler.
-            var byteArray = File.ReadAllBytes(sourceFile.FullName);
-            var entryItem = AddEntryToUi(new CreateChannelTemplateDTO(
-                TemplateKey,
-                DateTime.Today,
-                sourceFile.FullName,
-                byteArray,
-                0));
-
-            // Opens the newly added file right away so the user can check it.
-            TemplateViewRequested?.Invoke(this, entryItem);
-        }
-
-        private ChannelOrderTemplateEntryItem AddEntryToUi(ChannelTemplateDTO template)
-        {
-            var item = new ChannelOrderTemplateEntryItem(template);
-            item.ViewRequested += EntryItem_ViewRequested;
-            item.CopyRequested += EntryItem_CopyRequested;
-            item.UseForAllRequested += EntryItem_UseForAllRequested;
-            item.DeleteRequested += EntryItem_DeleteRequested;
-
-            _entryItems.Add(item);
-            spEntries.Children.Add(item);
-
-            return item;
-        }
-
-        private void EntryItem_ViewRequested(object? sender, ChannelOrderTemplateEntryItem e)
-        {
-            TemplateViewRequested?.Invoke(this, e);
-        }
-
-        /// <summary>
-        /// A copy is a new unsaved entry with the source's data. If the snapshot fails, nothing is
-        /// added.
-        /// </summary>
-        private void EntryItem_CopyRequested(object? sender, ChannelOrderTemplateEntryItem e)
-        {
-            if (!e.TrySnapshot(DateTime.Today, out var request) || request == null)
-            {
-                return;
-            }
-
-            var copy = AddEntryToUi(new CreateChannelTemplateDTO(
-                request.name,
-                request.date,
-                request.filename,
-                request.data,
-                request.type));
-
-            TemplateViewRequested?.Invoke(this, copy);
-        }
-
-        /// <summary>
-        /// Gives every entry in this group, including the sender, the sender's file name and bytes.
-        /// </summary>
-        private void EntryItem_UseForAllRequested(object? sender, ChannelOrderTemplateEntryItem e)
-        {
-            foreach (var entryItem in _entryItems)
-            {
-                entryItem.SetSelectedTemplateFile(e.FileName, e.FileData);
-            }
-        }
-
-        private void EntryItem_DeleteRequested(object? sender, ChannelOrderTemplateEntryItem e)
-        {
-            // Leaves the database row alone. SaveGroup deletes it later because its ID is no
-            // longer among the collected rows.
-            _entryItems.Remove(e);
-            _ = spEntries.Children.Remove(e);
-        }
-
-        private void UpdateChanelsSummary()
-        {
-            txtChanelsList.Text = "Chanels: " + _assignedChannelNames;
-        }
-
-        /// <summary>
-        /// When the box does not parse, it is reset to today's date in dd.MM.yyyy form. The value
-        /// returned is the current time, not midnight, so it differs from what the box now shows.
-        /// </summary>
-        private DateTime ReadTemplateDate()
-        {
-            if (DateTime.TryParse(txtDate.Text, out var templateDate))
-            {
-                return templateDate;
-            }
-
-            txtDate.Text = DateTime.Now.ToString("dd.MM.yyyy");
-            return DateTime.Now;
         }
     }
 }

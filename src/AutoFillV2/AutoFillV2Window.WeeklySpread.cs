@@ -8,7 +8,7 @@ namespace CampaignEditor.AutoFillV2;
 
 public partial class AutoFillV2Window : Window
 {
-    private sealed partial class bin
+    private sealed partial class RefinementScope
     {
         internal bool TryImproveAssignmentSpread(string channelKey, string groupKey, IReadOnlyCollection<DateOnly> bucketDates)
         {
