@@ -16,8 +16,8 @@ namespace CampaignEditor.AutoFillV2
             // Tolerance falls 0.7 per step up to strictness 5 (5.7 to 2.2), then 0.25 per step (10
             // gives 0.45).
             var adjustedTolerance = strictness <= 5
-                ? 5.7m - ((decimal)strictness * 0.7m)
-                : 1.7m - ((decimal)(strictness - 5) * 0.25m);
+                ? 5.7m - (strictness * 0.7m)
+                : 1.7m - ((strictness - 5) * 0.25m);
             // Minimum and Maximum only punish the breached side; Flexible punishes both.
             var delta = direction switch
             {
@@ -27,7 +27,7 @@ namespace CampaignEditor.AutoFillV2
             };
             var excess = Math.Max(decimal.Zero, delta - adjustedTolerance);
             var excessSquared = excess * excess;
-            var strictnessMultiplier = decimal.One + ((decimal)(strictness * strictness) * 0.45m);
+            var strictnessMultiplier = decimal.One + (strictness * strictness * 0.45m);
             // Example: strictness 0, delta 7, tolerance 5.7 gives 1 * (4.9 + 1.69) = 6.59.
             return strictnessMultiplier * ((0.1m * delta * delta) + excessSquared);
         }

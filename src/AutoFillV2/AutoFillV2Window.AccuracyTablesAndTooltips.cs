@@ -165,11 +165,11 @@ public partial class AutoFillV2Window
         var dayStats = statsByMetric[GetTableMetric(7)];
 
         var goalScore = GoalGap(metricStats.TotalValue);
-        var besideScore =
+        var targetGapScore =
             (_useDayPercentages ? ApplyStrictnessWeight(AverageTargetGap(dayStats.DayValues, dayTargets), _dayStrictness) : 0m) +
             (_useChannelDayPartPercentages ? ApplyStrictnessWeight(AverageTargetGap(channelDayPartStats.ChannelDayPartValues, channelDayPartTargets), _channelDayPartStrictness) : 0m) +
             (_useIntervalSpotPercentages ? ApplyStrictnessWeight(AverageTargetGap(intervalSpotStats.IntervalSpotValues, intervalSpotTargets), _intervalSpotStrictness) : 0m);
-        var retailerScore =
+        var percentageGapScore =
             (_useGroupPercentages ? ApplyStrictnessWeight(AverageGroupGap(groupStats), _groupStrictness) : 0m) +
             (_useDayPercentages ? ApplyStrictnessWeight(AverageDayGap(dayStats), _dayStrictness) : 0m) +
             (_useDayPartPercentages ? ApplyStrictnessWeight(AverageDayPartGap(dayPartStats), _dayPartStrictness) : 0m) +
@@ -182,7 +182,7 @@ public partial class AutoFillV2Window
             (_useChannelDayPartPercentages ? GetChannelDayPartTolerancePenalty(channelDayPartStats, _channelDayPartStrictness) : 0m) +
             (_useIntervalSpotPercentages ? GetMatrixTolerancePenalty(GetIntervalSpotPercentages(intervalSpotStats), _intervalSpotRows, _intervalSpotStrictness, true) : 0m);
 
-        return goalScore + besideScore + retailerScore + penaltyScore;
+        return goalScore + targetGapScore + percentageGapScore + penaltyScore;
     }
 
     /// <summary>
@@ -284,7 +284,7 @@ public partial class AutoFillV2Window
         Dictionary<string, decimal> actualPercentages,
         IEnumerable<AutoFillV2MatrixRow> targetRows,
         int strictness,
-        bool useMatrixKeys)
+        bool useIntervalSpotKeys)
     {
         var tolerance = GetTolerance(strictness) * 100m;
         var penalty = 0m;
@@ -295,7 +295,7 @@ public partial class AutoFillV2Window
             {
                 // For interval-by-spot, the first character of the column name is the spot code,
                 // so that character must match the spotcode used in CalculateStats.
-                var key = useMatrixKeys ? MakeIntervalSpotKey(row.Key, cell.ColumnName[0]) : MakeMatrixKey(row.Key, cell.ColumnKey);
+                var key = useIntervalSpotKeys ? MakeIntervalSpotKey(row.Key, cell.ColumnName[0]) : MakeMatrixKey(row.Key, cell.ColumnKey);
                 var actual = actualPercentages.GetValueOrDefault(key);
                 var gap = Math.Abs(cell.Percentage - actual);
                 var rawGap = Math.Max(0m, gap - tolerance);

@@ -67,7 +67,6 @@ namespace CampaignEditor.AutoFillV2
             var proposedAssignments = new List<AutoFillV2Assignment>(baseAssignments);
             var usedTermIds = baseAssignments.Select(assignment => assignment.ScopedTerm.Term.Xmptermid).ToHashSet();
             var ignorePricePerSecond = IsUniformDispersionMode();
-            var ignorePriceApplied = ignorePricePerSecond;
             // ToDictionary throws on a duplicate key, so each table's row keys must be unique.
             var groupRowsByKey = _groupRows.ToDictionary(row => row.Key);
             var channelRowsByKey = _channelRows.ToDictionary(row => row.Key);
@@ -192,7 +191,7 @@ namespace CampaignEditor.AutoFillV2
             var allocationKeyCache = new Dictionary<AutoFillV2Candidate, string>();
             var session = new FillSession
             {
-                nsw = this,
+                Owner = this,
                 overwriteExisting = overwriteExisting,
                 allCandidates = allCandidates,
                 statsByMetric = statsByMetric,
@@ -254,8 +253,8 @@ namespace CampaignEditor.AutoFillV2
             Dictionary<string, decimal> minimumDispersityByChannel = null;
 
             string MakeDateDispersionKey(DateOnly date) => DayKey(date);
-            List<AutoFillV2Assignment> BuildAssignmentsForCandidate(AutoFillV2Candidate candidate) => session.nua(candidate);
-            decimal GetProposedMetricValue() => session.nud();
+            List<AutoFillV2Assignment> BuildAssignmentsForCandidate(AutoFillV2Candidate candidate) => session.GetAssignmentBundle(candidate);
+            decimal GetProposedMetricValue() => session.GetProposedMetricValue();
             bool ReachesTarget() => GetProposedMetricValue() >= _desiredValue;
 
             // Lifts a cap once it alone keeps a Minimum group or channel row from being filled.
@@ -304,8 +303,8 @@ namespace CampaignEditor.AutoFillV2
             bool HasMinAvgEffmedia() => false;
 
             // True when a free term is held back by the one-per-week cap on low-confidence AMR
-            // programs; low tells that the cap is already lifted, and then nothing can exceed it.
-            bool WouldExceedLowAmrWeeklyCap(bool low) => !low && allCandidates.Any(candidate =>
+            // programs; capLifted tells that the cap is already lifted, and then nothing can exceed it.
+            bool WouldExceedLowAmrWeeklyCap(bool capLifted) => !capLifted && allCandidates.Any(candidate =>
                 !usedTermIds.Contains(candidate.ScopedTerm.Term.Xmptermid)
                 && !WouldFitWeekCapacityForLowConfidenceAmr(candidate, proposedAssignments));
 
@@ -333,8 +332,8 @@ namespace CampaignEditor.AutoFillV2
             // Cost per unit of the metric; a candidate that brings nothing of it sorts last.
             decimal GetMetricAssignmentCost(AutoFillV2MetricType metric, AutoFillV2Candidate candidate)
             {
-                var value = session.nuc(candidate, metric);
-                return value > 0m ? session.GetAverageAssignmentCost(candidate) * session.nua(candidate).Count / value : decimal.MaxValue;
+                var value = session.GetBundleMetricValue(candidate, metric);
+                return value > 0m ? session.GetAverageAssignmentCost(candidate) * session.GetAssignmentBundle(candidate).Count / value : decimal.MaxValue;
             }
 
             decimal GetDispersionCost(AutoFillV2Candidate candidate) => session.GetCandidateCost(candidate);
@@ -344,7 +343,7 @@ namespace CampaignEditor.AutoFillV2
             {
                 if (!allocationKeyCache.TryGetValue(candidate, out var key))
                 {
-                    key = GetAllocationKey(session.nua(candidate));
+                    key = GetAllocationKey(session.GetAssignmentBundle(candidate));
                     allocationKeyCache[candidate] = key;
                 }
 
@@ -450,7 +449,7 @@ namespace CampaignEditor.AutoFillV2
                     // session's, so the strict filter of later passes leaves the weekly cap lifted.
                     if (remainingCandidates.Count == 0
                         && !session.lowConfidenceWeeklyCapRelaxed
-                        && WouldExceedLowAmrWeeklyCap(low: false))
+                        && WouldExceedLowAmrWeeklyCap(capLifted: false))
                     {
                         var relaxedCandidates = allCandidates.Where(candidate =>
                                 !IsInsufficientRemainingTime(candidate)
@@ -473,7 +472,7 @@ namespace CampaignEditor.AutoFillV2
                     // Second relaxation step, also at most once per call. It drops only the
                     // maximum-percentage caps. It does nothing if the first step already set that
                     // flag, or if the first step found candidates.
-                    if (remainingCandidates.Count == 0 && !session.maximumPercentageCapsRelaxed && WouldExceedLowAmrWeeklyCap(low: false))
+                    if (remainingCandidates.Count == 0 && !session.maximumPercentageCapsRelaxed && WouldExceedLowAmrWeeklyCap(capLifted: false))
                     {
                         var relaxedCandidates = allCandidates.Where(candidate =>
                                 !IsInsufficientRemainingTime(candidate)
@@ -500,7 +499,7 @@ namespace CampaignEditor.AutoFillV2
                     var intervalOrder = !_useIntervalSpotPercentages
                         ? _useDayPercentages
                             ? BuildDayPercentageOrder(remainingCandidates)
-                            : ignorePriceApplied
+                            : ignorePricePerSecond
                                 ? BuildDeficitWeightedOrder(remainingCandidates)
                             : RotateListIterative(intervalBaseOrder.Where(intervalKey => remainingCandidates.Any(candidate => GetIntervalKey(candidate.ScopedTerm.Date, _intervalMode) == intervalKey)).ToList(), intervalCursor)
                         : OrderPrimaryOptions(remainingCandidates.Select(candidate => GetIntervalKey(candidate.ScopedTerm.Date, _intervalMode)), intervalBaseOrder, GetIntervalAllocationCost);
@@ -521,7 +520,7 @@ namespace CampaignEditor.AutoFillV2
                         var availableDates = datesByInterval.GetValueOrDefault(intervalKey, new List<DateOnly>()).Where(date => intervalCandidates.Any(candidate => candidate.ScopedTerm.Date == date)).ToList();
                         var dateOrder = _useDayPercentages
                             ? OrderPrimaryOptions(availableDates, datesByInterval.GetValueOrDefault(intervalKey, new List<DateOnly>()), GetDayAllocationCost)
-                            : ignorePriceApplied
+                            : ignorePricePerSecond
                                 ? BuildDateUsageOrder(intervalKey, intervalCandidates)
                             : RotateListIterative(availableDates, intervalDateCursorByKey.GetValueOrDefault(intervalKey));
                         foreach (var date in dateOrder)
@@ -727,7 +726,7 @@ namespace CampaignEditor.AutoFillV2
                         {
                             if (!qualityCosts.TryGetValue(candidate, out var cost))
                             {
-                                cost = ScoreCandidateDistribution(statsByMetric, session.nua(candidate), channelDateTargets)
+                                cost = ScoreCandidateDistribution(statsByMetric, session.GetAssignmentBundle(candidate), channelDateTargets)
                                     + (dispersionCostRange > 0m ? (costs[candidate] - lowestDispersionCost) / dispersionCostRange : 0m);
                                 qualityCosts[candidate] = cost;
                             }

@@ -11,7 +11,7 @@ namespace CampaignEditor.AutoFillV2
         {
             internal bool IsBelowMinimumPercentage(AutoFillV2Candidate candidate)
             {
-                if (nsw._useChannelPercentages
+                if (Owner._useChannelPercentages
                     && channelRowsByKey.TryGetValue(candidate.ScopedTerm.ChannelKey, out AutoFillV2PercentRow channelRow)
                     && channelRow.Direction == AutoFillV2ConstraintDirection.Minimum)
                 {
@@ -30,13 +30,13 @@ namespace CampaignEditor.AutoFillV2
                     }
                 }
 
-                if (nsw._useGroupPercentages
+                if (Owner._useGroupPercentages
                     && groupRowsByKey.TryGetValue(candidate.ScopedTerm.GroupKey, out AutoFillV2PercentRow groupRow)
                     && groupRow.Direction == AutoFillV2ConstraintDirection.Minimum)
                 {
                     // The group minimum is an absolute amount, the effective target times the
                     // row's percentage. Example: target 1000 and 25% gives 250.
-                    decimal groupTarget = nsw.GetEffectiveTargetValueForMetric(groupMetric) * groupRow.Percentage / 100m;
+                    decimal groupTarget = Owner.GetEffectiveTargetValueForMetric(groupMetric) * groupRow.Percentage / 100m;
                     if (statsByMetric[groupMetric].GroupValues.GetValueOrDefault(candidate.ScopedTerm.GroupKey) + 0.0001m < groupTarget)
                     {
                         return true;
@@ -48,13 +48,13 @@ namespace CampaignEditor.AutoFillV2
 
             internal bool ExceedsMaximumPercentage(AutoFillV2Candidate candidate)
             {
-                if (nsw._useGroupPercentages
+                if (Owner._useGroupPercentages
                     && groupRowsByKey.TryGetValue(candidate.ScopedTerm.GroupKey, out AutoFillV2PercentRow groupRow)
                     && groupRow.Direction == AutoFillV2ConstraintDirection.Maximum)
                 {
                     decimal currentGroupValue = statsByMetric[groupMetric].GroupValues.GetValueOrDefault(candidate.ScopedTerm.GroupKey);
                     decimal candidateValue = candidate.Metrics.GetValue(groupMetric);
-                    decimal groupTarget = nsw.GetEffectiveTargetValueForMetric(groupMetric) * groupRow.Percentage / 100m;
+                    decimal groupTarget = Owner.GetEffectiveTargetValueForMetric(groupMetric) * groupRow.Percentage / 100m;
                     // The candidate's own contribution is added before comparing, so the cap
                     // rejects the pick that would cross it. Example: current 240, candidate 20,
                     // cap 250 rejects, since 260 exceeds 250.0001.
@@ -64,7 +64,7 @@ namespace CampaignEditor.AutoFillV2
                     }
                 }
 
-                if (nsw._useChannelPercentages
+                if (Owner._useChannelPercentages
                     && channelRowsByKey.TryGetValue(candidate.ScopedTerm.ChannelKey, out AutoFillV2PercentRow channelRow)
                     && channelRow.Direction == AutoFillV2ConstraintDirection.Maximum)
                 {
@@ -94,7 +94,7 @@ namespace CampaignEditor.AutoFillV2
             /// </summary>
             internal bool CanAssign(AutoFillV2Candidate candidate, bool enforceLowConfidenceWeeklyCap = true, bool enforceMaximumPercentageCaps = true)
             {
-                List<AutoFillV2Assignment> assignments = nua(candidate);
+                List<AutoFillV2Assignment> assignments = GetAssignmentBundle(candidate);
                 if (assignments.Count == 0)
                 {
                     return false;
@@ -129,15 +129,15 @@ namespace CampaignEditor.AutoFillV2
                 // For a Maximum goal, a pick is allowed only if the running total plus this
                 // candidate's metric stays at or below the desired value. Other goal directions do
                 // not limit the total here.
-                return nsw._goalDirection != AutoFillV2ConstraintDirection.Maximum
-                    || nud() + nuc(candidate, nsw._metricType) <= nsw._desiredValue;
+                return Owner._goalDirection != AutoFillV2ConstraintDirection.Maximum
+                    || GetProposedMetricValue() + GetBundleMetricValue(candidate, Owner._metricType) <= Owner._desiredValue;
             }
 
             internal void RelaxCapsIfBlocked()
             {
-                // Returns early when nug() reports nothing is blocked, which avoids the repeated
+                // Returns early when HasUnmetMinimum() reports nothing is blocked, which avoids the repeated
                 // scans over all candidates below.
-                if (!nug())
+                if (!HasUnmetMinimum())
                 {
                     return;
                 }
@@ -184,8 +184,8 @@ namespace CampaignEditor.AutoFillV2
                 // ties keep the base order.
                 return AutoFillV2Window.DistinctPreserveOrder(
                         intervalBaseOrder
-                            .Where(interval => availableCandidates.Any(candidate => AutoFillV2Window.GetIntervalKey(candidate.ScopedTerm.Date, nsw._intervalMode) == interval))
-                            .Concat(availableCandidates.Select(candidate => AutoFillV2Window.GetIntervalKey(candidate.ScopedTerm.Date, nsw._intervalMode))))
+                            .Where(interval => availableCandidates.Any(candidate => AutoFillV2Window.GetIntervalKey(candidate.ScopedTerm.Date, Owner._intervalMode) == interval))
+                            .Concat(availableCandidates.Select(candidate => AutoFillV2Window.GetIntervalKey(candidate.ScopedTerm.Date, Owner._intervalMode))))
                     .Select((interval, index) => new
                     {
                         Interval = interval,
@@ -226,7 +226,7 @@ namespace CampaignEditor.AutoFillV2
 
             internal decimal GetGroupDeficit(string groupKey)
             {
-                if (!nsw._useGroupPercentages || !groupRowsByKey.TryGetValue(groupKey, out AutoFillV2PercentRow groupRow))
+                if (!Owner._useGroupPercentages || !groupRowsByKey.TryGetValue(groupKey, out AutoFillV2PercentRow groupRow))
                 {
                     // decimal.MinValue marks "no constraint", so with descending deficit ordering
                     // these keys sort last. A negative value means the key is already over its
@@ -234,14 +234,14 @@ namespace CampaignEditor.AutoFillV2
                     return decimal.MinValue;
                 }
 
-                decimal groupTarget = nsw.GetEffectiveTargetValueForMetric(groupMetric) * groupRow.Percentage / 100m;
+                decimal groupTarget = Owner.GetEffectiveTargetValueForMetric(groupMetric) * groupRow.Percentage / 100m;
                 decimal groupValue = statsByMetric[groupMetric].GroupValues.GetValueOrDefault(groupKey);
                 return groupTarget - groupValue;
             }
 
             internal decimal GetDayDeficit(DateOnly date)
             {
-                if (!nsw._useDayPercentages)
+                if (!Owner._useDayPercentages)
                 {
                     return decimal.MinValue;
                 }
@@ -252,14 +252,14 @@ namespace CampaignEditor.AutoFillV2
                     return decimal.MinValue;
                 }
 
-                Dictionary<string, decimal> dayPercentages = nsw.GetDayPercentages(statsByMetric[dayMetric].DayValues);
+                Dictionary<string, decimal> dayPercentages = Owner.GetDayPercentages(statsByMetric[dayMetric].DayValues);
                 return dayRow.Percentage - dayPercentages.GetValueOrDefault(dayKey);
             }
 
             internal List<string> GetIntervalsByDayDeficit(IEnumerable<AutoFillV2Candidate> availableCandidates)
             {
                 Dictionary<string, decimal> deficits = availableCandidates
-                    .GroupBy(candidate => AutoFillV2Window.GetIntervalKey(candidate.ScopedTerm.Date, nsw._intervalMode))
+                    .GroupBy(candidate => AutoFillV2Window.GetIntervalKey(candidate.ScopedTerm.Date, Owner._intervalMode))
                     .ToDictionary(
                         group => group.Key,
                         group => group.Select(candidate => candidate.ScopedTerm.Date).Distinct().Max(date => GetDayDeficit(date)));
@@ -269,7 +269,7 @@ namespace CampaignEditor.AutoFillV2
 
             internal decimal GetIntervalDeficit(string intervalKey)
             {
-                if (!nsw._useIntervalSpotPercentages || !intervalRowsByKey.TryGetValue(intervalKey, out AutoFillV2MatrixRow intervalRow))
+                if (!Owner._useIntervalSpotPercentages || !intervalRowsByKey.TryGetValue(intervalKey, out AutoFillV2MatrixRow intervalRow))
                 {
                     return decimal.MinValue;
                 }
@@ -279,7 +279,7 @@ namespace CampaignEditor.AutoFillV2
 
             internal decimal GetChannelDeficit(string groupKey, string channelKey)
             {
-                if (!nsw._useChannelPercentages || !channelRowsByKey.TryGetValue(channelKey, out AutoFillV2PercentRow channelRow))
+                if (!Owner._useChannelPercentages || !channelRowsByKey.TryGetValue(channelKey, out AutoFillV2PercentRow channelRow))
                 {
                     return decimal.MinValue;
                 }
@@ -293,7 +293,7 @@ namespace CampaignEditor.AutoFillV2
 
             internal decimal GetDayPartDeficit(string dayPartKey)
             {
-                if (!nsw._useDayPartPercentages || !dayPartRowsByKey.TryGetValue(dayPartKey, out AutoFillV2PercentRow dayPartRow))
+                if (!Owner._useDayPartPercentages || !dayPartRowsByKey.TryGetValue(dayPartKey, out AutoFillV2PercentRow dayPartRow))
                 {
                     return decimal.MinValue;
                 }
@@ -303,7 +303,7 @@ namespace CampaignEditor.AutoFillV2
 
             internal decimal GetChannelDayPartDeficit(string channelKey, string dayPartKey)
             {
-                if (!nsw._useChannelDayPartPercentages || !channelDayPartRowsByChannel.TryGetValue(channelKey, out AutoFillV2MatrixRow channelRow))
+                if (!Owner._useChannelDayPartPercentages || !channelDayPartRowsByChannel.TryGetValue(channelKey, out AutoFillV2MatrixRow channelRow))
                 {
                     return decimal.MinValue;
                 }
@@ -325,7 +325,7 @@ namespace CampaignEditor.AutoFillV2
 
             internal decimal GetIntervalSpotDeficit(string intervalKey, char spotcode)
             {
-                if (!nsw._useIntervalSpotPercentages || !intervalRowsByKey.TryGetValue(intervalKey, out AutoFillV2MatrixRow intervalRow))
+                if (!Owner._useIntervalSpotPercentages || !intervalRowsByKey.TryGetValue(intervalKey, out AutoFillV2MatrixRow intervalRow))
                 {
                     return decimal.MinValue;
                 }
@@ -349,7 +349,7 @@ namespace CampaignEditor.AutoFillV2
             {
                 // Each assignment updates every counter, so the caps and deficits read by later
                 // checks see this pick at once.
-                foreach (AutoFillV2Assignment assignment in nua(candidate))
+                foreach (AutoFillV2Assignment assignment in GetAssignmentBundle(candidate))
                 {
                     proposedAssignments.Add(assignment);
                     // Marking the slot as used keeps CanAssign from placing it twice.
@@ -359,7 +359,7 @@ namespace CampaignEditor.AutoFillV2
                     // loop.
                     foreach (AutoFillV2MetricType metric in statsByMetric.Keys.ToList())
                     {
-                        nsw.AddAssignmentToStatsIterative(statsByMetric[metric], assignment, metric, 1m);
+                        Owner.AddAssignmentToStatsIterative(statsByMetric[metric], assignment, metric, 1m);
                     }
 
                     AutoFillV2ScopedTerm scopedTerm = assignment.ScopedTerm;
@@ -367,7 +367,7 @@ namespace CampaignEditor.AutoFillV2
                     groupSelectionCounts[scopedTerm.GroupKey] = groupSelectionCounts.GetValueOrDefault(scopedTerm.GroupKey) + 1;
                     channelSelectionCounts[scopedTerm.ChannelKey] = channelSelectionCounts.GetValueOrDefault(scopedTerm.ChannelKey) + 1;
 
-                    string intervalKey = AutoFillV2Window.GetIntervalKey(scopedTerm.Date, nsw._intervalMode);
+                    string intervalKey = AutoFillV2Window.GetIntervalKey(scopedTerm.Date, Owner._intervalMode);
                     string dateKey = AutoFillV2Window.DayKey(scopedTerm.Date);
 
                     groupSelectionCountsByInterval[AutoFillV2Window.MakeMatrixKey(intervalKey, scopedTerm.GroupKey)] = AutoFillV2Window.GetUsageCount(groupSelectionCountsByInterval, intervalKey, scopedTerm.GroupKey) + 1;
@@ -400,7 +400,7 @@ namespace CampaignEditor.AutoFillV2
                     int mediaPlanId = scopedTerm.Tuple.MediaPlan.xmpid;
                     // The factor compounds with each pick. With a factor of 2, a program picked
                     // three times has dispersity 8.
-                    programDispersity[mediaPlanId] = programDispersity.GetValueOrDefault(mediaPlanId, 1m) * nsw.GetDispersionFactor();
+                    programDispersity[mediaPlanId] = programDispersity.GetValueOrDefault(mediaPlanId, 1m) * Owner.GetDispersionFactor();
 
                     intervalAssignmentCounts[intervalKey] = intervalAssignmentCounts.GetValueOrDefault(intervalKey) + 1;
                     dateAssignmentCounts[scopedTerm.Date] = dateAssignmentCounts.GetValueOrDefault(scopedTerm.Date) + 1;
@@ -435,7 +435,7 @@ namespace CampaignEditor.AutoFillV2
 
             internal string GetCandidateIntervalKey(AutoFillV2Candidate candidate)
             {
-                return AutoFillV2Window.GetIntervalKey(candidate.ScopedTerm.Date, nsw._intervalMode);
+                return AutoFillV2Window.GetIntervalKey(candidate.ScopedTerm.Date, Owner._intervalMode);
             }
 
             internal decimal GetCostOrderKey(AutoFillV2Candidate candidate)
@@ -463,14 +463,14 @@ namespace CampaignEditor.AutoFillV2
             {
                 // This averages over the candidate's assignments. When price is ignored, each
                 // assignment costs 1 times its program's dispersity.
-                return nua(candidate).Average(assignment =>
+                return GetAssignmentBundle(candidate).Average(assignment =>
                     (ignorePricePerSecond ? 1m : assignment.ScopedTerm.PricePerSecond)
                     * programDispersity.GetValueOrDefault(assignment.ScopedTerm.Tuple.MediaPlan.xmpid, 1m));
             }
 
             internal decimal GetCandidateMetricValue(AutoFillV2Candidate candidate)
             {
-                return nuc(candidate, nsw._metricType);
+                return GetBundleMetricValue(candidate, Owner._metricType);
             }
         }
 
@@ -490,7 +490,7 @@ namespace CampaignEditor.AutoFillV2
         /// </summary>
         private sealed partial class FillSession
         {
-            internal AutoFillV2Window nsw;
+            internal AutoFillV2Window Owner;
             internal bool overwriteExisting;
             internal List<AutoFillV2Candidate> allCandidates;
             internal Dictionary<AutoFillV2MetricType, AutoFillV2Stats> statsByMetric;
@@ -519,35 +519,35 @@ namespace CampaignEditor.AutoFillV2
             /// The assignments a candidate places: its own term and the linked channels' terms.
             /// Built once per candidate, since the scoped terms do not change during a run.
             /// </summary>
-            internal List<AutoFillV2Assignment> nua(AutoFillV2Candidate candidate)
+            internal List<AutoFillV2Assignment> GetAssignmentBundle(AutoFillV2Candidate candidate)
             {
                 if (!candidateBundleCache.TryGetValue(candidate, out List<AutoFillV2Assignment> bundle))
                 {
-                    bundle = nsw.BuildLinkedAssignmentBundle(candidate.ScopedTerm, candidate.Spotcode, overwriteExisting);
+                    bundle = Owner.BuildLinkedAssignmentBundle(candidate.ScopedTerm, candidate.Spotcode, overwriteExisting);
                     candidateBundleCache[candidate] = bundle;
                 }
 
                 return bundle;
             }
 
-            internal decimal nuc(AutoFillV2Candidate candidate, AutoFillV2MetricType metric)
+            internal decimal GetBundleMetricValue(AutoFillV2Candidate candidate, AutoFillV2MetricType metric)
             {
-                return nua(candidate).Sum(assignment => assignment.Metrics.GetValue(metric));
+                return GetAssignmentBundle(candidate).Sum(assignment => assignment.Metrics.GetValue(metric));
             }
 
-            internal decimal nud()
+            internal decimal GetProposedMetricValue()
             {
-                return statsByMetric[nsw._metricType].TotalValue;
+                return statsByMetric[Owner._metricType].TotalValue;
             }
 
             /// <summary>
             /// True while a group or channel row marked Minimum is still short of its target; only
             /// then can lifting a cap help.
             /// </summary>
-            internal bool nug()
+            internal bool HasUnmetMinimum()
             {
-                return nsw._groupRows.Any(row => row.Direction == AutoFillV2ConstraintDirection.Minimum && GetGroupDeficit(row.Key) > 0.0001m)
-                    || nsw._channelRows.Any(row => row.Direction == AutoFillV2ConstraintDirection.Minimum && GetChannelDeficit(row.GroupKey ?? string.Empty, row.Key) > 0.0001m);
+                return Owner._groupRows.Any(row => row.Direction == AutoFillV2ConstraintDirection.Minimum && GetGroupDeficit(row.Key) > 0.0001m)
+                    || Owner._channelRows.Any(row => row.Direction == AutoFillV2ConstraintDirection.Minimum && GetChannelDeficit(row.GroupKey ?? string.Empty, row.Key) > 0.0001m);
             }
         }
     }

@@ -204,7 +204,6 @@ public partial class AutoFillV2Window : Window
             AutoFillV2MetricType.Insertations => "Insertions",
             _ => _metricType.ToString()
         };
-        var metricDisplaySuffix = metricDisplayName;
 
         var currentValue = currentStats.TotalValue;
         // For an exact-match goal, only equality counts as reached. An overshoot then falls
@@ -214,8 +213,8 @@ public partial class AutoFillV2Window : Window
             : currentValue == _desiredValue;
 
         var diagnosticDetails =
-            $"Current {metricDisplaySuffix}: {FormatNumber(currentValue)}\n" +
-            $"Requested {metricDisplaySuffix}: {FormatNumber(_desiredValue)}";
+            $"Current {metricDisplayName}: {FormatNumber(currentValue)}\n" +
+            $"Requested {metricDisplayName}: {FormatNumber(_desiredValue)}";
 
         string message;
 
@@ -558,9 +557,9 @@ public partial class AutoFillV2Window : Window
     /// Only the part of the deviation beyond tolerance counts. For example, count 5 with average 3
     /// and tolerance 1 gives 1, and anything within ±1 of the average gives 0.
     /// </summary>
-    internal static decimal AverageSquaredAdjustedDailyGap(int count, decimal average, decimal tolerance = 1m)
+    internal static decimal DailyGapBeyondTolerance(int count, decimal average, decimal tolerance = 1m)
     {
-        var gap = Math.Abs((decimal)count - average) - tolerance;
+        var gap = Math.Abs(count - average) - tolerance;
         return Math.Max(0m, gap);
     }
 

@@ -114,9 +114,9 @@ namespace CampaignEditor.AutoFillV2
 
             // Clears the edited flag of every table metric slot, 2 through 7, so the tables start
             // out unedited.
-            foreach (int metricValue in new[] { 2, 3, 4, 5, 6, 7 })
+            foreach (int tableNumber in new[] { 2, 3, 4, 5, 6, 7 })
             {
-                _tableEditedStates[metricValue] = false;
+                _tableEditedStates[tableNumber] = false;
             }
 
             // Draft saving stays off until setup ends, so the partly rebuilt state cannot

@@ -46,12 +46,12 @@ public partial class AutoFillV2Window : Window
         public Dictionary<int, AutoFillV2MetricType> Metrics = new();
         public Dictionary<int, bool> Edited = new();
         public Dictionary<int, bool> Collapsed = new();
-        public (AutoFillV2IntervalMode Mode, IntervalActionScope Scope, int ShowCount) Options;
-        public (bool GroupProtected, bool AggregationBalance, bool Randomness, bool ProductionType, decimal MaxCpp) Filters;
+        public (AutoFillV2IntervalMode Mode, IntervalActionScope Scope, int DispersionLevel) Options;
+        public (bool IgnoreZeroMajorityPrograms, bool IgnoreNoDataPrograms, bool IgnoreNotEmittingPrograms, bool IgnoreAmrBelowEnabled, decimal IgnoreAmrBelowValue) Filters;
         public Dictionary<int, List<AutoFillV2PercentRow>> PercentRows = new();
         public Dictionary<int, List<AutoFillV2MatrixRow>> MatrixRows = new();
-        public (int Groups, int Days, int DayParts, int ChannelDayParts, int Intervals, int Channels) Strictness;
-        public (bool Groups, bool Days, bool DayParts, bool ChannelDayParts, bool Intervals, bool Channels) Enabled;
+        public (int Groups, int Channels, int Days, int DayParts, int ChannelDayParts, int Intervals) Strictness;
+        public (bool Groups, bool Channels, bool Days, bool DayParts, bool ChannelDayParts, bool Intervals) Enabled;
     }
 
     private sealed class IntervalActionScopeOption
@@ -76,7 +76,7 @@ public partial class AutoFillV2Window : Window
         // Average is taken in decimal so uneven totals keep their fraction, e.g. counts 3, 1, 2
         // give an average of 2, not a truncated integer.
         var average = counts.Average(count => (decimal)count);
-        return counts.Sum(count => AverageSquaredAdjustedDailyGap(count, average, 1m));
+        return counts.Sum(count => DailyGapBeyondTolerance(count, average, 1m));
     }
 
     internal static decimal GroupDateBalanceCost(IReadOnlyCollection<AutoFillV2Assignment> assignments, string groupKey, IReadOnlyCollection<DateOnly> bucketDates)
@@ -90,7 +90,7 @@ public partial class AutoFillV2Window : Window
         }
 
         var average = counts.Average(count => (decimal)count);
-        return counts.Sum(count => AverageSquaredAdjustedDailyGap(count, average, 1m));
+        return counts.Sum(count => DailyGapBeyondTolerance(count, average, 1m));
     }
 
     /// <summary>
@@ -115,6 +115,6 @@ public partial class AutoFillV2Window : Window
         }
 
         var average = counts.Average(count => (decimal)count);
-        return counts.Sum(count => AverageSquaredAdjustedDailyGap(count, average, 1m));
+        return counts.Sum(count => DailyGapBeyondTolerance(count, average, 1m));
     }
 }

@@ -126,7 +126,7 @@ namespace CampaignEditor.AutoFillV2
             RefinementSession ComputeIterativeScore(List<AutoFillV2Assignment> assignments, Dictionary<AutoFillV2MetricType, AutoFillV2Stats> statsByMetric) => session.Score(assignments, statsByMetric);
             void Report(IProgress<(string Title, string Detail)>? reporter, string detail) => session.Report(reporter, detail);
             int GetWeekdayIndexCsharp(DateOnly date) => (int)date.DayOfWeek;
-            void BeginWorkingSearchForest() => session.BeginWorkingSearchForest();
+            void BeginRefinement() => session.BeginRefinement();
             bool TryRepairChannelDayBucket(string channelKey, string groupKey, IReadOnlyCollection<DateOnly> bucketDates) => session.TryRepairChannelDayBucket(channelKey, groupKey, bucketDates);
             bool TryRepairChannelGroupBucket(IReadOnlyCollection<string> channelKeys, IReadOnlyCollection<DateOnly> bucketDates, string? groupKey) => session.RefinePairSwapWithinBudget(channelKeys, bucketDates, groupKey);
 
@@ -161,7 +161,7 @@ namespace CampaignEditor.AutoFillV2
                 .Where(bucket => bucket.Count > 1)
                 .ToList();
 
-            BeginWorkingSearchForest();
+            BeginRefinement();
             try
             {
                 // At most three passes; the loop also stops early once a pass changes nothing or

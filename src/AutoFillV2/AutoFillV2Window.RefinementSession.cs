@@ -53,10 +53,10 @@ namespace CampaignEditor.AutoFillV2
                     // Busy days are those above the mean, plus the maximum day, which keeps at
                     // least one day when counts are tied. The three farthest from the mean come
                     // first, and ties go by count and then by date so the order stays fixed.
-                    var overDates = primary.Counts.Where(item => (decimal)item.Count > primary.Average || item.Count == primary.MaxCount).OrderByDescending(item => AverageSquaredAdjustedDailyGap(item.Count, primary.Average, 1m)).ThenByDescending(static item => item.Count).ThenBy(static item => item.Date).Take(3).ToList();
+                    var overDates = primary.Counts.Where(item => item.Count > primary.Average || item.Count == primary.MaxCount).OrderByDescending(item => DailyGapBeyondTolerance(item.Count, primary.Average, 1m)).ThenByDescending(static item => item.Count).ThenBy(static item => item.Date).Take(3).ToList();
                     // Quiet days mirror the busy ones: below the mean or at the minimum, three at
                     // most, chosen the same way.
-                    var underDates = primary.Counts.Where(item => (decimal)item.Count < primary.Average || item.Count == primary.MinCount).OrderByDescending(item => AverageSquaredAdjustedDailyGap(item.Count, primary.Average, 1m)).ThenBy(static x => x.Count).ThenBy(static x => x.Date).Take(3).ToList();
+                    var underDates = primary.Counts.Where(item => item.Count < primary.Average || item.Count == primary.MinCount).OrderByDescending(item => DailyGapBeyondTolerance(item.Count, primary.Average, 1m)).ThenBy(static x => x.Count).ThenBy(static x => x.Date).Take(3).ToList();
                     foreach (var overDate in overDates)
                     {
                         foreach (var underDate in underDates)
@@ -229,7 +229,7 @@ namespace CampaignEditor.AutoFillV2
             /// Remembers the goal and interval gaps of the plan refinement starts from; later
             /// improvements are measured against them.
             /// </summary>
-            internal void BeginWorkingSearchForest()
+            internal void BeginRefinement()
             {
                 seedGoalGap = Owner.GoalGap(currentStatsByMetric[goalMetric].TotalValue);
                 seedIntervalGap = GetIntervalGap(currentStatsByMetric);

@@ -92,7 +92,7 @@ public partial class AutoFillV2Window : Window
             AddCell(grid, rowIndex, 0, CreateReadOnlyTextBlock(row.Name), TextAlignment.Left, isHeader: false);
             if (showDesiredPercentColumn)
                 AddCell(grid, rowIndex, 1, CreateReadOnlyTextBlock(FormatNumber(row.TargetPercentage), bold: true), TextAlignment.Right);
-            decimal proposedTotal = 0;
+            decimal currentTotal = 0;
             decimal actualTotal = 0;
             for (var i = 0; i < row.Cells.Count; i++)
             {
@@ -105,7 +105,7 @@ public partial class AutoFillV2Window : Window
                 // The comparison uses percentage points, and the test is inclusive: with a
                 // threshold of 5, a target of 20 and a proposal of 25 is highlighted.
                 var highlight = Math.Abs(row.Cells[i].Percentage - value.Proposed) >= highlightThreshold;
-                proposedTotal += value.Current;
+                currentTotal += value.Current;
                 actualTotal += value.Proposed;
                 AddCell(grid, rowIndex, column0 + i * 2, CreateReadOnlyTextBlock(FormatNumber(value.Current)), TextAlignment.Right);
                 AddCell(grid, rowIndex, column0 + i * 2 + 1, CreateReadOnlyTextBlock(FormatNumber(value.Proposed), highlight), TextAlignment.Right);
@@ -113,7 +113,7 @@ public partial class AutoFillV2Window : Window
             // With the "%" column shown, the row total is compared with the row's
             // TargetPercentage; otherwise it is compared with RowPercentage.
             var totalProposedHighlight = Math.Abs((showDesiredPercentColumn ? row.TargetPercentage : row.RowPercentage) - actualTotal) >= highlightThreshold;
-            AddCell(grid, rowIndex, totalColumn, CreateReadOnlyTextBlock(FormatNumber(proposedTotal), bold: true), TextAlignment.Right);
+            AddCell(grid, rowIndex, totalColumn, CreateReadOnlyTextBlock(FormatNumber(currentTotal), bold: true), TextAlignment.Right);
             AddCell(grid, rowIndex, totalColumn + 1, CreateReadOnlyTextBlock(FormatNumber(actualTotal), totalProposedHighlight, true), TextAlignment.Right);
             rowIndex++;
         }

@@ -71,7 +71,7 @@ public partial class AutoFillV2Window
         // Equal fallback shares: 4 intervals give 25 each, and 3 spots give 33.33… each. With no
         // intervals or no spots the share is 0.
         var equalIntervalPercentage = intervals.Count == 0 ? 0m : 100m / intervals.Count;
-        var equalSpotColumnSpan = _scopeSpots.Count == 0 ? 0m : 100m / _scopeSpots.Count;
+        var equalSpotPercentage = _scopeSpots.Count == 0 ? 0m : 100m / _scopeSpots.Count;
 
         foreach (var interval in intervals)
         {
@@ -112,7 +112,7 @@ public partial class AutoFillV2Window
                         ? intervalValue <= 0m
                             ? 0m
                             : spotValues.GetValueOrDefault(cellKey) / intervalValue * 100m
-                        : equalSpotColumnSpan,
+                        : equalSpotPercentage,
                     IsDisabled = false,
                 });
             }

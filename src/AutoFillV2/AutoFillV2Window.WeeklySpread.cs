@@ -153,12 +153,12 @@ public partial class AutoFillV2Window : Window
             }
 
             var trialStats = BuildStatsByMetric(trialAssignments);
-            var metricValue = trialStats[nyv._metricType].TotalValue;
+            var metricValue = trialStats[Owner._metricType].TotalValue;
             // Under a Maximum goal, a swap may not push the metric above the desired value. A swap
             // also may not drop the metric below the target once the current schedule has reached
             // it.
-            if ((nyv._goalDirection == AutoFillV2ConstraintDirection.Maximum && metricValue > nyv._desiredValue)
-                || currentStatsByMetric[nyv._metricType].TotalValue >= nyv._desiredValue && metricValue < nyv._desiredValue)
+            if ((Owner._goalDirection == AutoFillV2ConstraintDirection.Maximum && metricValue > Owner._desiredValue)
+                || currentStatsByMetric[Owner._metricType].TotalValue >= Owner._desiredValue && metricValue < Owner._desiredValue)
             {
                 return false;
             }

@@ -75,7 +75,7 @@ public partial class AutoFillV2Window : Window
 
         var scope = new
         {
-            MediaProductionOwnerId = MainWindow.user.usrid,
+            UserId = MainWindow.user.usrid,
             CampaignId = _forecastData.Campaign.cmpid,
             FlightStart = DateTime.Today.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture),
             SelectedChannels = _selectedChannels
@@ -356,7 +356,7 @@ public partial class AutoFillV2Window : Window
         return candidates =>
         {
             var projectedByMatrixKey = new Dictionary<(string, int), decimal>();
-            var remainingByChannel = new Dictionary<string, decimal>();
+            var lowestRatioByChannel = new Dictionary<string, decimal>();
 
             foreach (var candidate in candidates)
             {
@@ -385,9 +385,9 @@ public partial class AutoFillV2Window : Window
 
                     // Keeps, per channel, the lowest projected ratio any candidate could reach. A
                     // candidate's penalty is how far it lands above that floor.
-                    if (!remainingByChannel.TryGetValue(channelKey, out var remaining) || ratio < remaining)
+                    if (!lowestRatioByChannel.TryGetValue(channelKey, out var lowestRatio) || ratio < lowestRatio)
                     {
-                        remainingByChannel[channelKey] = ratio;
+                        lowestRatioByChannel[channelKey] = ratio;
                     }
                 }
             }
@@ -403,7 +403,7 @@ public partial class AutoFillV2Window : Window
                 {
                     penalty = Math.Max(
                         penalty,
-                        projectedByMatrixKey[(dayKey, count)] - remainingByChannel[channelKey]);
+                        projectedByMatrixKey[(dayKey, count)] - lowestRatioByChannel[channelKey]);
                 }
 
                 // A strictly better penalty clears the earlier ties before this candidate is added
