@@ -355,7 +355,7 @@ namespace CampaignEditor.Orders
         {
             var selectedDate = GetSelectedDate(controlSet);
             var templatePath = controlSet.TemplateTextBox.Text.Trim();
-            var outputName = BuildChannelOutputPath(controlSet.OutputNameTextBox.Text);
+            var outputFilePath = BuildChannelOutputPath(controlSet.OutputNameTextBox.Text);
             // One spread flag applies to every selected channel. Only the PinkParticular and Cas
             // generators receive it.
             var spreadMultipleSpots = cbSpreadMultipleSpots.IsChecked == true;
@@ -366,7 +366,7 @@ namespace CampaignEditor.Orders
                     _rts1OrderGenerator.GenerateMediaHouseOrder(
                         inputFilePath,
                         templatePath,
-                        outputName,
+                        outputFilePath,
                         selectedDate,
                         source);
                     return;
@@ -374,7 +374,7 @@ namespace CampaignEditor.Orders
                     _rts2OrderGenerator.GenerateMediaHouseOrder(
                         inputFilePath,
                         templatePath,
-                        outputName,
+                        outputFilePath,
                         selectedDate,
                         source);
                     return;
@@ -384,7 +384,7 @@ namespace CampaignEditor.Orders
                     _prvaParticularChannelOrderGenerator.GenerateOrder(
                         inputFilePath,
                         templatePath,
-                        outputName,
+                        outputFilePath,
                         selectedDate,
                         definition.Key,
                         source);
@@ -393,7 +393,7 @@ namespace CampaignEditor.Orders
                     _pinkOrderGenerator.GenerateOrder(
                         inputFilePath,
                         templatePath,
-                        outputName,
+                        outputFilePath,
                         selectedDate,
                         source);
                     return;
@@ -401,7 +401,7 @@ namespace CampaignEditor.Orders
                     _pinkParticularChannelOrderGenerator.GenerateOrder(
                         inputFilePath,
                         templatePath,
-                        outputName,
+                        outputFilePath,
                         selectedDate,
                         definition.Key,
                         source,
@@ -411,7 +411,7 @@ namespace CampaignEditor.Orders
                     _happyOrderGenerator.GenerateOrder(
                         inputFilePath,
                         templatePath,
-                        outputName,
+                        outputFilePath,
                         selectedDate,
                         source);
                     return;
@@ -419,7 +419,7 @@ namespace CampaignEditor.Orders
                     _superstarOrderGenerator.GenerateOrder(
                         inputFilePath,
                         templatePath,
-                        outputName,
+                        outputFilePath,
                         selectedDate,
                         source);
                     return;
@@ -427,7 +427,7 @@ namespace CampaignEditor.Orders
                     _kurirTvOrderGenerator.GenerateOrder(
                         inputFilePath,
                         templatePath,
-                        outputName,
+                        outputFilePath,
                         selectedDate,
                         source);
                     return;
@@ -437,14 +437,14 @@ namespace CampaignEditor.Orders
                     _disneyOrderGenerator.GenerateOrder(
                         inputFilePath,
                         templatePath,
-                        outputName,
+                        outputFilePath,
                         source);
                     return;
                 case OrderChannelFamily.Cas:
                     _casOrderGenerator.GenerateOrder(
                         inputFilePath,
                         templatePath,
-                        outputName,
+                        outputFilePath,
                         selectedDate,
                         source,
                         spreadMultipleSpots);
@@ -453,7 +453,7 @@ namespace CampaignEditor.Orders
                     _unaTvOrderGenerator.GenerateOrder(
                         inputFilePath,
                         templatePath,
-                        outputName,
+                        outputFilePath,
                         selectedDate,
                         source);
                     return;

@@ -309,9 +309,9 @@ namespace CampaignEditor.Orders.Services
             // is neither filled nor marked with the blocking colour.
             bool IsAvailable(int row)
             {
-                string tvcProgramText = worksheet.Cells[row, 2].Text?.Trim() ?? string.Empty;
-                string[] parts = tvcProgramText.Split(':');
-                bool isTvcProgram = parts.Length == 2 &&
+                string timeText = worksheet.Cells[row, 2].Text?.Trim() ?? string.Empty;
+                string[] parts = timeText.Split(':');
+                bool hasProgramTime = parts.Length == 2 &&
                     int.TryParse(
                         parts[0],
                         NumberStyles.None,
@@ -326,7 +326,7 @@ namespace CampaignEditor.Orders.Services
                     minute >= 0 &&
                     minute < 60;
 
-                return isTvcProgram && !IsBlockedCell(worksheet.Cells[row, dateColumn]);
+                return hasProgramTime && !IsBlockedCell(worksheet.Cells[row, dateColumn]);
             }
 
             if (startRow < 33 || startRow > maxRow)

@@ -82,7 +82,7 @@ namespace CampaignEditor.Orders.Services
             worksheet.Cells[5, 3].Value = GetMonthInSerbian(startDate.Month).ToUpperInvariant().Substring(0, Math.Min(3, GetMonthInSerbian(startDate.Month).Length));
             worksheet.Cells[6, 3].Value = extractedInfo.StartDate;
             worksheet.Cells[7, 3].Value = extractedInfo.EndDate;
-            worksheet.Cells[18, 8].Value = GetMonthInSerbian(startDate.Month);
+            worksheet.Cells[18, FirstDateColumn].Value = GetMonthInSerbian(startDate.Month);
 
             // Write every TVC letter/name/duration row exactly as extracted. The template column C
             // letters and column A FIC channel markers are part of the fixed Disney workbook layout.
@@ -263,7 +263,7 @@ namespace CampaignEditor.Orders.Services
                 for (int row = 1; row <= 21; row++)
                     worksheet.Cells[row, column].StyleID = sourceStyleIds[row];
 
-                worksheet.Column(column).Width = EachYearDateColumnWidth;
+                worksheet.Column(column).Width = DateColumnWidth;
                 worksheet.Cells[18, column].Value = GetMonthInSerbian(date.Month);
 
                 if (date.DayOfWeek == DayOfWeek.Sunday || date.DayOfWeek == DayOfWeek.Saturday)
@@ -408,6 +408,6 @@ namespace CampaignEditor.Orders.Services
         private static readonly Color WeekendFill = Color.FromArgb(217, 217, 217);
         private static readonly Color ChannelFill = Color.FromArgb(192, 0, 0);
         private static readonly Color RowFill = Color.FromArgb(248, 248, 248);
-        private const double EachYearDateColumnWidth = 4.67;
+        private const double DateColumnWidth = 4.67;
     }
 }

@@ -410,8 +410,8 @@ namespace CampaignEditor.Orders.Services
 
             // The search radius is the larger distance to either edge of the program rows, so
             // every row in the grid is tried once before giving up.
-            var maxUpSteps = Math.Max(cell.Start.Row - FirstProgramRow, LastProgramRow - cell.Start.Row);
-            for (var step = 1; step <= maxUpSteps; step++)
+            var maxSteps = Math.Max(cell.Start.Row - FirstProgramRow, LastProgramRow - cell.Start.Row);
+            for (var step = 1; step <= maxSteps; step++)
             {
                 // Below is tried before above at each step, so a tie goes to the later time slot.
                 var downRow = cell.Start.Row + step;

@@ -1943,8 +1943,8 @@ namespace CampaignEditor.Orders.Services
                 }
 
                 // A label in the first three rows gives a row index of 0 or less.
-                var groupCellAbove = programeHeaderRowCell.Start.Row - 3;
-                var groupName = worksheet.Cells[groupCellAbove, 1].Text?.Trim() ?? string.Empty;
+                var groupNameRow = programeHeaderRowCell.Start.Row - 3;
+                var groupName = worksheet.Cells[groupNameRow, 1].Text?.Trim() ?? string.Empty;
                 if (string.IsNullOrWhiteSpace(groupName))
                 {
                     break;

@@ -14,30 +14,30 @@ namespace CampaignEditor.Orders.Services {
             }
             CampaignEditor.Orders.Models.OrderExtractionInfo orderInfo = _extractionService.ExtractOrderInfo(inputFilePath, "RTS_2", source);
             using OfficeOpenXml.ExcelPackage excelPackage = new OfficeOpenXml.ExcelPackage(new System.IO.FileInfo(templateFilePath));
-            OfficeOpenXml.ExcelWorksheet worksheet = System.Linq.Enumerable.FirstOrDefault<OfficeOpenXml.ExcelWorksheet>((System.Collections.Generic.IEnumerable<OfficeOpenXml.ExcelWorksheet>)excelPackage.Workbook.Worksheets);
-            if ((object)worksheet == null) {
+            OfficeOpenXml.ExcelWorksheet worksheet = System.Linq.Enumerable.FirstOrDefault<OfficeOpenXml.ExcelWorksheet>(excelPackage.Workbook.Worksheets);
+            if (worksheet == null) {
                 throw new System.InvalidOperationException("The selected template does not contain any worksheets.");
             }
-            ((OfficeOpenXml.ExcelRangeBase)worksheet.Cells[1, 3]).Value = (object)orderInfo.Client;
+            worksheet.Cells[1, 3].Value = orderInfo.Client;
             // Spots 1-5 fill rows 6-10 in columns B and E; from the sixth, row 1 + i in columns G
             // and R is used.
             for (int i = 0; i < orderInfo.Tvcs.Count; i++) {
                 CampaignEditor.Orders.Models.OrderTvcInfo tvcInfo = orderInfo.Tvcs[i];
                 if (i >= 5) {
-                    ((OfficeOpenXml.ExcelRangeBase)worksheet.Cells[1 + i, 7]).Value = (object)tvcInfo.MediaName;
-                    ((OfficeOpenXml.ExcelRangeBase)worksheet.Cells[1 + i, 18]).Value = tvcInfo.Duration;
+                    worksheet.Cells[1 + i, 7].Value = tvcInfo.MediaName;
+                    worksheet.Cells[1 + i, 18].Value = tvcInfo.Duration;
                 } else {
-                    ((OfficeOpenXml.ExcelRangeBase)worksheet.Cells[6 + i, 2]).Value = (object)tvcInfo.MediaName;
-                    ((OfficeOpenXml.ExcelRangeBase)worksheet.Cells[6 + i, 5]).Value = tvcInfo.Duration;
+                    worksheet.Cells[6 + i, 2].Value = tvcInfo.MediaName;
+                    worksheet.Cells[6 + i, 5].Value = tvcInfo.Duration;
                 }
             }
             System.DateTime targetMonthStart = new System.DateTime(selectedMonth.Year, selectedMonth.Month, 1);
             System.DateTime targetMonthEnd = new System.DateTime(targetMonthStart.Year, targetMonthStart.Month, System.DateTime.DaysInMonth(targetMonthStart.Year, targetMonthStart.Month));
-            System.DateTime planStartDate = System.DateTime.ParseExact(orderInfo.StartDate, "dd.MM.yyyy", (System.IFormatProvider)System.Globalization.CultureInfo.InvariantCulture);
-            ((OfficeOpenXml.ExcelRangeBase)worksheet.Cells[5, 8]).Value = (object)System.DateTime.Now.ToString("dd.MM.yyyy", (System.IFormatProvider)System.Globalization.CultureInfo.InvariantCulture);
-            ((OfficeOpenXml.ExcelRangeBase)worksheet.Cells[10, 21]).Value = (object)targetMonthStart.Month;
-            ((OfficeOpenXml.ExcelRangeBase)worksheet.Cells[10, 24]).Value = (object)targetMonthStart.Year;
-            ((OfficeOpenXml.ExcelRangeBase)worksheet.Cells[76, 5]).Value = (object)2;
+            System.DateTime planStartDate = System.DateTime.ParseExact(orderInfo.StartDate, "dd.MM.yyyy", System.Globalization.CultureInfo.InvariantCulture);
+            worksheet.Cells[5, 8].Value = System.DateTime.Now.ToString("dd.MM.yyyy", System.Globalization.CultureInfo.InvariantCulture);
+            worksheet.Cells[10, 21].Value = targetMonthStart.Month;
+            worksheet.Cells[10, 24].Value = targetMonthStart.Year;
+            worksheet.Cells[76, 5].Value = 2;
             // Days in the month minus one; the loops below include it, so every day of the month
             // is covered.
             int targetDayCount = (targetMonthEnd - targetMonthStart).Days;
@@ -52,7 +52,7 @@ namespace CampaignEditor.Orders.Services {
             for (int row = 13; row <= maxTvProgramRow; row++) {
                 worksheet.Row(row).Hidden = false;
                 for (int column = 2; column <= 40; column++) {
-                    ((OfficeOpenXml.ExcelRangeBase)worksheet.Cells[row, column]).Value = (object)null;
+                    worksheet.Cells[row, column].Value = null;
                 }
             }
             int currentRow = 13;
@@ -78,20 +78,20 @@ namespace CampaignEditor.Orders.Services {
                     continue;
                 }
                 worksheet.Row(currentRow).Hidden = false;
-                ((OfficeOpenXml.ExcelRangeBase)worksheet.Cells[currentRow, 2]).Value = (object)tvProgramInfo.TvShow;
-                ((OfficeOpenXml.ExcelRangeBase)worksheet.Cells[currentRow, 3]).Value = tvProgramInfo.StartTime;
-                ((OfficeOpenXml.ExcelRangeBase)worksheet.Cells[currentRow, 4]).Value = (object)FormatBlockType(tvProgramInfo.BlockType);
-                for (int dayOffset2 = 0; dayOffset2 <= targetDayCount; dayOffset2++) {
-                    int scheduledLetterIndex2 = dayOffset2 + planStartOffset;
-                    if (scheduledLetterIndex2 >= 0) {
-                        if (scheduledLetterIndex2 >= tvProgramInfo.ScheduledLetters.Count) {
+                worksheet.Cells[currentRow, 2].Value = tvProgramInfo.TvShow;
+                worksheet.Cells[currentRow, 3].Value = tvProgramInfo.StartTime;
+                worksheet.Cells[currentRow, 4].Value = FormatBlockType(tvProgramInfo.BlockType);
+                for (int dayOffset = 0; dayOffset <= targetDayCount; dayOffset++) {
+                    int scheduledLetterIndex = dayOffset + planStartOffset;
+                    if (scheduledLetterIndex >= 0) {
+                        if (scheduledLetterIndex >= tvProgramInfo.ScheduledLetters.Count) {
                             break;
                         }
-                        string scheduledLetter = tvProgramInfo.ScheduledLetters[scheduledLetterIndex2];
-                        ((OfficeOpenXml.ExcelRangeBase)worksheet.Cells[currentRow, targetMonthStart.Day - 1 + 6 + dayOffset2]).Value = (object)scheduledLetter;
+                        string scheduledLetter = tvProgramInfo.ScheduledLetters[scheduledLetterIndex];
+                        worksheet.Cells[currentRow, targetMonthStart.Day - 1 + 6 + dayOffset].Value = scheduledLetter;
                     }
                 }
-                ((OfficeOpenXml.ExcelRangeBase)worksheet.Cells[currentRow, 37]).Formula = (string)$"SUMPRODUCT(LEN(F{currentRow}:AJ{currentRow}))";
+                worksheet.Cells[currentRow, 37].Formula = $"SUMPRODUCT(LEN(F{currentRow}:AJ{currentRow}))";
                 currentRow++;
             }
             // Hides the programme rows that were not filled.
@@ -100,7 +100,7 @@ namespace CampaignEditor.Orders.Services {
             }
             for (int totalColumn = 6; totalColumn <= 36; totalColumn++) {
                 string excelColumnName = GetExcelColumnName(totalColumn);
-                ((OfficeOpenXml.ExcelRangeBase)worksheet.Cells[67, totalColumn]).Formula = (string)$"SUMPRODUCT(LEN({excelColumnName}13:{excelColumnName}66))";
+                worksheet.Cells[67, totalColumn].Formula = $"SUMPRODUCT(LEN({excelColumnName}13:{excelColumnName}66))";
             }
             string directoryName = System.IO.Path.GetDirectoryName(outputFilePath);
             if (!string.IsNullOrWhiteSpace(directoryName)) {
@@ -131,9 +131,9 @@ namespace CampaignEditor.Orders.Services {
         /// is none.
         /// </summary>
         private static int FindDailyFrequencyRow(OfficeOpenXml.ExcelWorksheet worksheet) {
-            int rowCount = ((OfficeOpenXml.ExcelAddressBase)worksheet.Dimension)?.End.Row ?? 0;
+            int rowCount = worksheet.Dimension?.End.Row ?? 0;
             for (int row = 13; row <= rowCount; row++) {
-                if ((((OfficeOpenXml.ExcelRangeBase)worksheet.Cells[row, 2]).Text ?? string.Empty).Contains("DAILY FREQUENCY", System.StringComparison.OrdinalIgnoreCase)) {
+                if ((worksheet.Cells[row, 2].Text ?? string.Empty).Contains("DAILY FREQUENCY", System.StringComparison.OrdinalIgnoreCase)) {
                     return row;
                 }
             }

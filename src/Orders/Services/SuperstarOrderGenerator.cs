@@ -97,14 +97,14 @@ namespace CampaignEditor.Orders.Services
             // order starts 15.03 and April is chosen, it is 17, so April 1 reads schedule index
             // 17. If the order starts after the first of the month, the value is negative and the
             // early days are skipped.
-            var leadingEmptyDays = (selectedPeriodStart - firstOrderDate).Days;
+            var selectedMonthOffset = (selectedPeriodStart - firstOrderDate).Days;
 
             worksheet.Cells[ClientRow, ClientColumn].Value = orderInfo.Client;
             worksheet.Cells[CampaignRow, CampaignColumn].Value = orderInfo.Campaign;
             // The period cell holds only the first three letters, e.g. "APR".
             worksheet.Cells[PeriodRow, PeriodColumn].Value = GetSerbianMonthName(selectedPeriodStart.Month).ToUpperInvariant().Substring(0, 3);
             worksheet.Cells[DateRow, DateColumn].Value = orderInfo.Date;
-            worksheet.Cells[selectedSection.StartRow, 7].Value = GetSerbianMonthName(selectedPeriodStart.Month).ToUpperInvariant();
+            worksheet.Cells[selectedSection.StartRow, MonthLabelColumn].Value = GetSerbianMonthName(selectedPeriodStart.Month).ToUpperInvariant();
 
             var dayCount = GetDayCount(worksheet, selectedSection.HeaderRow);
             // Clearing before writing matters because merging appends to whatever text a cell
@@ -129,7 +129,7 @@ namespace CampaignEditor.Orders.Services
                 // 31-column template used for a 30-day month leaves the last column empty.
                 for (var dayOffset = 0; dayOffset < dayCount && dayOffset <= (selectedPeriodEnd - selectedPeriodStart).Days; dayOffset++)
                 {
-                    var orderIndex = dayOffset + leadingEmptyDays;
+                    var orderIndex = dayOffset + selectedMonthOffset;
                     if (orderIndex < 0)
                     {
                         continue;
