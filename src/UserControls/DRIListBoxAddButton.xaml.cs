@@ -19,7 +19,7 @@ namespace CampaignEditor.UserControls
             base.Initialize(objToAdd);
             _disabledDates = disabledDates;
         }
-        protected override void btnAddDP_Click(object sender, RoutedEventArgs e)
+        protected override void btnAdd_Click(object sender, RoutedEventArgs e)
         {
             DateRangeItem dp = new DateRangeItem();
             dp.DisableDates(_disabledDates);

@@ -16,17 +16,17 @@ public partial class LastActivityDayItem : System.Windows.Controls.UserControl
 	}
 
 	/// <summary>
-	/// The picker shows only this month. selectedDate is a day number and must exist in that month,
+	/// The picker shows only this month. day is the day of the month and must exist in that month,
 	/// or DateTime throws.
 	/// </summary>
-	public void SetDate(int year, int month, int selectedDate)
+	public void SetDate(int year, int month, int day)
 	{
 		dpLastDay.DisplayDateStart = new DateTime(year, month, 1);
 		dpLastDay.DisplayDateEnd = new DateTime(year, month, DateTime.DaysInMonth(year, month));
 
 		// Stored before setting the picker, so the change handler sees no difference and
 		// UpdatedDate is not raised.
-		lastActivityDate = new DateTime(year, month, selectedDate);
+		lastActivityDate = new DateTime(year, month, day);
 		dpLastDay.SelectedDate = lastActivityDate;                  //only inside to not fire it unnecessarily
 	}
 

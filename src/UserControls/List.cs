@@ -16,7 +16,7 @@ namespace CampaignEditor.UserControls
 
         public List()
         {
-            _btnAdd.Click += btnAddDP_Click;
+            _btnAdd.Click += btnAdd_Click;
             SizeChanged += (sender, e) => ResizeItems(Items);
         }
 
@@ -53,7 +53,7 @@ namespace CampaignEditor.UserControls
                 row.Width = width;
         }
 
-        protected virtual void btnAddDP_Click(object sender, RoutedEventArgs e)
+        protected virtual void btnAdd_Click(object sender, RoutedEventArgs e)
         {
             Items.Insert(Items.Count - 1, Activator.CreateInstance(_rowType!));
             ResizeItems(Items);

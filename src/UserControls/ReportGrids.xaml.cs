@@ -61,8 +61,7 @@ namespace CampaignEditor.UserControls
         /// </summary>
         private void DpOverviewGrid_DayPartCalculationChanged(object sender, BoolValueEventArgs e)
         {
-            bool value = e.Value;
-            this.gridsDataManipulation.SetDayParts(value);
+            this.gridsDataManipulation.SetDayParts(e.Value);
             this.gridsDataManipulation.TransformData();
             this.gridsDataManipulation.RecalculateGoals();
         }

@@ -54,9 +54,9 @@ namespace CampaignEditor.UserControls.ForecastGrids
                 // totals. The indexer throws KeyNotFoundException if a channel has no entry for
                 // that day.
                 var picked_day = currentDay[DateOnly.FromDateTime(this.endDate.AddDays(1))];
-                foreach (KeyValuePair<SpotDTO, Dictionary<DayPartDTO, SpotGoals>> secret_pair in picked_day)
+                foreach (KeyValuePair<SpotDTO, Dictionary<DayPartDTO, SpotGoals>> spot_pair in picked_day)
                 {
-                    foreach (KeyValuePair<DayPartDTO, SpotGoals> daypart_pair in secret_pair.Value)
+                    foreach (KeyValuePair<DayPartDTO, SpotGoals> daypart_pair in spot_pair.Value)
                     {
                         // The first SpotGoals for a day part is stored as it is, and later ones
                         // are added with SpotGoals' + operator.

@@ -74,9 +74,9 @@ namespace CampaignEditor.UserControls.ForecastGrids
 
             // Each channel owns three adjacent columns (INS, GRP, BUD) in the order AddChannel
             // added them, so channel index 2 starts at column 6.
-            var channelIndex = channelsIndex[channel] * 3;
+            var firstColumnIndex = channelsIndex[channel] * 3;
             for (int i = 0; i < 3; i++)
-                dataGrid.Columns[channelIndex+i].Visibility = Visibility.Visible;
+                dataGrid.Columns[firstColumnIndex+i].Visibility = Visibility.Visible;
         }
         public void HideChannel(ChannelDTO channel)
         {
@@ -88,9 +88,9 @@ namespace CampaignEditor.UserControls.ForecastGrids
             if (!channelsIndex.ContainsKey(channel) || !firstTimeLoaded)
                 return;
 
-            var channelIndex = channelsIndex[channel] * 3;
+            var firstColumnIndex = channelsIndex[channel] * 3;
             for (int i = 0; i < 3; i++)
-                dataGrid.Columns[channelIndex + i].Visibility = Visibility.Collapsed;
+                dataGrid.Columns[firstColumnIndex + i].Visibility = Visibility.Collapsed;
         }
         public void BindDataValues(Dictionary<ChannelDTO, Dictionary<DateOnly, Dictionary<SpotDTO, SpotGoals>>> data, IEnumerable<ChannelDTO> selectedChannels)
         {
@@ -134,24 +134,24 @@ namespace CampaignEditor.UserControls.ForecastGrids
             // initialization; otherwise the row arithmetic below points at the wrong rows.
             var spots = data.Values.Select(kv => kv.Values.First()).First().Keys.Distinct();
 
-            var rowCounter = 0;
+            var dateIndex = 0;
             foreach (var date in dates)
             {
-                var colCounter = 0;
+                var spotIndex = 0;
                 foreach (var spot in spots)
                 {
                     // Only selected channels are compared. Each one must have an entry for every
                     // date and spot, because the dictionary indexers throw on a missing key.
                     foreach (var (channel, ind) in channelsIndex.Where(ci => selectedChannels.Contains(ci.Key)).OrderBy(c => c.Value))
-                        if(!SpotGoals.AreEqualSpotGoals(bindingData[rowCounter * spots.Count() + colCounter].ChannelSpotGoals[ind], data[channel][date][spot]))
+                        if(!SpotGoals.AreEqualSpotGoals(bindingData[dateIndex * spots.Count() + spotIndex].ChannelSpotGoals[ind], data[channel][date][spot]))
                         {
                             // Values are updated in place on the existing SpotGoals rather than
                             // replaced, so the row objects and their bindings stay the same.
-                            bindingData[rowCounter * spots.Count() + colCounter].ChannelSpotGoals[ind].UpdateSpotGoal(data[channel][date][spot]);
+                            bindingData[dateIndex * spots.Count() + spotIndex].ChannelSpotGoals[ind].UpdateSpotGoal(data[channel][date][spot]);
                         }
-                    colCounter++;
+                    spotIndex++;
                 }
-                rowCounter++;
+                dateIndex++;
             }
         }
         private void ApplyCellStyle(DataGrid dataGrid)

@@ -378,16 +378,16 @@ namespace CampaignEditor.UserControls.ForecastGrids.VeltaLix
                 var count = grin.Counter;
                 // The index comes from the group's first selected channel, which maps to that
                 // group's side header in spGroups.
-                var lastIndex = chidGroupIndex[grin.Chid];
+                var groupIndex = chidGroupIndex[grin.Chid];
                 if (count == 1)
                 {
-                    SetGroupHeight(lastIndex, 1);
+                    SetGroupHeight(groupIndex, 1);
                 }
                 else
                 {
                     // A group with more than one selected channel gets one extra row for its
                     // total. For example, 3 channels make a header 4 × 22 = 88 high.
-                    SetGroupHeight(lastIndex, count + 1);
+                    SetGroupHeight(groupIndex, count + 1);
                     // The base index is the last channel of the group in the unfiltered list. The
                     // offset adds one for each total already inserted above, since each insertion
                     // shifts later children down by one.
@@ -1048,23 +1048,23 @@ namespace CampaignEditor.UserControls.ForecastGrids.VeltaLix
 
         private String GetExportPeriodDescription()
         {
-            OverviewPeriodOption? values = cbOverviewPeriodValue.SelectedItem as OverviewPeriodOption;
-            if (!_overviewPeriodsReady || values == null)
+            OverviewPeriodOption? option = cbOverviewPeriodValue.SelectedItem as OverviewPeriodOption;
+            if (!_overviewPeriodsReady || option == null)
             {
                 return "Displayed data for the whole campaign.";
             }
 
             // Index 1 is Week and index 2 is Month, matching the ItemsSource order set in
             // ConfigurePeriods.
-            string mode = cbOverviewPeriod.SelectedIndex switch
+            string periodText = cbOverviewPeriod.SelectedIndex switch
             {
-                1 => "Displayed data for the period of " + values.Label,
-                2 => "Displayed data for " + values.Label,
+                1 => "Displayed data for the period of " + option.Label,
+                2 => "Displayed data for " + option.Label,
                 _ => "Displayed data for the whole campaign"
             };
 
-            return $"{mode} " +
-                $"({values.Start:dd.MM.yyyy} – {values.End:dd.MM.yyyy}, inclusive).";
+            return $"{periodText} " +
+                $"({option.Start:dd.MM.yyyy} – {option.End:dd.MM.yyyy}, inclusive).";
         }
         private void dgGrid_Loaded(object sender, RoutedEventArgs e)
         {
@@ -1099,9 +1099,9 @@ namespace CampaignEditor.UserControls.ForecastGrids.VeltaLix
 
         public void ConfigurePeriods(DateTime campaignStart, DateTime campaignEnd)
         {
-            DateOnly c_2 = DateOnly.FromDateTime(campaignStart);
-            DateOnly dateOnly = DateOnly.FromDateTime(campaignEnd);
-            if (dateOnly < c_2)
+            DateOnly startDate = DateOnly.FromDateTime(campaignStart);
+            DateOnly endDate = DateOnly.FromDateTime(campaignEnd);
+            if (endDate < startDate)
             {
                 throw new ArgumentException("Campaign end cannot be before campaign start.");
             }
@@ -1110,8 +1110,8 @@ namespace CampaignEditor.UserControls.ForecastGrids.VeltaLix
             // AssignDataValues does not recompute with data from the old campaign range.
             _overviewPeriodsReady = false;
             _overviewSourceData = null;
-            _overviewCampaignStart = c_2;
-            _overviewCampaignEnd = dateOnly;
+            _overviewCampaignStart = startDate;
+            _overviewCampaignEnd = endDate;
             // The flag blocks the SelectionChanged handlers while the lists are being filled
             // programmatically. The finally block clears it even if setting the items throws.
             _updatingOverviewPeriods = true;
@@ -1165,7 +1165,7 @@ namespace CampaignEditor.UserControls.ForecastGrids.VeltaLix
             }
             else
             {
-                for (DateOnly dateOnly = _overviewCampaignStart; dateOnly <= _overviewCampaignEnd;)
+                for (DateOnly periodStart = _overviewCampaignStart; periodStart <= _overviewCampaignEnd;)
                 {
                     DateOnly end;
                     string label;
@@ -1174,29 +1174,29 @@ namespace CampaignEditor.UserControls.ForecastGrids.VeltaLix
                         // This converts DayOfWeek, where Sunday is 0, into a Monday-based index.
                         // For example, Sunday becomes 6 and Monday 0, so weeks run Monday to
                         // Sunday.
-                        int num = ((int)dateOnly.DayOfWeek + 6) % 7;
-                        int value = 6 - num;
-                        int value2 = _overviewCampaignEnd.DayNumber - dateOnly.DayNumber;
+                        int weekdayIndex = ((int)periodStart.DayOfWeek + 6) % 7;
+                        int daysToSunday = 6 - weekdayIndex;
+                        int daysToCampaignEnd = _overviewCampaignEnd.DayNumber - periodStart.DayNumber;
                         // The week is cut short at the campaign end. For example, a campaign
                         // starting on a Wednesday gets a first option covering Wednesday to
                         // Sunday.
-                        end = dateOnly.AddDays(Math.Min(value, value2));
-                        DateTime dateTime = dateOnly.ToDateTime(TimeOnly.MinValue);
+                        end = periodStart.AddDays(Math.Min(daysToSunday, daysToCampaignEnd));
+                        DateTime dateTime = periodStart.ToDateTime(TimeOnly.MinValue);
                         label = $"Week {ISOWeek.GetWeekOfYear(dateTime)}, {ISOWeek.GetYear(dateTime)}";
                     }
                     else
                     {
-                        DateOnly dateOnly3 = new DateOnly(dateOnly.Year, dateOnly.Month, DateTime.DaysInMonth(dateOnly.Year, dateOnly.Month));
+                        DateOnly monthEnd = new DateOnly(periodStart.Year, periodStart.Month, DateTime.DaysInMonth(periodStart.Year, periodStart.Month));
                         // A month is clipped to the campaign end. Only the first option can begin
                         // mid-month, because each later one starts the day after the previous end.
-                        end = ((dateOnly3 < _overviewCampaignEnd) ? dateOnly3 : _overviewCampaignEnd);
-                        label = dateOnly.ToString("MMMM yyyy", CultureInfo.CurrentCulture);
+                        end = ((monthEnd < _overviewCampaignEnd) ? monthEnd : _overviewCampaignEnd);
+                        label = periodStart.ToString("MMMM yyyy", CultureInfo.CurrentCulture);
                     }
 
                     list.Add(new OverviewPeriodOption
                     {
                         Label = label,
-                        Start = dateOnly,
+                        Start = periodStart,
                         End = end
                     });
                     // The loop breaks on reaching the campaign end instead of advancing. Without
@@ -1206,7 +1206,7 @@ namespace CampaignEditor.UserControls.ForecastGrids.VeltaLix
                         break;
                     }
 
-                    dateOnly = end.AddDays(1);
+                    periodStart = end.AddDays(1);
                 }
             }
 
@@ -1246,37 +1246,37 @@ namespace CampaignEditor.UserControls.ForecastGrids.VeltaLix
             // treats the last key as holding the cumulative totals.
             if (!_overviewPeriodsReady)
             {
-                foreach (SpotGoals value2 in dateData[dateData.Keys.Max()].Values)
+                foreach (SpotGoals goals in dateData[dateData.Keys.Max()].Values)
                 {
-                    spotGoals += value2;
+                    spotGoals += goals;
                 }
 
                 return spotGoals;
             }
 
             OverviewPeriodOption overviewPeriodOption = cbOverviewPeriodValue.SelectedItem as OverviewPeriodOption;
-            DateOnly dateOnly = overviewPeriodOption?.Start ?? _overviewCampaignStart;
-            DateOnly dateOnly2 = overviewPeriodOption?.End ?? _overviewCampaignEnd;
+            DateOnly periodStart = overviewPeriodOption?.Start ?? _overviewCampaignStart;
+            DateOnly periodEnd = overviewPeriodOption?.End ?? _overviewCampaignEnd;
             // For the whole campaign, a bucket dated the day after the campaign end is used as the
             // total when one exists. The MaxValue check keeps AddDays from overflowing.
-            if (cbOverviewPeriod.SelectedIndex == 0 && _overviewCampaignEnd < DateOnly.MaxValue && dateData.TryGetValue(_overviewCampaignEnd.AddDays(1), out var value))
+            if (cbOverviewPeriod.SelectedIndex == 0 && _overviewCampaignEnd < DateOnly.MaxValue && dateData.TryGetValue(_overviewCampaignEnd.AddDays(1), out var totalsBucket))
             {
-                foreach (SpotGoals value3 in value.Values)
+                foreach (SpotGoals goals in totalsBucket.Values)
                 {
-                    spotGoals += value3;
+                    spotGoals += goals;
                 }
 
                 return spotGoals;
             }
 
-            foreach (KeyValuePair<DateOnly, Dictionary<SpotDTO, SpotGoals>> item2 in dateData)
+            foreach (KeyValuePair<DateOnly, Dictionary<SpotDTO, SpotGoals>> dateEntry in dateData)
             {
                 // Both ends are inclusive. A bucket exactly on Start or on End is counted.
-                if (!(item2.Key < dateOnly) && !(item2.Key > dateOnly2))
+                if (!(dateEntry.Key < periodStart) && !(dateEntry.Key > periodEnd))
                 {
-                    foreach (SpotGoals value4 in item2.Value.Values)
+                    foreach (SpotGoals goals in dateEntry.Value.Values)
                     {
-                        spotGoals += value4;
+                        spotGoals += goals;
                     }
                 }
             }

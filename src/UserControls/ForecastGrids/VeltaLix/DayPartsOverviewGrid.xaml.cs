@@ -137,8 +137,7 @@ public partial class DayPartsOverviewGrid : UserControl
     private void TransformData(Dictionary<ChannelDTO, Dictionary<DateOnly, Dictionary<SpotDTO, Dictionary<DayPartDTO, SpotGoals>>>>? data, bool useDelta = false)
     {
         // use the combined-row (chid == -1)
-        var kv = data!.First(kv => kv.Key.chid == -1);
-        var byDate = kv.Value;
+        var byDate = data!.First(kv => kv.Key.chid == -1).Value;
 
         // find the latest date partition
         var latestDate = byDate.Keys.Max();
@@ -287,19 +286,19 @@ public partial class DayPartsOverviewGrid : UserControl
 
     private void AddHeader(ExcelWorksheet worksheet, int rowOff = 1, int colOff = 1)
     {
-        List<ExcelRange> forReadability = new();
+        List<ExcelRange> headerCells = new();
         int off = 1;
 
         // Primary Target
         worksheet.Cells[rowOff, colOff + off, rowOff, colOff + off + 1].Merge = true;
         worksheet.Cells[rowOff, colOff + off].Value = "Primary Target";
-        forReadability.Add(worksheet.Cells[rowOff, colOff + off]);
+        headerCells.Add(worksheet.Cells[rowOff, colOff + off]);
         
         // Buying Target
         off += 2;
         worksheet.Cells[rowOff, colOff + off, rowOff, colOff + off + 1].Merge = true;
         worksheet.Cells[rowOff, colOff + off].Value = "Buying Target";
-        forReadability.Add(worksheet.Cells[rowOff, colOff + off]);
+        headerCells.Add(worksheet.Cells[rowOff, colOff + off]);
 
         if (_numOfTargets > 1)
         {
@@ -307,7 +306,7 @@ public partial class DayPartsOverviewGrid : UserControl
             off += 2;
             worksheet.Cells[rowOff, colOff + off, rowOff, colOff + off + 1].Merge = true;
             worksheet.Cells[rowOff, colOff + off].Value = "Secondary Target";
-            forReadability.Add(worksheet.Cells[rowOff, colOff + off]);
+            headerCells.Add(worksheet.Cells[rowOff, colOff + off]);
             
             if (_numOfTargets > 2)
             {
@@ -315,14 +314,14 @@ public partial class DayPartsOverviewGrid : UserControl
                 off += 2;
                 worksheet.Cells[rowOff, colOff + off, rowOff, colOff + off + 1].Merge = true;
                 worksheet.Cells[rowOff, colOff + off].Value = "Tertiary Target";
-                forReadability.Add(worksheet.Cells[rowOff, colOff + off]);
+                headerCells.Add(worksheet.Cells[rowOff, colOff + off]);
             }
         }
 
         rowOff++;
         off = 0;
         worksheet.Cells[rowOff, colOff + off].Value = "Channel Groups";
-        forReadability.Add(worksheet.Cells[rowOff, colOff + off]);
+        headerCells.Add(worksheet.Cells[rowOff, colOff + off]);
         
         // Primary Target
         off++;
@@ -330,22 +329,22 @@ public partial class DayPartsOverviewGrid : UserControl
         // Number formats are set on whole columns, so they also apply to the data rows written
         // later.
         worksheet.Column(colOff + off).Style.Numberformat.Format = "#,##0.00";
-        forReadability.Add(worksheet.Cells[rowOff, colOff + off]);
+        headerCells.Add(worksheet.Cells[rowOff, colOff + off]);
         off++;
         worksheet.Cells[rowOff, colOff + off].Value = "GRP Share";
         // The "0%" format multiplies by 100 on display, so AddData writes shares as fractions.
         worksheet.Column(colOff + off).Style.Numberformat.Format = "0%";
-        forReadability.Add(worksheet.Cells[rowOff, colOff + off]);
+        headerCells.Add(worksheet.Cells[rowOff, colOff + off]);
         
         // Buying Target
         off++;
         worksheet.Cells[rowOff, colOff + off].Value = "GRP";
         worksheet.Column(colOff + off).Style.Numberformat.Format = "#,##0.00";
-        forReadability.Add(worksheet.Cells[rowOff, colOff + off]);
+        headerCells.Add(worksheet.Cells[rowOff, colOff + off]);
         off++;
         worksheet.Cells[rowOff, colOff + off].Value = "GRP Share";
         worksheet.Column(colOff + off).Style.Numberformat.Format = "0%";
-        forReadability.Add(worksheet.Cells[rowOff, colOff + off]);
+        headerCells.Add(worksheet.Cells[rowOff, colOff + off]);
 
         if (_numOfTargets > 1)
         {
@@ -353,11 +352,11 @@ public partial class DayPartsOverviewGrid : UserControl
             off++;
             worksheet.Cells[rowOff, colOff + off].Value = "GRP";
             worksheet.Column(colOff + off).Style.Numberformat.Format = "#,##0.00";
-            forReadability.Add(worksheet.Cells[rowOff, colOff + off]);
+            headerCells.Add(worksheet.Cells[rowOff, colOff + off]);
             off++;
             worksheet.Cells[rowOff, colOff + off].Value = "GRP Share";
             worksheet.Column(colOff + off).Style.Numberformat.Format = "0%";
-            forReadability.Add(worksheet.Cells[rowOff, colOff + off]);
+            headerCells.Add(worksheet.Cells[rowOff, colOff + off]);
 
             if (_numOfTargets > 2)
             {
@@ -365,11 +364,11 @@ public partial class DayPartsOverviewGrid : UserControl
                 off++;
                 worksheet.Cells[rowOff, colOff + off].Value = "GRP";
                 worksheet.Column(colOff + off).Style.Numberformat.Format = "#,##0.00";
-                forReadability.Add(worksheet.Cells[rowOff, colOff + off]);
+                headerCells.Add(worksheet.Cells[rowOff, colOff + off]);
                 off++;
                 worksheet.Cells[rowOff, colOff + off].Value = "GRP Share";
                 worksheet.Column(colOff + off).Style.Numberformat.Format = "0%";
-                forReadability.Add(worksheet.Cells[rowOff, colOff + off]);
+                headerCells.Add(worksheet.Cells[rowOff, colOff + off]);
             }
         }
 
@@ -377,23 +376,23 @@ public partial class DayPartsOverviewGrid : UserControl
         off++;
         worksheet.Cells[rowOff, colOff + off].Value = "INS";
         worksheet.Column(colOff + off).Style.Numberformat.Format = "0";
-        forReadability.Add(worksheet.Cells[rowOff, colOff + off]);
+        headerCells.Add(worksheet.Cells[rowOff, colOff + off]);
         off++;
         worksheet.Cells[rowOff, colOff + off].Value = "INS Share";
         worksheet.Column(colOff + off).Style.Numberformat.Format = "0%";
-        forReadability.Add(worksheet.Cells[rowOff, colOff + off]);
+        headerCells.Add(worksheet.Cells[rowOff, colOff + off]);
         
         // Budget
         off++;
         worksheet.Cells[rowOff, colOff + off].Value = "Budget";
         worksheet.Column(colOff + off).Style.Numberformat.Format = "#,##0.00";
-        forReadability.Add(worksheet.Cells[rowOff, colOff + off]);
+        headerCells.Add(worksheet.Cells[rowOff, colOff + off]);
         off++;
         worksheet.Cells[rowOff, colOff + off].Value = "Budget Share";
         worksheet.Column(colOff + off).Style.Numberformat.Format = "0%";
-        forReadability.Add(worksheet.Cells[rowOff, colOff + off]);
+        headerCells.Add(worksheet.Cells[rowOff, colOff + off]);
 
-        foreach (var item in forReadability)
+        foreach (var item in headerCells)
         {
             item.Style.HorizontalAlignment = OfficeOpenXml.Style.ExcelHorizontalAlignment.Center;
             item.Style.Border.Left.Style = OfficeOpenXml.Style.ExcelBorderStyle.Thin;

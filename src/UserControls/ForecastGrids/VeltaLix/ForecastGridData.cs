@@ -143,13 +143,13 @@ namespace CampaignEditor.UserControls.ForecastGrids.VeltaLix
             // the row is [3, 5, 8].
             List<decimal> valueRow = new List<decimal>();
             decimal rowSum = 0;
-            foreach (SpotGoals weeklySpotGrp in WeeklySpotValues[spotIndex])
+            foreach (SpotGoals weeklySpotGoals in WeeklySpotValues[spotIndex])
             {
                 decimal val;
                 if (useDelta == false)
-                    val = GetValueForMetric(metric, weeklySpotGrp, target);
+                    val = GetValueForMetric(metric, weeklySpotGoals, target);
                 else
-                    val = GetPlannedValueForMetric(metric, weeklySpotGrp, target);
+                    val = GetPlannedValueForMetric(metric, weeklySpotGoals, target);
 
                 valueRow.Add(val);
                 rowSum += val;

@@ -643,30 +643,30 @@ public partial class SpotsWeeklyGrid : UserControl
     {
         // This is the offset of a target's last row: two blocks of (spots + 1) rows, minus one.
         // With 3 spots it is 7, giving an 8-row merge.
-        int spotCount = (_spots.Count + 1) * 2 - 1;
+        int lastRowOffset = (_spots.Count + 1) * 2 - 1;
 
-        worksheet.Cells[rowOff, colOff, rowOff + spotCount, colOff].Merge = true;
-        worksheet.Cells[rowOff, colOff, rowOff + spotCount, colOff].Value = "Primary Target";
+        worksheet.Cells[rowOff, colOff, rowOff + lastRowOffset, colOff].Merge = true;
+        worksheet.Cells[rowOff, colOff, rowOff + lastRowOffset, colOff].Value = "Primary Target";
 
-        rowOff += spotCount + 1;
+        rowOff += lastRowOffset + 1;
 
-        worksheet.Cells[rowOff, colOff, rowOff + spotCount, colOff].Merge = true;
-        worksheet.Cells[rowOff, colOff, rowOff + spotCount, colOff].Value = "Buying Target";
+        worksheet.Cells[rowOff, colOff, rowOff + lastRowOffset, colOff].Merge = true;
+        worksheet.Cells[rowOff, colOff, rowOff + lastRowOffset, colOff].Value = "Buying Target";
 
         if (_targets.Count > 1)
         {
-            rowOff += spotCount + 1;
+            rowOff += lastRowOffset + 1;
 
-            worksheet.Cells[rowOff, colOff, rowOff + spotCount, colOff].Merge = true;
-            worksheet.Cells[rowOff, colOff, rowOff + spotCount, colOff].Value = "Secondary Target";
+            worksheet.Cells[rowOff, colOff, rowOff + lastRowOffset, colOff].Merge = true;
+            worksheet.Cells[rowOff, colOff, rowOff + lastRowOffset, colOff].Value = "Secondary Target";
         }
 
         if (_targets.Count > 2)
         {
-            rowOff += spotCount + 1;
+            rowOff += lastRowOffset + 1;
 
-            worksheet.Cells[rowOff, colOff, rowOff + spotCount, colOff].Merge = true;
-            worksheet.Cells[rowOff, colOff, rowOff + spotCount, colOff].Value = "Tertiary Target";
+            worksheet.Cells[rowOff, colOff, rowOff + lastRowOffset, colOff].Merge = true;
+            worksheet.Cells[rowOff, colOff, rowOff + lastRowOffset, colOff].Value = "Tertiary Target";
         }
     }
 
@@ -674,8 +674,7 @@ public partial class SpotsWeeklyGrid : UserControl
     {
         string type = "";
         int offSpots;
-        var index = cbGoal.SelectedIndex;
-        switch (index)
+        switch (cbGoal.SelectedIndex)
         {
             case 0:
                 type = "GRP";
@@ -724,7 +723,7 @@ public partial class SpotsWeeklyGrid : UserControl
     private void AddData(ExcelWorksheet worksheet, int rowOff, int colOff)
     {
         int len = _spots.Count() + 1;
-        bool rowFlag = true;
+        bool isValueRow = true;
 
         for (int i = 0; i < _values.Count; i++)
         {
@@ -732,7 +731,7 @@ public partial class SpotsWeeklyGrid : UserControl
             // between value and share, starting with value, so the flag flips at every block
             // boundary. With 3 spots, rows 0–3 are values, 4–7 shares, 8–11 values, and so on.
             if (i > 0 && i % len == 0)
-                rowFlag = !rowFlag;
+                isValueRow = !isValueRow;
 
             for (int j = 0; j < _values[i].Values.Length; j++)
             {
@@ -742,10 +741,10 @@ public partial class SpotsWeeklyGrid : UserControl
                 // the "0%" format shows the same figure as the grid. Text that doesn't parse is
                 // written unchanged.
                 if (decimal.TryParse(
-                        rowFlag ? _values[i].Values[j] : _values[i].Values[j][..^1],
+                        isValueRow ? _values[i].Values[j] : _values[i].Values[j][..^1],
                         out decimal parsedValue))
                 {
-                    cell.Value = rowFlag ? parsedValue : parsedValue / 100m;
+                    cell.Value = isValueRow ? parsedValue : parsedValue / 100m;
                 }
                 else
                 {
@@ -756,7 +755,7 @@ public partial class SpotsWeeklyGrid : UserControl
             // The number format follows the block type: two decimals for value rows, percent for
             // share rows.
             worksheet.Cells[rowOff, colOff, rowOff, colOff + _values[i].Values.Length].Style.Numberformat.Format =
-                rowFlag ? "#,##0.00" : "0%";
+                isValueRow ? "#,##0.00" : "0%";
 
             ++rowOff;
         }
