@@ -348,7 +348,7 @@ namespace CampaignEditor.AutoPoke
             PokeConfiguration pokeConfiguration = new PokeConfiguration();
 
             // set poking configuration:
-            if (chbOverwrite.IsChecked.GetValueOrDefault())
+            if (chbIgnoreTermsWithSpots.IsChecked.GetValueOrDefault())
             {
                 pokeConfiguration.ignoreTermsWithSpots = true;
             }

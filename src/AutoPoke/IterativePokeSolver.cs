@@ -38,8 +38,7 @@ namespace CampaignEditor.AutoPoke
             // count it every time.
             HashSet<PokeTerm> solution = new HashSet<PokeTerm>();
 
-            var chs = pokeConfiguration.channelCoefs.Keys;
-            channels.AddRange(chs);
+            channels.AddRange(pokeConfiguration.channelCoefs.Keys);
 
             //prepare channels
             foreach(var channel in channels)

@@ -82,11 +82,11 @@ namespace CampaignEditor.AutoPoke
             else
             {
                 // get another dayPart which has non-empty stack; an empty stack set means no day is left
-                var something = dpStackWorkers.FirstOrDefault(w => w.Value.Count() > 0);
-                if (something.Value == null)
+                var nonEmptyStack = dpStackWorkers.FirstOrDefault(w => w.Value.Count() > 0);
+                if (nonEmptyStack.Value == null)
                     return null;
-                dayPart = something.Key;
-                worker = something.Value.Pop();
+                dayPart = nonEmptyStack.Key;
+                worker = nonEmptyStack.Value.Pop();
             }
 
             SpotDTO spot = GetNextSpot(worker, dayPart);
@@ -183,17 +183,17 @@ namespace CampaignEditor.AutoPoke
             if(pokeConfiguration.DayPartCoefsGoals == PokeConfiguration.CoefsGoals.GRP)
             {
                 decimal grp = dayPartStats[dayPart].Grp;
-                return (PokeStats.Grp * (decimal)coef - grp <= pokeEntity.grp);
+                return (PokeStats.Grp * coef - grp <= pokeEntity.grp);
             }
             else if (pokeConfiguration.DayPartCoefsGoals == PokeConfiguration.CoefsGoals.INS)
             {
                 int ins = dayPartStats[dayPart].Ins;
-                return (PokeStats.Ins * (decimal)coef - ins <= 1);
+                return (PokeStats.Ins * coef - ins <= 1);
             }
             else if (pokeConfiguration.DayPartCoefsGoals == PokeConfiguration.CoefsGoals.BUD)
             {
                 decimal bud = dayPartStats[dayPart].Bud;
-                return (PokeStats.Bud * (decimal)coef - bud <= pokeEntity.price);
+                return (PokeStats.Bud * coef - bud <= pokeEntity.price);
             }
             
             return true;
@@ -288,8 +288,8 @@ namespace CampaignEditor.AutoPoke
                         // The first and last spots get a wider bump, while middle spots use half
                         // the width, which narrows their curve.
                         decimal denominator = (spot == spots.First() || spot == spots.Last())?
-                            (decimal)(spotCoefs[spot]) * stdDev :
-                            (decimal)(spotCoefs[spot]) * (stdDev/2);
+                            spotCoefs[spot] * stdDev :
+                            spotCoefs[spot] * (stdDev/2);
                         decimal val = (decimal) Math.Exp(-Math.Pow((blk + 1 - mu) / (double)denominator, 2) / 2);
                         spotDoubleCoefs[spot] = val;
                         cumSum += val;

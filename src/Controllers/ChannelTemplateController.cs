@@ -24,10 +24,7 @@ namespace CampaignEditor.Controllers
             // Create returns only the new id. The full template is then read back in a separate
             // call, so the caller gets it as the store holds it.
             int id = await _repository.CreateChannelTemplate(channelTemplateDTO);
-            ChannelTemplateDTO newChannelTemplate =
-                await _repository.GetChannelTemplateById(id);
-
-            return newChannelTemplate;
+            return await _repository.GetChannelTemplateById(id);
         }
 
         public async Task<ChannelTemplateDTO> GetChannelTemplateById(int id)

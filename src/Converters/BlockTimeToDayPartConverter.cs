@@ -18,16 +18,16 @@ namespace CampaignEditor.Converters
 
                     // The first matching range wins, so dictionary order decides between
                     // overlapping day parts.
-                    foreach (var date in dayParts.Keys)
+                    foreach (var dayPart in dayParts.Keys)
                     {
-                        foreach (var time in dayParts[date])
+                        foreach (var time in dayParts[dayPart])
                         {
                             // This is a text comparison, so times must share one fixed-width
                             // format. For example, "09:30" falls within "06:00" to "12:00", but
                             // "9:30" sorts after "12:00". Both ends of the range are inclusive.
                             if (String.Compare(time.stime, blockTime) <= 0 && String.Compare(time.etime, blockTime) >= 0)
                             {
-                                return date.name!;
+                                return dayPart.name!;
                             }
                         }
                     }

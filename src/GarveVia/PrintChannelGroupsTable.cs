@@ -159,14 +159,14 @@ public class PrintChannelGroupsTable
         {
             var chGroup = tableInfo.ChannelGroups[c];
             tmpRowOff = rowOff;
-            var sentences = tableInfo.Data
+            var groupEntities = tableInfo.Data
                 .Where(e => e.ChannelGroup == chGroup)
                 .OrderBy(e => e.Date)
                 .ToList();
 
-            foreach (var sn in sentences)
+            foreach (var entity in groupEntities)
             {
-                worksheet.Cells[tmpRowOff, colOff + 2*c].Value = sentences.Sum(e => e.EUR);
+                worksheet.Cells[tmpRowOff, colOff + 2*c].Value = groupEntities.Sum(e => e.EUR);
             }
 
             string colLetter = ExcelCellAddress.GetColumnLetter((colOff + 2 * c));
@@ -177,8 +177,8 @@ public class PrintChannelGroupsTable
             worksheet.Cells[tmpRowOff + 3, colOff + 2*c].Formula = $"{colLetter}{tmpRowOff}+{colLetter}{rowOff + 2}";
             // Total with VAT multiplies by 1.2. In the example above this gives 1320.
             worksheet.Cells[tmpRowOff + 4, colOff + 2*c].Formula = $"{colLetter}{tmpRowOff + 3}*1.2";
-            worksheet.Cells[tmpRowOff + 5, colOff + 2*c].Value = sentences.Sum(e => e.Grp1);
-            worksheet.Cells[tmpRowOff + 7, colOff + 2*c].Value = sentences.Sum(e => e.EqGRP1);
+            worksheet.Cells[tmpRowOff + 5, colOff + 2*c].Value = groupEntities.Sum(e => e.Grp1);
+            worksheet.Cells[tmpRowOff + 7, colOff + 2*c].Value = groupEntities.Sum(e => e.EqGRP1);
             // CPP is Net divided by EqGRPs in the same column. Excel shows #DIV/0! when EqGRPs is
             // 0.
             AddCPPCell(worksheet, tmpRowOff + 9, rowOff, tmpRowOff + 7, colOff + 2 * c);
@@ -186,9 +186,9 @@ public class PrintChannelGroupsTable
 
             if (tableInfo.Targets.Count() > 1)
             {
-                worksheet.Cells[tmpRowOff, colOff + 2*c].Value = sentences.Sum(e => e.Grp2);
+                worksheet.Cells[tmpRowOff, colOff + 2*c].Value = groupEntities.Sum(e => e.Grp2);
                 shareCellIndexList.Add(tmpRowOff + 1);
-                worksheet.Cells[tmpRowOff + 2, colOff + 2*c].Value = sentences.Sum(e => e.EqGRP2);
+                worksheet.Cells[tmpRowOff + 2, colOff + 2*c].Value = groupEntities.Sum(e => e.EqGRP2);
                 shareCellIndexList.Add(tmpRowOff + 3);
                 cppCellIndexList.Add(tmpRowOff + 4 - rowOff);
                 AddCPPCell(worksheet, tmpRowOff + 4, rowOff, tmpRowOff + 2, colOff + 2 * c);
@@ -197,9 +197,9 @@ public class PrintChannelGroupsTable
 
             if (tableInfo.Targets.Count() > 2)
             {
-                worksheet.Cells[tmpRowOff, colOff + 2*c].Value = sentences.Sum(e => e.Grp3);
+                worksheet.Cells[tmpRowOff, colOff + 2*c].Value = groupEntities.Sum(e => e.Grp3);
                 shareCellIndexList.Add(tmpRowOff + 1);
-                worksheet.Cells[tmpRowOff + 2, colOff + 2*c].Value = sentences.Sum(e => e.EqGRP3);
+                worksheet.Cells[tmpRowOff + 2, colOff + 2*c].Value = groupEntities.Sum(e => e.EqGRP3);
                 shareCellIndexList.Add(tmpRowOff + 3);
                 cppCellIndexList.Add(tmpRowOff + 4 - rowOff);
                 AddCPPCell(worksheet, tmpRowOff + 4, rowOff, tmpRowOff + 2, colOff + 2 * c);
@@ -209,13 +209,13 @@ public class PrintChannelGroupsTable
             // Every channel group's chgrid must be a key in BuyingTargetsByGroup, otherwise the
             // indexer throws KeyNotFoundException.
             worksheet.Cells[tmpRowOff, colOff + 2*c].Value = tableInfo.BuyingTargetsByGroup[chGroup.chgrid].targname;
-            worksheet.Cells[tmpRowOff + 1, colOff + 2*c].Value = sentences.Sum(e => e.GrpSale);
-            worksheet.Cells[tmpRowOff + 2, colOff + 2*c].Value = sentences.Sum(e => e.EqGRPSale);
+            worksheet.Cells[tmpRowOff + 1, colOff + 2*c].Value = groupEntities.Sum(e => e.GrpSale);
+            worksheet.Cells[tmpRowOff + 2, colOff + 2*c].Value = groupEntities.Sum(e => e.EqGRPSale);
             cppCellIndexList.Add(tmpRowOff + 3 - rowOff);
             // For the buying target, EqGRPs sits one row above CPP rather than two.
             AddCPPCell(worksheet, tmpRowOff + 3, rowOff, tmpRowOff + 2, colOff + 2 * c);
             // The airing count is the number of data entries for this group.
-            worksheet.Cells[tmpRowOff + 4, colOff + 2*c].Value = sentences.Count();
+            worksheet.Cells[tmpRowOff + 4, colOff + 2*c].Value = groupEntities.Count();
         }
         int tableOff = colOff + 2 * tableInfo.ChannelGroups.Count();
 

@@ -16,7 +16,7 @@ namespace CampaignEditor.GarveVia
             public List<TargetDTO>             Targets  { get; set; }
             public List<ChannelDTO>            Channels { get; set; }
             public CampaignDTO                 Campaign { get; set; }
-            public List<int>                   weekdayColIndex { get; set; } = new List<int>();
+            public List<int>                   weekendColIndex { get; set; } = new List<int>();
         }
         public static int PopulateWorksheet(ExcelWorksheet worksheet, SchemaTableInfo tableInfo, int rowOff = 1, int colOff = 1)
         {
@@ -127,7 +127,7 @@ namespace CampaignEditor.GarveVia
             for (int i = 0; i < datesList.Count(); i++)
             {
                 if (datesList[i].DayOfWeek == DayOfWeek.Sunday || datesList[i].DayOfWeek == DayOfWeek.Saturday)
-                    tableInfo.weekdayColIndex.Add(colOff + i);
+                    tableInfo.weekendColIndex.Add(colOff + i);
             }
 
             // Returns the last date column itself, not the one after it, unlike the attribute
@@ -229,7 +229,7 @@ namespace CampaignEditor.GarveVia
 
             MHTableTheme.SetCellDefaultStyle(worksheet, rowOff, colOff, rowOff + count - 1, coff + channelTuples[0].Terms.Count() - 1);
 
-            foreach (var colNum in tableInfo.weekdayColIndex)
+            foreach (var colNum in tableInfo.weekendColIndex)
             {
                 MHTableTheme.SetCellSecondaryPopStyle(worksheet, rowOff, colNum, rowOff + count - 1, colNum);
             }

@@ -52,9 +52,9 @@ namespace CampaignEditor.GarveVia
         }
         private static void PopulateData(ExcelWorksheet worksheet, TVCTableInfo tableInfo, int rowOff, int colOff)
         {
-            int dataStringsCount = tableInfo.Spots.Count();
+            int spotCount = tableInfo.Spots.Count();
 
-            for (int i = 0; i < dataStringsCount; i++)
+            for (int i = 0; i < spotCount; i++)
             {
                 var spot = tableInfo.Spots[i];
                 // Matches spots by reference equality unless the type overrides ==, so data
@@ -80,38 +80,37 @@ namespace CampaignEditor.GarveVia
 
                     // With no spots the loop never runs; with a column summing to zero the share
                     // cell shows a division error.
-                    worksheet.Cells[rowOff + i, colOff + 2 * j + 1].Formula = $"{colLetter}{rowOff + i}/SUM({colLetter}${rowOff}:{colLetter}${rowOff + dataStringsCount - 1})";
+                    worksheet.Cells[rowOff + i, colOff + 2 * j + 1].Formula = $"{colLetter}{rowOff + i}/SUM({colLetter}${rowOff}:{colLetter}${rowOff + spotCount - 1})";
                 }
             }
 
-            int tempRow = tableInfo.Spots.Count();
-            int rstart = rowOff + tempRow;
-            int rend = rowOff;
+            int totalRow = rowOff + tableInfo.Spots.Count();
+            int firstDataRow = rowOff;
             // The Total label spans the name and duration columns to the left of the figures.
-            worksheet.Cells[rstart, colOff - 2, rstart, colOff - 1].Merge = true;
-            worksheet.Cells[rstart, colOff - 2].Value = "Total";
+            worksheet.Cells[totalRow, colOff - 2, totalRow, colOff - 1].Merge = true;
+            worksheet.Cells[totalRow, colOff - 2].Value = "Total";
             // Totals cover all eight columns, so share columns sum to 1 when their values are
             // nonzero.
             for(int i = 0; i < 8; i++)
             {
                 var c = colOff + i;
                 var colLetter = ExcelCellAddress.GetColumnLetter(c);
-                var formula = $"SUM({colLetter}{rend}:{colLetter}{rstart - 1})";
-                worksheet.Cells[rstart, c].Formula = formula;
+                var formula = $"SUM({colLetter}{firstDataRow}:{colLetter}{totalRow - 1})";
+                worksheet.Cells[totalRow, c].Formula = formula;
             }
 
             for (int i = 0; i < 4; i++)
             {
                 var col = colOff + 1 + 2 * i;
-                MHTableTheme.SetCellDefaultStyle(worksheet, rowOff, col - 1, rowOff + dataStringsCount, col - 1);
+                MHTableTheme.SetCellDefaultStyle(worksheet, rowOff, col - 1, rowOff + spotCount, col - 1);
                 // Index 2 is the budget column, formatted as money; the other value columns are
                 // rounded.
                 if(i == 2)
-                    MHTableTheme.SetCellMoneyFormat(worksheet, rowOff, col - 1, rowOff + dataStringsCount, col - 1);
+                    MHTableTheme.SetCellMoneyFormat(worksheet, rowOff, col - 1, rowOff + spotCount, col - 1);
                 else
-                    MHTableTheme.SetCellRoundedFormat(worksheet, rowOff, col - 1, rowOff + dataStringsCount, col - 1);
-                MHTableTheme.SetCellPopStyle(worksheet, rowOff, col, rowOff + dataStringsCount, col);
-                MHTableTheme.SetCellPercentFormat(worksheet, rowOff, col, rowOff + dataStringsCount, col);
+                    MHTableTheme.SetCellRoundedFormat(worksheet, rowOff, col - 1, rowOff + spotCount, col - 1);
+                MHTableTheme.SetCellPopStyle(worksheet, rowOff, col, rowOff + spotCount, col);
+                MHTableTheme.SetCellPercentFormat(worksheet, rowOff, col, rowOff + spotCount, col);
             }
         }        
 

@@ -76,13 +76,13 @@ namespace CampaignEditor.Shared
 
         public void FormatText()
         {
-            if (decimal.TryParse(Text, NumberStyles.Number, CultureInfo.InvariantCulture, out decimal decimalText))
+            if (decimal.TryParse(Text, NumberStyles.Number, CultureInfo.InvariantCulture, out decimal decimalValue))
             {
-                Text = decimalText.ToString("##0.0#######", CultureInfo.InvariantCulture);
+                Text = decimalValue.ToString("##0.0#######", CultureInfo.InvariantCulture);
                 CaretIndex = Text.Length;
                 // Only a successfully formatted value becomes the fallback used when later input
                 // is rejected.
-                oldValue = decimalText;
+                oldValue = decimalValue;
             }
         }
 
