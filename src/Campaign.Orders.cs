@@ -32,8 +32,8 @@ namespace CampaignEditor
 
             var print = _printForecastOrders;
             print.mpGrid = MediaPlanGrid;
-            print.factoryListing = new Listing(ForecastData, MpConverter) { ComparedTuples = MediaPlanGrid.ComparedTuples };
-            print.factoryPrintCmpInfo = App.Services.GetRequiredService<PrintCampaignInfo>();
+            print.listing = new Listing(ForecastData, MpConverter) { ComparedTuples = MediaPlanGrid.ComparedTuples };
+            print.printCmpInfo = App.Services.GetRequiredService<PrintCampaignInfo>();
             print._campaign = CurrentCampaign;
             print.visibleTuples = VisibleTuples;
             print._selectedChannels = new ObservableRangeCollection<ChannelDTO>(SelectedChannels);

@@ -57,10 +57,10 @@ namespace CampaignEditor
 
             foreach (var mediaPlan in tuples.Select(tuple => tuple.MediaPlan))
             {
-                if (exactRTG.attributesToTrim[0]) mediaPlan.Amrp1 = exactRTG.newValue;
-                if (exactRTG.attributesToTrim[1]) mediaPlan.Amrp2 = exactRTG.newValue;
-                if (exactRTG.attributesToTrim[2]) mediaPlan.Amrp3 = exactRTG.newValue;
-                if (exactRTG.attributesToTrim[3]) mediaPlan.Amrpsale = exactRTG.newValue;
+                if (exactRTG.attributesToSet[0]) mediaPlan.Amrp1 = exactRTG.newValue;
+                if (exactRTG.attributesToSet[1]) mediaPlan.Amrp2 = exactRTG.newValue;
+                if (exactRTG.attributesToSet[2]) mediaPlan.Amrp3 = exactRTG.newValue;
+                if (exactRTG.attributesToSet[3]) mediaPlan.Amrpsale = exactRTG.newValue;
             }
             await ApplyToolChanges(tuples, Enumerable.Empty<MediaPlanTerm>());
         }

@@ -135,8 +135,7 @@ namespace CampaignEditor
         #region Versions
         private async Task LoadVersions()
         {
-            int cmpid = CurrentCampaign.cmpid;
-            _versions = (await _cmpVersionsController.GetCampaignVersions(cmpid)).OrderBy(v => v.version).ToList();
+            _versions = (await _cmpVersionsController.GetCampaignVersions(CurrentCampaign.cmpid)).OrderBy(v => v.version).ToList();
             _showingVersion = true;
             cbVersion.ItemsSource = _versions.Select(v => $"Version {v.version}" + (v.isApproved ? ", approved" : "") + (v.isSent ? ", sent" : "")).ToList();
             cbVersion.SelectedIndex = _versions.FindIndex(v => v.version == Forecast.Version);

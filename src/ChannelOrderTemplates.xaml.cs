@@ -113,8 +113,7 @@ namespace CampaignEditor
 
             // The channel list is fetched again after the dialog so the names reflect the current
             // table.
-            var result = DialogHelper.ShowDialog(window, this);
-            if (result == true)
+            if (DialogHelper.ShowDialog(window, this) == true)
             {
                 var allChannels = (await _channelController.GetAllChannels())
                     .ToDictionary(channel => channel.chid);

@@ -43,7 +43,7 @@ namespace CampaignEditor
 		/// <summary>
 		/// Index 0 to 2 is RTG1 to RTG3 and index 3 is RTG Sale; entries are only ever set true.
 		/// </summary>
-		public bool[] attributesToTrim = new bool[4];
+		public bool[] attributesToSet = new bool[4];
 		private void btnSave_Click(object sender, RoutedEventArgs e)
 		{
 			if (chbRTG1.IsChecked == false && chbRTG2.IsChecked == false && chbRTG3.IsChecked == false && chbRTGSale.IsChecked == false)
@@ -54,12 +54,12 @@ namespace CampaignEditor
 			// Unparsable text still closes the window, with changed false and newValue kept.
 			if (changedText)
 			{
-				if (decimal.TryParse(tbRTG.Text.ToString(), NumberStyles.Number, CultureInfo.InvariantCulture, out decimal value1))
+				if (decimal.TryParse(tbRTG.Text, NumberStyles.Number, CultureInfo.InvariantCulture, out decimal value1))
 				{
-					if (chbRTG1.IsChecked == true) { attributesToTrim[0] = true; };
-					if (chbRTG2.IsChecked == true) { attributesToTrim[1] = true; };
-					if (chbRTG3.IsChecked == true) { attributesToTrim[2] = true; };
-					if (chbRTGSale.IsChecked == true) { attributesToTrim[3] = true; };
+					if (chbRTG1.IsChecked == true) { attributesToSet[0] = true; };
+					if (chbRTG2.IsChecked == true) { attributesToSet[1] = true; };
+					if (chbRTG3.IsChecked == true) { attributesToSet[2] = true; };
+					if (chbRTGSale.IsChecked == true) { attributesToSet[3] = true; };
 					newValue =value1;
 					changed = true;
 				}

@@ -186,13 +186,12 @@ namespace CampaignEditor
             // One entry per selected channel, all sharing the picked date.
             foreach (ChannelDTO selectedChannel in lvChannels.SelectedItems)
             {
-                LastActivityDayEntity lastActivityDay = new LastActivityDayEntity
+                lastActivityDays.Add(new LastActivityDayEntity
                 {
                     chrdsid = selectedChannel.chrdsid,
                     date = selectedDate,
                     chname = selectedChannel.chname.Trim(),
-                };
-                lastActivityDays.Add(lastActivityDay);
+                });
             }
 
             listItems.AddEntities(lastActivityDays);

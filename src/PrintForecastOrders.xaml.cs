@@ -26,8 +26,8 @@ namespace CampaignEditor
         public bool shouldClose = false;
 
         public MediaPlanGrid mpGrid;
-        public Listing factoryListing;
-        public PrintCampaignInfo factoryPrintCmpInfo;
+        public Listing listing;
+        public PrintCampaignInfo printCmpInfo;
         public CampaignEditor.Helpers.ObservableRangeCollection<MediaPlanTuple> _allMediaPlans;
         public CampaignDTO _campaign;
         private readonly List<OrderBatchGenerationService.OrderChannelSelection> _resolvedOrderSelections = new();
@@ -414,7 +414,7 @@ namespace CampaignEditor
             using var package = new ExcelPackage(memStream);
             var cmpInfoWs = package.Workbook.Worksheets.Add("Campaign Info");
 
-            await factoryPrintCmpInfo.PrintData(_campaign.cmpid, selectedChannels, cmpInfoWs, 0, 0, false, startDate,
+            await printCmpInfo.PrintData(_campaign.cmpid, selectedChannels, cmpInfoWs, 0, 0, false, startDate,
                 endDate);
 
             //program schema
@@ -445,7 +445,7 @@ namespace CampaignEditor
 
             // The casts are safe because both dates were filled in from the campaign above when
             // they were null.
-            factoryListing.PopulateWorksheet(printedTuples, columnsToPrint, listingWs, (DateTime)startDate, (DateTime)endDate, 1, 1,
+            listing.PopulateWorksheet(printedTuples, columnsToPrint, listingWs, (DateTime)startDate, (DateTime)endDate, 1, 1,
                 false, filterTypeNum);
 
             package.SaveAs(memStream);

@@ -257,12 +257,12 @@ namespace CampaignEditor.Workspace
             // If the previously chosen user has disappeared, the filter falls back to the "all"
             // entry at index 0.
             var selectedUser = userFilters.FirstOrDefault(x => x.UserId == selectedUserId) ?? userFilters[0];
-            int? selectedUserId2 = selectedUser.UserId;
+            int? filterUserId = selectedUser.UserId;
             // Filtering by another user only narrows the clients the signed-in user can already
             // see. It never adds clients.
-            if (selectedUserId2.HasValue)
+            if (filterUserId.HasValue)
             {
-                var selectedUserClientIds = (await _memberships.GetAllUserClientsByUserId(selectedUserId2.Value))
+                var selectedUserClientIds = (await _memberships.GetAllUserClientsByUserId(filterUserId.Value))
                     .Select(x => x.cliid)
                     .ToHashSet();
                 clients = clients.Where(x => selectedUserClientIds.Contains(x.clid)).ToList();
@@ -398,9 +398,9 @@ namespace CampaignEditor.Workspace
                 // when its name matches.
                 if (campaignSearch && client.Campaigns.Count == 0)
                     continue;
-                var hideEmptyClient = client.NotStartedCount == 0 && client.ActiveCount == 0 &&
+                var isEmptyClient = client.NotStartedCount == 0 && client.ActiveCount == 0 &&
                     client.RecentlyFinishedCount == 0 && client.FinishedCount == 0;
-                if (HideEmptyClients.IsChecked.GetValueOrDefault() && hideEmptyClient)
+                if (HideEmptyClients.IsChecked.GetValueOrDefault() && isEmptyClient)
                     continue;
                 visible.Add(client);
             }
