@@ -119,14 +119,14 @@ namespace CampaignEditor
             if (listItems.IsModified())
             {
 
-               // Yes saves and then loads the new month; No drops the edits; Cancel keeps the
-               // current month.
+               // Yes saves and then loads the new month; No drops the edits; Cancel, or a save
+               // that fails, keeps the current month.
                var result = MessageBox.Show("You have unsaved changes. Do you want to save your current data?", "Warning", MessageBoxButton.YesNoCancel, MessageBoxImage.Warning);
-                if (result == MessageBoxResult.Yes)
+                if (result == MessageBoxResult.Yes && !await Save())
                 {
-                    await Save();
+                    result = MessageBoxResult.Cancel;
                 }
-                else if(result == MessageBoxResult.Cancel)
+                if(result == MessageBoxResult.Cancel)
                 {
                     // The handler is detached while the old selection is restored, so the reset
                     // does not prompt again or reload.
@@ -150,11 +150,11 @@ namespace CampaignEditor
             if (listItems.IsModified())
             {
                 var result = MessageBox.Show("You have unsaved changes. Do you want to save your current data?", "Warning", MessageBoxButton.YesNoCancel, MessageBoxImage.Warning);
-                if (result == MessageBoxResult.Yes)
+                if (result == MessageBoxResult.Yes && !await Save())
                 {
-                    await Save();
+                    result = MessageBoxResult.Cancel;
                 }
-                else if (result == MessageBoxResult.Cancel)
+                if (result == MessageBoxResult.Cancel)
                 {
                     cbYear.SelectionChanged -= cbYear_SelectionChanged;
                     cbYear.SelectedIndex = yearIndexSelected;

@@ -117,8 +117,8 @@ namespace CampaignEditor.AutoPoke
 
         /// <summary>
         /// Roulette selection over the day's normalised probabilities. With 0.6 and 0.4, a draw of
-        /// 0.7 picks the second spot. If the draw is above the total (rounding, or a day with no
-        /// spot in window), the last key is used.
+        /// 0.7 picks the second spot. If the draw is above the total (rounding, or a day whose
+        /// weights are all zero), the last key is used.
         /// </summary>
         private SpotDTO GetNextRandomProportionSpot(DateOnly date)
         {
@@ -227,7 +227,8 @@ namespace CampaignEditor.AutoPoke
         /// <summary>
         /// Builds per-day spot probabilities. Each spot gets a window of days laid out along the
         /// campaign in spot order, overlapping neighbours by about coef*stdDev. Inside its window a
-        /// spot's weight is a Gaussian bump centred on the window.
+        /// spot's weight is a Gaussian bump centred on the window; a day in no window takes the
+        /// spots at their plain shares.
         /// </summary>
         private Dictionary<DateOnly, Dictionary<SpotDTO, decimal>> GetSpotProbabilities()
         {
@@ -296,9 +297,17 @@ namespace CampaignEditor.AutoPoke
                     }
                     
                 }
+                // A day that falls between the windows takes every spot at its plain share.
+                if (spotDoubleCoefs.Count == 0)
+                {
+                    foreach (SpotDTO spot in spots)
+                    {
+                        spotDoubleCoefs[spot] = spotCoefs[spot];
+                        cumSum += spotCoefs[spot];
+                    }
+                }
 
-                // A day with no spot in window gets an empty dictionary, and this guard prevents a
-                // division by zero.
+                // This guard prevents a division by zero when every weight of the day is zero.
                 cumSum = cumSum == 0 ? (decimal)0.1 : cumSum;
                 if (cumSum > 0)
                 {

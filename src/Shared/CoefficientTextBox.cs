@@ -37,7 +37,7 @@ namespace CampaignEditor.Shared
             string input = e.Text == "," ? "." : e.Text;
             // Tests the text as it would be after this insertion, with a comma counted as a dot.
             // Input with more than five integer digits or more than eight decimals is refused.
-            string newText = this.Text.Insert(this.CaretIndex, input).Trim();
+            string newText = this.Text.Remove(this.SelectionStart, this.SelectionLength).Insert(this.SelectionStart, input).Trim();
 
             if (!_regex.IsMatch(newText))
             {

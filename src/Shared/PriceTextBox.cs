@@ -33,7 +33,7 @@ namespace CampaignEditor.Shared
                 return;
             }
             string input = e.Text == "," ? "." : e.Text;
-            string newText = Text.Insert(CaretIndex, input).Trim();
+            string newText = Text.Remove(SelectionStart, SelectionLength).Insert(SelectionStart, input).Trim();
 
             if (!_regex.IsMatch(newText))
                 e.Handled = true;

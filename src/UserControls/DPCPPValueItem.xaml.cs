@@ -17,7 +17,7 @@ public partial class DPCPPValueItem
 	}
 	
 	/// <summary>
-	/// Returns "empty" for a row with no times and no days, or with a CPP that doesn't parse.
+	/// Returns "empty" for a row with no times, no days and no CPP that parses.
 	/// Returns "" when valid and a message otherwise.
 	/// </summary>
 	public string? CheckValidity()
@@ -45,7 +45,7 @@ public partial class DPCPPValueItem
 	private string? CheckFields()
 	{
 		// empty data -> control will not be saved
-		if ((ttbFrom.IsEmpty() && ttbTo.IsEmpty() && tbDays.Text.Trim() == "") || !double.TryParse(tbCpp.Text, NumberStyles.Number, CultureInfo.InvariantCulture, out double cpp))
+		if ((ttbFrom.IsEmpty() && ttbTo.IsEmpty() && tbDays.Text.Trim() == "") && !double.TryParse(tbCpp.Text, NumberStyles.Number, CultureInfo.InvariantCulture, out double cpp))
 			return "empty";
 
 		// invalid time values

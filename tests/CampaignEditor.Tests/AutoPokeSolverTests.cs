@@ -86,6 +86,25 @@ namespace CampaignEditor.Tests
             Assert.Null(worker.TakeNext());
         }
 
+        [Fact]
+        public void A_day_that_falls_in_no_spot_window_still_takes_its_terms()
+        {
+            // 100 days and spot shares 0.3/0.3/0.1/0.3 by descending length leave day 66 between
+            // the second and third spot's windows
+            var spotC = new SpotDTO(1, "C", "Spot C", 25, false);
+            var spotD = new SpotDTO(1, "D", "Spot D", 15, false);
+            var configuration = Configuration(false);
+            configuration.endDate = D0.AddDays(99);
+            configuration.spotCoefs = new() { [SpotA] = 0.3m, [spotC] = 0.3m, [SpotB] = 0.1m, [spotD] = 0.3m };
+            configuration.SpotCoefs = Tuple.Create(true, PokeConfiguration.CoefsGoals.GRP);
+            var terms = Enumerable.Range(0, 3).Select(k => Term(66, 11, 300 + k, SpotA, SpotB, spotC, spotD)).ToList();
+
+            var taken = TakeAll(new IterativeSolverChannelWorker(Channel, terms, configuration));
+
+            Assert.Equal(3, taken.Count);
+            Assert.All(terms, t => Assert.Single(t.selectedSpotcodes));
+        }
+
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
